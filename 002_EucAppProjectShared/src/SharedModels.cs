@@ -6,9 +6,11 @@ using System.Text.RegularExpressions;
 
 namespace EucAppProject.Shared
 {
+#if SHARED_TWINS // twin: the built RideSummaryDto is in RideDtos.cs
     public sealed record RideSummaryDto(
         int Id, string RideDate, int Category, string Customer, string Description,
         string Filename, double Dist, double Energy, string Model, double Avgspd);
+#endif
 
     public sealed record RideUploadDto(string Name, string Json);
 
@@ -273,6 +275,7 @@ namespace EucAppProject.Shared
     }
 
     // One Metrics field per result cell, same formatting: "1C.73", "100.957", "8.41/24.8.
+#if SHARED_TWINS // twin: the built DragRunMetrics is in DragRunMetrics.cs
     public sealed record DragRunMetrics
     {
         public double T060;          // 0-60 mph, 1C.73
@@ -283,6 +286,7 @@ namespace EucAppProject.Shared
         public double BrakeDistPh;   // 8.41/24.8
         public double WheelSpread;   // 2.92%
     }
+#endif
 
     public sealed record DragOutcome(
         DragRunMetrics Metrics, double T0, double TFinish, int ShapedSegments, int AccFits,
