@@ -87,7 +87,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<DragySession>();
         builder.Services.AddSingleton<IWheelLink, WheelLinkNoop>();
         builder.Services.AddSingleton<IFileSaver, Platforms.Windows.FileSaverWindows>();
-        builder.Services.AddSingleton<IWebViewRuntime, Platforms.Windows.WebViewRuntimeWindows>();
+        builder.Services.AddSingleton<IWebViewRuntime, WebViewRuntimeNoop>();
         builder.Services.AddSingleton<TrackRecorder>();
         builder.Services.AddSingleton<ISmsSender, SmsSenderNoop>();
         builder.Services.AddSingleton<FallAlertSender>();

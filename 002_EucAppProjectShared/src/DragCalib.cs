@@ -194,7 +194,7 @@ public sealed class DragCalibGauge
         Why = ok ? "" : why; WhyCode = ok ? "" : code;
         // Ready needs both a steady tick now and a full ring; a full ring alone stays Settling
         // when steadiness drops.
-        State = ok && Ring >= 1 ? DragGaugeState.Ready : DragGaugeState.Settling;
+        State = ok && Ring >= 1 ? DragGaugeState.Steady : DragGaugeState.Settling;
     }
 
     void Back(double dt) => Ring = Math.Max(0, Ring - dt * BackRate / RingSec);

@@ -146,7 +146,7 @@ public static class DragCalibRules
     /// <summary>Минимальная цель кривой, покрывающая дисциплину; для нестандартных — первая цель,
     /// если ни одна не покрывает — последняя.</summary>
     public static int NeedTargetFor(DragDiscipline d)
-        => d.Kind != DragKind.Standard ? Targets[0] : (Targets.FirstOrDefault(t => t >= d.Target) is var v && v > 0 ? v : Targets[^1]);
+        => d.Kind != DragKind.Speed ? Targets[0] : (Targets.FirstOrDefault(t => t >= d.Target) is var v && v > 0 ? v : Targets[^1]);
 
     // Число полос до цели: (target − 10) / 10, минимум 1.
     public static int BandsFor(int targetKmh) => Math.Max(1, (int)Math.Ceiling((targetKmh - BandKmh) / SegmentGapSec));

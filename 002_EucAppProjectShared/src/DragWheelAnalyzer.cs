@@ -83,7 +83,7 @@ public static class DragWheelAnalyzer
         // This finds the raw speed that reads as the target (20 km/h for distance runs), with the
         // divisor floored at 0.5, and takes the factor there; the finish value replaces it later
         // when available.
-        var kAtTarget = cal.Factor((d.Kind == DragTargetKind.Speed ? d.Target : 20) / Math.Max(0.5, cal.Factor(d.Kind == DragTargetKind.Speed ? d.Target : 20)));
+        var kAtTarget = cal.Factor((d.Kind == DragKind.Speed ? d.Target : 20) / Math.Max(0.5, cal.Factor(d.Kind == DragKind.Speed ? d.Target : 20)));
         DragRunMetrics Metrics(bool fin, double time, double dist, double maxKmh, double? slope, string note,
                                double gpsHz, double gpsAcc, double gpsGap, double spread, double wheelGap,
                                bool still, double charge, double wheelHz, double check, int shaped,
@@ -117,7 +117,7 @@ public static class DragWheelAnalyzer
 
         // грубый момент достижения цели по точкам колеса
         var tTarget = double.NaN;
-        if (d.Kind == DragTargetKind.Speed)
+        if (d.Kind == DragKind.Speed)
         { for (var k = iZ; k < wheel.Count; k++) if (wheel[k].Kmh >= d.Target) { tTarget = wheel[k].T; break; } }
         else // Расстояние
         {
@@ -139,7 +139,7 @@ public static class DragWheelAnalyzer
         var t0 = approached ? profile.CrossUp(iZ, StartKmh / 3.6) : wheel[iZ].T;
         if (double.IsNaN(t0)) t0 = wheel[iZ].T;
         var tF = double.NaN;
-        if (d.Kind == DragTargetKind.Speed)
+        if (d.Kind == DragKind.Speed)
         {
             var v0 = d.Target / 3.6;
             for (var k = iZ; k < wheel.Count - 1; k++)
@@ -509,7 +509,7 @@ public static class DragWheelAnalyzer
     /// Профиль скорости по точкам колеса; короткие отрезки уточняются интегралом ускорения вдоль
     /// направления движения, если оно согласуется с приростом скорости.
     /// </summary>
-    private sealed class Profile
+    internal sealed class Profile
     {
         private readonly List<(double T, double V)> _p;
         private readonly List<DragAcc> _a;

@@ -50,6 +50,8 @@ public enum DragGaugeState
     Settling,
     Steady,
     Done,
+    /// Замер выключен (страница ещё не слушает датчики).
+    Off,
 }
 
 public enum DragKind

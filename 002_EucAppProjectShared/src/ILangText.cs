@@ -23,10 +23,17 @@ public enum UnitKind
     Area,
     Pressure,
     Length,
+    // Names some callers read: the same kinds.
+    DistMi = Distance,
+    Temperature = Temp,
+    Meters = Length,
+    SmallMeters = Length,
 }
 
 public enum UnitSystem
 {
     Metric,
     Imperial,
+    Mi = Imperial,
+    Us = Imperial,
 }

@@ -121,6 +121,13 @@ public static class IconPixels
         "#FDE68A", "#14532D"
     ];
 
+    /// Клеток на холсте.
+    public const int Cells = Size * Size;
+
+    /// Палитра редактора двумя рядами (во втором ряду в конце — резинка).
+    public static readonly IReadOnlyList<string> PaintRow1 = EditorColors.Take(9).ToList();
+    public static readonly IReadOnlyList<string> PaintRow2 = EditorColors.Skip(9).ToList();
+
     /// SVG полосами по строкам. Прозрачные клетки и неверные цвета пропускаются.
     public static string Svg(string s, int px = 24)
     {

@@ -103,6 +103,19 @@ public sealed class LangBook : ILangText
         return text ?? key;
     }
 
+    /// <summary>Текст по ключу — то же, что <see cref="T"/>.</summary>
+    public string Get(string key) => T(key);
+
+    /// <summary>Подставить именованные значения: «{price}» в шаблоне заменяется значением ключа
+    /// price; имена без значения остаются как есть.</summary>
+    public string Format(string template, IReadOnlyDictionary<string, string?> values)
+    {
+        var s = template ?? "";
+        foreach (var (name, value) in values)
+            if (value is not null) s = s.Replace("{" + name + "}", value, StringComparison.Ordinal);
+        return s;
+    }
+
     public string F(string key, params object[] args) =>
         LangRule.Format(T(key), args, NumberCulture);
 

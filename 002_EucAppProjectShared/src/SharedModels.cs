@@ -234,26 +234,19 @@ namespace EucAppProject.Shared
     public sealed record RideBlobCreateDto(string OdometerId, string SerialNumber, string Filename);
 
     // GPS sample a second after departure, ready once it holds 20 s.
-    public sealed record DragGps
+    public readonly record struct DragGps(double T, double Lat, double Lon, double SpeedMs, double AccM)
     {
-        public double T { get; set; }
-        public double Lat { get; set; }
-        public double Lon { get; set; }
-        public double Alt { get; set; }
-        public double Acc { get; set; }
-        public double SpeedMs { get; set; }
+        public double Alt { get; init; }
     }
 
-    public sealed record DragAcc(double T, double X, double Y);
+    public sealed record DragAcc(double T, double E, double N);
 
     public sealed record DragBaro { public double T { get; set; } public double Hpa { get; set; } }
 
     // Kph throughout; PowerW null means the gear gave no usable current.
-    public sealed record DragWheel
+    public sealed record DragWheel(double T, double Kmh, double ChargePct)
     {
-        public double T { get; set; }
-        public double Kmh { get; set; }
-        public double? PowerW { get; set; }
+        public double? PowerW { get; init; }
     }
 
     public sealed class DragRecording

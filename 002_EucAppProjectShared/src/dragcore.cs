@@ -121,7 +121,7 @@ public sealed class DragLive
     };
 
     /// <summary>0..1 — насколько уже проехано, для панели до графика.</summary>
-    public double Progress => Discipline.Kind == DragKind.ZeroToSpeed
+    public double Progress => Discipline.Kind == DragKind.Speed
         ? Math.Clamp(LiveKmh / Discipline.Target, 0, 1)
         : Math.Clamp(LiveDistanceM / Discipline.Target, 0, 1);
 
@@ -417,7 +417,7 @@ public sealed class DragLive
         LiveKmh = gcd ? TrueWheelKmh : gpsFresh ? GpsKmh : WheelKmh;
 
         // Цель по скорости: калиброванное колесо, иначе свежий GPS, иначе колесо.
-        bool hit = Discipline.Kind == DragKind.ZeroToSpeed
+        bool hit = Discipline.Kind == DragKind.Speed
             ? gcd ? TrueWheelKmh >= Discipline.Target
                 : gpsFresh ? GpsKmh >= Discipline.Target : WheelFresh(now) && WheelKmh >= Discipline.Target
             : LiveDistanceM >= Discipline.Target;

@@ -126,7 +126,7 @@ public sealed class ChatMenu : Grid
         return _tcs.Task;
     }
 
-    public void Close(ChatMenuChoice? choice)
+    public void Close(ChatMenuChoice? choice = null)
     {
         IsVisible = false;
         // Taken and cleared before completing, so a second Close, or one on a closed menu, finds

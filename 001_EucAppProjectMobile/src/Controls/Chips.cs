@@ -13,7 +13,7 @@ namespace EucAppProject.Mobile.Controls;
 public static class Chips
 {
     // Single choice: tapping a chip reports it, the host decides what selection means.
-    public static void Fill<T>(Layout host, IEnumerable<T> values, Func<T, bool> isOn,
+    public static void Fill<T>(this Layout host, IEnumerable<T> values, Func<T, bool> isOn,
                                Func<T, string> text, string describe, Action<T> pick)
     {
         host.Children.Clear();

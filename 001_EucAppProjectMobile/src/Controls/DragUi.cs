@@ -104,7 +104,7 @@ public static class DragUi
             stack.Add(new Label { Text = sub, TextColor = Ui.Muted, FontSize = 11, LineBreakMode = LineBreakMode.TailTruncation, MaxLines = 1 });
         // The warn flag tints both the value text and the edge, keeping the tile's meaning
         // consistent.
-        return Ui.Card(stack, Ui.Surface, warn ? AmberEdge : Ui.Edge, radius: 12, padding: new Thickness(12, 8));
+        return Ui.Card(stack, Ui.Surface, warn ? AmberEdge : Ui.Edge, radius: 12, pad: new Thickness(12, 8));
     }
 
     // Две колонки плиток — чтобы под сегментом не было длинной колонки.
@@ -223,7 +223,7 @@ public static class DragUi
             if (i > 0) stack.Add(new BoxView { HeightRequest = 1, Color = Ui.Hairline });
             stack.Add(rows[i]);
         }
-        return Ui.Card(stack, Ui.Surface, Ui.Edge, radius: 16, padding: new Thickness(14, 2));
+        return Ui.Card(stack, Ui.Surface, Ui.Edge, radius: 16, pad: new Thickness(14, 2));
     }
 
     /// <summary>
@@ -232,8 +232,8 @@ public static class DragUi
     /// </summary>
     public static (Color bg, Color edge, Color chip, Color ink) VerdictColors(PhoneVerdict v) => v switch
     {
-        PhoneVerdict.Excellent => (GreenBg, GreenEdge, GreenChip, Ui.AccentText),
-        PhoneVerdict.Good => (AmberBg, AmberEdge, AmberChip, AmberText),
+        PhoneVerdict.Records => (GreenBg, GreenEdge, GreenChip, Ui.AccentText),
+        PhoneVerdict.TrainingOnly => (AmberBg, AmberEdge, AmberChip, AmberText),
         _ => (RedBg, RedEdge, RedChip, RedText),
     };
 }

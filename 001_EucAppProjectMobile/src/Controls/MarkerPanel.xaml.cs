@@ -1,4 +1,3 @@
-using EucAppProject.Shared.Models;
 
 namespace EucAppProject.Mobile.Controls;
 

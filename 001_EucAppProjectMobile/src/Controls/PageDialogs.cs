@@ -8,7 +8,7 @@ namespace EucAppProject.Mobile.Controls;
 /// </summary>
 public static class PageDialogs
 {
-    public static Page Host(Page page)
+    public static Page Host(this Page page)
     {
         // A page with a handler is already attached to a window, so it can show dialogs itself.
         if (page.Handler is not null) return page;

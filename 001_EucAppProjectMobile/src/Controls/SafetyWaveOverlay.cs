@@ -88,7 +88,7 @@ public class SafetyWaveOverlay : Grid
   {
     // The flag is cleared before aborting so the repeat callback cannot start another cycle.
     _animating = false;
-    AbortAnimation("SafetyWaveBreath");
+    this.AbortAnimation("SafetyWaveBreath");
     IsVisible = false;
     _wave.TranslationY = -WaveHeight;
     _wave.Opacity = 0;

@@ -52,7 +52,7 @@ public sealed class SignalBars : Grid {
                 HeightRequest = 6 + i * 4, CornerRadius = 1,
                 VerticalOptions = LayoutOptions.End, Color = Ui.Edge, InputTransparent = true
             };
-            Add(_bars[i], i, 0);
+            this.Add(_bars[i], i, 0);
         }
     }
 

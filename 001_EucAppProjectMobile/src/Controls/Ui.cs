@@ -65,6 +65,36 @@ public static class Ui
     public static Color ActionWarm   => UiTheme.C.ActionWarm;
     public static Color ScrimSoft    => UiTheme.C.ScrimSoft;
 
+    // Фон «бумаги» — страницы-редактора.
+    public static Color Paper        => UiTheme.C.Bg;
+
+    // Пояснение мелким приглушённым текстом.
+    public static Label Note(string text) => new()
+    {
+        Text = text, TextColor = Muted, FontSize = 13, LineBreakMode = LineBreakMode.WordWrap,
+    };
+
+    // Кнопка-ссылка: без фона, текст акцентом.
+    public static Microsoft.Maui.Controls.Button Link(string text) => new()
+    {
+        Text = text, BackgroundColor = Colors.Transparent, TextColor = AccentText, FontSize = 14,
+        Padding = new Thickness(0, 6), HorizontalOptions = LayoutOptions.Start,
+    };
+
+    // Основная кнопка: фон акцентом, текст поверх акцента.
+    public static Microsoft.Maui.Controls.Button Button(string text) => new()
+    {
+        Text = text, BackgroundColor = Accent, TextColor = AccentDeep, FontSize = 16,
+        FontAttributes = FontAttributes.Bold, CornerRadius = 14, HeightRequest = 48,
+    };
+
+    // Подсказка к виду: всплывает при наведении и читается голосом.
+    public static void Tip(View v, string text)
+    {
+        ToolTipProperties.SetText(v, text);
+        SemanticProperties.SetHint(v, text);
+    }
+
     public static RoundRectangle Round(double r) => new() { CornerRadius = r };
 
     // MAUI-обвязка LinearGradientBrush: сверху вниз и слева направо.
@@ -430,7 +460,7 @@ public static class Ui
             ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
             ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
-            Add(new LineIcon(icon, iconColor, 22, 1.8), 0, 0);
+            this.Add(new LineIcon(icon, iconColor, 22, 1.8), 0, 0);
             Title = new Label { Text = title, TextColor = Ink, FontSize = 16, InputTransparent = true };
             Sub = new Label
             {
@@ -439,17 +469,17 @@ public static class Ui
                 LineBreakMode = LineBreakMode.WordWrap,
                 InputTransparent = true,
             };
-            Add(new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center, InputTransparent = true,
+            this.Add(new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center, InputTransparent = true,
                 Children = { Title, Sub } }, 1, 0);
             // A trailing view takes the place of the chevron; a chevron appears only on tappable
             // rows that have no trailing view.
             if (trailing != null)
             {
-                Add(trailing, 2, 0);
+                this.Add(trailing, 2, 0);
             }
             else if (tap != null)
             {
-                Add(new LineIcon("chevron", Ui.Chevron, 18, 1.8), 2, 0);
+                this.Add(new LineIcon("chevron", Ui.Chevron, 18, 1.8), 2, 0);
             }
             if (tap != null)
             {

@@ -114,7 +114,7 @@ public class StubMapEngine : IMapEngine
         double padTop, double padBottom, double padLeft, double padRight, double maxZoom)
     {
         (GeoPoint center, double zoom) = CameraFit.Fit(
-            [new GeoPoint(south, west), new GeoPoint(north, east)], paddingFraction: 0.6);
+            [new GeoPoint(south, west), new GeoPoint(north, east)], padding: 0.6);
         // The fitted zoom is capped by maxZoom. The pad arguments are not used; a fixed 0.6
         // padding fraction is used instead. The task is already completed, so discarding it loses
         // nothing.

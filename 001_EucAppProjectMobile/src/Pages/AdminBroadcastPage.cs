@@ -109,7 +109,7 @@ public sealed class AdminBroadcastPage : ContentPage
         {
             // Switch states are read at the moment of sending, so toggling during the request does
             // not change what was sent.
-            var result = await _api.SendBroadcastAsync(new AdminBroadcastRequest(title, body, _journal.IsToggled, _telegram.IsToggled));
+            var result = await _api.SendBroadcastAsync(new AdminBroadcastRequest(title, body, _journal.IsToggled, _telegram.IsToggled, EucAppProject.Shared.AppInfo.ProjectVersion));
             // A null result means the request failed as a whole; the fields keep their text so the
             // supervisor can retry without retyping.
             if (result is null) _state.Text = "Не удалось: нет связи с сервером или нет прав супервизора.";

@@ -270,7 +270,7 @@ public sealed class AdminLooksPage : ContentPage
         _busy = true;
         try
         {
-            var (ok, notice) = await _api.AdminLookDecideAsync(x.Id, approve, reason);
+            var (ok, notice) = await _api.ModerateLookAsync(approve, x.Id, reason);
             AppLog.Info("ADMIN", "внешний вид: " + (approve ? "одобрено" : "отказано") + (ok ? "" : " — не прошло"));
             if (!ok)
                 await DisplayAlertAsync(Title0, notice ?? "Не получилось", "Понятно");

@@ -414,6 +414,44 @@ namespace EucAppProject.Mobile.Pages
                 catch { }
         }
 
+        // Карточка трека захвата: даты, длина, точки, зачёт; кнопки «Зачесть» и «С точки».
+        private View MakeTrackCard(AdminTrackDto t)
+        {
+            var title = new Label
+            {
+                Text = $"{t.StartedAt.ToLocalTime():dd.MM HH:mm} — {t.UpdatedAt.ToLocalTime():HH:mm}  ·  {t.LengthM / 1000.0:0.#} км  ·  точек {t.Points}",
+                FontAttributes = FontAttributes.Bold,
+                TextColor = Res<Color>("TextBody"),
+                LineBreakMode = LineBreakMode.WordWrap
+            };
+            var meta = new Label
+            {
+                Text = (t.CreditedAt is { } c ? $"зачтён {c.ToLocalTime():dd.MM HH:mm}" + (t.CreditedM2 is { } m2 ? $", {m2 / 10000.0:0.##} га" : "") : "не зачтён")
+                       + $"  ·  {t.State}  ·  петель {t.LoopsDuring}" + (string.IsNullOrWhiteSpace(t.Device) ? "" : "  ·  " + t.Device),
+                TextColor = Res<Color>("TextMuted"),
+                FontSize = 12,
+                LineBreakMode = LineBreakMode.WordWrap
+            };
+            var replay = new Button { Text = "Зачесть" };
+            replay.Clicked += async (_, _) => await ReplayTrackAsync(t, replay);
+            var from = new Button { Text = "С точки" };
+            from.Clicked += async (_, _) => await ReplayTrackFromAsync(t, from);
+            // Зачитывать нечего, если в треке нет точек.
+            replay.IsEnabled = from.IsEnabled = t.Points > 0;
+            var card = new Border
+            {
+                Content = new VerticalStackLayout
+                {
+                    Spacing = 4,
+                    Children = { title, meta, new HorizontalStackLayout { Spacing = 8, Children = { replay, from } } }
+                },
+                Margin = new Thickness(0, 4)
+            };
+            if (Application.Current?.Resources.TryGetValue("Card", out var st) == true && st is Style cst)
+                card.Style = cst;
+            return card;
+        }
+
         // v2.0.16: зачёт трека как петли от имени пользователя.
         private async Task ReplayTrackAsync(AdminTrackDto t, Button btn)
         {
@@ -430,7 +468,7 @@ namespace EucAppProject.Mobile.Pages
                 {
                     // Crediting is irreversible: other users' land inside the loop is cut off.
                     // That is why the confirmation dialog comes first.
-                    var (resp, err) = await _api.AdminCaptureReplayAsync(_editing.Nickname, sessionId: t.Id);
+                    var (resp, err) = await _api.AdminCaptureReplayAsync(_editing.Nickname, trackId: t.Id);
                     var r = resp?.Result;
                     if (r != null)
                     {
@@ -478,7 +516,7 @@ namespace EucAppProject.Mobile.Pages
                 {
                     // Only the starting point is sent. The loop always runs to the last point of
                     // the track and closes with a straight line back to the start.
-                    var (resp, err) = await _api.AdminCaptureReplayAsync(_editing.Nickname, sessionId: t.Id, from: from);
+                    var (resp, err) = await _api.AdminCaptureReplayAsync(_editing.Nickname, trackId: t.Id, fromSeq: from);
                     var r = resp?.Result;
                     if (r != null)
                     {

@@ -1,6 +1,7 @@
 using EucAppProject.Mobile.Controls;
 using EucAppProject.Mobile.Services;
 using EucAppProject.Shared;
+using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
@@ -38,7 +39,7 @@ public sealed class ArtifactsBoardPage : ContentPage
             {
                 new Label { Text = Intro, TextColor = Ui.Body, FontSize = 14, LineBreakMode = LineBreakMode.WordWrap, Margin = new Thickness(4, 0) },
                 _status,
-                Ui.Card(_rows, padding: new Thickness(0)),
+                Ui.Card(_rows, pad: new Thickness(0)),
             }
         };
 

@@ -1,6 +1,7 @@
 using EucAppProject.Mobile.Controls;
 using EucAppProject.Mobile.Services;
 using EucAppProject.Shared;
+using Microsoft.Maui.Layouts;
 
 namespace EucAppProject.Mobile.Pages;
 
@@ -62,7 +63,7 @@ public sealed class CapturePlayersPage : ContentPage
                     () => Nav.Push(Navigation, new CapturePointsPage(_api)), null, "очки захвата"), null, null, 16),
                 _status,
                 _retry,
-                Ui.Card(_rows, padding: new Thickness(0)),
+                Ui.Card(_rows, pad: new Thickness(0)),
             },
         };
         var grid = new Grid
@@ -215,7 +216,7 @@ public sealed class CapturePointsPage : ContentPage
         _region = "";
         _regionBox = new VerticalStackLayout { Spacing = 4 };
         _api = api;
-        _rowsCard = Ui.Card(_rows, padding: new Thickness(0));
+        _rowsCard = Ui.Card(_rows, pad: new Thickness(0));
         Shell.SetNavBarIsVisible(this, false);
         Background = Ui.PageBrush();
         var grid = new Grid

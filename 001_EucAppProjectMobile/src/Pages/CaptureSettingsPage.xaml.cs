@@ -141,7 +141,7 @@ public partial class CaptureSettingsPage : ContentPage
     }
 
     void RefreshSpoken() =>
-        SpokenFine.Sub = SettingsSummary.Spoken(CaptureVoice.All.Select(a => (a.Label, CaptureSettings.VoiceOn(a.Kind))));
+        SpokenFine.Sub = SettingsSummary.Spoken(CaptureVoice.All.Select(a => (a.TitleRef, CaptureSettings.VoiceOn(a.Kind))));
 
     void OnCloseChanged(object sender, ValueChangedEventArgs e)
     {

@@ -1,4 +1,5 @@
 using EucAppProject.Mobile.Controls;
+using Microsoft.Maui.Layouts;
 using EucAppProject.Mobile.Services;
 using EucAppProject.Shared;
 using Microsoft.Maui.Controls;

@@ -367,7 +367,7 @@ public sealed class ClanPage : ContentPage
         var mine = players?.FirstOrDefault(p => p.UserId == b.Id);
         if (mine is not null && CapturePlayersView.Focus(mine) is { } f)
         {
-            await Nav.OpenMapAt(Navigation, f.Lat, f.Lon, f.R, false);
+            await Nav.OpenMapAt(Navigation, f.lat, f.lon, f.zoom, false);
             return;
         }
         await DisplayAlertAsync(ClanRules.Title(L.Book),

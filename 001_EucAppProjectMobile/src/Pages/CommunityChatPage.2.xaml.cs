@@ -138,7 +138,7 @@ public partial class CommunityChatPage : ContentPage
         // An empty server list is stored as absent reactions rather than an empty array; a null
         // result means the call failed and the feed is left untouched.
         _feed.Replace(list.Count <= 0
-            ? old.With(reactions: null, reactionsAbsent: true)
+            ? old.With(reactions: null, clearReactions: true)
             : old.With(reactions: list.ToArray()));
     }
 
@@ -418,7 +418,7 @@ public partial class CommunityChatPage : ContentPage
             // KeepMine carries the current user's own markers over from the existing reactions,
             // since the broadcast summary is shared by all members.
             if (old != null) _feed.Replace(summary.Length == 0
-                ? old.With(reactions: null, reactionsAbsent: true)
+                ? old.With(reactions: null, clearReactions: true)
                 : old.With(reactions: ChatFeedRules.KeepMine(old.Reactions, summary)));
         });
     }

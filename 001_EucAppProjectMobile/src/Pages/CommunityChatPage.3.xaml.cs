@@ -11,6 +11,31 @@ namespace EucAppProject.Mobile.Pages;
 
 public partial class CommunityChatPage : ContentPage
 {
+    // Поля элементов, которые строит InitializeComponent ниже (как их объявил бы XAML).
+    private WheelSpinner Busy;
+    private Image ChatBgImage;
+    private Border DownBadge;
+    private Label DownBadgeText;
+    private Border DownButton;
+    private Border EditBar;
+    private Label EmptyLabel;
+    private HorizontalStackLayout HeadIcons;
+    private ChatMenu Menu;
+    private Entry MessageEntry;
+    private CollectionView MessagesView;
+    private Border QuoteBar;
+    private Label QuoteNick;
+    private Label QuotePreview;
+    private SafetyWaveOverlay SafetyWave;
+    private Border SearchBar;
+    private Label SearchEmptyLabel;
+    private Entry SearchEntry;
+    private Border SearchResultsPanel;
+    private CollectionView SearchResultsView;
+    private Label SubLabel;
+    private Label TitleLabel;
+    private HorizontalStackLayout TopicsBar;
+
     /// <summary>
     /// Builds the page in code, not XAML. Every Name() call registers the element so FindByName
     /// works, and each message row gets its own name scope so each row can register "Bubble".
@@ -188,7 +213,7 @@ public partial class CommunityChatPage : ContentPage
 
         MessagesView.ItemTemplate = new DataTemplate(() => {
             var row = new VerticalStackLayout { Spacing = 0 };
-            var itemScope = new Microsoft.Maui.Controls.Internals.NameScope();
+            Microsoft.Maui.Controls.Internals.INameScope itemScope = new Microsoft.Maui.Controls.Internals.NameScope();
             Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(row, itemScope);
 
             var dayHeader = new Border
@@ -236,7 +261,7 @@ public partial class CommunityChatPage : ContentPage
                 },
                 ColumnSpacing = 8
             };
-            messageGrid.SetBinding(Layout.PaddingProperty, "RowPadding");
+            messageGrid.SetBinding(Microsoft.Maui.Controls.Layout.PaddingProperty, "RowPadding");
             messageGrid.Triggers.Add(new DataTrigger(typeof(Grid))
             {
                 Binding = new Binding("Highlight"),

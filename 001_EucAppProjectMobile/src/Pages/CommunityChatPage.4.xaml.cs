@@ -1,5 +1,4 @@
 using EucAppProject.Shared;
-using EucAppProject.Shared.Localization;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.ApplicationModel.DataTransfer;

@@ -3,7 +3,6 @@ using System.Linq;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using EucAppProject.Mobile.Services;
-using EucAppProject.Mobile.Theme;
 using EucAppProject.Shared;
 
 #if WINDOWS
@@ -13,7 +12,7 @@ namespace EucAppProject.Mobile.Pages;
 
 public partial class CommunityChatPage : ContentPage
 {
-    private async Task LoadAsync(bool opening)
+    private async Task LoadFromServerCoreAsync(bool opening)
     {
         int gen = _feed.Generation;
         int staleGen = _feed.StaleGen;

@@ -435,7 +435,7 @@ public partial class CommunityChatPage : ContentPage
             if (edited is null)
                 return (L.T("chat.edit.title"), L.T("chat.edit.failed"));
             var old = _feed.Find(edited.Id);
-            if (old is not null) _feed.Replace(old.With(Edited: true, Text: edited.Text));
+            if (old is not null) _feed.Replace(old.With(isEdited: true, text: edited.Text));
             // Edit mode is cleared only if it still refers to the same message; a new edit started
             // during the request stays.
             if (_editingId == editId) ClearEdit();

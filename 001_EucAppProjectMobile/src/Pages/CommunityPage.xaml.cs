@@ -146,7 +146,7 @@ public partial class CommunityPage : ContentPage
         if (!await DisplayAlert(L.T("community.create.title"),
                 L.F("community.create.q", node.Name),
                 L.T("community.create_btn"), L.T("common.cancel"))) return;
-        var created = await _api.CreateCommunityAsync(node.Id);
+        var created = await _api.CreateCommunityAsync(node.Id, node.Name);
         if (created == null)
             await DisplayAlert(L.T("community.create.title"), L.T("community.create.failed"), L.T("common.ok"));
         else
@@ -170,7 +170,7 @@ public partial class CommunityPage : ContentPage
         if (node.HasCommunity) { await EnterChat(node); return; }
         if (!await DisplayAlert(L.T("community.chat.create.title"), L.F("community.chat.create.q", node.Name),
                 L.T("community.create_btn"), L.T("common.cancel"))) return;
-        var c = await _api.CreateCommunityAsync(node.Id);
+        var c = await _api.CreateCommunityAsync(node.Id, node.Name);
         if (c == null) { await DisplayAlert(L.T("community.chat.create.fail_title"), L.T("community.create.failed"), L.T("common.ok")); return; }
         LevelChatTitle.Text = L.F("community.level.enter", node.Name);
         LevelChatSub.Text = L.T("community.level.sub_has");

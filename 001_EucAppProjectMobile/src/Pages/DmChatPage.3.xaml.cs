@@ -13,6 +13,32 @@ namespace EucAppProject.Mobile.Pages
 {
     public partial class DmChatPage : ContentPage
     {
+        // Поля элементов, которые строит InitializeComponent ниже (как их объявил бы XAML).
+        private WheelSpinner Busy;
+        private Image ChatBgImage;
+        private Grid ComposerRow;
+        private Border DownBadge;
+        private Label DownBadgeText;
+        private Border DownButton;
+        private Border EditBar;
+        private Label EmptyLabel;
+        private Image HeaderAvatar;
+        private Label HeaderInitial;
+        private ChatMenu Menu;
+        private Entry MessageEntry;
+        private CollectionView MessagesView;
+        private Button MoreButton;
+        private Border QuoteBar;
+        private Label QuoteNick;
+        private Label QuotePreview;
+        private SafetyWaveOverlay SafetyWave;
+        private Border SelectBar;
+        private Label SelectCount;
+        private Button SelectDeleteButton;
+        private Button SendButton;
+        private Label SubLabel;
+        private Label TitleLabel;
+
         /// <summary>
         /// Looks in the page's own resources first, then in the application's, so a page-level key
         /// overrides an app-wide one of the same name. A key found in neither throws
@@ -496,7 +522,7 @@ namespace EucAppProject.Mobile.Pages
             var root = new VerticalStackLayout { Spacing = 0 };
             // Each row gets its own name scope so that registering "Bubble" in every row does not
             // collide. A shared scope would reject the duplicate name on the second row.
-            var rowScope = new NameScope();
+            INameScope rowScope = new NameScope();
             NameScope.SetNameScope(root, rowScope);
 
             // Day header
@@ -545,7 +571,7 @@ namespace EucAppProject.Mobile.Pages
             {
                 ColumnDefinitions = new ColumnDefinitionCollection(new ColumnDefinition(GridLength.Star))
             };
-            row.SetBinding(Layout.PaddingProperty, new Binding("RowPadding"));
+            row.SetBinding(Microsoft.Maui.Controls.Layout.PaddingProperty, new Binding("RowPadding"));
 
             // The trigger value is given as the string "True" and is matched against the bound
             // Highlight value. The same form is used for the IsSelected and IsMine triggers below.

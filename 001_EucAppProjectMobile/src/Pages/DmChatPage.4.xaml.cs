@@ -25,7 +25,7 @@ public partial class DmChatPage : ContentPage
         return r == null || r.IsDeleted;
     }
 
-    private async Task LoadAsync(bool opening)
+    private async Task LoadFromServerCoreAsync(bool opening)
     {
         if (_gone)
             return;

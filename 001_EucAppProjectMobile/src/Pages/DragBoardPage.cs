@@ -3,6 +3,7 @@ using EucAppProject.Mobile.Services;
 using EucAppProject.Shared;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Layouts;
 
 namespace EucAppProject.Mobile.Pages;
 

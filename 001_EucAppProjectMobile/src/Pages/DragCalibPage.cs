@@ -213,7 +213,7 @@ public sealed class DragCalibPage : ContentPage, IDragSensorSink, IBackGuard
             if (_wheelKey.Length == 0 || _cal.PairCount > 0 || DragAutoCalib.Current is not { } ac) return;
             var now = _sensors.NowSec();
             var utc = DateTime.UtcNow;
-            _imported = _cal.ImportPairs(ac.TakePairs(_wheelKey, now, utc), now, utc);
+            _imported = _cal.ImportPairs(ac.TakePairs(_wheelKey, now, utc), now, utc, DragAutoCalib.PairMaxDays);
             if (_imported > 0)
             {
                 _notice = L.N("drag.calib.imported.n", _imported);
@@ -684,9 +684,9 @@ public sealed class DragCalibPage : ContentPage, IDragSensorSink, IBackGuard
         var state = _saved ? DragGaugeState.Done : !_sensing ? DragGaugeState.Off : _gauge.State;
         var (accent, pale, ringOn) = state switch
         {
-            DragGaugeState.Stop => (DragUi.RedText, DragUi.RedBg, DragUi.RedText),
-            DragGaugeState.Jam => (DragUi.AmberText, DragUi.AmberBg, DragUi.AmberText),
-            DragGaugeState.Far or DragGaugeState.Done => (Ui.Ok, DragUi.GreenBg, Ui.OkText),
+            DragGaugeState.Outside => (DragUi.RedText, DragUi.RedBg, DragUi.RedText),
+            DragGaugeState.Settling => (DragUi.AmberText, DragUi.AmberBg, DragUi.AmberText),
+            DragGaugeState.Steady or DragGaugeState.Done => (Ui.Ok, DragUi.GreenBg, Ui.OkText),
             _ => (Ui.Muted, Ui.Surface, Ui.Muted),
         };
         // A saved calibration shows a full ring whatever the gauge reports.

@@ -297,14 +297,14 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
             legs.Add(new Label { Text = _outcome.Metrics.TimeSource == "wheel"
                 ? L.T("drag.result.leg_wheel_corr")
                 : L.T("drag.result.leg_wheel"), TextColor = Ui.Sky, FontSize = 12 });
-            if (_d.Kind == DragKind.Timed) legs.Add(new Label {
+            if (_d.Kind == DragKind.Speed) legs.Add(new Label {
                 Text = L.F("drag.result.target", DragNum.KmhFixed(_d.Target)),
                 TextColor = Ui.Muted, FontSize = 12 });
             var chart = new DragChartView();
             // Chart time spans from T0 to TFinish. A target of 0 means no target line for
             // disciplines that are not Timed.
             chart.Update(_outcome.GpsCurve, _outcome.WheelCurve, _outcome.TFinish - _outcome.T0,
-                _d.Kind == DragKind.Timed ? _d.Target : 0);
+                _d.Kind == DragKind.Speed ? _d.Target : 0);
             var lcol = new VerticalStackLayout { Spacing = 4 };
             lcol.Add(legs); lcol.Add(chart);
             _body.Add(Ui.Card(lcol, Ui.Surface, Ui.Edge, 16, new Thickness(12, 10)));
@@ -343,8 +343,8 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
                     ? DragSlopeNotes.Text(metrics.SlopeNote, L.Book) : null,
                 slope == null || issues.Any(i => i.Code is "slope" or "slope_unknown")),
             spreadRow,
-            DragUi.Metric(_d.Kind == DragKind.Timed ? L.T("drag.result.m_dist") : L.T("drag.result.m_max"),
-                _d.Kind == DragKind.Timed ? DragNum.Meters((_past?.DistanceM ?? metrics!.DistanceM), 0)
+            DragUi.Metric(_d.Kind == DragKind.Speed ? L.T("drag.result.m_dist") : L.T("drag.result.m_max"),
+                _d.Kind == DragKind.Speed ? DragNum.Meters((_past?.DistanceM ?? metrics!.DistanceM), 0)
                     : DragNum.Kmh(_past?.MaxKmh ?? metrics!.MaxKmh))));
         var tsrc = _past?.TimeSource ?? metrics?.TimeSource;
         var tmod = _past?.DragyModel ?? _dto?.DragyModel;

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using EucAppProject.Mobile.Services;
-using EucAppProject.Mobile.Services.FallAlertSettings;
+using static EucAppProject.Mobile.Services.FallAlertSettings;
 
 namespace EucAppProject.Mobile.Pages;
 

@@ -5,6 +5,8 @@ using EucAppProject.Shared;
 
 namespace EucAppProject.Mobile.Pages;
 
+#if TWIN
+// twin: the built copy is in RegionPickerPage.xaml.cs
 /// <summary>
 /// Wraps one region node for the picker; Name and HasChildren read through to the node on every
 /// access.
@@ -21,3 +23,4 @@ public class PickerRow
     /// <summary>Indicates whether this node has children.</summary>
     public bool HasChildren => Node.HasChildren;
 }
+#endif

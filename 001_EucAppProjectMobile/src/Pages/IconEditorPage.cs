@@ -55,6 +55,7 @@ public sealed class IconEditorPage : ContentPage
 
         _preview = PixelCanvas.OnPlate(Ui.Ink, 26);
         _previewLight = PixelCanvas.OnPlate(Ui.Paper, 26);
+        PixelCanvas.Show(_cells, _canvas, _preview, _previewLight);
         Grid previews = new()
         {
             ColumnDefinitions = new ColumnDefinitionCollection(

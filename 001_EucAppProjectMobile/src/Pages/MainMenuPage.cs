@@ -9,6 +9,8 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
+using AppInfo = EucAppProject.Shared.AppInfo;
+
 namespace EucAppProject.Mobile.Pages;
 
 public partial class MainMenuPage : ContentPage

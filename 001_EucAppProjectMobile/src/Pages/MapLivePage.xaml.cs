@@ -346,11 +346,11 @@ public partial class MapLivePage : ContentPage
                     UserId: d.UserId,
                     Point: new GeoPoint(d.Lat, d.Lon),
                     Role: d.Role,
-                    Name: null,
+                    Nick: null,
                     AgeSeconds: d.AgeSeconds,
                     Icon: d.Icon,
                     // пиксели аватарки из кэша
-                    IconPixels: RiderIconCache.Pixels(_api, d.UserId, d.Icon));
+                    Pixels: RiderIconCache.Pixels(_api, d.UserId, d.Icon));
             }
             // The whole marker set is replaced each tick, so riders missing from this response
             // disappear from the map.

@@ -5,6 +5,7 @@ using EucAppProject.Mobile.Map;
 using EucAppProject.Mobile.Services;
 using EucAppProject.Shared;
 using PermissionStatus = Microsoft.Maui.ApplicationModel.PermissionStatus;
+using Path = Microsoft.Maui.Controls.Shapes.Path;
 
 namespace EucAppProject.Mobile.Pages;
 
@@ -286,7 +287,7 @@ public partial class MapTestPage : ContentPage
             switch (start)
             {
                 case MapOpenCameraRule.Start.Restore:
-                    if (saved != null) _ = _map!.SetCameraAsync(saved, animate: false);
+                    if (saved != null) _ = _map!.SetCameraAsync(saved, animated: false);
                     return false;
                 case MapOpenCameraRule.Start.FitLand:
                     // A fit already in flight counts as started, so the caller does not try
@@ -384,7 +385,7 @@ public partial class MapTestPage : ContentPage
         {
             try
             {
-                _map!.SetCameraAsync(saved!, animate: false);
+                _map!.SetCameraAsync(saved!, animated: false);
                 if (MapOpenCameraMemory.ShouldLog("карта загружена заново — вернул туда, где оставили"))
                     AppLog.Info("MAP", "карта загружена заново — вернул туда, где оставили");
             }
@@ -721,16 +722,16 @@ public partial class MapTestPage : ContentPage
                 // 16; otherwise the camera follows at the current zoom.
                 if (_autoScale && _activeTrack.Count >= 2)
                 {
-                    var (center, zoom) = CameraFit.Fit(_activeTrack, smoothness: 0.6);
-                    _ = _map.SetCameraAsync(new CameraPosition(center, zoom), animate: true);
+                    var (center, zoom) = CameraFit.Fit(_activeTrack, padding: 0.6);
+                    _ = _map.SetCameraAsync(new CameraPosition(center, zoom), animated: true);
                 }
                 else if (_activeTrack.Count == 1)
                 {
-                    _ = _map.SetCameraAsync(new CameraPosition(latest, 16), animate: true);
+                    _ = _map.SetCameraAsync(new CameraPosition(latest, 16), animated: true);
                 }
                 else
                 {
-                    _ = _map.SetCameraAsync(new CameraPosition(latest, _map.GetCamera().Zoom), animate: true);
+                    _ = _map.SetCameraAsync(new CameraPosition(latest, _map.GetCamera().Zoom), animated: true);
                 }
             }
 
@@ -917,8 +918,8 @@ public partial class MapTestPage : ContentPage
         UpdateAutoScaleButton();
         if (_autoScale && _activeTrack.Count >= 2)
         {
-            var (center, zoom) = CameraFit.Fit(_activeTrack, smoothness: 0.6);
-            _ = _map!.SetCameraAsync(new CameraPosition(center, zoom), animate: true);
+            var (center, zoom) = CameraFit.Fit(_activeTrack, padding: 0.6);
+            _ = _map!.SetCameraAsync(new CameraPosition(center, zoom), animated: true);
         }
     }
 
@@ -961,14 +962,14 @@ public partial class MapTestPage : ContentPage
             foreach (var lp in await store.GetAllAsync())
                 _map!.AddOrUpdateMarker(new MapMarker(
                     $"myp:l:{lp.Id}", new GeoPoint(lp.Lat, lp.Lon), MarkerKindFor(lp.Kind),
-                    lp.Title, IsCurrent: false, FillKind: lp.Kind));
+                    lp.Title, Draggable: false, PointKind: lp.Kind));
 
         var server = await _api.GetMyPointsAsync();
         if (server != null)
             foreach (var up in server)
                 _map!.AddOrUpdateMarker(new MapMarker(
                     $"myp:o:{up.Id}", new GeoPoint(up.Lat, up.Lon), MarkerKindFor(up.Kind),
-                    up.Title, IsCurrent: false, FillKind: up.Kind));
+                    up.Title, Draggable: false, PointKind: up.Kind));
     }
 
     void OnPinModeClicked(object sender, EventArgs e)
@@ -980,11 +981,11 @@ public partial class MapTestPage : ContentPage
     {
         var accent = Application.Current?.Resources.TryGetValue("Accent", out var v) == true && v is Color c
             ? c : Ui.Accent;
-        PinIconHost.Content = _pinIcon = new LineIcon("pin_add", accent, size: 24, stroke: 1.8);
-        ZoomInIconHost.Content = new LineIcon("zoom_in", accent, size: 24, stroke: 1.8);
-        ZoomOutIconHost.Content = new LineIcon("zoom_out", accent, size: 24, stroke: 1.8);
+        PinIconHost.Content = _pinIcon = new LineIcon("pin_add", accent, size: 24, thickness: 1.8);
+        ZoomInIconHost.Content = new LineIcon("zoom_in", accent, size: 24, thickness: 1.8);
+        ZoomOutIconHost.Content = new LineIcon("zoom_out", accent, size: 24, thickness: 1.8);
         _autoFitIcon = LineIcon.Into(AutoScaleIconHost, "auto_fit", "TextMuted");
-        LineIcon.Into(LayersIconHost, "layers");
+        LineIcon.Into(LayersIconHost, "layers", "Accent");
     }
 
     void OnZoomInClicked(object sender, EventArgs e) => ZoomMap(+1);
@@ -1196,7 +1197,7 @@ public partial class MapTestPage : ContentPage
                 AppLog.Info("ART", "переход к камню — слой «Камни» включён");
             }
             var fc = new CameraPosition(new GeoPoint(flat, flon), fzoom);
-            _map?.SetCameraAsync(fc, animate: false);
+            _map?.SetCameraAsync(fc, animated: false);
             // Recorded as a focus so the start-camera rule does not override it on the next
             // appearance.
             MapOpenCameraMemory.OnFocus(fc);
@@ -1275,7 +1276,7 @@ public partial class MapTestPage : ContentPage
         catch (Exception ex)
         {
             ApplyKeepScreenOn(false);
-            DiagLog.Write("CAP", "старт не принят системой: " + ex.GetType().Name, error: true);
+            DiagLog.Write("CAP", "старт не принят системой: " + ex.GetType().Name, screen: true);
             await DisplayAlert(L.T("notif.capture.title"), L.T("map.capture.bg_denied"), L.T("common.ok"));
             return;
         }
@@ -1349,7 +1350,7 @@ public partial class MapTestPage : ContentPage
                 var pts = new List<GeoPoint> { new GeoPoint(loop[0].Lat, loop[0].Lon) };
                 pts.Add(new GeoPoint(loop[^1].Lat, loop[^1].Lon));
                 var (c, z) = CameraFit.Fit(pts, 0.6);
-                _map!.SetCameraAsync(new CameraPosition(c, z), animate: true);
+                _map!.SetCameraAsync(new CameraPosition(c, z), animated: true);
             }
             return;
         }
@@ -1423,7 +1424,7 @@ public partial class MapTestPage : ContentPage
         }
         _closeTargetsShown = targets.Count;
         var (center, z) = CameraFit.Fit(pts, 0.6);
-        _map!.SetCameraAsync(new CameraPosition(center, z), animate: true);
+        _map!.SetCameraAsync(new CameraPosition(center, z), animated: true);
     }
 
     void ClearCloseTargets()
@@ -1692,7 +1693,7 @@ public partial class MapTestPage : ContentPage
         {
             // The running check is repeated after each await because capture may have started
             // meanwhile and its view must not be overwritten.
-            var (track, fromServer) = await _api.GetCaptureTrackAsync(preferCache: true);
+            var (track, fromServer) = await _api.GetCaptureTrackAsync(points: true);
             if (_capture is { IsRunning: true }) return;
             var nodes = new List<CaptureContour.Node>();
             var from = "";
@@ -1798,7 +1799,7 @@ public partial class MapTestPage : ContentPage
             var lp = pts[^1];
             _map!.AddOrUpdatePolyline(new MapPolyline(CaptureChordLineId,
                 new List<GeoPoint> { new GeoPoint(lp.Lat, lp.Lon), new GeoPoint(sp.Lat, sp.Lon) },
-                IsCurrent: false));
+                IsAccent: false));
         }
         else
         {
@@ -1939,12 +1940,12 @@ public partial class MapTestPage : ContentPage
     RiderFollow? _toRiderObj;
     RiderFollow ToRider => _toRiderObj ??= new RiderFollow(
         _map!, _api, MapHost, "MAP",
-        onProximity: () => {
+        onStopped: () => {
             var cap = _capture;
             ApplyKeepScreenOn(cap is { IsRunning: true } && CaptureSettings.KeepScreenOn);
         },
-        captureRunning: () => _capture is { IsRunning: true },
-        keepClear: new View[] { SyncIndicator });
+        pageDrawsMe: () => _capture is { IsRunning: true },
+        below: new View[] { SyncIndicator });
 
     void OnWriteToUserTapped(object? sender, WriteToUserEventArgs e)
     {
@@ -2107,7 +2108,7 @@ public partial class MapTestPage : ContentPage
 
             var p = new GeoPoint(loc.Latitude, loc.Longitude);
             _map!.SetMyLocation(p);
-            await _map.SetCameraAsync(new CameraPosition(p, 15), animate: true);
+            await _map.SetCameraAsync(new CameraPosition(p, 15), animated: true);
             StatusLabel.Text = L.F("map.locate.me", MapPageText.F5(loc.Latitude), MapPageText.F5(loc.Longitude), "");
         }
         catch (FeatureNotEnabledException)

@@ -119,7 +119,7 @@ public partial class MapTrackViewPage : ContentPage
 
         // Camera positioning is fire-and-forget, so drawing does not wait for it.
         var (c, z) = CameraFit.Fit(_points);
-        _ = _map.SetCameraAsync(new CameraPosition(c, z));
+        _ = _map.SetCameraAsync(new CameraPosition(c, z), false);
     }
 
     private void ComputeMetrics()

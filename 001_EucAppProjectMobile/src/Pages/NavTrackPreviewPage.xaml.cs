@@ -70,7 +70,7 @@ public partial class NavTrackPreviewPage : ContentPage
             return;
         // A single point shows only the start marker, with no line and no finish marker.
         if (_geo.Count >= 2)
-            _map.AddOrUpdatePolyline(new MapPolyline(TrackLineId, _geo, IsClosed: true));
+            _map.AddOrUpdatePolyline(new MapPolyline(TrackLineId, _geo, IsAccent: true));
         _map.AddOrUpdateMarker(new MapMarker("preview_start", _geo[0],
             MarkerKind.Start, L.T("map.start")));
         if (_geo.Count >= 2)

@@ -30,11 +30,14 @@ public partial class NotifyWatchSettingsPage : ContentPage
     Switch DiagSwitch = null!;
     Label JournalLabel = null!;
 
+#if TWIN
+    // twin: the built copy is in NotifyWatchSettingsPage.xaml.cs
     public NotifyWatchSettingsPage()
     {
         InitializeComponent();
         Crumbs.Set(("Settings", Route));
     }
+#endif
 
     /// <summary>
     /// Builds the whole page in code; the named controls must be created here before Refresh,
@@ -251,6 +254,9 @@ public partial class NotifyWatchSettingsPage : ContentPage
         return row;
     }
 
+#if TWIN
+    // twin: the built copies of these handlers are in NotifyWatchSettingsPage.xaml.cs and
+    // NotifyWatchSettingsPage.2.xaml.cs
     async void OnBackClicked(object? sender, EventArgs e) => await Back();
 
     /// <summary>
@@ -439,4 +445,5 @@ public partial class NotifyWatchSettingsPage : ContentPage
         else _ = Back();
         return true;
     }
+#endif
 }

@@ -177,7 +177,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
         pm.Add(DragUi.Text(_sensors.PhoneModel, 16, Ui.Ink, bold: true));
         pm.Add(DragUi.Text("Android " + _sensors.Android + " · определён сам", 12, Ui.Muted));
         phone.Add(pm, 1, 0);
-        _body.Add(Ui.Card(phone, padding: new Thickness(14, 12)));
+        _body.Add(Ui.Card(phone, pad: new Thickness(14, 12)));
 
         _body.Add(DragUi.Rows(
             What("navigate", Ui.AccentText, "GPS", "сколько раз в секунду отдаёт место (просим как можно чаще) и насколько точно"),
@@ -194,7 +194,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
             live ? _feed.Title : "нужно для проезда"));
 
         _body.Add(DragUi.Text("Итог уходит на сервер вместе с моделью телефона и версией Android (нет связи — при следующем открытии «Драга») — так видно, какие телефоны врут. Больше ничего о телефоне не уходит.", 12, Ui.Muted));
-        _body.Add(DragUi.Big("Начать проверку", primary: true, act: StartAsync));
+        _body.Add(DragUi.Big("Начать проверку", primary: true, tap: StartAsync));
     }
 
     private static View What(string icon, Color col, string title, string sub)
@@ -276,7 +276,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
 
         // If the sensors fail to start, the flow is cleared so sensor callbacks and ticks have
         // nothing to feed.
-        if (!_sensors.Start(this, highRate: false)) { _flow = null; await Alert(_sensors.Why); return; }
+        if (!_sensors.Start(this, gpsOnly: false)) { _flow = null; await Alert(_sensors.Why); return; }
 
         // _running is set only after the sensors have started. Interrupt, back handling and ticks
         // depend on it meaning a live test.
@@ -377,7 +377,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
                 ? _sensors.HasBaro ? "ждём" : "уклон не проверить"
                 : DragText.Num(_lastHpa, 1) + " гПа";
             _wheelVal.Text = _feed.Live
-                ? DragText.Kmh(flow.Phase == PhoneTestPhase.Drive ? flow.NowKmh : Math.Abs(_wheel.State.SpeedKmh))
+                ? DragText.Kmh(flow.Phase == PhoneTestPhase.Ride ? flow.NowKmh : Math.Abs(_wheel.State.SpeedKmh))
                 : "нет связи";
             _wheelSub.Text = _feed.Live ? _feed.Title : "подключите колесо";
 
@@ -394,7 +394,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
                 _say.Text = "Стойте, ничего не трогайте";
                 _sayMore.Text = "Шаг 1 из 2. Телефон в креплении, колесо на месте. Считаем, как часто приходит GPS и шумят ли датчики.";
             }
-            else if (phase == PhoneTestPhase.Drive)
+            else if (phase == PhoneTestPhase.Ride)
             {
                 // The ring is full at a 25 km/h peak, and the prompt changes at 15 km/h, the
                 // minimum asked for on the intro screen.
@@ -505,7 +505,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
         v.Add(DragUi.Text("Проверка не получилась", 18, DragUi.AmberText, bold: true));
         v.Add(DragUi.Text(why, 14, Ui.Body));
         _body.Add(Ui.Card(v, DragUi.AmberBg, DragUi.AmberEdge, 20, new Thickness(16)));
-        _body.Add(DragUi.Big("Повторить", primary: true, act: StartAsync));
+        _body.Add(DragUi.Big("Повторить", primary: true, tap: StartAsync));
         _body.Add(DragUi.Big("Назад", false, () => Controls.Nav.Back(Navigation, this)));
     }
 
@@ -527,7 +527,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
             StrokeShape = Ui.Round(18),
             BackgroundColor = t3,
             WidthRequest = 36, HeightRequest = 36,
-            Content = new LineIcon(verdict == PhoneVerdict.Ok ? "check" : "alert", ink, 20, 1.8)
+            Content = new LineIcon(verdict == PhoneVerdict.Records ? "check" : "alert", ink, 20, 1.8)
             { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center },
         });
         head.Add(new Label { Text = DragRules.VerdictTitle(verdict), TextColor = ink, FontSize = 20,
@@ -538,13 +538,13 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
         // the issues returned by PhoneVerdictOf.
         string line = verdict switch
         {
-            PhoneVerdict.Ok => "Акселерометр, барометр и часы датчиков в порядке. " + GpsLine(s.GpsHz, dragOk) + " " + TableLine(),
+            PhoneVerdict.Records => "Акселерометр, барометр и часы датчиков в порядке. " + GpsLine(s.GpsHz, dragOk) + " " + TableLine(),
             PhoneVerdict.TrainingOnly => "Ездить можно, но заезды пойдут как тренировки: " + string.Join("; ", issues.Select(x => x.Text)) + ".",
             _ => "Драг на этом телефоне не откроется: " + string.Join("; ", issues.Select(x => x.Text)) + ". Остальное в приложении работает как раньше.",
         };
         v.Add(DragUi.Text(line, 14, Ui.Body));
 
-        if (verdict != PhoneVerdict.Hidden && dragOk)
+        if (verdict != PhoneVerdict.Unfit && dragOk)
         {
             HorizontalStackLayout kv = new() { Spacing = 8 };
             kv.Add(new Label { Text = "без калибровки, по GPS — точность по расчёту", TextColor = Ui.Muted, FontSize = 13, VerticalOptions = LayoutOptions.Center });
@@ -570,7 +570,7 @@ public sealed class PhoneTestPage : ContentPage, IDragSensorSink, IBackGuard
         if (!string.IsNullOrEmpty(note))
             _body.Add(DragUi.Text(note, 12, Ui.Muted));
         if (DragViews.CanDrag(t))
-            _body.Add(DragUi.Big("К шагам драга", primary: true, act: () => Controls.Nav.Back(Navigation, this)));
+            _body.Add(DragUi.Big("К шагам драга", primary: true, tap: () => Controls.Nav.Back(Navigation, this)));
         _body.Add(DragUi.Big("Проверить заново", false, async () => { ShowIntro(); await Task.CompletedTask; }));
     }
 

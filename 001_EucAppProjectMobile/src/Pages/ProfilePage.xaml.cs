@@ -172,7 +172,7 @@ public partial class ProfilePage : ContentPage
             // Keep means the input was unchanged; any verdict other than Keep, Clear or Save is
             // treated as out of range.
             var (verdict, kg) = WeightInput.Decide(s, init, u);
-            if (verdict == WeightInput.Verdict.Keep) return;
+            if (verdict == WeightInput.Verdict.Unchanged) return;
             if (verdict == WeightInput.Verdict.Clear)
             {
                 g.SetRiderWeight(null);
@@ -189,7 +189,7 @@ public partial class ProfilePage : ContentPage
                 {
                     // In imperial units the 30 to 250 kg limits are converted to pounds for the
                     // message.
-                    var (lo, hi) = UnitsRule.RangeUser(UnitKind.Weight, 30d, 250d, u);
+                    var (lo, hi) = UnitsRule.RangeUser(UnitKind.Weight, 30d, 250d, u, 0);
                     await DisplayAlert(GarageText.WeightTitle,
                         L.F("profile.weight.range_lb", lo.ToString("0", L.NumCulture), hi.ToString("0", L.NumCulture)),
                         L.T("common.got_it"));
@@ -510,7 +510,7 @@ public partial class ProfilePage : ContentPage
                 FontAttributes = FontAttributes.Bold,
                 HorizontalOptions = LayoutOptions.Center,
                 VerticalOptions = LayoutOptions.Center,
-            });
+            }, false);
             SemanticProperties.SetDescription(add, L.T("profile.photos.add"));
             Ui.Tap(add, PickAndUploadPhotoAsync, "фото: добавить");
             PhotosStrip.Children.Add(add);

@@ -686,19 +686,19 @@ public partial class RidePage : ContentPage
                     var res = key == "live"
                         ? await RideSwitches.BroadcastAsync(_api, _rec, on)
                         : await RideSwitches.CaptureAsync(_api, Cap, on);
-                    Say(res.Status);
+                    Say(res.message);
                     // The keep-alive step runs only after capture really reported On, not for
                     // broadcast or for switching off.
-                    if (on && key == "cap" && res.Result == SwitchResult.On)
+                    if (on && key == "cap" && res.result == SwitchResult.Ok)
                         await CaptureKeepAliveUi.AfterStartAsync(this);
                     // Any result other than On reverts the switch. NeedLogin asks for sign-in,
                     // Fail opens the related screen, and other results only revert.
-                    if (res.Result == SwitchResult.On) break;
+                    if (res.result == SwitchResult.Ok) break;
                     Revert(key);
-                    if (res.Result == SwitchResult.NeedLogin)
+                    if (res.result == SwitchResult.NeedLogin)
                         await Nav.AskSignInAsync(this, key == "live" ? L.T("power_card.feature_broadcast") : L.T("power_card.feature_capture"), null,
                             key == "live" ? LangBook.Ru.T("power_card.feature_broadcast") : LangBook.Ru.T("power_card.feature_capture"));
-                    else if (res.Result == SwitchResult.Fail)
+                    else if (res.result == SwitchResult.Fail)
                         await open();
                     break;
                 }

@@ -13,6 +13,8 @@ public enum SettingsPart
 {
     All,
     View,
+    /// <summary>The look cards: the same part as View.</summary>
+    Appearance = View,
     Voice,
     Diagnostics
 }

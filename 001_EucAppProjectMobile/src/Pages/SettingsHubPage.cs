@@ -11,6 +11,8 @@ using Microsoft.Maui.Storage;
 using EucAppProject.Shared;
 using AppRow = EucAppProject.Mobile.Controls.Ui.Row;
 
+using AppInfo = EucAppProject.Shared.AppInfo;
+
 namespace EucAppProject.Mobile.Pages;
 
 /// <summary>«Настройки» — экран-хаб: заголовок-шеврон по стандарту, карточка профиля
@@ -32,6 +34,7 @@ public sealed class SettingsHubPage : ContentPage
         // Rows are built with supervisor visibility so the admin row always exists; ShowAdmin
         // later hides it for non-supervisors instead of rebuilding the list.
         _api = api;
+        _openSection = openSectionTitle;
         Shell.SetNavBarIsVisible(this, false);
         Background = Ui.PageBrush();
 
@@ -49,7 +52,7 @@ public sealed class SettingsHubPage : ContentPage
             var rows = new List<View>();
             foreach (var r in g.Rows)
             {
-                if (!SettingsCatalog.Visible(r, supervisor: true, debug: false)) continue;
+                if (!SettingsCatalog.Visible(r, isAdmin: true, isAndroid: false)) continue;
                 AppRow row;
                 if (r.Kind == SettingsRowKind.Toggle)
                 {
@@ -67,7 +70,7 @@ public sealed class SettingsHubPage : ContentPage
                 {
                     var title = r.Title;
                     row = new AppRow(r.Icon, ColorOf(r.Color), r.Title, sub: null,
-                                     tap: () => OpenRowAsync(title), trailing: null, chevronAction: null);
+                                     tap: () => OpenRowAsync(title), trailing: null);
                 }
                 // The row is keyed by its catalog title, but the displayed text comes from
                 // DisplayTitle, so lookups by title never depend on the shown wording.
@@ -97,7 +100,7 @@ public sealed class SettingsHubPage : ContentPage
         Content = new Grid
         {
             RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) },
-            Children = { { Ui.BackHeader(this, L.T("settings.title")), 0, 0 }, { new ScrollView { Content = list }, 0, 1 } }
+            Children = { Ui.BackHeader(this, L.T("settings.title")).Row(0), new ScrollView { Content = list }.Row(1) }
         };
         // Labels are filled after Content is set, so the first frame already shows current values.
         ShowValues();
@@ -169,6 +172,8 @@ public sealed class SettingsHubPage : ContentPage
     }
 
     private Switch? _notifyWait;
+    /// <summary>Раздел, который открыть поверх хаба при первом показе; null — никакой.</summary>
+    private string? _openSection;
     private Label? _aboutVersion;
     private Label? _aboutLink;
 
@@ -418,5 +423,11 @@ public sealed class SettingsHubPage : ContentPage
             });
         else ShowAdmin(_api.IsSupervisor);
         AppLog.Mark("NAV", "настройки: построены");
+        // Открыт сразу на разделе: раздел встаёт в Navigation поверх хаба, один раз.
+        if (_openSection is { } section)
+        {
+            _openSection = null;
+            MainThread.BeginInvokeOnMainThread(async () => await OpenRowAsync(section));
+        }
     }
 }

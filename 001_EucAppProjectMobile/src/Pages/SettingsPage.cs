@@ -13,10 +13,12 @@ using Microsoft.Maui.Controls.Shapes;
 
 namespace EucAppProject.Mobile.Pages;
 
-[XamlFilePath("Pages\\SettingsPage.xaml")]
+// [XamlFilePath("Pages\\SettingsPage.xaml")]: the XAML source generator writes this attribute itself.
 [XamlCompilation(XamlCompilationOptions.Skip)]
 public partial class SettingsPage : ContentPage
 {
+#if TWIN
+    // twin: the built copy is in SettingsPage.xaml.cs
     void BuildLangRow()
     {
         // Both views must exist before the row can be built, so a call that comes earlier does
@@ -65,4 +67,5 @@ public partial class SettingsPage : ContentPage
             Grid.SetRow(chip, i / n);
         }
     }
+#endif
 }

@@ -279,6 +279,19 @@ public partial class SettingsPage : ContentPage
     static List<(string, string)> LangChoices() =>
         LangSyncRule.Choices(LangSync.CachedIndex(), L.DownloadedNames(), L.BuiltInNames());
 
+    /// <summary>Язык его собственным именем из списка выбора; нет в списке — код.</summary>
+    static string NativeName(string code) =>
+        LangChoices().FirstOrDefault(x => x.Item1 == code).Item2 ?? code;
+
+    /// <summary>Скачать выбранный язык сразу, если его нет на телефоне и он есть в индексе: к
+    /// «Применить» файл уже может лежать на месте.</summary>
+    static void StartLangFetch(string code)
+    {
+        if (L.Available().Contains(code)) return;
+        var file = LangSync.CachedIndex().FirstOrDefault(x => x.Code == code);
+        if (file is not null) _ = LangSync.DownloadAsync(file);
+    }
+
     void BuildLangRow()
     {
         var list = LangChoices();

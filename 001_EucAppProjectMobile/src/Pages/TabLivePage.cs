@@ -135,7 +135,7 @@ public sealed class TabLivePage : ContentPage
         foreach (var row in _online) row.SetWhy(why);
     }
 
-    void OnStateChanged(AppLink _)
+    void OnStateChanged(AppLink link)
     {
         // State changes may arrive off the UI thread, so both the redraw and the reload are
         // marshalled onto the main thread.

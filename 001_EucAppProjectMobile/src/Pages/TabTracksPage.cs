@@ -266,7 +266,7 @@ public sealed class TabTracksPage : ContentPage
         try
         {
             AppLog.Info("UI", "вкладка «Треки»: «Стоп» записи");
-            await _rec.StopAsync(save: true);
+            await _rec.StopAsync(finishOnServer: true);
             // Ждём, пока запись правда остановится, иначе таймер снова покажет карточку записи.
             await WaitStateAsync(() => _rec.IsRecording, false, 4000);
         }

@@ -281,7 +281,7 @@ public partial class TrackNavigatePage : ContentPage
 
         await MaybePromptBatteryFirstTimeAsync();
 
-        if (!await _nav.StartAsync(simulate: false))
+        if (!await _nav.StartAsync(externalGps: false))
         {
             StatusLabel.Text = L.T("track.nav.gps_failed");
             return;
@@ -325,8 +325,8 @@ public partial class TrackNavigatePage : ContentPage
         RefreshNavMarkerPins();
 
         // The camera is fitted so the track fills about 60 % of the view.
-        var (center, zoom) = CameraFit.Fit(_geo, fraction: 0.60);
-        _ = _map.SetCameraAsync(new CameraPosition(center, zoom));
+        var (center, zoom) = CameraFit.Fit(_geo, padding: 0.60);
+        _ = _map.SetCameraAsync(new CameraPosition(center, zoom), false);
     }
 
     private void OnNavState(object? sender, NavSnapshot s)
@@ -437,7 +437,7 @@ public partial class TrackNavigatePage : ContentPage
     private void OnFitTrackClicked(object? sender, EventArgs e)
     {
         if (_geo.Count == 0) return;
-        var (center, zoom) = CameraFit.Fit(_geo, fraction: 0.60);
+        var (center, zoom) = CameraFit.Fit(_geo, padding: 0.60);
         _ = _map.SetCameraAsync(new CameraPosition(center, zoom), animated: true);
     }
 

@@ -124,7 +124,7 @@ public partial class TrackViewPage : ContentPage
 
         // A line needs two points; a single point gets only the start marker.
         if (_points.Count >= 2)
-            _map.AddOrUpdatePolyline(new MapPolyline(TrackLineId, _points, closed: true));
+            _map.AddOrUpdatePolyline(new MapPolyline(TrackLineId, _points, IsAccent: true));
         _map.AddOrUpdateMarker(new MapMarker(StartMarkerId, _points[0], MarkerKind.Start, L.T("map.start")));
         if (_points.Count >= 2)
         {
@@ -144,14 +144,14 @@ public partial class TrackViewPage : ContentPage
 
         var (center, zoom) = CameraFit.Fit(_points);
         // Drawing jumps the camera without animation; only the fit button animates.
-        _ = _map.SetCameraAsync(new CameraPosition(center, zoom), animate: false);
+        _ = _map.SetCameraAsync(new CameraPosition(center, zoom), animated: false);
     }
 
     private void OnFitTrackClicked(object? sender, EventArgs e)
     {
         if (_points.Count == 0) return;
         var (center, zoom) = CameraFit.Fit(_points);
-        _ = _map.SetCameraAsync(new CameraPosition(center, zoom), animate: true);
+        _ = _map.SetCameraAsync(new CameraPosition(center, zoom), animated: true);
     }
 
     // ----- детали: расстояние/время/скорости из GetRideAsync -----
@@ -234,7 +234,7 @@ public partial class TrackViewPage : ContentPage
         catch { }
         await NavigationSession.StartAsync(
             this, Navigation, _currentTitle,
-            _rawPoints.ToList(), apiBase, routeId: null, cloudRideId: _ride.Id);
+            _rawPoints.ToList(), apiBase, localRideId: null, serverRideId: _ride.Id);
     }
 
     private async void OnMenuClicked(object? sender, EventArgs e)
@@ -584,7 +584,7 @@ public partial class TrackViewPage : ContentPage
         // OnTrimApplyClicked, so the same keep indexes both.
         var slice = _points.Take(keep).ToList();
 
-        _map.AddOrUpdatePolyline(new MapPolyline(TrackLineId, slice, closed: true));
+        _map.AddOrUpdatePolyline(new MapPolyline(TrackLineId, slice, IsAccent: true));
         var cutPoint = slice[^1];
         _map.AddOrUpdateMarker(new MapMarker(CutMarkerId, cutPoint, MarkerKind.Finish, L.T("map.cut")));
 

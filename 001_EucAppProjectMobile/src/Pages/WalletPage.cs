@@ -1,4 +1,5 @@
 using EucAppProject.Mobile.Controls;
+using Microsoft.Maui.Layouts;
 using static EucAppProject.Mobile.Controls.Ui;
 using EucAppProject.Mobile.Services;
 using EucAppProject.Shared;

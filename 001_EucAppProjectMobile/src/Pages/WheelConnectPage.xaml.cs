@@ -1,6 +1,6 @@
 using EucAppProject.Mobile.Controls;
 using EucAppProject.Mobile.Services;
-using EucAppProject.Shared.LangBook;
+using static EucAppProject.Shared.LangBook;
 using MauiColors = Microsoft.Maui.Graphics.Colors;
 
 namespace EucAppProject.Mobile.Pages;

@@ -1,5 +1,3 @@
-using EucAppProject.Mobile.Components;
-using EucAppProject.Shared.Forge;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Platform;
 

@@ -4,6 +4,8 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
+using EucAppProject.Shared.Protocols;
+
 namespace EucAppProject.Mobile.Pages;
 
 /// <summary>

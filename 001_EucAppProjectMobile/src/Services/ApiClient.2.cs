@@ -36,6 +36,8 @@ public partial class ApiClient
         catch { return null; }
     }
 
+#if TWIN
+    // twin: the built copy is in ApiClient.7.cs
     public async Task<(WheelModelDetailDto wheel, string error)> SaveWheelPhotosAsync(Guid modelId, List<WheelPhotoInput> photos)
     {
         try
@@ -60,6 +62,7 @@ public partial class ApiClient
         }
     }
 
+#endif
     public async Task<WheelModelDetailDto> SaveWheelSpecsAsync(Guid modelId, List<WheelSpecInput> specs)
     {
         try
@@ -74,6 +77,8 @@ public partial class ApiClient
         catch { return null; }
     }
 
+#if TWIN
+    // twin: the built copy is in ApiClient.Catalog.cs
     /// <summary>Создаёт модель колеса у производителя. Возвращает модель и признак создания.</summary>
     public async Task<(WheelModelDetailDto model, bool created)> CreateWheelModelAsync(
         Guid manufacturerId, string name, int? releaseYear)
@@ -95,6 +100,7 @@ public partial class ApiClient
         catch { return (null, false); }
     }
 
+#endif
     public async Task<bool> DeleteWheelModelAsync(Guid modelId)
     {
         try
@@ -106,6 +112,8 @@ public partial class ApiClient
         catch { return false; }
     }
 
+#if TWIN
+    // twin: the built copy is in ApiClient.Catalog.cs
     /// <summary>Добавляет производителя.</summary>
     public async Task<(ManufacturerDto man, bool created)> CreateManufacturerAsync(
         string name, string country = null, string siteUrl = null)
@@ -127,6 +135,7 @@ public partial class ApiClient
         catch { return (null, false); }
     }
 
+#endif
     /// <summary>
     /// The URL is built by plain concatenation, so provider goes into the path unescaped and
     /// BaseUrl must supply the separator before "auth/".
@@ -323,7 +332,7 @@ public partial class ApiClient
         => SendMessageAsync(communityId, text, topicId, null, null);
 
     public async Task<MessageDto> SendMessageAsync(Guid communityId, string text,
-        Guid? topicId, long? replyToId, long? forwardedFromId)
+        Guid? topicId, long? replyToId, long? forwardedFromId = null)
     {
         try
         {

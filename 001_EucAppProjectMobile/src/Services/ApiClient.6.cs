@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using EucAppProject.Shared;
+using AppInfo = EucAppProject.Shared.AppInfo;
 
 namespace EucAppProject.Mobile.Services;
 
@@ -194,11 +195,13 @@ public partial class ApiClient
 
     public readonly record struct CreateRideResult(CreateRideOutcome Outcome, CreateRideResponse? Ride, RideLimitInfo? Limit);
 
-    public readonly record struct PublishLogResult(PublishLogOutcome Outcome, PublishRideLogResponse? Link, RideLimitInfo? Limit);
+    public readonly record struct PublishLogResult(PublishLogOutcome Outcome, PublishRideLogResponse? Link = null, RideLimitInfo? Limit = null);
 
     private sealed class UnauthorizedHandler : DelegatingHandler
     {
         private ApiClient client;
+
+        public UnauthorizedHandler(ApiClient client) : base(new HttpClientHandler()) => this.client = client;
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {

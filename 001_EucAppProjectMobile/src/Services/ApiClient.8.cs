@@ -57,7 +57,7 @@ public partial class ApiClient
 
     /// <summary>PUT me: обновляет профиль и возвращает свежий MeResponse.
     /// null — неавторизован/нет сети/ошибка.</summary>
-    public async Task<MeResponse?> RequestSelfProfileAsync(UpdateProfileRequest req)
+    public async Task<MeResponse?> UpdateProfileAsync(UpdateProfileRequest req)
     {
         try
         {

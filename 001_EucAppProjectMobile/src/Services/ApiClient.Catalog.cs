@@ -11,7 +11,7 @@ public partial class ApiClient
     /// Null при ошибке; При уже существующем имени — (null, conflict).
     /// </summary>
     public async Task<(ManufacturerDto? Created, bool Conflict)> CreateManufacturerAsync(
-        string name, string? country, string? siteUrl)
+        string name, string? country = null, string? siteUrl = null)
     {
         // No auth header means (null, false), indistinguishable from a network or server error.
         if (!await EnsureAuthHeader()) return (null, false);
@@ -39,7 +39,7 @@ public partial class ApiClient
     /// Null при ошибке; При уже существующем имени у этого производителя — (null, conflict).
     /// </summary>
     public async Task<(WheelModelDetailDto? Created, bool Conflict)> CreateWheelModelAsync(
-        Guid manufacturerId, string name, int? releaseYear)
+        Guid manufacturerId, string name, int? releaseYear = null)
     {
         if (!await EnsureAuthHeader()) return (null, false);
         try

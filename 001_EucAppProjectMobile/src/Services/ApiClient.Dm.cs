@@ -11,7 +11,7 @@ public partial class ApiClient
     /// NotFound — сервер ответил 404 «Беседа не найдена».
     /// beforeId — пагинация при подгрузке истории.
     /// </summary>
-    public async Task<(List<DmMessageDto>? Items, bool NotFound)> GetDmMessagesAsync(
+    public async Task<(List<DmMessageDto>? Items, bool NotFound)> GetDmPageAsync(
         Guid conversationId, int take, long? beforeId)
     {
         if (!await EnsureAuthHeader()) return (null, false);

@@ -129,7 +129,7 @@ public partial class ApiClient
     public Task<ClanActionResponse?> ClanColorAsync(Guid clan, string hex, bool custom, List<long> stones, int price, bool exact)
         => PostClanAsync($"clans/{clan}" + (custom ? "/color/custom" : "/color"), new LookColorRequest(hex, stones, price, exact));
     public Task<ClanActionResponse?> CancelClanColorAsync(Guid clan) => PostClanAsync($"clans/{clan}/color/custom/cancel", null);
-    public Task<ClanActionResponse?> ClanEmblemAsync(Guid clan, string icon, List<long> stones, int price, bool exact)
+    public Task<ClanActionResponse?> ClanEmblemAsync(Guid clan, string icon, List<long> stones = null, int price = 0, bool exact = false)
         => PostClanAsync($"clans/{clan}/emblem", new LookIconRequest(icon, stones, price, exact));
     public Task<ClanActionResponse?> ClanEmblemCustomAsync(Guid clan, string pixels, List<long> stones, int price, bool exact)
         => PostClanAsync($"clans/{clan}/emblem/custom", new LookPixelsRequest(pixels, stones, price, exact));

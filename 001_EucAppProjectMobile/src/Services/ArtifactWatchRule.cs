@@ -197,7 +197,7 @@ public sealed class ArtifactWatchRule
                     _tried[id] = nowUtc;
                     _triedAt[id] = (via.Lat, via.Lon);
                     return new Step(id, id, "", "попытка забрать, уровень " + near.Level, near.Level, via);
-                case ArtifactClaimState.Gps or ArtifactClaimState.Accuracy:
+                case ArtifactClaimState.NoGps:
                     var status = ArtifactRules.StatusOf(ok);
                     return SayOnce(id, status, ArtifactRules.Phrase(status, near.Level), id, "рядом камень: " + status);
                 default:

@@ -1,5 +1,7 @@
 using System.Text;
 
+using EucAppProject.Shared.Protocols;
+
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>

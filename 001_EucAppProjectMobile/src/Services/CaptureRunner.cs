@@ -26,7 +26,7 @@ public sealed class CaptureRunner(ApiClient api)
     public event EventHandler<CaptureLoopResponse>? LoopCaptured;
     public event EventHandler<CaptureRejectInfo>? LoopRejected;
     public event EventHandler<string>? StatusChanged;
-    public event EventHandler<(double lat, double lon, bool passable, string rule, string quality)>? FixReceived;
+    public event EventHandler<(double Lat, double Lon, bool Accepted, string Reason, string What)>? FixReceived;
     public event EventHandler<string>? Pulse;
     public event EventHandler<string>? Diag;
     public event EventHandler? Stopped;
@@ -126,7 +126,7 @@ public sealed class CaptureRunner(ApiClient api)
     private void OnCaptured(object? s, CaptureLoopResponse r) => LoopCaptured?.Invoke(this, r);
     private void OnRejected(object? s, CaptureRejectInfo r) => LoopRejected?.Invoke(this, r);
     private void OnStatus(object? s, string t) => StatusChanged?.Invoke(this, t);
-    private void OnFix(object? s, (double lat, double lon, bool passable, string rule, string quality) f)
+    private void OnFix(object? s, (double Lat, double Lon, bool Accepted, string Reason, string What) f)
         => FixReceived?.Invoke(this, f);
     private void OnPulseIn(object? s, string t) => Pulse?.Invoke(this, t);
     private void OnDiagIn(object? s, string t) => Diag?.Invoke(this, t);

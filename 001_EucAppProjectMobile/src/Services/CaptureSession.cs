@@ -693,10 +693,10 @@ public sealed class CaptureSession
         var loopAreaM2 = CaptureLoopGate.AreaM2(_contour.PeekLoop(closeIdx));
         var sinceLoopSec = _lastLoopUtc == DateTime.MinValue ? -1 : (DateTime.UtcNow - _lastLoopUtc).TotalSeconds;
         var gateVerdict = CaptureLoopGate.Judge(loopAreaM2, sinceLoopSec, _minAreaM2);
-        if (gateVerdict != LoopGate.OkRapid)
+        if (gateVerdict != LoopGate.Send)
         {
             _gateWhy = CaptureLoopGate.Why(gateVerdict, loopAreaM2, _minAreaM2);
-            if (gateVerdict == LoopGate.Small)
+            if (gateVerdict == LoopGate.TooSmall)
             {
                 _smallLoopM2 = loopAreaM2;
                 _smallLoopUtc = DateTime.UtcNow;
@@ -764,7 +764,7 @@ public sealed class CaptureSession
         if (ring is null) { _ringWhy = trails.Count > 0 ? "кольцо об землю не принято сервером — жду, пока изменится" : ""; return; }
         var rg = ring.Value;
         var gate = CaptureLoopGate.Judge(rg.AreaM2, sinceLoop, _minAreaM2);
-        if (gate != LoopGate.OkRapid)
+        if (gate != LoopGate.Send)
         {
             _ringWhy = "кольцо об землю " + CaptureLoopGate.Why(gate, rg.AreaM2, _minAreaM2);
             DiagFileLog.Write("capture", "ring", _ringWhy);
@@ -825,16 +825,16 @@ public sealed class CaptureSession
             await api.FlushForCreditAsync(5);
         }
         var (ok, reject) = await _api.SubmitCaptureLoopAsync(new CaptureLoopRequest(loopPts, territory ? "territory" : null,
-                MinAreaM2Override: _minAreaM2 > 0 ? _minAreaM2 : null,
-                TrackId: api?.TrackId, TrimFromSeq: trimFrom, WheelProof: WheelProof(),
-                ConfirmedRing: ringFound, TrimToSeq: trimTo, StartSeq: keep > 0 ? keep : null, ConcatOnly: true,
-                LoopHoles: loopBreaks.Length > 0 ? loopBreaks : null,
-                LoopTrackHoles: loopHoles.Length > 0 ? loopHoles : null,
-                ContextBefore: ctxBefore.Count > 0 ? ctxBefore : null,
-                ContextAfter: ctxAfter.Count > 0 && extra is null ? ctxAfter : null,
-                AllowWidthDescent: !territory && !ringFound,
-                AllowRingHoleClosure: ringFound && acrossPause,
-                LoopSeamLinks: loopSeams.Length > 0 ? loopSeams : null));
+                MinAreaM2: _minAreaM2 > 0 ? _minAreaM2 : null,
+                TrackId: api?.TrackId, TrimFromSeq: trimFrom, Wheel: WheelProof(),
+                RingFound: ringFound, TrimToSeq: trimTo, KeepSeq: keep > 0 ? keep : null, TrimLandOnly: true,
+                Breaks: loopBreaks.Length > 0 ? loopBreaks : null,
+                ProofHoles: loopHoles.Length > 0 ? loopHoles : null,
+                ProofBefore: ctxBefore.Count > 0 ? ctxBefore : null,
+                ProofAfter: ctxAfter.Count > 0 && extra is null ? ctxAfter : null,
+                DissolveInside: !territory && !ringFound,
+                AcrossPause: ringFound && acrossPause,
+                Seams: loopSeams.Length > 0 ? loopSeams : null));
         // No answer and no reject means no network. Points from the trim start are marked unsent
         // so a later upload sends them again.
         if (ok is null && reject is null && trimFrom is int tfNx)

@@ -126,7 +126,7 @@ public sealed class CatchUpUploader
                 // on its own token between batches.
                 if (cts.IsCancellationRequested)
                 {
-                    DiagLog.Write("CATCHUP", $"прервано пользователем, дослано {totalSent}", ok: false);
+                    DiagLog.Write("CATCHUP", $"прервано пользователем, дослано {totalSent}", screen: false);
                     break;
                 }
                 // Ids that do not parse as a Guid are skipped silently. Tracks already given up on
@@ -141,7 +141,7 @@ public sealed class CatchUpUploader
         }
         catch (Exception ex)
         {
-            DiagLog.Write("CATCHUP", "ОШИБКА: " + ex.Message, ok: false);
+            DiagLog.Write("CATCHUP", "ОШИБКА: " + ex.Message, screen: false);
         }
         finally
         {
@@ -181,13 +181,13 @@ public sealed class CatchUpUploader
             if (resp is null)
             {
                 var action = "CATCHUP";
-		                DiagLog.Write(action, $"трек {rideId}: не принято ({reason ?? "?"}), дослано {sent}, остановка", ok: false);
+		                DiagLog.Write(action, $"трек {rideId}: не принято ({reason ?? "?"}), дослано {sent}, остановка", screen: false);
                 // The loop breaks right after the first refusal, so the count grows by at most one
                 // per run for each track.
                 var nextCount = CatchUpRule.NextCount(NotFoundCount(rideId), reason ?? "?");
                 SetNotFoundCount(rideId, nextCount);
                 if (!GaveUp(rideId)) break;   // ещё не сдались — попробуем при следующем заходе (точки остались на телефоне)
-		                DiagLog.Write("CATCHUP", $"трек {rideId}: сервер его не знает (HTTP 404, {nextCount} запуска подряд, больше суток) — больше не досылаю, точки остаются на телефоне", ok: false);
+		                DiagLog.Write("CATCHUP", $"трек {rideId}: сервер его не знает (HTTP 404, {nextCount} запуска подряд, больше суток) — больше не досылаю, точки остаются на телефоне", screen: false);
                 break;
             }
             // The counter is rewritten only when it is nonzero, so a normal accepted batch costs
@@ -204,7 +204,7 @@ public sealed class CatchUpUploader
         }
         if (sent > 0)
         {
-	            DiagLog.Write("CATCHUP", $"трек {rideId}: дослано {sent} точек", ok: false);
+	            DiagLog.Write("CATCHUP", $"трек {rideId}: дослано {sent} точек", screen: false);
         }
         return sent;
     }

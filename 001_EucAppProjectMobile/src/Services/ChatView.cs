@@ -1,6 +1,6 @@
 using System;using System.Globalization;using EucAppProject.Mobile.Services;
 namespace EucAppProject.Mobile.Services{public static class ChatView{
-public static readonly (string bg,string fg)[] Palette=new[]{("#1E3A4A","#7DD3FC"),("#3B2A12","#FCD34D"),("#2B2142","#C4B5FD"),("#17483C","#6EE7B7"),("#3F1D24","#FDA4AF"),("#3A2414","#FDBA74"),("#1F2F4A","#93C5FD"),("#2E3A16","#BEF264")};
+public static readonly (string Bg,string Ink)[] Palette=new[]{("#1E3A4A","#7DD3FC"),("#3B2A12","#FCD34D"),("#2B2142","#C4B5FD"),("#17483C","#6EE7B7"),("#3F1D24","#FDA4AF"),("#3A2414","#FDBA74"),("#1F2F4A","#93C5FD"),("#2E3A16","#BEF264")};
 public static int ColorIndex(Guid? userId,string? nick)
 {
 unchecked

@@ -19,7 +19,7 @@ public sealed class DragAutoCalib : IDragBackgroundSink, IDragSensorSink
     private const int SaveEverySec = 60;
     private const int StillMin = 2;
     private const int RetryMin = 5;
-    private const double PairMaxDays = 7;
+    public const double PairMaxDays = 7;
     private const double MaxSeenDays = 30;
 
     public static DragAutoCalib? Current { get; private set; }
@@ -419,7 +419,7 @@ public sealed class DragAutoCalib : IDragBackgroundSink, IDragSensorSink
                 }
                 AppLog.Info("DRAG", "автокалибровка: голос — " + (hasSensors
                     ? (test != null
-                        ? (verdict == PhoneVerdict.Pass ? "можно участвовать в драге" : "без «можно в драг»")
+                        ? (verdict == PhoneVerdict.Records ? "можно участвовать в драге" : "без «можно в драг»")
                         : "осталось проверить телефон")
                     : "без «можно в драг» (нет датчика)"));
                 phrase = !hasSensors

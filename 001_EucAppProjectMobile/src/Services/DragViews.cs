@@ -120,11 +120,11 @@ public static class DragViews
         // A missing test is never Ok.
         if (t is null) return (L.T("dragview.phone.none"), false);
         var vv = VerdictOf(t);
-        var txt = phone + " · " + (vv == PhoneVerdict.Passed ? L.T("dragview.phone.records")
-            : vv == PhoneVerdict.Training ? L.T("dragview.phone.training")
+        var txt = phone + " · " + (vv == PhoneVerdict.Records ? L.T("dragview.phone.records")
+            : vv == PhoneVerdict.TrainingOnly ? L.T("dragview.phone.training")
             : L.T("dragview.phone.unfit")) + " · " + t.AtUtc.ToLocalTime().ToString("dd.MM", CultureInfo.InvariantCulture);
         // Only Passed is Ok; Training still shows, but as not Ok.
-        return (txt, vv == PhoneVerdict.Passed);
+        return (txt, vv == PhoneVerdict.Records);
     }
 
     /// <summary>Первая буква заглавной.</summary>
@@ -160,7 +160,7 @@ public static class DragViews
         if (adm.ByGps) return (L.F("dragview.ready.training", adm.Warn), null);
         var top = cal.TopKmh;
         var t = DragDisciplines.Standard
-            .Where(d => d.Kind == DragKind.FromRolling && DragCalibUse.Covers(top, d.Target))
+            .Where(d => d.Kind == DragKind.Speed && DragCalibUse.Covers(top, d.Target))
             .ToList();
         // Uses the last covered discipline from the list, with "and" only when one exists. The
         // distance part always reports top speed plus 3, e.g. a top of 40 gives 43.
@@ -274,7 +274,7 @@ public static class DragViews
         var d = DragDisciplines.Find(code);
         // An unknown code is shown as it is; only rolling-start disciplines get the km/h unit.
         var raw = d is null ? code
-            : d.Kind != DragKind.FromRolling ? DragDisciplines.Short(d, L.Book) : L.Unit(DragDisciplines.Short(d, L.Book), "unit.kmh");
+            : d.Kind != DragKind.Speed ? DragDisciplines.Short(d, L.Book) : L.Unit(DragDisciplines.Short(d, L.Book), "unit.kmh");
         return raw;
     }
 

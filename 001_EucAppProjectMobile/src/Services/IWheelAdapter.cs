@@ -1,3 +1,5 @@
+using EucAppProject.Shared.Protocols;
+
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>

@@ -203,3 +203,12 @@ public static class IconPaths
     public static bool Has(string? name)
         => name is not null && All.ContainsKey(name);
 }
+
+/// <summary>Один штрих значка: путь в сетке <see cref="IconPaths.Grid"/>, заливка и, если задан,
+/// свой цвет («#RRGGBB»), который перекраска значка не трогает.</summary>
+public sealed record IconStroke(string Path, bool Fill = false, string? Color = null)
+{
+    public bool Filled => Fill;
+    /// <summary>Путь как строка данных геометрии.</summary>
+    public string D => Path;
+}

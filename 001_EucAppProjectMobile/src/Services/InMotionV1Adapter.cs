@@ -2,6 +2,8 @@ using System.Text;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
+using EucAppProject.Shared.Protocols;
+
 namespace EucAppProject.Mobile.Services;
 
 public sealed class InMotionV1Adapter : IWheelAdapter

@@ -310,7 +310,7 @@ namespace EucAppProject.Mobile.Services
                     SQLiteOpenFlags.ReadWrite |
                     SQLiteOpenFlags.Create |
                     SQLiteOpenFlags.SharedCache;
-                var conn = new SQLiteAsyncConnection(DbPath, flags, storeDateTimeAsUtc: true);
+                var conn = new SQLiteAsyncConnection(DbPath, flags, storeDateTimeAsTicks: true);
                 // CreateTableAsync runs before _ready is set, so no caller gets a connection that
                 // has no table yet. If it throws, _ready stays false and the next call tries
                 // again.

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
+using EucAppProject.Shared.Protocols;
+
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>

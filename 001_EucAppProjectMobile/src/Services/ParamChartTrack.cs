@@ -1,5 +1,3 @@
-using WheelParamime.Shared.Source;
-using WheelSource.Shared.SDK;
 
 namespace EucAppProject.Mobile.Services
 {

@@ -1,4 +1,3 @@
-using EucAppProject.Mobile.Models;
 
 namespace EucAppProject.Mobile.Services;
 

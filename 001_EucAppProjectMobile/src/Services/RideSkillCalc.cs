@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using EucAppProject.Mobile.Models;
 
 namespace EucAppProject.Mobile.Services;
 

@@ -4,7 +4,7 @@ using EucAppProject.Shared;
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>Род решения отправки.</summary>
-public enum SkillSyncKind { None, Sent, Failed }
+public enum SkillSyncKind { None, Sent, Failed, Upload, Delete }
 
 /// <summary>
 /// Why defaults to empty, and Upload is null unless a send was planned.

@@ -57,3 +57,10 @@ public static class PageSwap
         return s;
     }
 }
+
+/// <summary>Вид строки под вкладками; <see cref="Hidden"/> — то же, что <see cref="None"/>:
+/// строки нет.</summary>
+public enum StripKind { None, Hidden = None, CatchUp, Offline }
+
+/// <summary>Что сделать со стеком: ничего, вернуться на страницу ниже или заменить верхнюю.</summary>
+public enum PageSwapAction { None, Pop, Replace }

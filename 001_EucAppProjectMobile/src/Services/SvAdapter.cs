@@ -3,6 +3,7 @@ namespace EucAppProject.Mobile.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using EucAppProject.Shared.Protocols;
 
 /// <summary>
 /// Драйвер колёс с протоколом SV168 (шаг 125): опознавание по имени и кадрам, разбор пуша

@@ -600,7 +600,7 @@ public sealed class TrackNavigator
     /// Returns segment, cumulative metres, the snapped lat/lon interpolated linearly within the
     /// segment, and the closer of the segment's two endpoints with its distance in metres.
     /// </summary>
-    public (int, double, double, double, int, double) Locate(double lat, double lon)
+    public (int SegIdx, double Dist, double Lat, double Lon, int, double OffTrackM) Locate(double lat, double lon)
     {
         var (seg, t, offM) = SnapToTrack(lat, lon, _lastSeg >= 0);
         if (_lastSeg >= 0 && offM > LostRescanM)

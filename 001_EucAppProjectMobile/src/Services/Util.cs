@@ -13,6 +13,16 @@ namespace EucAppProject.Mobile.Services
             => throw new NotSupportedException();
     }
 
+    /// <summary>Хранилище числовых настроек (Preferences или подмена в тестах).</summary>
+    public interface INumPrefs
+    {
+        bool Has(string key);
+        int GetInt(string key, int def);
+        double GetDouble(string key, double def);
+        void SetInt(string key, int value);
+        void SetDouble(string key, double value);
+    }
+
     /// <summary>Числовые настройки пишем и int-ключом, и двойным значением под ключом с суффиксом.</summary>
     public static class PrefNumber
     {

@@ -1,7 +1,7 @@
-using EucAppProject.Mobile.Services.Ble;
 using EucAppProject.Mobile.Services.Protocols;
 using Microsoft.Maui.Storage;
 using EucAppProject.Shared.Domain;
+using EucAppProject.Shared.Protocols;
 
 namespace EucAppProject.Mobile.Services;
 

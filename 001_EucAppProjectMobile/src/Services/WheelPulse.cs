@@ -1,7 +1,6 @@
 using EucAppProject.Mobile.Pages;
 using Microsoft.Maui.Storage;
 using EucAppProject.Shared.Domain;
-using EucAppProject.Shared.Models;
 using EucAppProject.Shared.Services;
 
 namespace EucAppProject.Mobile.Services;

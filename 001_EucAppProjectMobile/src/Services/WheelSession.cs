@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Timers;
 using System.Threading.Tasks;
 using EucAppProject.Shared;
+using EucAppProject.Shared.Protocols;
 
 namespace EucAppProject.Mobile.Services;
 
@@ -1534,7 +1535,7 @@ public sealed class WheelSession
         TripContinueRule.Capture(Trip, _proto.State.TotalMeters, _proto.State.TripMeters,
             _lastAddress, _link.ConnectedName ?? "", DateTime.UtcNow, TripSegments, closed: false);
 
-    public (bool Fresh, double Sec) WaitInfo()
+    public (bool Fresh, double Remaining) WaitInfo()
     {
         lock (_gate) return (_waitFresh,
             _lostAtUtc == default ? 0 : Math.Max(0, (DateTime.UtcNow - _lostAtUtc).TotalSeconds));

@@ -1,0 +1,5 @@
+namespace EucAppProject.Mobile.Controls;
+
+public sealed class BatteryCellsView : ContentView
+{
+}

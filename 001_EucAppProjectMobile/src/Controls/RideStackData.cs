@@ -1,0 +1,6 @@
+namespace EucAppProject.Mobile.Controls;
+
+public sealed class RideStackData
+{
+}
+

@@ -1,0 +1,9 @@
+namespace EucAppProject.Shared.Services;
+
+/// <summary>Текст интерфейса из текущего словаря — для кода, которому не нужен весь
+/// мобильный L.</summary>
+public static class Loc
+{
+    public static string T(string key) => LangBook.Current.T(key);
+    public static string F(string key, params object[] args) => LangBook.Current.F(key, args);
+}

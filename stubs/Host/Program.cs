@@ -1,0 +1,214 @@
+// STAND-IN for the MAUI platform: runs EucAppProject.Mobile with no screen. It installs what the platform
+// gives the app (HeadlessPlatform.cs), starts MauiProgram.CreateMauiApp() and its window, then shows the
+// current page as numbered text lines and takes typed commands. Not part of the app.
+//   dotnet run --project stubs/Host -- --api http://127.0.0.1:5080/api/ [--data DIR]
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using EucAppProject.Host;
+using EucAppProject.Mobile;
+using EucAppProject.Mobile.Services;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+
+string? Opt(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+HeadlessPlatform.Install(Opt("--data") ?? Path.Combine(Path.GetTempPath(), "euc-host"));
+if (Opt("--api") is { } api)
+{
+    // The app's saved config (RemoteConfig.LoadSavedNow reads it), pointing at the given backend.
+    var cfg = new RemoteConfig().LoadSavedNow();
+    cfg.ApiBaseUrl = api;
+    Preferences.Set("app_config_json", JsonSerializer.Serialize(cfg));
+}
+var view = new TextView(HeadlessPlatform.Start(MauiProgram.CreateMauiApp));
+var main = HeadlessPlatform.Main;
+var ready = new SemaphoreSlim(0);
+bool pending = true, quit = false;
+DateTime since = DateTime.UtcNow, lastWork = since;
+new Thread(() =>
+{
+    // One command at a time: the next line is read once the page has settled and been printed.
+    for (string? line = ""; line != null;)
+    {
+        ready.Wait();
+        line = Console.ReadLine();
+        main.Dispatch(() => { pending = true; since = DateTime.UtcNow; quit = !view.Run(line); });
+    }
+}) { IsBackground = true }.Start();
+while (!quit)
+{
+    if (main.RunOne(50)) lastWork = DateTime.UtcNow;
+    if (!pending) continue;
+    try { HeadlessPlatform.Show(view.Current); } catch { } // a page that fails to build says so below
+    var now = DateTime.UtcNow;
+    if (now - lastWork < TimeSpan.FromMilliseconds(500) && now - since < TimeSpan.FromSeconds(5)) continue;
+    pending = false;
+    try { Console.Write(view.Render()); } catch (Exception e) { Console.WriteLine($"! {e}"); }
+    ready.Release();
+}
+
+/// <summary>The current page as numbered lines, and the commands that act on those numbers.</summary>
+public sealed class TextView(Window window)
+{
+    readonly List<object> _targets = new();
+    readonly StringBuilder _out = new();
+    readonly ConditionalWeakTable<object, View> _cells = new();
+
+    public Page Current
+    {
+        get
+        {
+            // The Shell makes its pages when the platform shows them: the section's top page, else its content.
+            var section = (window.Page as Shell)?.CurrentItem?.CurrentItem;
+            var p = window.Page!.Navigation.ModalStack.LastOrDefault() ?? section?.Stack.LastOrDefault()
+                ?? ((IShellContentController?)section?.CurrentItem)?.GetOrCreateContent() ?? window.Page!;
+            while (true)
+                switch (p)
+                {
+                    case NavigationPage n: p = n.CurrentPage; break;
+                    case TabbedPage t: p = t.CurrentPage; break;
+                    case FlyoutPage f: p = f.Detail; break;
+                    default: return p;
+                }
+        }
+    }
+
+    public string Render()
+    {
+        _targets.Clear();
+        _out.Clear();
+        if (HeadlessPlatform.Dialogs.LastOrDefault() is { } d)
+        {
+            _out.AppendLine($"== dialog: {d.Title} ==");
+            if (!string.IsNullOrEmpty(d.Message)) _out.AppendLine(d.Message);
+            if (d.Input != null) Line("", $"[{d.Input}]", d);
+            for (var i = 0; i < d.Buttons.Length; i++) { var n = i; Line("", $"<{d.Buttons[i]}>", (Action)(() => d.Choose(n))); }
+        }
+        else
+        {
+            _out.AppendLine($"== {Current.Title} ({(window.Page as Shell)?.CurrentState?.Location}) ==");
+            Walk(Current, "", false);
+        }
+        _out.AppendLine("> tap N | type N text | toggle N | pick N index | back | go //route | quit");
+        return _out.ToString();
+    }
+
+    void Line(string indent, string text, object target)
+    {
+        _targets.Add(target);
+        _out.AppendLine($"{indent}{_targets.Count}. {text}");
+    }
+
+    static bool Tappable(Element e) => e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+
+    void Walk(Element e, string ind, bool quiet)
+    {
+        if (e is VisualElement { IsVisible: false }) return;
+        switch (e)
+        {
+            case Label l:
+                if (!quiet && Text(l) is { Length: > 0 } s) Line(ind, Tappable(l) ? $"<{s}>" : s, l);
+                return;
+            case Button b: Line(ind, $"<{b.Text}>", b); return;
+            case ImageButton: Line(ind, "<image button>", e); return;
+            case InputView iv:
+                Line(ind, $"[{iv.Placeholder}: {(iv is Entry { IsPassword: true } ? new string('*', iv.Text?.Length ?? 0) : iv.Text)}]", iv);
+                return;
+            case Switch sw: Line(ind, $"switch {(sw.IsToggled ? "ON" : "off")}", sw); return;
+            case CheckBox c: Line(ind, $"[{(c.IsChecked ? "x" : " ")}]", c); return;
+            case RadioButton r: Line(ind, $"({(r.IsChecked ? "*" : " ")}) {r.Content}", r); return;
+            case Picker p: Line(ind, $"picker {p.Title}: {p.SelectedItem} | {string.Join(", ", p.Items.Select((x, i) => $"{i}={x}"))}", p); return;
+            case Slider sl: Line(ind, $"slider {sl.Value:0.##} ({sl.Minimum}..{sl.Maximum})", sl); return;
+            case ItemsView iv: Items(iv, ind); return;
+        }
+        var tap = Tappable(e);
+        if (tap) Line(ind, $"<{string.Join(" · ", Texts(e))}>", e);
+        foreach (var c in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(c, ind, quiet || tap);
+    }
+
+    void Items(ItemsView iv, string ind)
+    {
+        var any = false;
+        foreach (var item in iv.ItemsSource ?? Array.Empty<object>())
+        {
+            any = true;
+            var t = iv.ItemTemplate is DataTemplateSelector sel ? sel.SelectTemplate(item, iv) : iv.ItemTemplate;
+            var selectable = iv is SelectableItemsView { SelectionMode: not SelectionMode.None };
+            if (t == null) { Line(ind, $"• {item}", (iv, item)); continue; }
+            // Cells are made from the item template as the platform would, and kept per item.
+            var cell = _cells.GetValue(item, _ => { var v = (View)t.CreateContent(); v.BindingContext = item; return v; });
+            if (selectable) Line(ind, $"• {string.Join(" · ", Texts(cell))}", (iv, item));
+            Walk(cell, ind + "  ", selectable);
+        }
+        if (!any && iv.EmptyView is string empty) _out.AppendLine(ind + empty);
+    }
+
+    static string? Text(Label l) => l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text;
+
+    static IEnumerable<string> Texts(Element e) => e switch
+    {
+        VisualElement { IsVisible: false } => [],
+        Label l => Text(l) is { Length: > 0 } s ? [s] : [],
+        Button b => [b.Text],
+        _ => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Texts),
+    };
+
+    /// <summary>Runs one typed command; false to quit.</summary>
+    public bool Run(string? line)
+    {
+        if (line == null || line.Trim() == "quit") return false;
+        var w = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        try
+        {
+            object T() => _targets[int.Parse(w[1]) - 1];
+            switch (w.FirstOrDefault())
+            {
+                case null: break;
+                case "tap": Tap(T()); break;
+                case "type" when T() is InputView iv: iv.Text = w.Length > 2 ? w[2] : ""; break;
+                case "type" when T() is Dialog d: d.Input = w.Length > 2 ? w[2] : ""; break;
+                case "toggle" when T() is Switch s: s.IsToggled = !s.IsToggled; break;
+                case "toggle" when T() is CheckBox c: c.IsChecked = !c.IsChecked; break;
+                case "pick" when T() is Picker p: p.SelectedIndex = int.Parse(w[2]); break;
+                case "back": Back(); break;
+                case "go": Await(Shell.Current.GoToAsync(w[1])); break;
+                default: Console.WriteLine("? no such command for that line"); break;
+            }
+        }
+        catch (Exception e) { Console.WriteLine($"? {e.GetType().Name}: {e.Message}"); }
+        return true;
+    }
+
+    static void Await(Task t) => t.ContinueWith(r => Console.WriteLine($"! {r.Exception!.GetBaseException().Message}"), TaskContinuationOptions.OnlyOnFaulted);
+
+    void Tap(object t)
+    {
+        switch (t)
+        {
+            case Action a: a(); break;
+            case Button b: b.SendClicked(); break;
+            case ImageButton ib: ((IButton)ib).Clicked(); break;
+            case RadioButton r: r.IsChecked = true; break;
+            case Switch s: s.IsToggled = !s.IsToggled; break;
+            case CheckBox c: c.IsChecked = !c.IsChecked; break;
+            case ValueTuple<ItemsView, object>(SelectableItemsView { SelectionMode: SelectionMode.Multiple } s, var item): s.SelectedItems.Add(item); break;
+            case ValueTuple<ItemsView, object>(SelectableItemsView s, var item): s.SelectedItem = item; break;
+            case View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } g:
+                // TapGestureRecognizer.SendTapped is internal: the platform's touch code calls it.
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(g, [v, null]);
+                break;
+            default: Console.WriteLine("? nothing to tap there"); break;
+        }
+    }
+
+    void Back()
+    {
+        // The platform's back button: a dialog cancels; the page may take it; else the modal or the Shell stack pops.
+        if (HeadlessPlatform.Dialogs.LastOrDefault() is { } d) { d.Choose(d.Buttons.Length - 1); return; }
+        var nav = window.Page!.Navigation;
+        if (nav.ModalStack.LastOrDefault() is { } modal) { if (!modal.SendBackButtonPressed()) Await(nav.PopModalAsync()); }
+        else if (!window.Page.SendBackButtonPressed()) Console.WriteLine("? at the root");
+    }
+}
