@@ -205,11 +205,11 @@ public static class HeadlessPlatform
         public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o, CancellationToken ct)
         {
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            for (var url = o.Url; url.Scheme.StartsWith("http");)
+            for (var url = o.Url!; url.Scheme.StartsWith("http");)
             {
                 using var r = await http.GetAsync(url, ct);
                 url = r.Headers.Location is { } next ? new Uri(url, next) : throw new TaskCanceledException("the page led nowhere");
-                if (url.ToString().StartsWith(o.CallbackUrl.ToString())) return new WebAuthenticatorResult(url);
+                if (url.ToString().StartsWith(o.CallbackUrl!.ToString())) return new WebAuthenticatorResult(url);
             }
             throw new TaskCanceledException("no callback");
         }

@@ -91,7 +91,7 @@ public sealed class TextView(Window window)
             _out.AppendLine($"== {Current.Title} ({(window.Page as Shell)?.CurrentState?.Location}) ==");
             Walk(Current, "", false);
         }
-        _out.AppendLine("> tap N | type N text | toggle N | pick N index | back | go //route | quit");
+        _out.AppendLine("> tap N | type N text/number | toggle N | pick N index | back | go //route | quit");
         return _out.ToString();
     }
 
@@ -111,10 +111,10 @@ public sealed class TextView(Window window)
             case Label l:
                 if (!quiet && Text(l) is { Length: > 0 } s) Line(ind, Tappable(l) ? $"<{s}>" : s, l);
                 return;
-            case Button b: Line(ind, $"<{b.Text}>", b); return;
+            case Button b: Line(ind, $"<{Name(b)}>", b); return;
             case ImageButton: Line(ind, "<image button>", e); return;
             case InputView iv:
-                Line(ind, $"[{iv.Placeholder}: {(iv is Entry { IsPassword: true } ? new string('*', iv.Text?.Length ?? 0) : iv.Text)}]", iv);
+                Line(ind, $"[{(iv.Placeholder is { Length: > 0 } ph ? ph + ": " : "")}{(iv is Entry { IsPassword: true } ? new string('*', iv.Text?.Length ?? 0) : iv.Text)}]", iv);
                 return;
             case Switch sw: Line(ind, $"switch {(sw.IsToggled ? "ON" : "off")}", sw); return;
             case CheckBox c: Line(ind, $"[{(c.IsChecked ? "x" : " ")}]", c); return;
@@ -124,7 +124,7 @@ public sealed class TextView(Window window)
             case ItemsView iv: Items(iv, ind); return;
         }
         var tap = Tappable(e);
-        if (tap) Line(ind, $"<{string.Join(" · ", Texts(e))}>", e);
+        if (tap) Line(ind, $"<{Name(e)}>", e);
         foreach (var c in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(c, ind, quiet || tap);
     }
 
@@ -139,7 +139,7 @@ public sealed class TextView(Window window)
             if (t == null) { Line(ind, $"• {item}", (iv, item)); continue; }
             // Cells are made from the item template as the platform would, and kept per item.
             var cell = _cells.GetValue(item, _ => { var v = (View)t.CreateContent(); v.BindingContext = item; return v; });
-            if (selectable) Line(ind, $"• {string.Join(" · ", Texts(cell))}", (iv, item));
+            if (selectable) Line(ind, $"• {Name(cell)}", (iv, item));
             Walk(cell, ind + "  ", selectable);
         }
         if (!any && iv.EmptyView is string empty) _out.AppendLine(ind + empty);
@@ -147,11 +147,17 @@ public sealed class TextView(Window window)
 
     static string? Text(Label l) => l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text;
 
+    // What a screen reader would say: the texts inside, else the semantic description (icons).
+    static string Name(Element e) => string.Join(" · ", Texts(e)) is { Length: > 0 } t ? t : Described(e) ?? e.GetType().Name;
+
+    static string? Described(Element e) => SemanticProperties.GetDescription(e) is { Length: > 0 } d ? d
+        : ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().Select(Described).FirstOrDefault(d => d != null);
+
     static IEnumerable<string> Texts(Element e) => e switch
     {
         VisualElement { IsVisible: false } => [],
         Label l => Text(l) is { Length: > 0 } s ? [s] : [],
-        Button b => [b.Text],
+        Button { Text.Length: > 0 } b => [b.Text],
         _ => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Texts),
     };
 
@@ -169,6 +175,7 @@ public sealed class TextView(Window window)
                 case "tap": Tap(T()); break;
                 case "type" when T() is InputView iv: iv.Text = w.Length > 2 ? w[2] : ""; break;
                 case "type" when T() is Dialog d: d.Input = w.Length > 2 ? w[2] : ""; break;
+                case "type" when T() is Slider sl: sl.Value = double.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture); break;
                 case "toggle" when T() is Switch s: s.IsToggled = !s.IsToggled; break;
                 case "toggle" when T() is CheckBox c: c.IsChecked = !c.IsChecked; break;
                 case "pick" when T() is Picker p: p.SelectedIndex = int.Parse(w[2]); break;

@@ -265,7 +265,8 @@ public class MapJobsTests
     {
         var c = Ride(Enumerable.Range(0, 6).Select(i => At(i * 20, 0)), DateTime.UtcNow);
         var del = c.RemoveSeqs(new[] { 3, 4 });
-        Assert.Equal((2, new List<int> { 5 }), (del.Removed, del.GapSeqs));
+        Assert.Equal(2, del.Removed);
+        Assert.Equal(new[] { 5 }, del.GapSeqs);
         Assert.Equal(new[] { 2 }, c.Snapshot().Breaks);
         Assert.Equal(40, c.LengthM(), 0);
         Assert.Equal(100, c.LoopLengthM(0), 0);

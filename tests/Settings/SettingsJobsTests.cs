@@ -13,7 +13,8 @@ using Xunit;
 namespace EucAppProject.Tests;
 
 /// <summary>Jobs 4, 43 and 44: the dashboard's switches and strip, the app settings, diagnostics.</summary>
-[Collection("A2 pages")]
+// Pages need the process-wide hooks (Essentials, dispatcher) that the host test also sets.
+[Collection("host")]
 public class SettingsJobsTests
 {
     public SettingsJobsTests() => PagePlatform.Install();
@@ -88,14 +89,13 @@ static class PagePlatform
     {
         lock (Gate)
         {
-            if (Application.Current != null) return;
-            var dir = Directory.CreateTempSubdirectory("a2-pages").FullName;
             try { Preferences.Default.ContainsKey("probe"); }
             catch { Hook(typeof(Preferences), "SetDefault", new Prefs()); }
             try { _ = FileSystem.Current.AppDataDirectory; }
-            catch { Hook(typeof(FileSystem), "SetCurrent", new Folders(dir)); }
+            catch { Hook(typeof(FileSystem), "SetCurrent", new Folders(Directory.CreateTempSubdirectory("a2-pages").FullName)); }
             Hook(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => true), (Action<Action>)(a => a()));
             DispatcherProvider.SetCurrent(new Inline());
+            if (Application.Current != null) return;
             Application.Current = new Application();
             Application.Current.Resources.MergedDictionaries.Add(new DarkTheme());
         }

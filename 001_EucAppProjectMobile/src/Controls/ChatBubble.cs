@@ -20,14 +20,28 @@ public sealed class ChatBubble : Border
         tap.Tapped += (_, _) => Tapped?.Invoke(this, EventArgs.Empty);
         var twice = new TapGestureRecognizer { NumberOfTapsRequired = 2 };
         twice.Tapped += (_, _) => DoubleTapped?.Invoke(this, EventArgs.Empty);
-        var hold = new LongPressGestureRecognizer();
-        hold.LongPressed += (_, _) => LongPressed?.Invoke(this, EventArgs.Empty);
+        // Долгое нажатие: палец держится дольше HoldMs и не уходит в свайп.
+        var hold = new PointerGestureRecognizer();
+        hold.PointerPressed += (_, _) => StartHold();
+        hold.PointerReleased += (_, _) => _holdGen++;
+        hold.PointerExited += (_, _) => _holdGen++;
         var pan = new PanGestureRecognizer();
         pan.PanUpdated += OnPan;
         GestureRecognizers.Add(twice);
         GestureRecognizers.Add(tap);
         GestureRecognizers.Add(hold);
         GestureRecognizers.Add(pan);
+    }
+
+    /// <summary>Сколько держать палец для долгого нажатия, мс.</summary>
+    public const int HoldMs = 500;
+    private int _holdGen;
+
+    private async void StartHold()
+    {
+        int gen = ++_holdGen;
+        await Task.Delay(HoldMs);
+        if (gen == _holdGen) LongPressed?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Доля пройденного свайпа: только вправо, от 0 до 1.</summary>
@@ -39,6 +53,7 @@ public sealed class ChatBubble : Border
         switch (e.StatusType)
         {
             case GestureStatus.Running:
+                _holdGen++;
                 var p = SwipeProgress(e.TotalX);
                 TranslationX = p * SwipeDistance / 2;
                 if (hint != null) hint.SwipeProgress = p;

@@ -32,7 +32,7 @@ public sealed class LookIconView : Grid
 
         // Ключ не из каталога — значок по умолчанию.
         var icon = IconCatalog.IsCatalogKey(key)
-            ? IconCatalog.Find(key[IconCatalog.Prefix.Length..]) : IconCatalog.Default;
+            ? IconCatalog.Find(key[IconCatalog.CatPrefix.Length..]) : IconCatalog.Default;
         // This scales catalog coordinates from the IconCatalog.Grid space to size.
         var k = (double)size / IconCatalog.Grid;
 

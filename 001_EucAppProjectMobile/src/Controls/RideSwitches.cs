@@ -118,13 +118,13 @@ public static class RideSwitches
     if (!s.IsAdapterOn())
     {
       // адаптер выключен: ждём результата, чтобы показать причину сбоя
-      return await s.ConnectAsync(w.Address, w.Name, interactive: false)
+      return await s.ConnectAsync(w.Address, w.Name)
         ? (SwitchResult.Ok, L.T("control.switch.wheel_on"))
         : (SwitchResult.Fail, L.F("control.switch.wheel_problem", WheelSession.ShortProblem(s.LastConnectProblem)));
     }
     // With the adapter on, the connect runs without being awaited and Ok is returned at once; a
     // later failure does not reach this result.
-    _ = s.ConnectAsync(w.Address, w.Name, interactive: false);
+    _ = s.ConnectAsync(w.Address, w.Name);
     return (SwitchResult.Ok, L.F("control.switch.wheel_connecting", w.Title));
   }
 

@@ -88,6 +88,17 @@ public static class Ui
         FontAttributes = FontAttributes.Bold, CornerRadius = 14, HeightRequest = 48,
     };
 
+    // Экран-столбец редактора: прокрутка с отступами, виды сверху вниз.
+    public sealed class Screen : ScrollView
+    {
+        public Screen(params View[] views)
+        {
+            var col = new VerticalStackLayout { Spacing = 14, Padding = new Thickness(16, 12, 16, 24) };
+            foreach (var v in views) col.Add(v);
+            Content = col;
+        }
+    }
+
     // Подсказка к виду: всплывает при наведении и читается голосом.
     public static void Tip(View v, string text)
     {

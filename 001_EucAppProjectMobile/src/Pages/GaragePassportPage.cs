@@ -192,7 +192,7 @@ public sealed class GaragePassportPage : ContentPage
                     TextColor = Ui.Amber, FontSize = 13, LineBreakMode = LineBreakMode.WordWrap, Margin = new Thickness(0, 6, 0, 0) });
             else if (isThis)
                 head.Add(new Label { Text = L.T("garage.passport.connected"), TextColor = Ui.AccentText, FontSize = 13 });
-            _body.Children.Add(Ui.Card(head, margin: new Thickness(16)));
+            _body.Children.Add(Ui.Card(head, pad: new Thickness(16)));
 
             // здоровье и стаж - про живое колесо; у проданного или отданного счётчики никто не ведёт
             if (!w.IsSold)
@@ -227,7 +227,7 @@ public sealed class GaragePassportPage : ContentPage
                 TextColor = Ui.Muted, FontSize = 12, LineBreakMode = LineBreakMode.WordWrap,
                 IsVisible = !_scanned || st.Rides == 0 || extra.Count > 0 });
             if (_busyText.Length > 0) col.Add(new Label { Text = _busyText, TextColor = Ui.Muted, FontSize = 12 });
-            _body.Children.Add(Ui.Card(col, margin: new Thickness(14)));
+            _body.Children.Add(Ui.Card(col, pad: new Thickness(14)));
 
             _body.Children.Add(Ui.Rows(new Ui.Row("calendar", Ui.Amber, L.T("garage.passport.all_rides"), L.T("garage.passport.all_rides_sub"),
                 () => Nav.OpenRides(Navigation), null, LangBook.Ru.T("garage.passport.all_rides"))));

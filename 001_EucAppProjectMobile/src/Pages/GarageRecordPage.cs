@@ -56,7 +56,7 @@ public sealed class GarageRecordPage : ContentPage
                 Children = { new Label { Text = GarageKinds.Title(kind), TextColor = Ui.Ink,
                         FontSize = 16 },
                     new Label { Text = GarageKinds.Hint(kind), TextColor = Ui.Muted, FontSize = 12 } } };
-            var card = Ui.Card(inner, padding: new Thickness(14, 10), cr: 14);
+            var card = Ui.Card(inner, pad: new Thickness(14, 10), radius: 14);
             // Copy the loop variable so each tap handler captures its own kind.
             var k = kind;
             Ui.Tap(card, () => { Pick(k); return Task.CompletedTask; }, "гараж: вид записи");
@@ -65,9 +65,9 @@ public sealed class GarageRecordPage : ContentPage
         }
 
         body.Children.Add(Ui.GroupTitle(L.T("garage.record.when")));
-        body.Children.Add(Ui.Card(_date, padding: new Thickness(14, 4)));
-        body.Children.Add(Ui.Card(_odo, padding: new Thickness(14, 0)));
-        body.Children.Add(Ui.Card(_note, padding: new Thickness(14, 0)));
+        body.Children.Add(Ui.Card(_date, pad: new Thickness(14, 4)));
+        body.Children.Add(Ui.Card(_odo, pad: new Thickness(14, 0)));
+        body.Children.Add(Ui.Card(_note, pad: new Thickness(14, 0)));
 
         var save = new Button
         {

@@ -69,12 +69,12 @@ public sealed class IconEditorPage : ContentPage
         };
         // The second preview column has to be set explicitly, since Children adds both stacks to
         // column 0.
-        Grid.SetColumn(previews.Children[1], 1);
+        previews.SetColumn(previews.Children[1], 1);
 
-        _paintRow1 = Ui.Row(8);
+        _paintRow1 = new HorizontalStackLayout { Spacing = 8 };
         foreach (string hex in IconPixels.PaintRow1)
             _paintRow1.Add(PaintCell(hex));
-        _paintRow2 = Ui.Row(8);
+        _paintRow2 = new HorizontalStackLayout { Spacing = 8 };
         foreach (string hex in IconPixels.PaintRow2)
             _paintRow2.Add(PaintCell(hex));
         // The eraser goes last in the second row; its null hex is what PaintCell and MarkPaint

@@ -52,7 +52,7 @@ public sealed class SkillRidesPage : ContentPage
             };
             g.Add(score, 1, 0);
 
-            var card = Ui.Card(g, padding: new Thickness(0));
+            var card = Ui.Card(g, pad: new Thickness(0));
             // The tap handler uses this copy of the ride it was made for.
             var picked = x;
             Ui.Tap(card, () => Nav.Push(Navigation, new SkillRidePage(s, picked,
@@ -112,7 +112,7 @@ public sealed class SkillRidePage : ContentPage
             string reason = d != null
                 ? (x.K[k] == null ? L.F("skill.ride.no_data", SkillText.Empty(k, d, x.WheelSafeKmh)) : SkillText.Facts(k, d, x.WheelSafeKmh))
                 : "";
-            col.Add(Ui.Card(SkillUi.Criterion(k, x.K[k], reason), padding: new Thickness(14, 12)));
+            col.Add(Ui.Card(SkillUi.Criterion(k, x.K[k], reason), pad: new Thickness(14, 12)));
         }
 
         if (d != null && !x.OldMethod)

@@ -34,19 +34,19 @@ public sealed class WalletPage : ContentPage
         _content = new VerticalStackLayout { Spacing = 14, IsVisible = false };
 
         _captureRow = new Ui.Row("trophy", Color.FromArgb("#F5B82E"), L.T("wallet.row.capture"), "…",
-            onTap: () => Nav.Push(Navigation, new CapturePointsPage(_api)), diag: "кошелёк: захват");
+            tap: () => Nav.Push(Navigation, new CapturePointsPage(_api)), logAs: "кошелёк: захват");
         _stonesRow = new Ui.Row("gem", Violet, L.T("wallet.row.stones"), "…",
-            onTap: () => Nav.Push(Navigation, new ArtifactsBoardPage(_api)), diag: "кошелёк: камни");
+            tap: () => Nav.Push(Navigation, new ArtifactsBoardPage(_api)), logAs: "кошелёк: камни");
 
         _held = new FlexLayout { Wrap = FlexWrap.Wrap, AlignItems = FlexAlignItems.Center, Padding = new Thickness(14, 10) };
         _heldEmpty = new Label { Text = L.T("wallet.held_empty"), TextColor = Muted, FontSize = 13, Margin = new Thickness(14, 10), LineBreakMode = LineBreakMode.WordWrap };
 
         _colorRow = new Ui.Row("flag", Accent, L.T("wallet.row.color"), "…",
-            onTap: OpenColorAsync, diag: "кошелёк: цвет");
+            tap: OpenColorAsync, logAs: "кошелёк: цвет");
         _iconRow = new Ui.Row("user", Sky, L.T("wallet.row.icon"), "…",
-            onTap: OpenIconAsync, diag: "кошелёк: значок");
+            tap: OpenIconAsync, logAs: "кошелёк: значок");
         _giftRow = new Ui.Row("gem", Amber, L.T("wallet.row.gift"), "…",
-            onTap: OpenGiftAsync, diag: "кошелёк: подарить");
+            tap: OpenGiftAsync, logAs: "кошелёк: подарить");
 
         _collection = new VerticalStackLayout { Spacing = 0 };
         _history = new VerticalStackLayout { Spacing = 0 };

@@ -431,7 +431,7 @@ public partial class WheelConnectPage : ContentPage
             StopMyScan(quiet: true);
             Note(L.T("wheel.connect.connecting"));                 // не «подключено», пока таким не стало (16 §4.1)
             RefreshCard(); RefreshKnown(force: true); RefreshNearby();
-            bool ok = await _s.ConnectAsync(address, name, takeLocal: false);
+            bool ok = await _s.ConnectAsync(address, name, resume: false);
             // The result note prefers the session's stated problem; with none, a
             // wanted-and-waiting session reads as waiting, not as failed.
             Note(ok ? L.T("wheel.connect.ok")

@@ -237,12 +237,12 @@ public sealed class WheelHelpPage : ContentPage
             // Size shown in whole kilobytes by integer division, e.g. 250000 bytes shows as 244.
             _sendState.Text = L.F("wheel.help.uploading", bytes.Length / 1024);
             var req = new WheelHelpRequest(
-                deviceName: _s.Identity.DeviceName.Length > 0 ? _s.Identity.DeviceName : _s.Store.All().FirstOrDefault()?.Name,
-                deviceAddress: _s.Adapter?.Id ?? "",
-                model: _s.State.ModelName,
-                note: note.Trim(),
-                appVersion: AppInfo.ProjectVersion + " " + AppInfo.BuildTag,
-                zip: bytes);
+                BleName: _s.Identity.DeviceName.Length > 0 ? _s.Identity.DeviceName : _s.Store.All().FirstOrDefault()?.Name,
+                Protocol: _s.Adapter?.Id ?? "",
+                Model: _s.State.ModelName,
+                Note: note.Trim(),
+                AppVersion: AppInfo.ProjectVersion + " " + AppInfo.BuildTag,
+                Zip: bytes);
             var (ok, msg) = await _api.SendWheelHelpAsync(req);
             _sendState.Text = msg;
             _sendState.TextColor = ok ? C("AccentBright") : C("Gold");

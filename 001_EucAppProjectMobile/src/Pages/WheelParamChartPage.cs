@@ -294,7 +294,7 @@ public sealed partial class WheelParamChartPage : ContentPage
             // the read is already reflected in this build.
             double zf = _zoomFrom, zt = _zoomTo;
             var built = await Task.Run(() => ParamChartRule.BuildMulti(kinds, win, raw,
-                units, zf, zt, plotW: 180, barsH: 96, nowUtc: now));
+                units, zf, zt, targetBuckets: 180, overviewBuckets: 96, nowUtc: now));
             // Checked again after the build, because a second background hop gives another chance
             // for a newer run to start.
             if (gen != _loadGen) return;
@@ -356,7 +356,7 @@ public sealed partial class WheelParamChartPage : ContentPage
         try
         {
             var built = await Task.Run(() => ParamChartRule.BuildMulti(kinds, win, raw,
-                units, zf, zt, plotW: 180, barsH: 96, nowUtc: now));
+                units, zf, zt, targetBuckets: 180, overviewBuckets: 96, nowUtc: now));
             if (gen != _loadGen) return;
             _model = built;
             Push(rebuildCards: true);
@@ -619,6 +619,32 @@ public sealed partial class WheelParamChartPage : ContentPage
     private void UpdateCards()
     {
         foreach (var box in _boxes) FillCard(box);
+    }
+
+    /// <summary>
+    /// Карточка метрики: значение под курсором (у температуры — макс/сред/мин), полоска места
+    /// значения между мин и макс окна и строка мин/сред/макс.
+    /// </summary>
+    private void FillCard(CardBox box)
+    {
+        var t = _model != null && box.Track < _model.Tracks.Length ? _model.Tracks[box.Track] : null;
+        if (t == null || t.Series.Length == 0)
+        {
+            foreach (var l in box.Vals) l.Text = "—";
+            box.Bar.Update(0, 0, ParamChartView.SlotColor(ParamTrackSlot.Accent), false);
+            box.MinL.Text = box.AvgL.Text = box.MaxL.Text = "";
+            return;
+        }
+        for (int v = 0; v < box.Vals.Length; v++)
+            box.Vals[v].Text = Fmt(ValAt(t.Series[Math.Min(v, t.Series.Length - 1)], _cursor));
+        double cur = ValAt(t.Series[0], _cursor);
+        double lo = t.StatMin ?? double.NaN, hi = t.StatMax ?? double.NaN;
+        double span = hi - lo;
+        double Frac(double x) => double.IsNaN(x) || !(span > 0) ? 0.5 : Math.Clamp((x - lo) / span, 0, 1);
+        box.Bar.Update(Frac(cur), Frac(t.StatAvg ?? double.NaN), ParamChartView.SlotColor(t.Slot), !double.IsNaN(cur));
+        box.MinL.Text = Fmt(lo);
+        box.AvgL.Text = Fmt(t.StatAvg ?? double.NaN);
+        box.MaxL.Text = Fmt(hi);
     }
 
     /// <summary>

@@ -557,6 +557,24 @@ public sealed partial class WheelParamsPage : ContentPage
         finally { _asking = false; }
     }
 
+    /// <summary>Окно точного значения: принятое в пределах Min..Max становится целью (без записи).</summary>
+    async Task<bool> AskExactCoreAsync(WheelParam p)
+    {
+        var cur = Known(p);
+        var text = await DisplayPromptAsync(p.Title, L.F("wheel.params.range", p.Min, p.Max), L.T("common.ok"), L.T("common.cancel"),
+            initialValue: cur?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "", keyboard: Keyboard.Numeric);
+        if (string.IsNullOrWhiteSpace(text)) return false;
+        if (!int.TryParse(text.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var v)
+            || !WheelParams.InRange(p, v))
+        {
+            ShowResult(L.F("wheel.params.range", p.Min, p.Max), true);
+            return false;
+        }
+        _pending[p.Id] = v;
+        Refresh();
+        return true;
+    }
+
     async Task WriteAsync(WheelParam p, int value)
     {
         // A second write started while one is in flight is dropped without any message. The flag

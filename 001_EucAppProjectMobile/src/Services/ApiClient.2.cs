@@ -532,6 +532,8 @@ public partial class ApiClient
     }
 
     /// <summary>Данные о себе с сервера; запоминает роль в MyRole.</summary>
+#if TWIN
+    // twin: the built copy is in ApiClient.7.cs (the fuller one, that also keeps role, categories and the profile cache)
     public async Task<MeResponse2> GetMe2Async()
     {
         try
@@ -545,6 +547,7 @@ public partial class ApiClient
         }
         catch { return null; }
     }
+#endif
 
     /// <summary>Всего непрочитанных личных сообщений.</summary>
     public async Task<int> GetDmUnreadTotalAsync()

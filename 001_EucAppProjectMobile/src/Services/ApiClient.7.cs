@@ -11,7 +11,7 @@ namespace EucAppProject.Mobile.Services;
 public partial class ApiClient
 {
     /// <summary>Полный профиль: роль, категории, владелец drag-конфигурации и локальный кэш профиля.</summary>
-    public async Task<MeResponse2?> RefreshMeAsync()
+    public async Task<MeResponse2?> GetMe2Async()
     {
         try
         {

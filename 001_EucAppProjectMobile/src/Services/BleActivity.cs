@@ -21,6 +21,11 @@ public enum BleStage
     Reconnecting,
     /// <summary>Один из шагов подключения не прошёл</summary>
     Failed,
+    // Names the connect code reads the same stages by.
+    Interviewing = Discovering,
+    TransferReady = Subscribing,
+    Connected = Waiting,
+    Ready = Live,
 }
 
 /// <summary>Стадия BLE-соединения, пояснение к ней и момент, с которого она держится. Читается и пишется из разных потоков, поэтому всё под замком.</summary>

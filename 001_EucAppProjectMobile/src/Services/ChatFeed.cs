@@ -1,6 +1,7 @@
 using EucAppProject.Shared;
 using Microsoft.Maui.Networking;
 using ChatMsg = EucAppProject.Mobile.Pages.ChatMsg;
+using ChatCacheRow = EucAppProject.Mobile.Pages.ChatCacheRow;
 
 namespace EucAppProject.Mobile.Services;
 
@@ -203,8 +204,15 @@ public sealed class ChatFeed
         if (Find(id) is not { } m) return false;
         try { _view.ScrollTo(m, position: ScrollToPosition.Center, animate: true); } catch { }
         m.Highlight = true;
-        _ = Task.Delay(TimeSpan.FromSeconds(ChatFeedRules.HighlightSec)).ContinueWith(_ => m.Highlight = false);
+        _ = Unhighlight(m);
         return true;
+    }
+
+    // Подсветка найденного гаснет сама (на том же потоке UI).
+    private static async Task Unhighlight(ChatMsg m)
+    {
+        await Task.Delay(TimeSpan.FromSeconds(ChatFeedRules.HighlightSec));
+        m.Highlight = false;
     }
 
     /// <summary>Следить за сетью: вернулась — полное обновление.</summary>

@@ -81,6 +81,8 @@ public sealed class GarageRecord
     /// <summary>Запись сделало приложение (добавлено, прошивка, продано), а не райдер.</summary>
     [JsonPropertyName("auto")] public bool Auto { get; set; }
 
+    [JsonIgnore] public DateTime When => GarageBook.ParseUtc(Utc) ?? DateTime.MinValue;
+
     public bool SameAs(GarageRecord o)
         => o != null && Kind == o.Kind && Utc == o.Utc && OdoM == o.OdoM && Text == o.Text && Auto == o.Auto;
 

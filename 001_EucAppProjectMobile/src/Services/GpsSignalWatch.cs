@@ -16,20 +16,15 @@ public sealed class GpsSignalWatch
     private DateTime _lastGoodUtc;
     private bool _lost;
 
-    /// <summary>Для тестов: подменяемые часы.</summary>
-    public Func<DateTime> Clock { get; set; } = () => DateTime.UtcNow;
-
     public GpsSignalWatch(string tag, int silenceSec, double accuracyM, Action<string, bool> speak, Action<bool> lostChanged)
     {
-        _tag = tag; _silenceSec = Math.Max(1, silenceSec); _accuracyM = accuracyM;
+        _tag = tag; _silenceSec = silenceSec; _accuracyM = accuracyM;
         _speak = speak; _lostChanged = lostChanged;
     }
 
-    public bool IsLost { get { lock (_lock) return _lost; } }
-
     public void Start()
     {
-        lock (_lock) { _lastGoodUtc = Clock(); _lost = false; }
+        lock (_lock) { _lastGoodUtc = DateTime.UtcNow; _lost = false; }
         _timer?.Dispose();
         _timer = new System.Threading.Timer(_ => Check(), null, 1000, 1000);
     }
@@ -45,7 +40,7 @@ public sealed class GpsSignalWatch
     {
         if (accuracyM is double a && a > _accuracyM) return;
         bool back;
-        lock (_lock) { _lastGoodUtc = Clock(); back = _lost; _lost = false; }
+        lock (_lock) { _lastGoodUtc = DateTime.UtcNow; back = _lost; _lost = false; }
         if (!back) return;
         DiagLog.Write(_tag, "GPS снова есть");
         _speak(L.T("voice.gps.back"), false);
@@ -53,12 +48,12 @@ public sealed class GpsSignalWatch
     }
 
     /// <summary>Проверка тишины; вызывается таймером раз в секунду.</summary>
-    public void Check()
+    private void Check()
     {
         bool lost;
         lock (_lock)
         {
-            if (_lost || (Clock() - _lastGoodUtc).TotalSeconds < _silenceSec) return;
+            if (_lost || (DateTime.UtcNow - _lastGoodUtc).TotalSeconds < _silenceSec) return;
             _lost = lost = true;
         }
         DiagLog.Write(_tag, $"GPS потерян: нет годного фикса {_silenceSec} с");

@@ -23,6 +23,7 @@ public sealed class HealthCard
     public string Unit { get; init; } = "";
     /// <summary>Точки графика по поездкам: время и значение.</summary>
     public IReadOnlyList<(DateTime Utc, double Value)> Points { get; init; } = Array.Empty<(DateTime, double)>();
-    /// <summary>Норма, от которой считается отклонение; NaN — нормы ещё нет.</summary>
-    public double Norm { get; init; } = double.NaN;
+    /// <summary>Полоса нормы на графике; null — нормы ещё нет.</summary>
+    public double? NormLo { get; init; }
+    public double? NormHi { get; init; }
 }

@@ -15,6 +15,9 @@ public sealed class OutageStats
     public int BestRssi { get; private set; } = int.MinValue;
     public DateTime LastSeenUtc { get; private set; }
 
+    /// <summary>« · RSSI −71» — лучший сигнал колеса за обрыв; пусто, если не видели.</summary>
+    public string RssiText { get { lock (_gate) return BestRssi > int.MinValue ? $" · RSSI {BestRssi}" : ""; } }
+
     public void Start(DateTime lostUtc)
     {
         lock (_gate)

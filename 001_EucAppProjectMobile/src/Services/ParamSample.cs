@@ -52,10 +52,10 @@ namespace EucAppProject.Mobile.Services
         public float BrakePercent;
 
         // The float count, in order.
-        public const int FloatFields = 35;
+        public const int FieldCount = 35;
 
         // Size in bytes: one long plus 35 floats.
-        public const int Size = 148;
+        public const int RecordSize = 148;
 
         /// <summary>Sensor non-value in, NaN float out: incoming NaN/±Inf,
         /// and doubles that overflow to Infinity as float, are mapped to

@@ -27,7 +27,8 @@ public sealed class PushService
     public async Task<bool> StartAsync()
     {
         if (string.IsNullOrEmpty(Token)) return false;
-        Registered = await _api.RegisterDeviceAsync(Token, DeviceInfo.Platform == DevicePlatform.iOS ? "ios" : "android");
+        var platform = AppPlatform.Current();
+        Registered = await _api.RegisterDeviceAsync(Token, platform.Length > 0 ? platform : "android");
         return Registered;
     }
 

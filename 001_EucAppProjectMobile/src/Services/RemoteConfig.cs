@@ -6,6 +6,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
 
+using AppInfo = EucAppProject.Shared.AppInfo;
+
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>Удалённый конфиг приложения: при запуске подтягиваем JSON с основного адреса, если не вышло — с GitHub.</summary>

@@ -28,7 +28,7 @@ public sealed class RideSeconds
 
     private int[] _imuN = Array.Empty<int>();
 
-    public bool Moving(int i) => i >= 0 && i < Count && !double.IsNaN(Kmh[i]) && Kmh[i] >= RideStats.MovingKmh;
+    public bool Moving(int i) => i >= 0 && i < Count && !double.IsNaN(Kmh[i]) && Kmh[i] >= RideSummary.MovingKmh;
 
     public bool ImuOk(int i) => HasImu && i >= 0 && i < Count && _imuN[i] > 0;
 

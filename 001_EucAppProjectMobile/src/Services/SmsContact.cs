@@ -1,6 +1,6 @@
 namespace EucAppProject.Mobile.Services;
 
-public readonly record struct SmsContact(string Phone, string Name)
+public record struct SmsContact(string Phone, string Name)
 {
     /// <summary>
     /// The name is shown first only when it has visible characters; otherwise just the phone.

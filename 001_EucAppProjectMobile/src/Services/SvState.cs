@@ -34,7 +34,7 @@ public sealed class SvState
 
     // ---- батарея ----
     /// <summary>Процент, что прислало само колесо; −1 — колесо процента не шлёт.</summary>
-    public int BatteryPercentFromWheel { get; set; } = -1;
+    public double BatteryPercentFromWheel { get; set; } = -1;
     /// <summary>Напряжение в покое, что насчитала сессия; 0 — нет.</summary>
     public double RestingVolts { get; set; }
     public bool HasBatteryTemp { get; set; }
@@ -69,7 +69,7 @@ public sealed class SvState
     public double CellVoltsResting => CalcCells > 0 && RestingVolts > 0 ? RestingVolts / CalcCells : 0;
     public bool BatteryKnown => BatteryPercentFromWheel >= 0 || (PackVoltsKnown && CalcCells > 0);
     public double BatteryPercent => BatteryPercentFromWheel >= 0 ? BatteryPercentFromWheel
-        : CalcCells > 0 ? VoiceTickRule.Percent(RestingVolts > 0 ? RestingVolts : VoltageV, CalcCells) : 0;
+        : CalcCells > 0 ? BatteryCurve.Percent(RestingVolts > 0 ? RestingVolts : VoltageV, CalcCells) : 0;
 
     // ---- знак тока ----
     public int CurrentSign { get; set; } = 1;
@@ -89,8 +89,8 @@ public sealed class SvState
     public double BrakeCurrentA => BrakePercent * 0.6;
     public int PedalMode => HasModes ? Modes[4] : 0;
     public int PwmBeepPercent => HasModes ? Modes[1] : 0;
-    public int TiltbackKmh { get; set; }
-    public int AlarmKmh { get; set; }
+    public double TiltbackKmh { get; set; }
+    public double AlarmKmh { get; set; }
     public int SleepSeconds { get; set; }
 
     /// <summary>

@@ -107,7 +107,7 @@ public static class WheelCells
         return cells;
     }
 
-    public static string SourceText(CellsSource s, string? model) => s switch
+    public static string SourceText(CellsSource s, string? model = null) => s switch
     {
         CellsSource.Manual => L.T("wcells.src.manual"),
         CellsSource.Wheel => string.IsNullOrWhiteSpace(model)
@@ -150,7 +150,7 @@ public static class WheelCells
         return "банки: не знаю — модели нет в таблице (" + protocol + named + ")";
     }
 
-    public static IReadOnlyList<(int Cells, string Label)> Choices() =>
+    public static IReadOnlyList<(int N, string Label)> Choices() =>
         Common.Select(c => (c, Count(c) + " — " + Volts(c))).ToList();
 
     public static string ChoiceOther => L.T("wcells.choice.other");

@@ -60,6 +60,9 @@ public sealed class WheelParam
 
     public bool IsAction => Kind == WheelParamKind.Action;
 
+    /// <summary>The wheel echoes the value on another scale than it is written, so a read does not equal the value set.</summary>
+    public bool EchoDiffers => CmdOffset != EchoOffset;
+
     /// <summary>The option's name for a value, or null when the value has none.</summary>
     public string? OptionTitle(int value)
     {

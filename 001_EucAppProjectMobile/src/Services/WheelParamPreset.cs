@@ -100,7 +100,7 @@ public sealed class WheelParamPreset
 
     /// <summary>Что РЕАЛЬНО изменится при применении набора: только отличающиеся
     /// от текущих значений колеса. Значение нечитаемо (KS) — применяется как есть.</summary>
-    public IReadOnlyList<(WheelParam P, int? Cur, int Want)> PlanApply(IWheelAdapter a)
+    public IReadOnlyList<(WheelParam W, int? Old, int Target)> PlanApply(IWheelAdapter a)
     {
         var plan = new List<(WheelParam, int?, int)>();
         if (!ForAdapter(a)) return plan;

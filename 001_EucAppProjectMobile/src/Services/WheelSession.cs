@@ -191,7 +191,7 @@ public sealed class WheelSession
         Skill = new SkillBook(dataDir);
         ParamHistory = new ParamHistoryStore(Path.Combine(dataDir, "paramhistory"));
         // Обрезка истории при запуске (50 МБ общий лимит).
-        try { ParamHistory.Prune(DateTime.UtcNow, 30, maxTotalBytes: 50 * 1024 * 1024); }
+        try { ParamHistory.Prune(DateTime.UtcNow, 30, maxBytes: 50 * 1024 * 1024); }
         catch { }
 
         // Колёса, узнанные прежде, — в гараж.

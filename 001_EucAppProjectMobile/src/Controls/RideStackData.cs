@@ -1,6 +1,0 @@
-namespace EucAppProject.Mobile.Controls;
-
-public sealed class RideStackData
-{
-}
-
