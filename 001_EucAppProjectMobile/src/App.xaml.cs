@@ -34,6 +34,8 @@ public partial class App : Application
         };
         AppUpdateLog.NoteLaunch(EucAppProject.Shared.AppInfo.ProjectVersion);
         InitializeComponent();
+        // The saved text scale: the pages read the Fs* sizes from the resources.
+        FontSizes.Apply();
 
         // The saved config answers at once; the fresh one follows from the network.
         var api = services.GetRequiredService<ApiClient>();
@@ -46,6 +48,7 @@ public partial class App : Application
             () => Preferences.Get("device_id", ""), api.PostAppLogBatchGzAsync);
         _ = Task.Run(() => services.GetRequiredService<CatchUpUploader>().RunAsync());
         services.GetRequiredService<ArtifactWatch>().Start();
+        services.GetRequiredService<DragAutoCalib>().Start();
         var rec = services.GetRequiredService<TrackRecorder>();
         _activity = new ActivityReporter(api, () => rec.IsBroadcasting, () => rec.IsRecording,
             () => new CaptureRunner(api).IsRunning, () => services.GetRequiredService<WheelSession>().IsConnected);
@@ -53,6 +56,30 @@ public partial class App : Application
     }
 
     protected override Window CreateWindow(IActivationState? activationState) => new Window(new AppShell());
+
+    /// <summary>A ride the last run left unfinished: RecordingResumeManager decides, the app applies it.</summary>
+    protected override void OnStart() => _ = Task.Run(async () =>
+    {
+        try
+        {
+            var rec = _services.GetRequiredService<TrackRecorder>();
+            var d = await _services.GetRequiredService<RecordingResumeManager>().EvaluateAsync(rec.IsRecording);
+            if (d.UnfinishedRide is not { } ride) return;
+            // Asked: finishing closes it on the server, otherwise it goes on.
+            if (d.Action == ResumeAction.AskUser && await MainThread.InvokeOnMainThreadAsync(() => Windows[0].Page!.DisplayAlertAsync(
+                    L.T("app.resume.finish"), ride.Title, L.T("notif.nav.action_end"), L.T("common.continue"))))
+                await _services.GetRequiredService<ApiClient>().FinishRideAsync(ride.Id);
+            else await rec.ResumeAsync(ride.Id);
+        }
+        catch (Exception ex) { AppLog.Warn("REC", "прошлая поездка: " + ex.GetType().Name); }
+    });
+
+    /// <summary>Back in the app: the speech engine is asked again, an open chat gets its hub back.</summary>
+    protected override void OnResume()
+    {
+        SpeechStatus.OnResumed();
+        _ = _services.GetRequiredService<RealtimeService>().EnsureAliveAsync();
+    }
 
     /// <summary>What keeps the look from changing now; null — nothing.</summary>
     public string? ThemeBusy()

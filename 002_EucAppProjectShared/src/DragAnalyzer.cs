@@ -29,7 +29,7 @@ public static class DragAnalyzer
             => new(d.Code, fin, time, dist, maxKmh, slope, note, gpsHz, gpsAcc, gpsGap, spread, wheelGap,
                    still, charge, src, GpsCheckPct: check, GpsCheckSePct: checkSe, RunTopKmh: runTop, SlopeSePct: slopeSe);
         DragOutcome Fail(double t0) => new(Metrics(false, 0, 0, MaxKmh(gps, t0, double.MaxValue), null, "",
-                                               0, 0, 0, 0, 0, false, ChargeNear(wheel, double.IsNaN(rec.TriggerT) ? double.MaxValue : rec.TriggerT)),
+                                               0, 0, 0, 0, 0, false, DragWheelAnalyzer.ChargeNear(wheel, double.IsNaN(rec.TriggerT) ? double.MaxValue : rec.TriggerT)),
                                            t0, double.NaN, 0, 0, Array.Empty<(double, double)>(), Array.Empty<(double, double)>());
         if (gps.Count < 3) return Fail(double.NaN);
 
@@ -110,7 +110,7 @@ public static class DragAnalyzer
         }
 
         var m = Metrics(true, tF - t0, dist, MaxKmh(gps, t0, slopeT), slopePct, slopeNote, gpsHz, gpsAcc, gap,
-                        spread, wheelGap, still, ChargeNear(wheel, t0), check, checkSe,
+                        spread, wheelGap, still, DragWheelAnalyzer.ChargeNear(wheel, t0), check, checkSe,
                         Math.Round(MaxKmh(gps, t0, tF), 2), slopeSe);
         var pathFull = gps.Where(g => g.T >= t0 - 0.5 && g.T <= tF + 0.5)
                           .Select(g => (T: g.T - t0, Kmh: g.SpeedMs * 3.6)).ToList();
@@ -162,18 +162,6 @@ public static class DragAnalyzer
         if (gs.Count == 0 || gs.Any(x => x.SpeedMs * 3.6 >= StillKmh)) return false;
         // Колесо, если пишется, тоже должно стоять.
         return wheel.Where(x => x.T >= t0 - 1.5 && x.T <= t0 - 0.2).All(x => x.Kmh < StillKmh);
-    }
-
-    /// <summary>Заряд колеса в момент t (последнее известное значение; -1 — неизвестно).</summary>
-    private static double ChargeNear(List<DragWheel> wheel, double t)
-    {
-        double v = -1;
-        foreach (var w in wheel)
-        {
-            if (w.ChargePct < 0) continue;
-            if (w.T <= t) v = w.ChargePct; else { if (v < 0) v = w.ChargePct; break; }
-        }
-        return v;
     }
 
     private static double MaxKmh(List<DragGps> gps, double from, double to)

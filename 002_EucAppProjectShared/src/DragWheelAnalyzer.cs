@@ -460,7 +460,7 @@ public static class DragWheelAnalyzer
     }
 
     /// <summary>Заряд колеса в момент t (последнее известное значение; -1 — неизвестно).</summary>
-    private static double ChargeNear(List<DragWheel> wheel, double t)
+    internal static double ChargeNear(List<DragWheel> wheel, double t)
     {
         double v = -1;
         foreach (var w in wheel)

@@ -5,5 +5,4 @@ namespace EucAppProject.Shared.Services;
 public static class Loc
 {
     public static string T(string key) => LangBook.Current.T(key);
-    public static string F(string key, params object[] args) => LangBook.Current.F(key, args);
 }

@@ -67,13 +67,6 @@ public class DragRunTests
         Assert.Contains("not_finished", Issues(m));
     }
 
-    [Theory]
-    [InlineData(new[] { 0.0, 0.1, 0.2, 0.9, 1.0 }, 0.0, 1.0, 0.7)]
-    [InlineData(new[] { 0.0, 0.1 }, 0.0, 1.0, 0.9)]          // silence after the last stamp counts
-    [InlineData(new double[0], 2.0, 3.0, 1.0)]               // nothing at all: the whole window
-    public void MaxGapSpansTheWindow(double[] ts, double a, double b, double gap)
-        => Assert.Equal(gap, DragAnalyzer.MaxGap(ts.ToList(), a, b), 6);
-
     [Fact]
     public void CalibrationGaugeMovesFromNoDataThroughTheBandToReadyAndDone()
     {

@@ -286,7 +286,7 @@ public class MapJobsTests
     }
 }
 
-/// <summary>Jobs 19 and 23 against the backend stand-in (stubs/Backend) through the app's ApiClient.</summary>
+/// <summary>Jobs 19, 23, 28 and 56 against the backend stand-in (stubs/Backend) through the app's ApiClient.</summary>
 public class MapServerTests
 {
     public MapServerTests() => MapPlatform.Install();
@@ -301,7 +301,7 @@ public class MapServerTests
     }
 
     static List<RidePointDto> Line(int n) => Enumerable.Range(0, n)
-        .Select(i => new RidePointDto(i, 53.9 + i * 0.0002, 27.56, 20, 5, new DateTime(2026, 5, 6, 8, 0, i, DateTimeKind.Utc))).ToList();
+        .Select(i => new RidePointDto(i, 53.9 + i * 0.0002, 27.56, 20, 5, new DateTime(2026, 5, 6, 8, 0, 0, DateTimeKind.Utc).AddSeconds(i))).ToList();
 
     [Fact] // job 19: a cloud ride is renamed, then moved to the phone with all its points
     public async Task CloudRideIsRenamedAndMovedToThePhone()
@@ -317,6 +317,20 @@ public class MapServerTests
         var moved = await new TrackMover(store, api).MoveCloudToLocalAsync(listed.Id, listed.Title, listed.StartedAt);
         Assert.True(moved.Ok, moved.Message);
         Assert.Equal(5, (await store.GetAllPointsByLocalIdAsync(moved.NewId!.Value)).Count);
+    }
+
+    [Fact] // job 56: points the phone kept unsent are caught up to the server in batches of 200 and marked sent
+    public async Task UnsentPointsAreCaughtUpToTheServer()
+    {
+        var (api, app) = await SignedIn();
+        await using var _ = app;
+        var ride = (await api.CreateRideExAsync("хвост")).Ride!;
+        var store = new LocalTrackStore();
+        await store.EnsureRideAsync(ride.RideId, "хвост", DateTime.UtcNow);
+        await store.AddPointsAsync(ride.RideId, Line(250).Select(p => new LocalPoint { Seq = p.Seq, Lat = p.Lat, Lon = p.Lon, TsUtc = p.Ts }));
+        await new CatchUpUploader(store, api).RunAsync();
+        Assert.Equal(Enumerable.Range(0, 250), (await api.GetRidePointsAsync(ride.RideId)).Select(p => p.Seq));
+        Assert.Equal(0, await store.CountUnsentAsync(ride.RideId));
     }
 
     sealed class Gps(IReadOnlyList<(double Lat, double Lon)> pts) : ICaptureLocationSource

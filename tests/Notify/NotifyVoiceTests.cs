@@ -1,4 +1,3 @@
-using System.Text;
 using EucAppProject.Mobile.Controls;
 using EucAppProject.Mobile.Pages;
 using EucAppProject.Mobile.Services;
@@ -8,8 +7,7 @@ using Xunit;
 
 namespace EucAppProject.Tests;
 
-/// <summary>Jobs 42-45 through part A1's services: notifications read aloud and answered by voice,
-/// the voice switch, units on the ride screen, and the navigation helper.</summary>
+/// <summary>Jobs 42 and 44: notifications read aloud and answered by voice; opening the GPS test.</summary>
 [Collection("A2 pages")]
 public class NotifyVoiceTests
 {
@@ -56,40 +54,6 @@ public class NotifyVoiceTests
     [InlineData("?", ReplyCommand.Empty)]
     [InlineData("отмена встречи", ReplyCommand.Text)]
     public void ReplyWordsAreClassified(string heard, ReplyCommand want) => Assert.Equal(want, ReplyFlow.Classify(heard));
-
-    [Fact] // job 43: the sound button mutes ordinary phrases, urgent ones still speak
-    public void MutedVoiceSkipsOrdinaryPhrasesButNotUrgentOnes()
-    {
-        VoiceSettings.Muted = true;
-        try
-        {
-            VoiceOut.Speak("TEST", "a1 обычная");
-            VoiceOut.Speak("TEST", "a1 срочная", interrupt: true);
-        }
-        finally { VoiceSettings.Muted = false; }
-        AppLog.Flush();
-        var log = File.ReadAllText(AppLog.Files()[^1], Encoding.UTF8);
-        Assert.Contains("не сказано: «a1 обычная»", log);
-        Assert.Contains("голос: «a1 срочная»", log);
-        Assert.DoesNotContain("голос: «a1 обычная»", log);
-    }
-
-    static LangBook Book(UnitSystem u) => LangBook.Parse("en",
-        Encoding.UTF8.GetBytes("{\"unit.value\":\"{0} {1}\",\"unit.mi\":\"mi\",\"unit.km\":\"km\",\"unit.ft\":\"ft\",\"unit.m\":\"m\"}")).Book!
-        .ForPhone(u, System.Globalization.CultureInfo.InvariantCulture);
-
-    [Theory] // the ride screen's range and distances in the rider's units
-    [InlineData(UnitSystem.Metric, 16.09344, "16.1 km")]
-    [InlineData(UnitSystem.Imperial, 16.09344, "10 mi")]
-    [InlineData(UnitSystem.Imperial, 8.0, "5 mi")]
-    public void RangeIsShownInTheRidersUnits(UnitSystem u, double km, string want)
-        => Assert.Equal(want, UnitText.KmLong(km, km.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " km", Book(u)));
-
-    [Theory] // short distances switch to feet below a tenth of a mile
-    [InlineData(50, "164 ft")]
-    [InlineData(1609.344, "1 mi")]
-    public void ShortDistancesUseFeet(double meters, string want)
-        => Assert.Equal(want, UnitText.Meters(meters, "x", Book(UnitSystem.Imperial)));
 
     [Fact] // job 44: Nav opens the GPS test under the tab it was opened from; a double "back" pops once
     public async Task NavOpensPageUnderItsTabAndBackPopsOnce()

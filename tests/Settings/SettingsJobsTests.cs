@@ -12,7 +12,7 @@ using Xunit;
 
 namespace EucAppProject.Tests;
 
-/// <summary>Jobs 4, 43 and 44: the dashboard's switches and strip, the app settings, diagnostics.</summary>
+/// <summary>Jobs 4, 43, 44 and 45: the dashboard's switches and strip, the app settings, diagnostics, help.</summary>
 // Pages need the process-wide hooks (Essentials, dispatcher) that the host test also sets.
 [Collection("host")]
 public class SettingsJobsTests
@@ -59,6 +59,19 @@ public class SettingsJobsTests
         page.FindByName<Switch>("MapDebugSwitch").IsToggled = true;
         Assert.True(DiagLog.IsEnabled);
         Assert.True(RecordingSettings.MapDebugLog);
+    }
+
+    [Fact] // job 45: the help markdown is rendered offline into collapsible sections, opened at the asked one
+    public async Task HelpMarkdownIsRenderedToHtmlAndOpensAtItsSection()
+    {
+        var md = Path.Combine(Directory.CreateTempSubdirectory("help").FullName, "HELP.md");
+        File.WriteAllText(md, "# Справка\n## Сборка {#build}\nНажмите **Пуск**.\n- первый\n- второй\n");
+        var page = new HelpPage(md, "Справка", "build");
+        await (Task)typeof(HelpPage).GetMethod("LoadHelpAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, null)!;
+        var html = ((HtmlWebViewSource)((WebView)page.FindByName<ContentView>("HelpHost").Content).Source).Html;
+        Assert.Contains("<details class=\"sec\" id=\"build\">", html);
+        Assert.Contains("<p>Нажмите <strong>Пуск</strong>.</p>\n<ul>\n<li>первый</li>", html);
+        Assert.Contains("goTo('build');", html);
     }
 
     [Fact] // job 4: broadcast can't be switched on signed out, and the switch then shows off

@@ -251,15 +251,6 @@ public class SocialTests
         Assert.Equal((want, retry), (status, status != PeopleLoad.Ok && PeopleLoadRule.ShouldRetry(status)));
     }
 
-    // Job 39: the journal asks for its window, limit and the drag entries.
-    [Fact]
-    public async Task JournalAsksForWindowAndDrag()
-    {
-        var fake = new FakeApi().Json("GET journal", new JournalResponse([], null!));
-        await fake.Client().JournalAsync(12, 50);
-        Assert.StartsWith("?hours=12&limit=50&drag=true", fake.Last("GET journal").Query);
-    }
-
     // Job 40: the support chat is found (or made) on the server.
     [Fact]
     public async Task SupportCommunityIsOpened()

@@ -125,42 +125,36 @@ public class WheelJobsTests
         Assert.Contains("notflat", GarageKinds.Marks);
     }
 
-    [Theory] // job 11: the shared arithmetic of the health rules
-    [InlineData(new double[] { 3, 1, 2 }, 2)]
-    [InlineData(new double[] { 4, 1, 3, 2 }, 2.5)]
-    [InlineData(new double[0], double.NaN)]
-    public void HealthMedian(double[] xs, double want) => Assert.Equal(want, HealthText.Median(xs));
-
-    [Fact]
-    public void NormInvIsTheNormalQuantile()
+    [Fact] // job 13: the spoken routine logs from connect to its last step, then the archive goes to support
+    public async Task WheelHelpRoutineIsRecordedAndSent()
     {
-        Assert.Equal(0, HealthText.NormInv(0.5), 9);
-        Assert.Equal(1.959964, HealthText.NormInv(0.975), 5);
-        Assert.Equal(-2.326348, HealthText.NormInv(0.01), 5);
+        var t = DateTime.UtcNow;
+        var s = new WheelHelpScript();
+        s.Begin(t);
+        Assert.True(s.Tick(t, true).StartLog);
+        var cue = s.Tick(t, true);
+        for (int i = 1; i <= WheelHelpScript.TotalSeconds + WheelHelpScript.Steps.Count && !cue.StopLog; i++) cue = s.Tick(t.AddSeconds(i), true);
+        Assert.Equal((WheelHelpPhase.Done, true), (s.Phase, s.CanSend));
+        var zip = new byte[] { (byte)'P', (byte)'K', 3, 4 };
+        Assert.Null(WheelHelpUpload.Validate(zip, "дёргается"));
+        var fake = new FakeApi().Json("POST support/wheel-help", new EucAppProject.Shared.WheelHelpResponse(42, t));
+        var (ok, msg) = await fake.Client().SendWheelHelpAsync(new("Sherman", "veteran", null, "дёргается", "1.0", zip));
+        Assert.True(ok);
+        Assert.Contains("42", msg);
     }
 
-    [Theory] // job 6/7: PWM gauge zones and lit segments
-    [InlineData(0, 0, 0)]
-    [InlineData(59.9, 0, 24)]
-    [InlineData(60, 1, 24)]
-    [InlineData(80, 2, 32)]
-    [InlineData(150, 2, 40)]
-    public void PwmScaleZones(double p, int zone, int lit)
+    [Fact] // job 54: a sniffed wheel's GATT tree and frames go into a part file, and the zip carries it
+    public void SniffedFramesAreWrittenAndExported()
     {
-        Assert.Equal(zone, PwmScale.Zone(p));
-        Assert.Equal(lit, PwmScale.LitSegments(p));
-    }
-
-    [Fact] // job 13/54: unknown wheel data goes into the connect log as a line with its first frames
-    public void UnknownDataLine()
-    {
-        Assert.Null(UnknownDataRule.Line(0, Array.Empty<string>(), "обрыв"));
-        var line = UnknownDataRule.Line(12, new[] { UnknownDataRule.Hex(new byte[] { 0xAA, 0x55 }) }, "после пробников");
-        Assert.Equal("данные колеса не опознаны (после пробников): кадров 12; первые: AA55", line);
-        Assert.Equal("V1.2E2.00", UnknownDataRule.HexMaskAscii(new byte[] { (byte)'V', (byte)'1', (byte)'.', (byte)'2', 0 }, 5));
-        Assert.True(ConnectPlan.IsStandardChar("00002a29-0000-1000-8000-00805f9b34fb"));
-        Assert.False(ConnectPlan.IsStandardChar("0000ffe1-0000-1000-8000-00805f9b34fb"));
-        Assert.False(ConnectPlan.CanScan(true, false, out _));
+        var log = new WheelSniffLog(Directory.CreateTempSubdirectory("sniff").FullName);
+        log.Start("Mystery", "AA:BB", "svc ffe0\nchr ffe1", "1.0");
+        log.Frame("ffe1", WheelSniffLog.ParseHex("0x55 aa:01")!);
+        log.Stop();
+        var text = File.ReadAllText(Assert.Single(log.Files()));
+        Assert.Contains("#  chr ffe1", text);
+        Assert.Contains(";F;ffe1;55AA01", text);
+        using var zip = System.IO.Compression.ZipFile.OpenRead(log.ExportZip()!);
+        Assert.Single(zip.Entries);
     }
 
     [Fact] // job 55: the test page's decoder line and stats from an SV168 frame

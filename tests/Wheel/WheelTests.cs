@@ -206,14 +206,4 @@ public class WheelTests
         new OpenTripStore(file).Close(open);
         Assert.Null(new OpenTripStore(file).LoadOpen());
     }
-
-    [Fact] // job 13/54: the GPS log gate marks a lost fix once and names the pause when it returns
-    public void GpsGateMarksLossAndReturn()
-    {
-        var g = new GpsLogGate();
-        Assert.True(g.Tick(0, true, null).Write);
-        Assert.Equal("GPS: пропал", g.Tick(1000, false, null).Mark);
-        Assert.Null(g.Tick(2000, false, null).Mark);
-        Assert.Equal("GPS: снова есть (пауза 5 с)", g.Tick(5000, true, null).Mark);
-    }
 }

@@ -1,4 +1,4 @@
 namespace EucAppProject.Mobile.Controls;
 
-/// <summary>Точка графика поездки: X — секунда от начала, Y — значение.</summary>
+/// <summary>Точка графика поездки в поле рисования: X и Y — смещение от угла поля.</summary>
 public readonly record struct GraphPoint(float X, float Y);

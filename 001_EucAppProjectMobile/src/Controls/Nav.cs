@@ -193,6 +193,14 @@ public static class Nav
         return Push(nav, page);
     }
 
+    /// <summary>Карта эфира: живые райдеры и кнопка трансляции (крошки «Главная › Эфир › Карта»).</summary>
+    public static Task OpenLiveMap(INavigation nav)
+    {
+        var page = Get<MapLivePage>();
+        if (page is null) { AppLog.Warn("NAV", "карта эфира: нет в контейнере"); return Task.CompletedTask; }
+        return Push(nav, page);
+    }
+
     public static Task OpenMapTrackView(INavigation nav, ApiClient api, Guid trackId, string title,
         string? subtitle = null, string? descr = null, bool moderation = false)
         => Push(nav, new MapTrackViewPage(api, trackId, title, subtitle, descr, moderation));

@@ -36,7 +36,7 @@ public sealed class TabLivePage : ContentPage
         Chrome.Remember(this, Route);
 
         var header = Ui.TabHeader(L.T("tab.live"), new IconButton(
-            "map", Ui.Soft, L.T("tab.live.map_btn"), () => Nav.OpenMap(Navigation),
+            "map", Ui.Soft, L.T("tab.live.map_btn"), () => Nav.OpenLiveMap(Navigation),
             44, 24, LangBook.Ru.T("tab.live.map_btn")));
 
         // After sign-in the banner returns the user to this tab's route.
@@ -84,7 +84,7 @@ public sealed class TabLivePage : ContentPage
                                  Margin = new Thickness(4, 4, 4, 0), LineBreakMode = LineBreakMode.WordWrap };
         VerticalStackLayout liveGroup = new() { Spacing = 6 };
         liveGroup.Add(Ui.GroupTitle(L.T("tab.live.subs_group"), L.T("tab.live.subs_all"),
-                                    () => Nav.OpenMap(Navigation), false, LangBook.Ru.T("tab.live.subs_all")));
+                                    () => Nav.OpenLiveMap(Navigation), false, LangBook.Ru.T("tab.live.subs_all")));
         liveGroup.Add(_liveList);
         liveGroup.Add(_liveEmpty);
         _liveBlock = liveGroup;

@@ -40,13 +40,7 @@ public static class HealthText
     public static string Fmt(double v) => v.ToString("0.#", L.NumCulture);
 
     /// <summary>Медиана; у чётного числа — среднее двух средних; пусто — NaN.</summary>
-    public static double Median(IEnumerable<double> xs)
-    {
-        var s = xs.Where(x => !double.IsNaN(x)).OrderBy(x => x).ToList();
-        if (s.Count == 0) return double.NaN;
-        int m = s.Count / 2;
-        return s.Count % 2 == 1 ? s[m] : (s[m - 1] + s[m]) / 2;
-    }
+    public static double Median(IEnumerable<double> xs) => EucAppProject.Shared.DragMath.Median(xs);
 
     /// <summary>Медиана известных значений; ни одного — null.</summary>
     public static double? MedianOrNull(IEnumerable<double?> xs)

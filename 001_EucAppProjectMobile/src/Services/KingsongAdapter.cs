@@ -32,7 +32,7 @@ public sealed class KingsongAdapter : IWheelAdapter
             || KsName.IsMatch(n);
     }
 
-    /// <summary>Банки по модели из имени: S18/16X/18XL — 20, S20/S22/16S — 20…30; 0 — не знаем.</summary>
+    /// <summary>Банки по модели из имени: S19/S20/S22 — 30, F22/S16 — 24, S18/16X/18XL — 20, 14/16S/18A — 16; 0 — не знаем.</summary>
     public static int CellsOf(string? name)
     {
         var n = (name ?? "").Trim().ToUpperInvariant();

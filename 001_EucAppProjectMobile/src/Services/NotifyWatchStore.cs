@@ -162,12 +162,7 @@ public sealed class NotifyWatchStore
     {
         string json;
         lock (_gate) json = JsonSerializer.Serialize(_s);
-        try
-        {
-            var tmp = FilePath + ".tmp";
-            File.WriteAllText(tmp, json);
-            File.Move(tmp, FilePath, true);
-        }
+        try { AtomicFile.Write(FilePath, json); }
         catch (Exception ex) { AppLog.Warn("NOTIFY", "слежение не сохранено: " + ex.GetType().Name); }
     }
 

@@ -13,7 +13,6 @@ public sealed class OutageStats
     public int Failures { get; private set; }
     public int Sightings { get; private set; }
     public int BestRssi { get; private set; } = int.MinValue;
-    public DateTime LastSeenUtc { get; private set; }
 
     /// <summary>« · RSSI −71» — лучший сигнал колеса за обрыв; пусто, если не видели.</summary>
     public string RssiText { get { lock (_gate) return BestRssi > int.MinValue ? $" · RSSI {BestRssi}" : ""; } }
@@ -24,7 +23,7 @@ public sealed class OutageStats
         {
             Active = true; LostUtc = lostUtc;
             Attempts = Failures = Sightings = 0;
-            BestRssi = int.MinValue; LastSeenUtc = default;
+            BestRssi = int.MinValue;
         }
     }
 
@@ -33,7 +32,7 @@ public sealed class OutageStats
     {
         lock (_gate)
         {
-            Sightings++; LastSeenUtc = nowUtc;
+            Sightings++;
             if (rssi > BestRssi) BestRssi = rssi;
         }
     }

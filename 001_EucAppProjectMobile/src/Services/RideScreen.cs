@@ -165,38 +165,29 @@ public static class RideScreen
     {
         var t = new RideTrackShape();
         var fixes = log.Samples.Where(s => s.Lat is double && s.Lon is double).ToList();
-        if (fixes.Count == 0 || w <= 2 * pad || h <= 2 * pad) return t;
-        double lat0 = fixes.Average(s => s.Lat!.Value);
-        double k = Math.Cos(lat0 * Math.PI / 180);
-        double minX = fixes.Min(s => s.Lon!.Value * k), maxX = fixes.Max(s => s.Lon!.Value * k);
-        double minY = fixes.Min(s => s.Lat!.Value), maxY = fixes.Max(s => s.Lat!.Value);
-        double span = Math.Max(Math.Max(maxX - minX, maxY - minY), 1e-9);
-        double scale = Math.Min(w - 2 * pad, h - 2 * pad) / span;
-        float offX = (float)(pad + (w - 2 * pad - (maxX - minX) * scale) / 2);
-        float offY = (float)(pad + (h - 2 * pad - (maxY - minY) * scale) / 2);
-        (float x, float y) P(TelemetrySample s) =>
-            (offX + (float)((s.Lon!.Value * k - minX) * scale), offY + (float)((maxY - s.Lat!.Value) * scale));
+        var pts = RideGraph.Mini(fixes.Select(s => s.Lat!.Value).ToList(), fixes.Select(s => s.Lon!.Value).ToList(), w, h, pad);
+        if (pts.Count == 0) return t;
+        (float x, float y) P(int i) => (pts[i].X, pts[i].Y);
 
         List<(float, float, int)>? seg = null;
-        TelemetrySample? prev = null;
-        foreach (var s in fixes)
+        for (int i = 0; i < fixes.Count; i++)
         {
-            var (x, y) = P(s);
-            if (prev == null || s.Ms - prev.Ms > GpsGapMs)
+            var s = fixes[i];
+            var (x, y) = P(i);
+            if (i == 0 || s.Ms - fixes[i - 1].Ms > GpsGapMs)
             {
                 if (seg != null)
                 {
-                    var (px, py) = P(prev!);
+                    var (px, py) = P(i - 1);
                     t.GapLinks.Add((px, py, x, y));
                 }
                 seg = new List<(float, float, int)>();
                 t.Segments.Add(seg);
             }
             seg!.Add((x, y, SpeedColor(s.GpsKmh ?? s.SpeedKmh)));
-            prev = s;
         }
-        (t.StartX, t.StartY) = P(fixes[0]);
-        (t.EndX, t.EndY) = P(fixes[^1]);
+        (t.StartX, t.StartY) = P(0);
+        (t.EndX, t.EndY) = P(fixes.Count - 1);
         t.CloseLoop = fixes.Count > 2 && Haversine.M(fixes[0].Lat!.Value, fixes[0].Lon!.Value,
             fixes[^1].Lat!.Value, fixes[^1].Lon!.Value) <= LoopM;
 
@@ -205,12 +196,12 @@ public static class RideScreen
             int i = fixes.FindLastIndex(s => s.Ms <= cursorMs);
             if (i < 0) i = 0;
             var c = fixes[i];
-            (t.CurX, t.CurY) = P(c);
+            (t.CurX, t.CurY) = P(i);
             t.HasCursor = true;
             t.CurStale = Math.Abs(cursorMs - c.Ms) > GpsGapMs;
             if (i > 0)
             {
-                var (ax, ay) = P(fixes[i - 1]);
+                var (ax, ay) = P(i - 1);
                 if (Math.Abs(t.CurX - ax) + Math.Abs(t.CurY - ay) > 0.01f)
                     t.CurHeadingDeg = (float)(Math.Atan2(t.CurX - ax, ay - t.CurY) * 180 / Math.PI);
             }

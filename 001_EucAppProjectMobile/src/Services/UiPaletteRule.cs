@@ -116,6 +116,6 @@ public static class UiPaletteRule
         var (r1, g1, b1) = Rgb(a);
         var (r2, g2, b2) = Rgb(b);
         int M(int x, int y) => (int)System.Math.Round(x * share + y * (1 - share));
-        return "#" + M(r1, r2).ToString("X2") + M(g1, g2).ToString("X2") + M(b1, b2).ToString("X2");
+        return EucAppProject.Shared.ColorPalette.Hex(M(r1, r2), M(g1, g2), M(b1, b2));
     }
 }

@@ -15,7 +15,7 @@ public sealed class VylazkaRule
     public const double PieceM = 50;
 
     readonly List<CaptureTerritory> _gained = new();
-    readonly List<List<CapturePointDto>> _loops = new();
+    readonly List<(double lat, double lon)[]> _loops = new();
 
     /// <summary>Вылазку держим до следующего возврата (метку выезда не забываем).</summary>
     public bool KeepLeave { get; private set; }
@@ -36,7 +36,7 @@ public sealed class VylazkaRule
     {
         if (!inside) return false;
         foreach (var g in _gained) if (g.Contains(lat, lon)) return false;
-        foreach (var l in _loops) if (InLoop(l, lat, lon)) return false;
+        foreach (var l in _loops) if (CaptureHoleProof.Inside(l, lat, lon)) return false;
         return true;
     }
 
@@ -53,7 +53,7 @@ public sealed class VylazkaRule
     /// <summary>Контур петли — когда полигона прироста нет.</summary>
     public void AddLoop(List<CapturePointDto> loop)
     {
-        if (loop.Count >= 3) _loops.Add(new List<CapturePointDto>(loop));
+        if (loop.Count >= 3) _loops.Add(loop.Select(p => (p.Lat, p.Lon)).ToArray());
     }
 
     /// <summary>Отказ возврата на землю: на другом куске своей земли вылазка продолжается, иначе кончается.</summary>
@@ -88,17 +88,4 @@ public sealed class VylazkaRule
 
     /// <summary>Контур петли держим, только если это петля по дороге и полигона прироста нет.</summary>
     public static bool KeepLoopPolygon(bool territory, bool gainedAppended) => !territory && !gainedAppended;
-
-    static bool InLoop(IReadOnlyList<CapturePointDto> ring, double lat, double lon)
-    {
-        bool inside = false;
-        for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
-        {
-            var a = ring[i]; var b = ring[j];
-            if ((a.Lat > lat) != (b.Lat > lat)
-                && lon < (b.Lon - a.Lon) * (lat - a.Lat) / (b.Lat - a.Lat) + a.Lon)
-                inside = !inside;
-        }
-        return inside;
-    }
 }

@@ -5,9 +5,6 @@ public static class WorkInFlight
 {
     private static int _http;
 
-    public static int Http => Volatile.Read(ref _http);
-    public static bool Busy => Http > 0;
-
     /// <summary>Запрос начат; Dispose — закончен.</summary>
     public static IDisposable HttpRequest()
     {
