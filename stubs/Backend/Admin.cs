@@ -39,10 +39,12 @@ public static partial class Api
         {
             var db = c.D();
             if (!c.Staff()) return No();
-            if (string.IsNullOrWhiteSpace(r.Email) || (r.Password ?? "").Length < 6) return Text("Нужны почта и пароль от 6 знаков", 400);
-            if (db.ByNick(r.Email) != null || db.Users.Values.Any(u => string.Equals(u.Email, r.Email.Trim(), StringComparison.OrdinalIgnoreCase))) return Text("Такой пилот уже есть", 409);
-            var u = db.NewUser(r.Email.Trim(), r.Password, r.DisplayName?.Trim() ?? "");
-            (u.Email, u.EmailVerified, u.Role, u.Status) = (r.Email.Trim(), true, r.Role ?? "user", r.Status ?? "active");
+            // The e-mail is optional (the app's form says so): without it the display name is the login.
+            var nick = (string.IsNullOrWhiteSpace(r.Email) ? r.DisplayName : r.Email)?.Trim() ?? "";
+            if (nick.Length == 0 || (r.Password ?? "").Length < 6) return Text("Нужны имя или почта и пароль от 6 знаков", 400);
+            if (db.ByNick(nick) != null || db.Users.Values.Any(u => string.Equals(u.Email, nick, StringComparison.OrdinalIgnoreCase))) return Text("Такой пилот уже есть", 409);
+            var u = db.NewUser(nick, r.Password, r.DisplayName?.Trim() ?? "");
+            (u.Email, u.EmailVerified, u.Role, u.Status) = (r.Email?.Trim() ?? "", r.Email is { Length: > 0 }, r.Role ?? "user", r.Status ?? "active");
             return Results.Ok(AUser(u));
         });
         api.MapPut("admin/users/{id:guid}", (Guid id, AdminUpdateUserRequest r, HttpContext c) =>

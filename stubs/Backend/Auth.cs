@@ -92,6 +92,9 @@ public static partial class Api
             var (db, u) = (c.D(), c.Me());
             if ((r.Nickname ?? "").Trim().Length is < 2 or > 32 || (r.Password ?? "").Length < 6) return Text("Ник 2–32 знака, пароль от 6", 400);
             if (db.ByNick(r.Nickname) is { } other && other != u) return Text("Ник занят", 409);
+            // The rider's "new rider" journal line names the nickname chosen here, not the account's first stand-in name.
+            var i = u.IsAnon ? db.Journal.FindIndex(j => j.Kind == JournalTextRule.KindNewbie && j.Nick == u.Nick) : -1;
+            if (i >= 0) db.Journal[i] = db.Journal[i] with { Nick = r.Nickname.Trim() };
             u.Nick = r.Nickname.Trim(); u.Pass = Hash(r.Password); u.Name = r.DisplayName?.Trim() ?? u.Name; u.IsAnon = false;
             return Results.Ok(new SetCredentialsResponse(null, u.Nick, true));
         });
@@ -178,7 +181,7 @@ public static partial class Api
         {
             var s = (q ?? "").Trim();
             var list = c.D().Users.Values.Where(u => s.Length == 0 || u.Nick.Contains(s, StringComparison.OrdinalIgnoreCase) || u.Name.Contains(s, StringComparison.OrdinalIgnoreCase))
-                .Select(u => new UserSearchItemDto(u.Id, u.Nick, u.Name, u.Avatar, u.Wheel, u.Created, u.Seen, u.Online, u.Platform));
+                .Select(u => new UserSearchItemDto(u.Id, u.Nick, u.Name.Length > 0 ? u.Name : null, u.Avatar, u.Wheel, u.Created, u.Seen, u.Online, u.Platform));
             return (sort == "date" ? list.OrderByDescending(u => u.CreatedAt) : sort == "seen" ? list.OrderByDescending(u => u.LastSeenAt) : list.OrderBy(u => u.Nickname, StringComparer.OrdinalIgnoreCase)).Take(100).ToList();
         });
         api.MapPost("devices/register", (RegisterDeviceRequest r, HttpContext c) => Ok(() => c.Me().Devices.Add(r.Token)));

@@ -36,6 +36,9 @@ public static class HeadlessPlatform
         Hook(typeof(SecureStorage), "SetDefault", new FileStore(Path.Combine(dataDir, "securestorage.json")));
         Hook(typeof(FileSystem), "SetCurrent", new Folders(dataDir));
         Hook(typeof(Connectivity), "SetCurrent", new Online());
+        Hook(typeof(DeviceInfo), "SetCurrent", new Device());
+        Hook(typeof(Share), "SetDefault", new ShareSheet());
+        Hook(typeof(Clipboard), "SetDefault", new Board());
         Hook(typeof(WebAuthenticator), "SetDefault", new Browser());
         // The app may reach the backend stand-in on this machine only: other hosts go to a closed port.
         HttpClient.DefaultProxy = new LoopbackOnly();
@@ -196,6 +199,35 @@ public static class HeadlessPlatform
         public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.Ethernet];
         public NetworkAccess NetworkAccess => NetworkAccess.Internet;
         public event EventHandler<ConnectivityChangedEventArgs>? ConnectivityChanged { add { } remove { } }
+    }
+
+    sealed class Device : IDeviceInfo
+    {
+        public string Model => "Headless";
+        public string Manufacturer => "Host";
+        public string Name => Environment.MachineName;
+        public string VersionString => Environment.OSVersion.VersionString;
+        public Version Version => Environment.OSVersion.Version;
+        public DevicePlatform Platform => DevicePlatform.Unknown;
+        public DeviceIdiom Idiom => DeviceIdiom.Desktop;
+        public DeviceType DeviceType => DeviceType.Virtual;
+    }
+
+    /// <summary>The share sheet: says what would be shared.</summary>
+    sealed class ShareSheet : IShare
+    {
+        public Task RequestAsync(ShareTextRequest r) { Console.WriteLine($"share: {r.Title} {r.Text} {r.Uri}"); return Task.CompletedTask; }
+        public Task RequestAsync(ShareFileRequest r) { Console.WriteLine($"share: {r.Title} {r.File?.FullPath}"); return Task.CompletedTask; }
+        public Task RequestAsync(ShareMultipleFilesRequest r) { Console.WriteLine($"share: {r.Title} {string.Join(", ", r.Files?.Select(f => f.FullPath) ?? [])}"); return Task.CompletedTask; }
+    }
+
+    sealed class Board : IClipboard
+    {
+        string? _text;
+        public bool HasText => _text is { Length: > 0 };
+        public Task SetTextAsync(string? text) { _text = text; Console.WriteLine($"clipboard: {text}"); return Task.CompletedTask; }
+        public Task<string?> GetTextAsync() => Task.FromResult(_text);
+        public event EventHandler<EventArgs>? ClipboardContentChanged { add { } remove { } }
     }
 
     /// <summary>The browser of a social sign-in: follows the start page's redirects to the app's callback.</summary>

@@ -109,7 +109,7 @@ public sealed class TextView(Window window)
         switch (e)
         {
             case Label l:
-                if (!quiet && Text(l) is { Length: > 0 } s) Line(ind, Tappable(l) ? $"<{s}>" : s, l);
+                if ((!quiet || Tappable(l)) && Text(l) is { Length: > 0 } s) Line(ind, Tappable(l) ? $"<{s}>" : s, l);
                 return;
             case Button b: Line(ind, $"<{Name(b)}>", b); return;
             case ImageButton: Line(ind, "<image button>", e); return;
@@ -173,7 +173,13 @@ public sealed class TextView(Window window)
             {
                 case null: break;
                 case "tap": Tap(T()); break;
+                case "hold" when T() is View v && v.GestureRecognizers.OfType<PointerGestureRecognizer>().FirstOrDefault() is { } pg:
+                    // A finger held down: the platform's touch code calls the internal SendPointerPressed.
+                    var press = typeof(PointerGestureRecognizer).GetMethod("SendPointerPressed", BindingFlags.Instance | BindingFlags.NonPublic)!;
+                    press.Invoke(pg, press.GetParameters().Select((p, i) => i == 0 ? v : p.HasDefaultValue ? p.DefaultValue : null).ToArray());
+                    break;
                 case "type" when T() is InputView iv: iv.Text = w.Length > 2 ? w[2] : ""; break;
+                case "enter" when T() is Entry en: en.SendCompleted(); break; // the keyboard's "done" key
                 case "type" when T() is Dialog d: d.Input = w.Length > 2 ? w[2] : ""; break;
                 case "type" when T() is Slider sl: sl.Value = double.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture); break;
                 case "toggle" when T() is Switch s: s.IsToggled = !s.IsToggled; break;

@@ -2146,6 +2146,51 @@ public partial class MapTestPage : ContentPage
         MainThread.BeginInvokeOnMainThread(() => _map!.WakeMap());
     }
 
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        _shown = true;
+        _toRiderObj?.Resume();
+        // Removing before adding keeps one subscription each, since OnAppearing can run many times
+        // without a matching OnDisappearing; the recorder is a singleton that outlives the page.
+        Map.MapLibreWeb.MapLibreWebEngine.Diagnostic -= OnMapDiagnostic;
+        Map.MapLibreWeb.MapLibreWebEngine.Diagnostic += OnMapDiagnostic;
+        CaptureTrackSync.TrailTidied -= OnTrailTidied;
+        CaptureTrackSync.TrailTidied += OnTrailTidied;
+        DiagLog.OnScreen -= OnDiagScreen;
+        DiagLog.OnScreen += OnDiagScreen;
+        _recorder.PointAccepted -= OnPointAccepted;
+        _recorder.PointAccepted += OnPointAccepted;
+        _recorder.StatusChanged -= OnStatusChanged;
+        _recorder.StatusChanged += OnStatusChanged;
+        _recorder.SyncStateChanged -= OnSyncStateChanged;
+        _recorder.SyncStateChanged += OnSyncStateChanged;
+        _recorder.Stopped -= OnStopped;
+        _recorder.Stopped += OnStopped;
+        _recorder.Error -= OnRecorderError;
+        _recorder.Error += OnRecorderError;
+        if (Window != null)
+        {
+            Window.Resumed -= OnWindowResumedForBattery;
+            Window.Resumed += OnWindowResumedForBattery;
+        }
+        // The safety wave is shown only while the fall detector is off.
+        SafetyWave.Active = !FallAlertSettings.DetectorEnabled;
+        _ = WakeMapSoonAsync();
+        // A focus asked by another screen wins over the start-camera rule; it is consumed once.
+        bool fitting = StartCamera(FocusRequest != null);
+        ApplyFocusRequest();
+        _capture?.Attach();
+        SyncWithCapture();
+        // A land fit brings the own land with it; otherwise the capture card asks for it here.
+        if (!fitting && _captureOn) _ = RefreshLandAsync();
+        StartLiveDownlink();
+        SyncStonesSwitch();
+        _art?.Appear();
+        RefreshBatteryWarning();
+        await SyncWithRecorderAsync();
+    }
+
     protected override void OnDisappearing()
     {
         base.OnDisappearing();

@@ -639,8 +639,8 @@ public partial class TrackViewPage : ContentPage
 
         _map.RemoveMarker(CutMarkerId);
         ExitTrimMode(redrawFull: true);
-        // newCount is non-null here, because the null case returned above.
-        StatusLabel.Text = L.F("track.view.trimmed", L.N("track.points.n", newCount!.Value));
+        // newCount is the number the server deleted; the label tells how many points remain.
+        StatusLabel.Text = L.F("track.view.trimmed", L.N("track.points.n", _rawPoints.Count));
         await LoadDetailAsync();
     }
 

@@ -14,8 +14,7 @@ public sealed class FileSaverWindows : IFileSaver
     {
         try
         {
-            var dir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            Directory.CreateDirectory(dir);
+            var dir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
             var path = Path.Combine(dir, Path.GetFileName(suggestedName));
             await File.WriteAllTextAsync(path, content);
             return (true, path);
