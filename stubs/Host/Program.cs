@@ -126,6 +126,7 @@ public sealed class TextView(Window window)
         var tap = Tappable(e);
         if (tap) Line(ind, $"<{Name(e)}>", e);
         foreach (var c in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(c, ind, quiet || tap);
+        if (e is EucAppProject.Mobile.Map.MapLibreWeb.MapLibreWebEngine.MapWebView map) MapLines.List(map, t => _out.AppendLine(ind + t), (t, o) => Line(ind, t, o));
     }
 
     void Items(ItemsView iv, string ind)
@@ -185,6 +186,8 @@ public sealed class TextView(Window window)
                 case "toggle" when T() is Switch s: s.IsToggled = !s.IsToggled; break;
                 case "toggle" when T() is CheckBox c: c.IsChecked = !c.IsChecked; break;
                 case "pick" when T() is Picker p: p.SelectedIndex = int.Parse(w[2]); break;
+                case "maphold": MapLines.Hold(w[1], w[2]); break;
+                case "mapdrag": MapLines.Drag(T(), w[2]); break;
                 case "back": Back(); break;
                 case "go": Await(Shell.Current.GoToAsync(w[1])); break;
                 default: Console.WriteLine("? no such command for that line"); break;
