@@ -18,7 +18,7 @@ using Microsoft.Maui.Storage;
 
 namespace EucAppProject.Host;
 
-public static class HeadlessPlatform
+public static partial class HeadlessPlatform
 {
     public static readonly Loop Main = new();
     public static readonly List<Dialog> Dialogs = new();
@@ -40,6 +40,7 @@ public static class HeadlessPlatform
         Hook(typeof(Share), "SetDefault", new ShareSheet());
         Hook(typeof(Clipboard), "SetDefault", new Board());
         Hook(typeof(WebAuthenticator), "SetDefault", new Browser());
+        InstallPhone();
         // The app may reach the backend stand-in on this machine only: other hosts go to a closed port.
         HttpClient.DefaultProxy = new LoopbackOnly();
     }

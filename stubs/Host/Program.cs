@@ -169,6 +169,7 @@ public sealed class TextView(Window window)
         try
         {
             object T() => _targets[int.Parse(w[1]) - 1];
+            double[] Num() => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             switch (w.FirstOrDefault())
             {
                 case null: break;
@@ -187,6 +188,9 @@ public sealed class TextView(Window window)
                 case "pick" when T() is Picker p: p.SelectedIndex = int.Parse(w[2]); break;
                 case "back": Back(); break;
                 case "go": Await(Shell.Current.GoToAsync(w[1])); break;
+                case "gps": var g = Num(); HeadlessPlatform.Gps(g[0], g[1], g.Length > 2 ? g[2] : null, g.Length > 3 ? g[3] : null); break;
+                case "accel": var a = Num(); HeadlessPlatform.Accel(a[0], a[1], a[2]); break;
+                case "gyro": var r = Num(); HeadlessPlatform.Gyro(r[0], r[1], r[2]); break;
                 default: Console.WriteLine("? no such command for that line"); break;
             }
         }
