@@ -32,12 +32,13 @@ public sealed class MapLibreWebEngine : IMapEngine
     private CameraPosition _camera = new(new GeoPoint(55.7558, 37.6173), 10);
     private readonly Dictionary<string, MapMarker> _markers = [];
     private readonly Dictionary<string, MapPolyline> _lines = [];
+    private readonly List<GeoPoint> _edit = [];
 
     public IReadOnlyCollection<MapMarker> Markers => _markers.Values;
     public IReadOnlyCollection<MapPolyline> Lines => _lines.Values;
     public IReadOnlyList<LiveRiderMarker> LiveRiders { get; private set; } = [];
     public IReadOnlyList<ArtifactMarker> Artifacts { get; private set; } = [];
-    public List<GeoPoint> EditPoints { get; } = [];
+    public IReadOnlyList<GeoPoint> EditPoints => _edit;
     public GeoPoint? MyLocation { get; private set; }
     public string? SelfUserId { get; private set; }
     public FollowView? Follow { get; private set; }
@@ -145,14 +146,14 @@ public sealed class MapLibreWebEngine : IMapEngine
 
     public void UpdateEditPoints(IReadOnlyList<GeoPoint> points)
     {
-        EditPoints.Clear();
-        EditPoints.AddRange(points);
+        _edit.Clear();
+        _edit.AddRange(points);
     }
 
     /// <summary>The new point joins the edited line as its last point, ready to be dragged.</summary>
-    public void BeginDragNewPoint(GeoPoint point) => EditPoints.Add(point);
+    public void BeginDragNewPoint(GeoPoint point) => _edit.Add(point);
 
-    public void HideEditPoints() => EditPoints.Clear();
+    public void HideEditPoints() => _edit.Clear();
 
     // ---- what a finger does on the rendered map ----
     public void TapMarker(string markerId) => MarkerTapped?.Invoke(this, new MarkerTappedEventArgs(markerId));
@@ -175,7 +176,7 @@ public sealed class MapLibreWebEngine : IMapEngine
     public void DragEditPoint(int index, GeoPoint to)
     {
         EditDragStateChanged?.Invoke(this, new EditDragStateEventArgs(index, true));
-        EditPoints[index] = to;
+        _edit[index] = to;
         EditDragStateChanged?.Invoke(this, new EditDragStateEventArgs(index, false));
         EditPointMoved?.Invoke(this, new EditPointMovedEventArgs(index, to));
     }
