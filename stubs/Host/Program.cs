@@ -126,6 +126,7 @@ public sealed class TextView(Window window)
         var tap = Tappable(e);
         if (tap) Line(ind, $"<{Name(e)}>", e);
         foreach (var c in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(c, ind, quiet || tap);
+        if (e is EucAppProject.Mobile.Map.MapLibreWeb.MapLibreWebEngine.MapWebView map) MapLines.List(map, t => _out.AppendLine(ind + t), (t, o) => Line(ind, t, o));
     }
 
     void Items(ItemsView iv, string ind)
@@ -169,6 +170,7 @@ public sealed class TextView(Window window)
         try
         {
             object T() => _targets[int.Parse(w[1]) - 1];
+            double[] Num() => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             switch (w.FirstOrDefault())
             {
                 case null: break;
@@ -185,8 +187,13 @@ public sealed class TextView(Window window)
                 case "toggle" when T() is Switch s: s.IsToggled = !s.IsToggled; break;
                 case "toggle" when T() is CheckBox c: c.IsChecked = !c.IsChecked; break;
                 case "pick" when T() is Picker p: p.SelectedIndex = int.Parse(w[2]); break;
+                case "maphold": MapLines.Hold(w[1], w[2]); break;
+                case "mapdrag": MapLines.Drag(T(), w[2]); break;
                 case "back": Back(); break;
                 case "go": Await(Shell.Current.GoToAsync(w[1])); break;
+                case "gps": var g = Num(); HeadlessPlatform.Gps(g[0], g[1], g.Length > 2 ? g[2] : null, g.Length > 3 ? g[3] : null); break;
+                case "accel": var a = Num(); HeadlessPlatform.Accel(a[0], a[1], a[2]); break;
+                case "gyro": var r = Num(); HeadlessPlatform.Gyro(r[0], r[1], r[2]); break;
                 default: Console.WriteLine("? no such command for that line"); break;
             }
         }
