@@ -62,9 +62,9 @@ public static partial class Api
             var db = c.D();
             if (!c.Staff()) return No();
             // The stand-in has no moderation model: "violation" lists what staff hid, "manual" what waits
-            // for review, "all" the latest messages, so staff can hide any of them.
-            var q = filter == "all" ? db.Msgs.TakeLast(200) : db.Msgs.Where(m => m.Mod == (filter == "manual" ? "manual_review" : "violation"));
-            return Results.Ok(q.Reverse().Select(m => new AdminModMessageDto(m.Id, m.Community, db.Nick(m.User), m.Text, m.At, m.Mod ?? "ok", "", null, null, null, null)).ToList());
+            // for review, "all" both.
+            var q = db.Msgs.Where(m => filter == "all" ? m.Mod is "violation" or "manual_review" : m.Mod == (filter == "manual" ? "manual_review" : "violation"));
+            return Results.Ok(q.Reverse().Select(m => new AdminModMessageDto(m.Id, m.Community, db.Nick(m.User), m.Text, m.At, m.Mod, "", null, null, null, null)).ToList());
         });
         foreach (var (verb, status) in new[] { ("restore", "ok"), ("remove", "violation") })
             api.MapPost($"admin/moderation/messages/{{id:long}}/{verb}", async (long id, HttpContext c) =>
@@ -103,7 +103,8 @@ public static partial class Api
             if (!c.Staff()) return No();
             if (string.IsNullOrWhiteSpace(r.Title) || string.IsNullOrWhiteSpace(r.Body)) return Text("Нужны заголовок и текст", 400);
             db.Broadcasts.Add((DateTime.UtcNow, r.Title.Trim(), r.Body.Trim()));
-            if (r.PostToJournal) db.Log(JournalTextRule.KindNews, c.Me(), r.Title.Trim() + "\n" + r.Body.Trim());
+            // A news line carries its title where JournalTextRule reads it (the nick field).
+            if (r.PostToJournal) db.Journal.Add(new JournalEntry(DateTime.UtcNow, JournalTextRule.KindNews, r.Title.Trim(), "", 0, r.Body.Trim()));
             await db.Hub.Clients.All.SendAsync("BroadcastNotice", r.Title.Trim(), r.Body.Trim());
             // The stand-in has no push gateway and no Telegram bot: the notice goes over the hub only.
             return Results.Ok(new { PushSent = 0, JournalSaved = r.PostToJournal, TelegramSent = false, TelegramNote = r.PostToTelegram ? "Telegram не подключён" : "" });
@@ -126,7 +127,8 @@ public static partial class Api
             var t = r.TrackId is { } id ? db.Tracks.GetValueOrDefault(id) : db.Tracks.Values.LastOrDefault(x => x.Owner == u.Id);
             if (t == null || t.Owner != u.Id) return Text("Трек не найден", 404);
             var pts = t.Pts.Where(p => p.Seq >= (r.FromSeq ?? 0)).Select(p => new CapturePointDto(p.Lat, p.Lon, p.Ts, p.WheelM, p.WheelTag)).ToList();
-            var (ok, no) = Loop(db, u, new CaptureLoopRequest(pts, r.Mode, TrackId: t.Id, RingFound: r.RingFound), false);
+            var (ok, no) = Loop(db, u, new CaptureLoopRequest(pts, r.Mode, TrackId: t.Id, RingFound: r.RingFound), true);
+            if (ok != null) { t.Loops++; t.Credited += ok.GainedM2 + ok.StolenM2; t.CreditedAt = DateTime.UtcNow; }
             return ok != null ? Results.Ok(new CaptureReplayResponse(t.Id, pts.Count, ok)) : Results.Json(no, statusCode: 422);
         });
 
@@ -144,7 +146,7 @@ public static partial class Api
             return new JournalResponse(shown.Reverse().Take(Math.Clamp(limit ?? 150, 1, 1000)).ToList(),
                 new JournalSummary(h, all.Count(j => j.Kind.StartsWith("msg_")), Count(JournalTextRule.KindCommunity), Count(JournalTextRule.KindCapture),
                     all.Where(j => j.Kind == JournalTextRule.KindCapture).Sum(j => j.Num), Count(JournalTextRule.KindHuntCaught) + Count(JournalTextRule.KindHuntEscaped),
-                    Count(JournalTextRule.KindNewbie), Count(JournalTextRule.KindNews), Count(JournalTextRule.KindLiveStart)),
+                    Count(JournalTextRule.KindNewbie), Count(JournalTextRule.KindLiveStart)),
                 new JournalOnAir(live, db.Hunts.Where(x => !x.Over).Select(x => x.Fox).Distinct().Count()));
         });
 

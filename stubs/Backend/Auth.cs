@@ -79,12 +79,18 @@ public static partial class Api
             return Results.Ok(new AuthResponse(db.NewToken(u)));
         });
         pub.MapGet("auth/providers", () => new SocialProvidersResponse(["google"]));
-        // The stand-in "provider": confirms at once with a fresh account and hands its token back.
-        pub.MapGet("auth/{provider}/start", (string provider, HttpContext c) =>
+        // The stand-in "provider": confirms at once and hands the token back. The account of the provider (named by
+        // the host's browser) stays with its rider; a new one gets a fresh account with an automatic name.
+        pub.MapGet("auth/{provider}/start", (string provider, string account, HttpContext c) =>
         {
             var db = c.D();
-            var u = db.NewUser("rider" + db.Rnd.Next(100000, 999999), Convert.ToBase64String(Guid.NewGuid().ToByteArray()), "");
-            u.IsAnon = true;
+            if (!db.Socials.TryGetValue((provider, account), out var id) || !db.Users.TryGetValue(id, out var u))
+            {
+                var n = db.Rnd.Next(100000, 999999);
+                u = db.NewUser("rider" + n, Convert.ToBase64String(Guid.NewGuid().ToByteArray()), "Райдер " + n);
+                u.IsAnon = true;
+                db.Socials[(provider, account)] = u.Id;
+            }
             return Results.Redirect("eucapp://auth?token=" + Uri.EscapeDataString(db.NewToken(u)));
         });
         api.MapPost("auth/set-credentials", (SetCredentialsRequest r, HttpContext c) =>

@@ -110,7 +110,7 @@ public static partial class Api
         {
             var db = c.D();
             if (!db.Communities.ContainsKey(id)) return Results.NotFound();
-            var q = db.Msgs.Where(m => m.Community == id && (topicId == null || m.Topic == topicId) && (beforeId == null || m.Id < beforeId) && (afterId == null || m.Id > afterId));
+            var q = db.Msgs.Where(m => m.Community == id && !m.Deleted && (topicId == null || m.Topic == topicId) && (beforeId == null || m.Id < beforeId) && (afterId == null || m.Id > afterId));
             var n = Math.Clamp(limit ?? 50, 1, 200);
             var page = afterId != null && beforeId == null ? q.Take(n) : q.TakeLast(n);
             return Results.Ok(page.Select(m => db.MDto(m, c.Me()?.Id)).ToList());
@@ -195,10 +195,10 @@ public static partial class Api
         api.MapGet("favorites", (HttpContext c) =>
         {
             var db = c.D();
-            return db.Communities.Values.Where(k => k.Favs.Contains(c.Me().Id)).Select(k => new FavoriteDto(k.Id, k.Title, k.Scope,
+            return db.Communities.Values.Where(k => k.Favs.ContainsKey(c.Me().Id)).Select(k => new FavoriteDto(k.Id, k.Title, k.Favs[c.Me().Id],
                 k.Geo is { } g && db.Geo.TryGetValue(g, out var n) ? n.Path : "", db.Unread(k, c.Me()))).ToList();
         });
-        api.MapPost("favorites", (AddFavoriteRequest r, HttpContext c) => c.D().Communities.TryGetValue(r.CommunityId, out var k) ? Ok(() => k.Favs.Add(c.Me().Id)) : Results.NotFound());
+        api.MapPost("favorites", (AddFavoriteRequest r, HttpContext c) => c.D().Communities.TryGetValue(r.CommunityId, out var k) ? Ok(() => k.Favs[c.Me().Id] = r.Source) : Results.NotFound());
         api.MapDelete("favorites/{id:guid}", (Guid id, HttpContext c) => c.D().Communities.TryGetValue(id, out var k) ? Ok(() => k.Favs.Remove(c.Me().Id)) : Results.NotFound());
 
         // ---- direct messages ----

@@ -174,7 +174,7 @@ public static partial class Api
         {
             var (db, u) = (c.D(), c.Me());
             if (LeaderCheck(db, u, id, out var k) is { } bad) return Act(db, u, bad);
-            if (string.IsNullOrEmpty(r.Icon)) { (k.Emblem, k.EmblemPixels) = ("", ""); return Act(db, u, ClanRules.StOk, id, ClanRules.EmblemNone); }
+            if (string.IsNullOrEmpty(r.Icon)) { (k.Emblem, k.EmblemPixels) = (null, ""); return Act(db, u, ClanRules.StOk, id, ClanRules.EmblemNone); }
             if (!IconCatalog.IsCatalogKey(r.Icon)) return Act(db, u, IconCatalog.StUnknown, id, IconCatalog.StatusText(IconCatalog.StUnknown));
             if (k.Emblem == r.Icon) return Act(db, u, ClanRules.StSameName, id, ClanRules.EmblemSame);
             if (Pay(db, u, ClanRules.PEmblem, r.Price, r.Stones, r.Exact) is var st && st != "ok") return Act(db, u, st, id);
@@ -213,6 +213,7 @@ public static partial class Api
         if (NameCheck(db, r.Name, r.Tag, k) is { } no) return Act(db, u, no, id);
         if (!staff && Pay(db, u, ClanRules.PRename + ":" + ClanRules.NormName(r.Name), r.Price, r.Stones, r.Exact) is var st && st != "ok") return Act(db, u, st, id);
         (k.Name, k.Tag) = (ClanRules.NormName(r.Name), ClanRules.NormTag(r.Tag));
+        if (k.Community is { } cid && db.Communities.TryGetValue(cid, out var com)) com.Title = ClanRules.Display(k.Tag, k.Name);
         if (!staff) k.Renamed = DateTime.UtcNow;
         db.Log(JournalTextRule.KindClanRenamed, u, k.Tag);
         return Act(db, u, ClanRules.StOk, id, ClanRules.Renamed(k.Tag, k.Name));

@@ -83,9 +83,13 @@ public static partial class Api
         api.MapGet("capture/players", (HttpContext c) =>
         {
             var db = c.D();
-            return Owners(db).Select((x, i) => new CapturePlayerDto(x.U.Id, x.U.Nick, x.U.Color, x.M2, i + 1,
-                db.Pieces.Where(p => p.Owner == x.U.Id).Select(p => new CapturePieceDto(p.Lat, p.Lon, p.M2)).ToList(),
-                db.Pieces.Count(p => p.Owner == x.U.Id), x.U.Clan, db.ClanTag(x.U))).ToList();
+            // A clan member's land is the clan's row (the clan's id, with its members); riders outside clans have their own.
+            Guid Holder(User u) => db.ClanTag(u) != null && u.Clan is { } k ? k : u.Id;
+            return db.Pieces.Where(p => db.Users.ContainsKey(p.Owner)).GroupBy(p => Holder(db.Users[p.Owner])).OrderByDescending(g => g.Sum(p => p.M2))
+                .Select((g, i) => (Id: g.Key, M2: g.Sum(p => p.M2), Rank: i + 1, Pieces: g.Select(p => new CapturePieceDto(p.Lat, p.Lon, p.M2)).ToList()))
+                .Select(x => db.Clans.TryGetValue(x.Id, out var k)
+                    ? new CapturePlayerDto(k.Id, ClanRules.Display(k.Tag, k.Name), k.Color, x.M2, x.Rank, x.Pieces, x.Pieces.Count, k.Id, k.Tag, k.Members.Count)
+                    : new CapturePlayerDto(x.Id, db.Nick(x.Id), db.Users[x.Id].Color, x.M2, x.Rank, x.Pieces, x.Pieces.Count)).ToList();
         });
         api.MapGet("capture/me", (HttpContext c) =>
         {

@@ -5,7 +5,7 @@ namespace EucAppProject.Backend;
 
 public static partial class Api
 {
-    const int LiveTtlS = 120, CatchM = 30, HuntMinutes = 30;
+    const int LiveTtlS = 120, CatchM = 25, HuntMinutes = 30, HuntStartM = 1000;
 
     static bool Staff(this HttpContext c) => c.Me()?.Role == "supervisor";
     static IResult No() => Text("Нет прав", 403);
@@ -141,11 +141,15 @@ public static partial class Api
             var (db, u) = (c.D(), c.Me());
             EndHunts(db);
             if (r.FoxUserId == u.Id) return Results.Ok(new HuntSelectResponse("self", null, null));
-            if (!db.Live.TryGetValue(r.FoxUserId, out var fox) || DateTime.UtcNow - fox.At > TimeSpan.FromSeconds(LiveTtlS)) return Results.Ok(new HuntSelectResponse("not_live", null, null));
-            var h = db.Hunts.FirstOrDefault(h => !h.Over && h.Hunter == u.Id && h.Fox == r.FoxUserId);
-            if (h == null) db.Hunts.Add(h = new Hunt { Hunter = u.Id, Fox = r.FoxUserId });
+            if (!db.Live.TryGetValue(r.FoxUserId, out var fox) || DateTime.UtcNow - fox.At > TimeSpan.FromSeconds(LiveTtlS)) return Results.Ok(new HuntSelectResponse("fox_not_live", null, null));
+            if (fox.P.Role != (int)LiveRole.Fox) return Results.Ok(new HuntSelectResponse("not_fox", null, null));
             double? dist = db.Live.TryGetValue(u.Id, out var me) ? ArtifactRules.DistanceM(me.P.Lat, me.P.Lon, fox.P.Lat, fox.P.Lon) : null;
-            return Results.Ok(new HuntSelectResponse("ok", h.Id, dist));
+            if (db.Hunts.FirstOrDefault(h => !h.Over && h.Hunter == u.Id && h.Fox == r.FoxUserId) is { } open) return Results.Ok(new HuntSelectResponse("already_active", open.Id, dist));
+            // The hunt starts within HuntStartM of the fox (the app says so); a hunter off the air is too far.
+            if (dist is not <= HuntStartM) return Results.Ok(new HuntSelectResponse("too_far", null, dist));
+            var h = new Hunt { Hunter = u.Id, Fox = r.FoxUserId };
+            db.Hunts.Add(h);
+            return Results.Ok(new HuntSelectResponse("created", h.Id, dist));
         });
         api.MapPost("live/hunt/cancel", (HuntCancelRequest r, HttpContext c) =>
             c.D().Hunts.FirstOrDefault(h => h.Id == r.HuntId && h.Hunter == c.Me().Id && !h.Over) is { } h ? Ok(() => h.Over = true) : Results.NotFound());
@@ -171,7 +175,7 @@ public static partial class Api
                 .Select(x => (Id: x.Key, Hunts: x.Count(), Caught: x.Count(h => h.Caught), Esc: x.Count(h => !h.Caught)))
                 .OrderByDescending(x => fox ? x.Esc : x.Caught).ThenBy(x => x.Hunts)
                 .Select((x, i) => new LeaderboardRow(i + 1, x.Id, db.Nick(x.Id), fox ? x.Esc : x.Caught, x.Hunts, x.Caught, fox ? x.Esc : null, x.Id == me?.Id)).ToList();
-            var mine = rows.FirstOrDefault(r => r.IsMe) ?? (me == null ? null : new LeaderboardRow(0, me.Id, me.Nick, 0, 0, 0, fox ? 0 : null, true));
+            var mine = rows.FirstOrDefault(r => r.IsMe);
             return new LeaderboardResponse(kind, period ?? "all", rows.Take(Math.Clamp(take ?? 50, 1, 200)).ToList(), mine, rows.Count);
         });
     }

@@ -3,7 +3,8 @@
 // the shared library's request/response types and rules; every state lives in memory and is gone
 // when the process ends. Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
 // Stand-in choices: the first account registered is the supervisor; the social sign-in start
-// page confirms at once (it makes a fresh account and returns its token to eucapp://auth);
+// page confirms at once (the provider's account the host's browser names gets the same rider
+// each time, a new one a fresh account; the token goes back to eucapp://auth);
 // e-mail codes are written to the console instead of being mailed; there is no chat moderation
 // model, push gateway or Telegram bot (staff hide messages by hand; notices go over the hub).
 using System.Security.Cryptography;

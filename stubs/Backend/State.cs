@@ -11,6 +11,7 @@ public sealed class Db
     long _seq;
     public long Next() => ++_seq;
     public readonly Dictionary<string, Guid> Tokens = new();
+    public readonly Dictionary<(string Provider, string Account), Guid> Socials = new();
     public readonly Dictionary<Guid, User> Users = new();
     public readonly Dictionary<Guid, (byte[] Data, string Type)> Files = new();
     public readonly Dictionary<Guid, Geo> Geo = new();
@@ -103,7 +104,7 @@ public sealed class Community
     public HashSet<Guid> Members = new();
     public List<TopicDto> Topics = new();
     public Dictionary<Guid, long> Reads = new();
-    public HashSet<Guid> Favs = new();
+    public Dictionary<Guid, string> Favs = new();
 }
 
 public sealed class Msg
@@ -147,7 +148,7 @@ public sealed class Artifact { public long Id; public int Level; public double L
 public sealed class Manufacturer { public ManufacturerDto Dto = null!; public List<WheelModelDetailDto> Models = new(); }
 public sealed class Clan
 {
-    public Guid Id = Guid.NewGuid(); public string Name = "", Tag = "", Color = "#F59E0B", Emblem = "", EmblemPixels = "";
+    public Guid Id = Guid.NewGuid(); public string Name = "", Tag = "", Color = "#F59E0B", EmblemPixels = ""; public string? Emblem;
     public Guid Leader; public Guid? Community; public DateTime Created = DateTime.UtcNow; public DateTime? Renamed, ColorAt; public bool Dissolved;
     public Dictionary<Guid, DateTime> Members = new();
 }

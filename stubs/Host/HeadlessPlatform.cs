@@ -230,14 +230,20 @@ public static class HeadlessPlatform
         public event EventHandler<EventArgs>? ClipboardContentChanged { add { } remove { } }
     }
 
-    /// <summary>The browser of a social sign-in: follows the start page's redirects to the app's callback.</summary>
+    /// <summary>The browser of a social sign-in: asks which account of the provider signs in (a fresh one offered),
+    /// passes it to the start page and follows its redirects to the app's callback.</summary>
     sealed class Browser : IWebAuthenticator
     {
         public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o) => AuthenticateAsync(o, default);
         public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o, CancellationToken ct)
         {
+            var asked = new TaskCompletionSource<string?>();
+            var d = new Dialog(o.Url!.AbsolutePath, "Which account of the provider signs in?", "account-" + Guid.NewGuid().ToString("N")[..8], ["OK", "Cancel"]);
+            d.Choose = c => { Dialogs.Remove(d); asked.SetResult(c == 0 ? d.Input : null); };
+            Dialogs.Add(d);
+            var account = await asked.Task ?? throw new TaskCanceledException("the browser was closed");
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            for (var url = o.Url!; url.Scheme.StartsWith("http");)
+            for (var url = new Uri(o.Url + (o.Url.Query.Length > 0 ? "&" : "?") + "account=" + Uri.EscapeDataString(account)); url.Scheme.StartsWith("http");)
             {
                 using var r = await http.GetAsync(url, ct);
                 url = r.Headers.Location is { } next ? new Uri(url, next) : throw new TaskCanceledException("the page led nowhere");
