@@ -114,7 +114,7 @@ public static partial class HeadlessPlatform
             _ => (inner as IKeyedServiceProvider)?.GetKeyedService(t, key),
         };
 
-        static Task<R> Ask<R>(string? title, string? message, string? input, string[] buttons, Func<int, string?, R> result)
+        internal static Task<R> Ask<R>(string? title, string? message, string? input, string[] buttons, Func<int, string?, R> result)
         {
             var done = new TaskCompletionSource<R>();
             var d = new Dialog(title, message, input, buttons);

@@ -1,8 +1,11 @@
 // STAND-IN for the phone's own parts (part of the headless MAUI platform): the position fix, the motion
-// sensors and the permission answers, fed by the host's typed commands (gps, accel, gyro) or by tests.
+// sensors, the permission answers and the file and photo pickers, fed by the host's typed commands (gps,
+// accel, gyro, a path typed into a picker's dialog) or by tests.
 using HarmonyLib;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices.Sensors;
+using Microsoft.Maui.Media;
+using Microsoft.Maui.Storage;
 
 namespace EucAppProject.Host;
 
@@ -27,16 +30,47 @@ public static partial class HeadlessPlatform
         Hook(typeof(Geolocation), "SetDefault", _gnss = new Gnss());
         Hook(typeof(Accelerometer), "SetDefault", _accel = new Accel3());
         Hook(typeof(Gyroscope), "SetDefault", _gyro = new Gyro3());
-        // Permissions have no hook (each permission class asks the platform itself): their platform
-        // methods are patched once per process to answer as a user who allows them.
+        Hook(typeof(FilePicker), "SetDefault", new Pickers());
+        Hook(typeof(MediaPicker), "SetDefault", new Pickers());
+        // Permissions and picked files have no hook (each asks the platform itself): those platform
+        // methods are patched once per process, to answer as a user who allows, and to read the file.
         const string id = "EucAppProject.Host";
         if (Harmony.HasAnyPatches(id)) return;
         var h = new Harmony(id);
-        foreach (var m in new[] { "CheckStatusAsync", "RequestAsync" })
-            h.Patch(AccessTools.Method(typeof(Permissions.BasePlatformPermission), m), prefix: new HarmonyMethod(typeof(HeadlessPlatform), nameof(Allowed)));
+        void Patch(Type t, string name, string with) => h.Patch(AccessTools.Method(t, name), prefix: new HarmonyMethod(typeof(HeadlessPlatform), with));
+        Patch(typeof(Permissions.BasePlatformPermission), "CheckStatusAsync", nameof(Allowed));
+        Patch(typeof(Permissions.BasePlatformPermission), "RequestAsync", nameof(Allowed));
+        Patch(typeof(FileBase), "PlatformOpenReadAsync", nameof(OpenRead));
+        Patch(typeof(FileBase), "PlatformGetContentType", nameof(ContentType));
     }
 
     static bool Allowed(ref Task<PermissionStatus> __result) { __result = Task.FromResult(PermissionStatus.Granted); return false; }
+
+    static bool OpenRead(FileBase __instance, ref Task<Stream> __result) { __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath)); return false; }
+
+    static bool ContentType(string __0, ref string? __result)
+    {
+        __result = __0.ToLowerInvariant() switch { ".jpg" or ".jpeg" => "image/jpeg", ".png" or ".gif" or ".webp" => "image/" + __0[1..].ToLowerInvariant(), _ => null };
+        return false;
+    }
+
+    /// <summary>The file and photo pickers: a dialog whose input line takes the picked file's path; cancel answers null.</summary>
+    sealed class Pickers : IFilePicker, IMediaPicker
+    {
+        static Task<FileResult?> Pick(string title) => HostServices.Ask<FileResult?>(title, "the file's path:", "", ["OK", "Cancel"],
+            (c, path) => c == 0 && path is { Length: > 0 } ? new FileResult(Path.GetFullPath(path)) : null);
+
+        public Task<FileResult?> PickAsync(PickOptions? o) => Pick(o?.PickerTitle ?? "file");
+        public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? o) => Pick(o?.Title ?? "photo");
+        public bool IsCaptureSupported => false;
+        // The app picks one file or photo at a time.
+        public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? o) => throw new NotSupportedException();
+        public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? o) => throw new NotSupportedException();
+        public Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? o) => throw new NotSupportedException();
+        public Task<FileResult?> PickVideoAsync(MediaPickerOptions? o) => throw new NotSupportedException();
+        public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions? o) => throw new NotSupportedException();
+        public Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? o) => throw new NotSupportedException();
+    }
 
     /// <summary>Geolocation: no fix until the first gps; the current location waits out the request's timeout for one.</summary>
     sealed class Gnss : IGeolocation
@@ -57,7 +91,7 @@ public static partial class HeadlessPlatform
 
         public async Task<Location?> GetLocationAsync(GeolocationRequest r, CancellationToken ct)
         {
-            for (var end = DateTime.UtcNow + r.Timeout; _fix == null && DateTime.UtcNow < end;) await Task.Delay(100, ct);
+            for (var end = DateTime.UtcNow + r.Timeout; _fix == null && DateTime.UtcNow < end;) await Task.Delay(100, ct).ConfigureAwait(false);
             return _fix == null ? null : new Location(_fix) { Timestamp = DateTimeOffset.UtcNow };
         }
 

@@ -11,6 +11,7 @@ using EucAppProject.Mobile;
 using EucAppProject.Mobile.Services;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 
 string? Opt(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
@@ -55,6 +56,7 @@ public sealed class TextView(Window window)
     readonly List<object> _targets = new();
     readonly StringBuilder _out = new();
     readonly ConditionalWeakTable<object, View> _cells = new();
+    readonly ConditionalWeakTable<ItemsView, object> _shown = new();
 
     public Page Current
     {
@@ -98,7 +100,7 @@ public sealed class TextView(Window window)
     void Line(string indent, string text, object target)
     {
         _targets.Add(target);
-        _out.AppendLine($"{indent}{_targets.Count}. {text}");
+        _out.AppendLine($"{indent}{_targets.Count}. {text}{(target is VisualElement { IsEnabled: false } ? " (disabled)" : "")}");
     }
 
     static bool Tappable(Element e) => e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
@@ -122,6 +124,7 @@ public sealed class TextView(Window window)
             case Picker p: Line(ind, $"picker {p.Title}: {p.SelectedItem} | {string.Join(", ", p.Items.Select((x, i) => $"{i}={x}"))}", p); return;
             case Slider sl: Line(ind, $"slider {sl.Value:0.##} ({sl.Minimum}..{sl.Maximum})", sl); return;
             case ItemsView iv: Items(iv, ind); return;
+            case GraphicsView g: Line(ind, Canvas(g), g); return;
         }
         var tap = Tappable(e);
         if (tap) Line(ind, $"<{Name(e)}>", e);
@@ -130,10 +133,10 @@ public sealed class TextView(Window window)
 
     void Items(ItemsView iv, string ind)
     {
-        var any = false;
+        var n = 0;
         foreach (var item in iv.ItemsSource ?? Array.Empty<object>())
         {
-            any = true;
+            n++;
             var t = iv.ItemTemplate is DataTemplateSelector sel ? sel.SelectTemplate(item, iv) : iv.ItemTemplate;
             var selectable = iv is SelectableItemsView { SelectionMode: not SelectionMode.None };
             if (t == null) { Line(ind, $"• {item}", (iv, item)); continue; }
@@ -142,7 +145,13 @@ public sealed class TextView(Window window)
             if (selectable) Line(ind, $"• {Name(cell)}", (iv, item));
             Walk(cell, ind + "  ", selectable);
         }
-        if (!any && iv.EmptyView is string empty) _out.AppendLine(ind + empty);
+        if (n == 0 && iv.EmptyView is string empty) _out.AppendLine(ind + empty);
+        // A screen showing all the items: the platform tells the view what is visible whenever that changes.
+        if (n > 0 && !(_shown.TryGetValue(iv, out var was) && (int)was == n))
+        {
+            _shown.AddOrUpdate(iv, n);
+            iv.SendScrolled(new ItemsViewScrolledEventArgs { FirstVisibleItemIndex = 0, CenterItemIndex = n / 2, LastVisibleItemIndex = n - 1 });
+        }
     }
 
     static string? Text(Label l) => l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text;
@@ -168,17 +177,24 @@ public sealed class TextView(Window window)
         var w = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         try
         {
-            object T() => _targets[int.Parse(w[1]) - 1];
+            object T() => _targets[int.Parse(w[1]) - 1] switch { VisualElement { IsEnabled: false } => throw new InvalidOperationException("the control is disabled"), var t => t };
             double[] Num() => line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             switch (w.FirstOrDefault())
             {
                 case null: break;
                 case "tap": Tap(T()); break;
                 case "hold" when T() is View v && v.GestureRecognizers.OfType<PointerGestureRecognizer>().FirstOrDefault() is { } pg:
-                    // A finger held down: the platform's touch code calls the internal SendPointerPressed.
-                    var press = typeof(PointerGestureRecognizer).GetMethod("SendPointerPressed", BindingFlags.Instance | BindingFlags.NonPublic)!;
-                    press.Invoke(pg, press.GetParameters().Select((p, i) => i == 0 ? v : p.HasDefaultValue ? p.DefaultValue : null).ToArray());
+                    // A finger held down for a second, then lifted: the platform's touch code calls the internal SendPointerPressed/Released.
+                    void Finger(string name)
+                    {
+                        var send = typeof(PointerGestureRecognizer).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+                        send.Invoke(pg, send.GetParameters().Select((p, i) => i == 0 ? v : p.HasDefaultValue ? p.DefaultValue : null).ToArray());
+                    }
+                    Finger("SendPointerPressed");
+                    HeadlessPlatform.Main.DispatchDelayed(TimeSpan.FromSeconds(1), () => Finger("SendPointerReleased"));
                     break;
+                case "touch" when T() is GraphicsView gv: var at = Num(); Touch(gv, new((float)at[1], (float)at[2]), new((float)at[1], (float)at[2])); break;
+                case "drag" when T() is GraphicsView gv: var xy = Num(); Touch(gv, new((float)xy[1], (float)xy[2]), new((float)xy[3], (float)xy[4])); break;
                 case "type" when T() is InputView iv: iv.Text = w.Length > 2 ? w[2] : ""; break;
                 case "enter" when T() is Entry en: en.SendCompleted(); break; // the keyboard's "done" key
                 case "type" when T() is Dialog d: d.Input = w.Length > 2 ? w[2] : ""; break;
@@ -220,6 +236,37 @@ public sealed class TextView(Window window)
         }
     }
 
+    /// <summary>A finger down at one point, moved to another a few dips a step, lifted there: the platform's touch events.</summary>
+    static void Touch(GraphicsView g, PointF from, PointF to)
+    {
+        IGraphicsView v = g;
+        var size = Laid(g);
+        v.StartInteraction([from]);
+        var steps = (int)Math.Ceiling(from.Distance(to) / 4);
+        for (var i = 1; i <= steps; i++) v.DragInteraction([new(from.X + (to.X - from.X) * i / steps, from.Y + (to.Y - from.Y) * i / steps)]);
+        v.EndInteraction([to], to.X >= 0 && to.Y >= 0 && to.X <= size.Width && to.Y <= size.Height);
+    }
+
+    /// <summary>No screen lays the page out here: a canvas gets the size it asks for, else a phone screen's width.</summary>
+    static Size Laid(GraphicsView g)
+    {
+        if (g.Width <= 0)
+        {
+            var s = new Size(g.WidthRequest > 0 ? g.WidthRequest : 400, g.HeightRequest > 0 ? g.HeightRequest : 400);
+            g.Frame = new Rect(Point.Zero, s);
+        }
+        return new(g.Width, g.Height);
+    }
+
+    /// <summary>A canvas line: its size, the texts it draws and how many shapes of each colour.</summary>
+    static string Canvas(GraphicsView g)
+    {
+        var size = Laid(g);
+        var sketch = DispatchProxy.Create<ICanvas, Sketch>();
+        try { g.Drawable?.Draw(sketch, new RectF(0, 0, (float)size.Width, (float)size.Height)); } catch { } // what was drawn before a fault still shows
+        return $"canvas {size.Width:0}x{size.Height:0}: {string.Join(", ", ((Sketch)(object)sketch).Told())}";
+    }
+
     void Back()
     {
         // The platform's back button: a dialog cancels; the page may take it; else the modal or the Shell stack pops.
@@ -227,5 +274,30 @@ public sealed class TextView(Window window)
         var nav = window.Page!.Navigation;
         if (nav.ModalStack.LastOrDefault() is { } modal) { if (!modal.SendBackButtonPressed()) Await(nav.PopModalAsync()); }
         else if (!window.Page.SendBackButtonPressed()) Console.WriteLine("? at the root");
+    }
+}
+
+/// <summary>A canvas that draws nothing and tells what it was asked to draw.</summary>
+public class Sketch : DispatchProxy
+{
+    readonly Dictionary<string, int> _shapes = new();
+    readonly List<string> _texts = new();
+    Color? _fill, _stroke;
+
+    public IEnumerable<string> Told() => _texts.Select(t => $"\"{t}\"").Concat(_shapes.Select(s => $"{s.Key} x{s.Value}"));
+
+    protected override object? Invoke(MethodInfo? m, object?[]? a)
+    {
+        switch (m!.Name)
+        {
+            case "set_FillColor": _fill = (Color?)a![0]; break;
+            case "set_StrokeColor": _stroke = (Color?)a![0]; break;
+            case "DrawString": _texts.Add((string)a![0]!); break;
+            case var n when n.StartsWith("Fill") || n.StartsWith("Draw"):
+                var k = $"{n} {(n.StartsWith("Fill") ? _fill : _stroke)?.ToArgbHex()}";
+                _shapes[k] = _shapes.GetValueOrDefault(k) + 1;
+                break;
+        }
+        return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
     }
 }
