@@ -45,6 +45,8 @@ public sealed class DragHubPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        // Заезды и проверки телефона, ждущие связи, уходят при открытии хаба; неудача — остаются в очереди.
+        _ = Task.Run(async () => { try { await _api.FlushDragAsync(_store); } catch { } });
         if (_cfg != null || (await _api.GetDragConfigAsync(_sensors.PhoneModel)).Value is not { } c) return;
         _cfg = c;
         _store.ServerWheelTime = c.WheelTime; _store.ServerRules214 = c.Rules214; _store.ServerDragy = c.Dragy;

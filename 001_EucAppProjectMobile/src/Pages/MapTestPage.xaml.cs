@@ -2185,6 +2185,7 @@ public partial class MapTestPage : ContentPage
         // A land fit brings the own land with it; otherwise the capture card asks for it here.
         if (!fitting && _captureOn) _ = RefreshLandAsync();
         StartLiveDownlink();
+        _ = DrawMyPointsAsync();
         SyncStonesSwitch();
         _art?.Appear();
         RefreshBatteryWarning();

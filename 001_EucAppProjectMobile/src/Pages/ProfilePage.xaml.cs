@@ -25,6 +25,7 @@ public partial class ProfilePage : ContentPage
     string _name = "", _login = "";
     string _homeRegionPath;
     bool _loaded;
+    int _loadedGen;    // ApiClient.AuthGeneration при последней загрузке
 
     // Что уже на сервере — сравнение всегда с ЭТИМ, не с «последним
     // отправленным», иначе отмены гонятся друг за другом и поздний ответ
@@ -243,8 +244,10 @@ public partial class ProfilePage : ContentPage
         base.OnAppearing();
         // A discard decision applies only to that one departure; coming back re-enables saving.
         _discarded = false;    // вернулись на экран — решение сброшено
-        // The profile is fetched once per page instance; later appearances only refresh wallet and
-        // clan.
+        // The profile is fetched once per sign-in (ApiClient.AuthGeneration): after another sign-in
+        // it is loaded afresh and the _closing left by logging out is lifted; later appearances
+        // only refresh wallet and clan.
+        if (_loadedGen != _api.AuthGeneration) _loaded = _closing = false;
         if (!_loaded) await LoadProfile();
         // Not awaited; ShowWalletAsync catches its own errors and only updates two subtitles.
         ShowWalletAsync();
@@ -283,6 +286,7 @@ public partial class ProfilePage : ContentPage
 
     async Task LoadProfile()
     {
+        _loadedGen = _api.AuthGeneration;
         var me = await _api.GetMe2Async();
         if (me is null)
         {

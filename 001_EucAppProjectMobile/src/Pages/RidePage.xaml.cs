@@ -613,6 +613,10 @@ public partial class RidePage : ContentPage
         _busyToggle = true;
         try
         {
+            // MAUI applies a switch set made inside that switch's own Toggled handler only after
+            // the handler returns, when _syncing is false again; yielding first lets Revert and
+            // SyncToggles run after it, under _syncing.
+            await Task.Yield();
             switch (key)
             {
                 case "wheel":
@@ -916,20 +920,21 @@ public partial class RidePage : ContentPage
         }
     }
 
-    private static bool _nameChecked;
+    private static int? _nameCheckedGen;
 
     /// <summary>
-    /// Runs once per process thanks to the static flag. A null profile clears the flag so the next
-    /// appearance retries. The notice is shown at most once per local day.
+    /// Runs once per sign-in (ApiClient.AuthGeneration, kept in a static), and its profile fetch
+    /// fills the cached name of the header. A null profile clears the mark so the next appearance
+    /// retries. The notice is shown at most once per local day.
     /// </summary>
     private async Task NameCheckAsync()
     {
-        if (_nameChecked || _api.State?.HasToken != true) return;
-        _nameChecked = true;
+        if (_nameCheckedGen == _api.AuthGeneration || _api.State?.HasToken != true) return;
+        _nameCheckedGen = _api.AuthGeneration;
         try
         {
             var me = await _api.GetMe2Async();
-            if (me == null) { _nameChecked = false; return; }
+            if (me == null) { _nameCheckedGen = null; return; }
             string last = Preferences.Get(NameNoticeDayKey, "");
             if (!ProfileName.NoticeDue(me.DisplayName, me.Nickname, last, DateTime.Now)) return;
             Preferences.Set(NameNoticeDayKey, DateTime.Now.ToString("yyyy-MM-dd"));

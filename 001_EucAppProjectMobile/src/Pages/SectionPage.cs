@@ -91,7 +91,7 @@ public class SectionPage : ContentPage
                 () => Nav.Push(Navigation, new NavTrackPickerPage(_api, true))),
             new Row("cloud", Ui.Soft, L.T("tab.tracks.online"), null,
                 () => Online(L.T("tab.tracks.online_tracks"), n => Nav.Push(n, new NavTrackPickerPage(_api, false)))),
-            new Row("sliders", Ui.Soft, L.T("tab.tracks.settings"), null,
+            new Row("sliders", Ui.Soft, L.T("nav_settings.title"), null,
                 () => Nav.OpenSettingsHub(Navigation, _api, "Навигация")),
         },
         SectionKind.Wheel => new View[]
