@@ -97,9 +97,8 @@ public partial class LiveBroadcastPage : ContentPage
         }
     }
 
-    // Сейчас оба счётчика возвращают 0 — индикатор не появляется.
-    private static int LiveBroadcastService_HuntersOnMe() => 0;
-    private static int LiveBroadcastService_MyHuntTargets() => 0;
+    private static int LiveBroadcastService_HuntersOnMe() => LiveBroadcastService.HuntersOnMe;
+    private static int LiveBroadcastService_MyHuntTargets() => LiveBroadcastService.MyHuntTargets;
 
     private void LoadValues()
     {

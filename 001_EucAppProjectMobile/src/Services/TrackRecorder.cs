@@ -1,32 +1,51 @@
 namespace EucAppProject.Mobile.Services;
 
-public class TrackRecorder
+public partial class TrackRecorder
 {
     private readonly ApiClient _api;
     private bool _isRecordingFallback;
     private Guid? _rideIdFallback;
     private bool _isBroadcastingFallback;
+    private bool _localOnly;
+    private readonly LiveBroadcastService _live;
+    private readonly object _lock = new();
+    // Store writes, sends and markers go through this gate one at a time, in the order they came.
+    private readonly SemaphoreSlim _io = new(1, 1);
+    private LocalTrackStore? _store;
+    private FilterSettings _filterSettings = new();
+    private TrackQuarantineFilter _filter = new();
+    private readonly List<EucAppProject.Shared.RidePointDto> _pending = [];
+    private EucAppProject.Shared.RidePointDto? _lastPoint;
+    private int _lastSent;
+    private CancellationTokenSource? _flushCts;
+    private GpsSignalWatch? _gpsWatch;
+    private bool _listening;
 
     public TrackRecorder(ApiClient api)
     {
         _api = api;
+        _live = new LiveBroadcastService(api, StopBroadcastAsync);
     }
 
     public bool IsRecording => _isRecordingFallback;
     public Guid? RideId => _rideIdFallback;
-    public bool IsLocalOnly => false;
+    public bool IsLocalOnly => _localOnly;
     public bool IsBroadcasting => _isBroadcastingFallback;
 
-    public Task StartBroadcastAsync()
+    public async Task StartBroadcastAsync()
     {
+        if (_isBroadcastingFallback) return;
         _isBroadcastingFallback = true;
-        return Task.CompletedTask;
+        await _live.StartAsync();
+        await StartListeningAsync();
     }
 
-    public Task StopBroadcastAsync()
+    public async Task StopBroadcastAsync()
     {
+        if (!_isBroadcastingFallback) return;
         _isBroadcastingFallback = false;
-        return Task.CompletedTask;
+        StopListeningIfIdle();
+        await _live.StopAsync();
     }
 
     public event EventHandler<EucAppProject.Shared.RidePointDto>? PointAccepted;
@@ -37,14 +56,36 @@ public class TrackRecorder
     public event EventHandler<string>? Error;
     public event EventHandler<EucAppProject.Shared.RideLimitInfo>? LimitReached;
 
-    public bool PlaceMarker(string kind) => false;
+    /// <summary>
+    /// The marker goes on the last recorded point: still waiting in the batch, it is sent with the
+    /// point; already sent, it is set on the server's point. False when no point is recorded yet.
+    /// </summary>
+    public bool PlaceMarker(string kind)
+    {
+        EucAppProject.Shared.RidePointDto p;
+        lock (_lock)
+        {
+            if (!IsRecording || _lastPoint is null) return false;
+            p = _lastPoint = _lastPoint with { Marker = kind };
+        }
+        DiagLog.Write("MARK", $"маркер {kind} на точку #{p.Seq}");
+        MarkerAttached?.Invoke(this, p);
+        _ = SaveMarkerAsync(p);
+        return true;
+    }
     public event EventHandler<SyncState>? SyncStateChanged;
     public event EventHandler<(double lat, double lon, bool fall, string kind, string hint)>? FixReceived;
     public event EventHandler? FallAlarmRaised;
     public event EventHandler? FallAlarmCleared;
     public event EventHandler? FallAlertSending;
-    public void ClearFallAlarm() { }
-    public void ResubscribeLocation() { }
+
+    /// <summary>Listening again with the current GPS interval, e.g. after the settings changed.</summary>
+    public void ResubscribeLocation() => _ = Task.Run(async () =>
+    {
+        if (!_listening) return;
+        StopListening();
+        await StartListeningAsync();
+    });
 
     public async Task<bool> StartAsync(string? title = null, Guid? continueRideId = null, bool localOnly = false,
         double? anchorLat = null, double? anchorLon = null, float? anchorAccuracy = null)
@@ -81,6 +122,7 @@ public class TrackRecorder
 
         Guid rideId;
         int seedSeq = 0;
+        EucAppProject.Shared.RidePointDto? serverLastPt = null;
         if (continueRideId is Guid cont)
         {
             rideId = cont;
@@ -99,6 +141,7 @@ public class TrackRecorder
             // The server list is ordered by Seq here, so its last element holds the highest
             // number; an empty list means no point reached the server.
             int? serverLast = lastPts.Count > 0 ? lastPts[^1].Seq : null;
+            serverLastPt = lastPts.LastOrDefault();
             int? localLast = null;
             try
             {
@@ -148,9 +191,33 @@ public class TrackRecorder
             DiagLog.Write("REC", $"трек создан на сервере: rideId={rideId}");
         }
 
-        _isRecordingFallback = true;
+        // The filter goes on from the last stored point of a continued ride, under the next seq.
+        _store = IPlatformApplication.Current?.Services.GetService<LocalTrackStore>() ?? new LocalTrackStore();
+        _filterSettings = RecordingSettings.BuildFilterSettings();
+        _filter = new TrackQuarantineFilter(_filterSettings, seedSeq);
+        if (continueRideId is Guid again && await LastStoredPointAsync(again, serverLastPt) is { } anchor)
+            _filter.Seed(anchor, seedSeq);
+        if (localOnly) await _store.EnsureLocalRideByLocalIdAsync(rideId, title ?? "", DateTime.UtcNow);
+        else await _store.EnsureRideAsync(rideId, title ?? "", DateTime.UtcNow);
+        lock (_lock) { _pending.Clear(); _lastPoint = _filter.LastConfirmed; _lastSent = 0; }
+        _localOnly = localOnly;
         _rideIdFallback = rideId;
-        Error?.Invoke(this, L.T("trackrec.err.android"));
+        _isRecordingFallback = true;
+        if (!await StartListeningAsync())
+        {
+            _isRecordingFallback = false;
+            Error?.Invoke(this, L.T("trackrec.err.android"));
+            DiagFileLog.Stop(ctx, "старт не удался: геолокация не слушается");
+            return false;
+        }
+        StartFallWatch();
+        _gpsWatch = new GpsSignalWatch("REC", RecordingSettings.GpsAlarmSilenceSec, RecordingSettings.GpsAlarmAccuracyM,
+            (t, v) => { if (RecordingSettings.GpsAlarm) VoiceOut.Speak("REC", t, v); },
+            lost => GpsLostChanged?.Invoke(this, lost));
+        _gpsWatch.Start();
+        _flushCts = new CancellationTokenSource();
+        _ = FlushLoopAsync(_flushCts.Token);
+        DiagLog.Write("REC", $"запись идёт: rideId={rideId}, следующий seq {seedSeq}");
         return true;
     }
 
@@ -164,11 +231,191 @@ public class TrackRecorder
         if (!IsRecording)
             return;
         _isRecordingFallback = false;
+        _flushCts?.Cancel();
+        _gpsWatch?.Stop();
+        StopFallWatch();
+        StopListeningIfIdle();
+        // What is left in the batch goes out before the ride is closed.
+        await FlushAsync();
         // Pass finishOnServer false to stop without closing the ride on the server, for instance
         // to keep it open for a later resume.
-        if (finishOnServer && _rideIdFallback is { } id)
+        if (finishOnServer && !_localOnly && _rideIdFallback is { } id)
             await _api.FinishRideAsync(id);
+        DiagLog.Write("REC", $"запись остановлена: rideId={_rideIdFallback}");
+        DiagFileLog.Stop("rec", "запись остановлена");
         Stopped?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>The last point of a continued ride: the phone's copy when it is ahead, else the server's.</summary>
+    private async Task<EucAppProject.Shared.RidePointDto?> LastStoredPointAsync(Guid rideId, EucAppProject.Shared.RidePointDto? server)
+    {
+        try
+        {
+            if ((await _store!.GetAllPointsAsync(rideId)).LastOrDefault() is { } p && p.Seq > (server?.Seq ?? -1))
+                return new(p.Seq, p.Lat, p.Lon, p.SpeedKmh, p.AccuracyM, p.TsUtc, p.GapReason, p.Marker, p.Confidence);
+        }
+        catch { }
+        return server;
+    }
+
+    private async Task<bool> StartListeningAsync()
+    {
+        if (_listening) return true;
+        try
+        {
+            Geolocation.LocationChanged += OnLocationChanged;
+            _listening = await Geolocation.StartListeningForegroundAsync(new GeolocationListeningRequest(
+                GeolocationAccuracy.Best, TimeSpan.FromMilliseconds(RecordingSettings.GpsIntervalMs)));
+        }
+        catch (Exception ex)
+        {
+            DiagLog.Write("GPS", "геолокация не слушается: " + ex.GetType().Name);
+        }
+        if (!_listening) Geolocation.LocationChanged -= OnLocationChanged;
+        return _listening;
+    }
+
+    /// <summary>Listening ends when neither recording nor broadcasting needs it.</summary>
+    private void StopListeningIfIdle()
+    {
+        if (!IsRecording && !IsBroadcasting) StopListening();
+    }
+
+    private void StopListening()
+    {
+        if (!_listening) return;
+        _listening = false;
+        Geolocation.LocationChanged -= OnLocationChanged;
+        try { Geolocation.StopListeningForeground(); } catch { }
+    }
+
+    private void OnLocationChanged(object? sender, GeolocationLocationChangedEventArgs e)
+    {
+        if (e.Location is not { } loc) return;
+        if (IsBroadcasting) _live.OnFix(loc);
+        if (!IsRecording) return;
+        OnFallFix(loc);
+        float? kmh = loc.Speed is double sp && sp >= 0 ? (float)(sp * 3.6) : null;
+        _gpsWatch?.OnFix(loc.Accuracy, kmh);
+        var fix = new RawFix(loc.Latitude, loc.Longitude, (float?)loc.Accuracy, kmh, loc.Timestamp.UtcDateTime);
+        IReadOnlyList<EucAppProject.Shared.RidePointDto> points;
+        FixVerdict verdict;
+        double value;
+        TrackState state;
+        lock (_lock)
+        {
+            // Settings changed during the recording apply from the next fix.
+            RecordingSettings.RefreshInto(_filterSettings);
+            points = _filter.Accept(fix);
+            (verdict, value, state) = (_filter.LastVerdict, _filter.LastVerdictValue, _filter.State);
+        }
+        DiagLog.Write("FIX", $"фикс {verdict}{(verdict == FixVerdict.Accepted ? "" : $" ({value:0.#})")}, точек {points.Count}");
+        // fall: the fix fell out of the track (not accepted); kind: the filter's verdict; hint: its value.
+        FixReceived?.Invoke(this, (loc.Latitude, loc.Longitude, verdict != FixVerdict.Accepted, verdict.ToString(),
+            verdict == FixVerdict.Accepted ? "" : value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)));
+        StatusChanged?.Invoke(this, new TrackStatusEventArgs(state, state == TrackState.Quarantine || _filter.LastConfirmed is null
+            ? new EucAppProject.Shared.RidePointDto(-1, fix.Lat, fix.Lon, fix.SpeedKmh, fix.Accuracy, fix.Ts)
+            : _filter.LastConfirmed));
+        if (points.Count > 0) _ = StoreAsync(points);
+    }
+
+    /// <summary>Confirmed points: kept on the phone, raised, and batched for the server.</summary>
+    private async Task StoreAsync(IReadOnlyList<EucAppProject.Shared.RidePointDto> points)
+    {
+        bool flush;
+        await _io.WaitAsync();
+        try
+        {
+            var rows = points.Select(p => new LocalPoint { Seq = p.Seq, Lat = p.Lat, Lon = p.Lon, TsUtc = p.Ts,
+                SpeedKmh = p.Speed, AccuracyM = p.Accuracy, Confidence = p.Confidence }).ToList();
+            if (_localOnly) await _store!.AddPointsByLocalIdAsync(_rideIdFallback!.Value, rows);
+            else await _store!.AddPointsAsync(_rideIdFallback!.Value, rows);
+            lock (_lock)
+            {
+                if (!_localOnly) _pending.AddRange(points);
+                _lastPoint = points[^1];
+            }
+        }
+        catch (Exception ex)
+        {
+            DiagLog.Write("DB", "точки не сохранены: " + ex.GetType().Name);
+        }
+        finally { _io.Release(); }
+        foreach (var p in points) PointAccepted?.Invoke(this, p);
+        if (_localOnly) return;
+        lock (_lock) flush = _pending.Count >= RecordingSettings.FlushCount;
+        RaiseSync(SyncPhase.Idle);
+        if (flush) await FlushAsync();
+    }
+
+    private async Task FlushLoopAsync(CancellationToken ct)
+    {
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(RecordingSettings.FlushSeconds), ct);
+                await FlushAsync();
+            }
+        }
+        catch (OperationCanceledException) { }
+    }
+
+    /// <summary>Sends the batch to rides/{id}/points; sent points are marked so in the store.</summary>
+    private async Task FlushAsync()
+    {
+        if (_localOnly || _rideIdFallback is not Guid id) return;
+        await _io.WaitAsync();
+        try
+        {
+            List<EucAppProject.Shared.RidePointDto> batch;
+            lock (_lock) batch = _pending.ToList();
+            if (batch.Count == 0) return;
+            RaiseSync(SyncPhase.Sending);
+            var (resp, why) = await _api.AppendPointsWithReasonAsync(id, batch);
+            if (resp is null)
+            {
+                DiagLog.Write("FLUSH", $"не отправлено {batch.Count} точек: {why}");
+                RaiseSync(_api.State?.Online == false ? SyncPhase.Offline : SyncPhase.Failed);
+                return;
+            }
+            await _store!.MarkSentAsync(id, batch.Select(p => p.Seq).ToList());
+            lock (_lock) { _pending.RemoveRange(0, batch.Count); _lastSent = batch.Count; }
+            DiagLog.Write("FLUSH", $"отправлено {batch.Count} точек, на сервере до #{resp.MaxSeq}");
+            RaiseSync(SyncPhase.Sent);
+        }
+        catch (Exception ex)
+        {
+            DiagLog.Write("FLUSH", "отправка: " + ex.GetType().Name);
+        }
+        finally { _io.Release(); }
+    }
+
+    private void RaiseSync(SyncPhase phase)
+    {
+        SyncState st;
+        lock (_lock) st = new SyncState(phase, _pending.Count, _lastSent);
+        SyncStateChanged?.Invoke(this, st);
+    }
+
+    /// <summary>The marker is kept with the stored point; a point already sent gets it on the server.</summary>
+    private async Task SaveMarkerAsync(EucAppProject.Shared.RidePointDto p)
+    {
+        await _io.WaitAsync();
+        try
+        {
+            var id = _rideIdFallback!.Value;
+            int i;
+            lock (_lock) if ((i = _pending.FindIndex(x => x.Seq == p.Seq)) >= 0) _pending[i] = p;
+            var localId = _localOnly ? id : await _store!.FindLocalIdByServerAsync(id);
+            if (localId is Guid local) await _store!.UpdateMarkerByLocalIdAsync(local, p.Seq, p.Marker);
+            if (!_localOnly && i < 0) await _api.SetPointMarkerAsync(id, p.Seq, p.Marker!);
+        }
+        catch (Exception ex)
+        {
+            DiagLog.Write("MARK", "маркер не сохранён: " + ex.GetType().Name);
+        }
+        finally { _io.Release(); }
     }
 
     /// <summary>
