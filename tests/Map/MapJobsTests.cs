@@ -59,6 +59,26 @@ public class MapJobsTests
         Assert.Equal(3, TrackSafeRule.NextSeq(1, await store.LastSeqAsync(ride)));
     }
 
+    [Fact] // job 17: a far-off jump and a poor-accuracy fix stay out of the track; the good fixes go on under the next seq
+    public void BadFixesStayOutOfTheRecordedTrack()
+    {
+        var t0 = new DateTime(2026, 5, 1, 8, 0, 0, DateTimeKind.Utc);
+        var filter = new TrackQuarantineFilter(new FilterSettings(), startSeq: 5);
+        // One fix a second, 15 m apart (54 km/h), with 5 m accuracy unless told.
+        RawFix Fix(int s, double northM, float acc = 5) => new(At(northM, 0).Lat, At(northM, 0).Lon, acc, 36, t0.AddSeconds(s));
+        var kept = new List<RidePointDto>();
+        kept.AddRange(filter.Accept(Fix(0, 0)));
+        kept.AddRange(filter.Accept(Fix(1, 15)));
+        kept.AddRange(filter.Accept(Fix(2, 2000)));
+        Assert.Equal((FixVerdict.TooFast, TrackState.Quarantine), (filter.LastVerdict, filter.State));
+        kept.AddRange(filter.Accept(Fix(3, 45, acc: 200)));
+        Assert.Equal(FixVerdict.Accuracy, filter.LastVerdict);
+        kept.AddRange(filter.Accept(Fix(4, 60)));
+        Assert.Equal(new[] { 5, 6, 7 }, kept.Select(p => p.Seq));
+        Assert.Equal(At(60, 0).Lat, kept[^1].Lat, 9);
+        Assert.Equal(TrackState.Recording, filter.State);
+    }
+
     sealed class Saver : IFileSaver
     {
         public string Name = "", Text = "";
