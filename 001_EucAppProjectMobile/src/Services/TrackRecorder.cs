@@ -309,7 +309,7 @@ public partial class TrackRecorder
             points = _filter.Accept(fix);
             (verdict, value, state) = (_filter.LastVerdict, _filter.LastVerdictValue, _filter.State);
         }
-        DiagLog.Write("FIX", $"фикс {verdict}{(verdict == FixVerdict.Accepted ? "" : $" ({value:0.#})")}, точек {points.Count}");
+        if (verdict != FixVerdict.Accepted) DiagLog.Write("FIX", $"фикс не принят: {verdict} ({value:0.#})");
         // fall: the fix fell out of the track (not accepted); kind: the filter's verdict; hint: its value.
         FixReceived?.Invoke(this, (loc.Latitude, loc.Longitude, verdict != FixVerdict.Accepted, verdict.ToString(),
             verdict == FixVerdict.Accepted ? "" : value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)));
