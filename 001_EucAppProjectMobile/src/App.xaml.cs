@@ -50,6 +50,12 @@ public partial class App : Application
         services.GetRequiredService<ArtifactWatch>().Start();
         services.GetRequiredService<DragAutoCalib>().Start();
         var rec = services.GetRequiredService<TrackRecorder>();
+        // Тревога падения открывается поверх того, что сейчас на экране.
+        rec.FallAlarmRaised += (_, _) => MainThread.BeginInvokeOnMainThread(() =>
+        {
+            if (Shell.Current?.Navigation is { } nav)
+                _ = Nav.Push(nav, new Pages.FallAlarmPage(rec, services.GetRequiredService<FallAlertSender>()));
+        });
         _activity = new ActivityReporter(api, () => rec.IsBroadcasting, () => rec.IsRecording,
             () => new CaptureRunner(api).IsRunning, () => services.GetRequiredService<WheelSession>().IsConnected);
         _activity.Start();

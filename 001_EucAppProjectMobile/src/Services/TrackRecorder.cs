@@ -1,6 +1,6 @@
 namespace EucAppProject.Mobile.Services;
 
-public class TrackRecorder
+public partial class TrackRecorder
 {
     private readonly ApiClient _api;
     private bool _isRecordingFallback;
@@ -43,7 +43,6 @@ public class TrackRecorder
     public event EventHandler? FallAlarmRaised;
     public event EventHandler? FallAlarmCleared;
     public event EventHandler? FallAlertSending;
-    public void ClearFallAlarm() { }
     public void ResubscribeLocation() { }
 
     public async Task<bool> StartAsync(string? title = null, Guid? continueRideId = null, bool localOnly = false,
