@@ -2,6 +2,7 @@ using System.Text.Json;
 using EucAppProject.Host;
 using EucAppProject.Mobile;
 using EucAppProject.Mobile.Controls;
+using EucAppProject.Mobile.Map.MapLibreWeb;
 using EucAppProject.Mobile.Pages;
 using EucAppProject.Mobile.Services;
 using EucAppProject.Shared;
@@ -96,7 +97,8 @@ public class PageMendsTests
         Wait(Get<LocalPointStore>().AddAsync("water", "Родник", "", 53.9, 27.56));
         Assert.NotNull(Wait(api.CreateUserPointAsync(new CreateUserPointRequest("danger", "Яма", null, 53.91, 27.57))));
         Go(view, "//maptest");
-        Assert.Contains(Texts(view), t => t?.Contains(L.F("mapstub.counts", 2, 0)) == true);
+        var map = view.Current.GetVisualTreeDescendants().OfType<MapLibreWebEngine.MapWebView>().Single().Engine;
+        Assert.Equal(new[] { "Родник", "Яма" }, map.Markers.Select(m => m.Title).Order());
     }
 
     [Fact] // item 4: a drag run queued offline goes out when the drag hub opens

@@ -39,7 +39,9 @@ public class TrackRecorderTests
 
             var id = rec.RideId!.Value;
             var cloud = await api.GetRidePointsAsync(id);
-            var phone = await new LocalTrackStore().GetAllPointsAsync(id);
+            // The recorder's store: the running app's, if an earlier test started one in this process.
+            var store = IPlatformApplication.Current?.Services.GetService(typeof(LocalTrackStore)) as LocalTrackStore ?? new LocalTrackStore();
+            var phone = await store.GetAllPointsAsync(id);
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, accepted.Select(p => p.Seq));
             Assert.Equal(accepted.Select(p => (p.Seq, p.Lat, p.Lon)), cloud.Select(p => (p.Seq, p.Lat, p.Lon)));
             Assert.Equal(cloud.Select(p => (p.Seq, p.Lat, p.Lon, p.Marker)), phone.Select(p => (p.Seq, p.Lat, p.Lon, p.Marker)));
