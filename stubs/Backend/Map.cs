@@ -152,7 +152,7 @@ public static partial class Api
             return Results.Ok(new HuntSelectResponse("created", h.Id, dist));
         });
         api.MapPost("live/hunt/cancel", (HuntCancelRequest r, HttpContext c) =>
-            c.D().Hunts.FirstOrDefault(h => h.Id == r.HuntId && h.Hunter == c.Me().Id && !h.Over) is { } h ? Ok(() => h.Over = true) : Results.NotFound());
+            c.D().Hunts.FirstOrDefault(h => h.Id == r.HuntId && (h.Hunter == c.Me().Id || h.Fox == c.Me().Id) && !h.Over) is { } h ? Ok(() => h.Over = true) : Results.NotFound());
         api.MapGet("live/hunt/mine", (HttpContext c) =>
         {
             var (db, u) = (c.D(), c.Me());

@@ -243,9 +243,7 @@ public partial class LiveBroadcastPage : ContentPage
         }
     }
 
-    private static void RequestImmediateLiveSend()
-    {
-    }
+    private static void RequestImmediateLiveSend() => LiveBroadcastService.RequestSendNow();
 
     /// <summary>Разрешение на геолокацию: LocationWhenInUsePermission достаточно для foreground-трекинга.</summary>
     private static async Task<bool> EnsureLocationPermissionAsync()

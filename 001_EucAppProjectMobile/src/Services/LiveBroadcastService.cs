@@ -20,6 +20,7 @@ public sealed class LiveBroadcastService
     DateTime _fixUtc, _pingUtc, _pollUtc;
     double? _fixKmh;
     bool _fresh, _hidden;
+    static volatile bool _sendNow;
     int _ttlSec;
 
     /// <param name="autoOff">Выключить трансляцию, когда подошло автовыключение.</param>
@@ -64,6 +65,9 @@ public sealed class LiveBroadcastService
         DiagFileLog.Stop("live", "трансляция остановлена");
     }
 
+    /// <summary>Следующий пинг — сразу (например, сменилась роль).</summary>
+    public static void RequestSendNow() => _sendNow = true;
+
     /// <summary>Фикс от геолокации: уйдёт со следующим пингом.</summary>
     public void OnFix(Location fix)
     {
@@ -99,7 +103,7 @@ public sealed class LiveBroadcastService
                 Location? fix;
                 bool fresh;
                 lock (_lock) (fix, fresh) = (_fix, _fresh);
-                if (fix != null && (now - _pingUtc).TotalMilliseconds >= UplinkMs())
+                if (fix != null && (_sendNow || (now - _pingUtc).TotalMilliseconds >= UplinkMs()))
                 {
                     // Без нового фикса уходит последний, пока он не слишком стар; потом сервер нас скрывает.
                     if (fresh || LiveStaleRule.MayResend(_fixUtc, now, _fixKmh)) await PingAsync(fix, now);
@@ -126,6 +130,7 @@ public sealed class LiveBroadcastService
     async Task PingAsync(Location fix, DateTime now)
     {
         _pingUtc = now;
+        _sendNow = false;
         lock (_lock) _fresh = false;
         var r = await _api.LivePingAsync(new LivePingRequest(fix.Latitude, fix.Longitude, (float?)_fixKmh, fix.Course,
             LiveBroadcastSettings.Role, false, _fixUtc));
