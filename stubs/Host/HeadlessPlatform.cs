@@ -238,11 +238,9 @@ public static partial class HeadlessPlatform
         public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o) => AuthenticateAsync(o, default);
         public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o, CancellationToken ct)
         {
-            var asked = new TaskCompletionSource<string?>();
-            var d = new Dialog(o.Url!.AbsolutePath, "Which account of the provider signs in?", "account-" + Guid.NewGuid().ToString("N")[..8], ["OK", "Cancel"]);
-            d.Choose = c => { Dialogs.Remove(d); asked.SetResult(c == 0 ? d.Input : null); };
-            Dialogs.Add(d);
-            var account = await asked.Task ?? throw new TaskCanceledException("the browser was closed");
+            var account = await HostServices.Ask<string?>(o.Url!.AbsolutePath, "Which account of the provider signs in?",
+                "account-" + Guid.NewGuid().ToString("N")[..8], ["OK", "Cancel"], (c, text) => c == 0 ? text : null)
+                ?? throw new TaskCanceledException("the browser was closed");
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             for (var url = new Uri(o.Url + (o.Url.Query.Length > 0 ? "&" : "?") + "account=" + Uri.EscapeDataString(account)); url.Scheme.StartsWith("http");)
             {

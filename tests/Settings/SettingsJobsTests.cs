@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Reflection;
 using EucAppProject.Mobile.Controls;
 using EucAppProject.Mobile.Pages;
@@ -7,7 +6,6 @@ using EucAppProject.Mobile.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
-using Microsoft.Maui.Storage;
 using Xunit;
 
 namespace EucAppProject.Tests;
@@ -102,10 +100,7 @@ static class PagePlatform
     {
         lock (Gate)
         {
-            try { Preferences.Default.ContainsKey("probe"); }
-            catch { Hook(typeof(Preferences), "SetDefault", new Prefs()); }
-            try { _ = FileSystem.Current.AppDataDirectory; }
-            catch { Hook(typeof(FileSystem), "SetCurrent", new Folders(Directory.CreateTempSubdirectory("a2-pages").FullName)); }
+            MapPlatform.Install();   // preferences and folders (tests/Map)
             Hook(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => true), (Action<Action>)(a => a()));
             DispatcherProvider.SetCurrent(new Inline());
             if (Application.Current != null) return;
@@ -116,25 +111,6 @@ static class PagePlatform
 
     static void Hook(Type t, string name, params object[] args) =>
         t.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(null, args);
-
-    sealed class Prefs : IPreferences
-    {
-        readonly ConcurrentDictionary<string, object?> _v = new();
-        public bool ContainsKey(string key, string? sharedName = null) => _v.ContainsKey(key);
-        public void Remove(string key, string? sharedName = null) => _v.TryRemove(key, out _);
-        public void Clear(string? sharedName = null) => _v.Clear();
-        public void Set<T>(string key, T value, string? sharedName = null) => _v[key] = value;
-        public T Get<T>(string key, T defaultValue, string? sharedName = null) =>
-            _v.TryGetValue(key, out var o) && o is T t ? t : defaultValue;
-    }
-
-    sealed class Folders(string dir) : IFileSystem
-    {
-        public string CacheDirectory => dir;
-        public string AppDataDirectory => dir;
-        public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(dir, filename)));
-        public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(dir, filename)));
-    }
 
     sealed class Inline : IDispatcher, IDispatcherProvider
     {

@@ -48,8 +48,9 @@ public sealed class MapLibreWebEngine : IMapEngine
     public event EventHandler<MarkerDroppedEventArgs>? MarkerDropped;
     public event EventHandler<MapTappedEventArgs>? MapTapped;
     public event EventHandler? CameraChanged;
-    public event EventHandler<SeedPointTappedEventArgs>? SeedPointTapped;
-    public event EventHandler<UserTrackTappedEventArgs>? UserTrackTapped;
+    // Seed points and user tracks are layers that are not loaded here: nothing of theirs can be tapped.
+    public event EventHandler<SeedPointTappedEventArgs>? SeedPointTapped { add { } remove { } }
+    public event EventHandler<UserTrackTappedEventArgs>? UserTrackTapped { add { } remove { } }
     public event EventHandler<MapTappedEventArgs>? MapLongTapped;
     public event EventHandler<int>? Restored;
     public event EventHandler<MapLayersState>? LayersChanged;
@@ -162,11 +163,6 @@ public sealed class MapLibreWebEngine : IMapEngine
         LiveRiderTapped?.Invoke(this, new LiveRiderTappedEventArgs(r.UserId, r.Role, r.Nick, r.Point));
 
     public void TapArtifact(ArtifactMarker a) => ArtifactTapped?.Invoke(this, new ArtifactTappedEventArgs(a.Id, a.Level, a.Point));
-
-    public void TapSeedPoint(string kind, string name, GeoPoint point) =>
-        SeedPointTapped?.Invoke(this, new SeedPointTappedEventArgs(kind, name, point));
-
-    public void TapUserTrack(Guid trackId, string? title) => UserTrackTapped?.Invoke(this, new UserTrackTappedEventArgs(trackId, title));
 
     public void LongTap(GeoPoint point) => MapLongTapped?.Invoke(this, new MapTappedEventArgs(point));
 
