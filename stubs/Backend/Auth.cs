@@ -110,7 +110,7 @@ public static partial class Api
             c.Me().Pass = Hash(r.NewPassword);
             return Results.Ok(new AuthResponse(c.D().NewToken(c.Me())));
         });
-        api.MapPost("auth/set-name", (SetNameRequest r, HttpContext c) => SetName(c.Me(), r.Name) ?? Results.Ok(new { }));
+        api.MapPost("auth/set-name", (SetNameRequest r, HttpContext c) => SetName(c.Me(), r.Name) ?? Results.Ok(new AuthResponse(c.D().NewToken(c.Me()))));
         api.MapPost("auth/change-password", (ChangePasswordRequest r, HttpContext c) =>
         {
             var (db, u) = (c.D(), c.Me());
@@ -145,7 +145,16 @@ public static partial class Api
         api.MapGet("profile/online-count", (HttpContext c) => new { Count = c.D().Users.Values.Count(u => u.Online) });
         api.MapGet("profile/{id:guid}", (Guid id, HttpContext c) => c.D() is var db && db.Users.TryGetValue(id, out var u)
             ? Results.Ok(new PublicProfileDto(u.Id, u.Nick, u.Avatar, u.Wheel, db.MeDto(u).HomeRegionPath ?? "", u.Created, u.Photos)) : Results.NotFound());
-        api.MapPost("profile/avatar", (IFormFile file, HttpContext c) => { c.Me().Avatar = c.D().SaveFile(file); return c.D().MeDto(c.Me()); }).DisableAntiforgery();
+        // The avatar is the main photo of the list: it replaces the main photo, or is added as main when there is none.
+        api.MapPost("profile/avatar", (IFormFile file, HttpContext c) =>
+        {
+            var (db, u) = (c.D(), c.Me());
+            var url = u.Avatar = db.SaveFile(file);
+            var i = u.Photos.FindIndex(p => p.IsMain);
+            if (i >= 0) u.Photos[i] = u.Photos[i] with { Url = url, ThumbUrl = url };
+            else u.Photos.Insert(0, new UserPhotoDto(Guid.NewGuid(), url, url, true, 0));
+            return db.MeDto(u);
+        }).DisableAntiforgery();
         api.MapDelete("profile/avatar", (HttpContext c) => Ok(() => c.Me().Avatar = null));
         api.MapDelete("profile", (HttpContext c) =>
         {
