@@ -56,6 +56,11 @@ public partial class App : Application
             if (Shell.Current?.Navigation is { } nav)
                 _ = Nav.Push(nav, new Pages.FallAlarmPage(rec, services.GetRequiredService<FallAlertSender>()));
         });
+        // Объявление администратора показывается поверх того, что сейчас на экране.
+        services.GetRequiredService<RealtimeService>().OnBroadcastNotice += (title, text) => MainThread.BeginInvokeOnMainThread(() =>
+        {
+            if (Shell.Current?.CurrentPage is { } page) _ = page.DisplayAlertAsync(title, text, "OK");
+        });
         _activity = new ActivityReporter(api, () => rec.IsBroadcasting, () => rec.IsRecording,
             () => new CaptureRunner(api).IsRunning, () => services.GetRequiredService<WheelSession>().IsConnected);
         _activity.Start();

@@ -87,6 +87,19 @@ public class PageMendsTests
         }
     }
 
+    [Fact] // issue 22, item 1: "‹" leaves the profile, a Shell root page, for the main page
+    public void The_profile_back_button_leaves_for_main()
+    {
+        using var backend = new Backend();
+        var view = Start(backend.Url);
+        Assert.True(Wait(Get<ApiClient>().RegisterAsync("eve", "secret1")));
+        Go(view, "//profile");
+        var back = Assert.IsType<ProfilePage>(view.Current).GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == "‹");
+        ((IButtonController)back).SendClicked();
+        Settle(view, 800);
+        Assert.IsType<RidePage>(view.Current);
+    }
+
     [Fact] // item 3: the phone's finds and the rider's cloud points are drawn when the map appears
     public void The_shared_map_draws_own_points_when_it_appears()
     {

@@ -758,7 +758,7 @@ public partial class ProfilePage : ContentPage
 
     bool OnTop()
     {
-        try { return Navigation.NavigationStack.LastOrDefault() == this; }
+        try { return Navigation.NavigationStack.LastOrDefault() == this || Shell.Current?.CurrentPage == this; }
         catch { return false; }
     }
 
