@@ -114,10 +114,11 @@ public static class GiftRules
     public static string RowSub(IReadOnlyCollection<WalletStoneDto> held, ILangText tx = null)
     {
         var t = Tx(tx);
-        // Only held stones that are not gifts count. A list of nothing but received gifts gives
-        // the all-gifts line, not the empty line.
+        // Only held stones that are not gifts count. A wallet holding no stone (given away or spent
+        // ones stay in the list) gives the empty line; one holding nothing but received gifts, the
+        // all-gifts line.
         int can = held.Count(s => s.Held && !s.Gift);
-        return held.Count == 0 ? t.T("giftr.row.empty")
+        return !held.Any(s => s.Held) ? t.T("giftr.row.empty")
             : can == 0 ? t.T("giftr.row.all_gifts")
             : t.N("giftr.row.can.n", can);
     }

@@ -105,6 +105,18 @@ public class MapJobsTests
         if (keepsTimes) Assert.Equal(pts.Select(p => p.TsUtc), back.Points.Select(p => p.TsUtc));
     }
 
+    [Theory] // issue 22: the file the app's saver writes is read by a strict XML reader (the declaration names its encoding)
+    [InlineData(TrackIO.Format.Gpx)]
+    [InlineData(TrackIO.Format.Kml)]
+    public async Task ExportedTrackFileIsReadByXmlReader(TrackIO.Format format)
+    {
+        var pts = new List<LocalPoint> { new() { Lat = Lat0, Lon = Lon0, TsUtc = DateTime.UtcNow } };
+        var (ok, path) = await TrackIO.SaveToFileAsync(new EucAppProject.Mobile.Platforms.Windows.FileSaverWindows(), format, "t" + Guid.NewGuid().ToString("N"), pts, DateTime.UtcNow);
+        Assert.True(ok, path);
+        try { using var r = System.Xml.XmlReader.Create(path); while (r.Read()) { } }
+        finally { File.Delete(path); }
+    }
+
     [Theory] // job 19: moving a cloud ride to the phone keeps the server copy only when it holds something the phone lacks
     [InlineData(3, 3, false)]   // same points: nothing to keep
     [InlineData(3, 5, false)]   // phone has more, the extra not sent yet

@@ -143,6 +143,16 @@ public class SocialTests
         Assert.Equal(new[] { (3, 1) }, WalletRules.HeldStrip(got.Stones));
     }
 
+    [Fact] // a wallet whose stones were all given away holds none: the gift row reads the empty line
+    public async Task GiftRowOfAWalletWithEveryStoneGivenAwayReadsEmpty()
+    {
+        var now = DateTime.UtcNow;
+        var w = new WalletDto(true, 0, 0, [new(1, 3, 5, now, false, Peer: "Ира", GoneAt: now), new(2, 1, 3, now, false, Peer: "Ира", GoneAt: now)],
+            [], [], 12.5, 50m, 8, new(), true, true);
+        var got = await new FakeApi().Json("GET wallet", w).Client().GetWalletAsync();
+        Assert.Equal(LangBook.Ru.T("giftr.row.empty"), GiftRules.RowSub(got.Stones, LangBook.Ru));
+    }
+
     // Job 32: buying a land colour sends the colour with the stones to spend; unknown statuses read as a failure.
     [Fact]
     public async Task ColourPurchaseSendsStonesAndPrice()

@@ -12,7 +12,7 @@ public static class GpxWriter
 
     public static string Build(string name, IReadOnlyList<LocalPoint> points)
     {
-        var sb = new StringBuilder();
+        var sb = new Utf8Writer();
         var settings = new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false), OmitXmlDeclaration = false };
         using (var w = XmlWriter.Create(sb, settings))
         {
@@ -48,5 +48,11 @@ public static class GpxWriter
             w.Flush();
             return sb.ToString();
         }
+    }
+
+    // A StringWriter that reports UTF-8, so the declaration names the encoding the file savers write.
+    internal sealed class Utf8Writer : StringWriter
+    {
+        public override Encoding Encoding => new UTF8Encoding(false);
     }
 }

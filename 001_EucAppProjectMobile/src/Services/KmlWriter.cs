@@ -9,9 +9,8 @@ public static class KmlWriter
 {
     public static string Build(string name, IReadOnlyList<LocalPoint> points)
     {
-        var sb  = new StringBuilder();
-        // XmlWriter writing to a StringBuilder always declares utf-16 in the declaration, whatever
-        // Encoding is set here.
+        // The writer reports UTF-8, so the declaration says utf-8, the encoding the file savers write.
+        var sb  = new GpxWriter.Utf8Writer();
         var settings = new XmlWriterSettings { Indent = true, Encoding = new UTF8Encoding(false), OmitXmlDeclaration = false };
         using (var w = XmlWriter.Create(sb, settings))
         {
