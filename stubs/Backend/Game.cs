@@ -103,8 +103,8 @@ public static partial class Api
         {
             var (db, u) = (c.D(), c.Me());
             var near = db.Pieces.Where(p => p.Owner == u.Id && Km(lat, lon, p.Lat, p.Lon) <= km).ToList();
-            var fc = new { type = "FeatureCollection", features = near.Select(p => new { type = "Feature", properties = new { areaM2 = p.M2 }, geometry = Polygon(p.Ring) }) };
-            return new CaptureMineResponse(JsonSerializer.Serialize(fc), near.Sum(p => p.M2), db.ClanTag(u));
+            var gc = new { type = "GeometryCollection", geometries = near.Select(p => Polygon(p.Ring)) };
+            return new CaptureMineResponse(JsonSerializer.Serialize(gc), near.Sum(p => p.M2), db.ClanTag(u));
         };
         api.MapPost("capture/mine", (CaptureMineRequest r, HttpContext c) => mine(r.Lat, r.Lon, r.Km, c));
         api.MapGet("capture/mine", (double lat, double lon, double? km, HttpContext c) => mine(lat, lon, km ?? 5, c));

@@ -59,7 +59,7 @@ public static partial class Api
         api.MapPut("rides/{id:guid}/points", (Guid id, ReplacePointsRequest r, HttpContext c) =>
         {
             if (c.MyRide(id) is not { } ride) return Results.NotFound();
-            ride.Points = (r.Points ?? []).DistinctBy(p => p.Seq).OrderBy(p => p.Seq).ToList();
+            ride.Points = (r.Points ?? []).Select((p, i) => p with { Seq = i }).ToList();
             return Results.Ok(new ReplacePointsResponse(ride.Points.Count));
         });
         api.MapPost("rides/{id:guid}/points/{seq:int}/marker", (Guid id, int seq, SetPointMarkerRequest r, HttpContext c) =>
