@@ -28,7 +28,7 @@ public static partial class Api
         return Results.Ok(mk.Models[i] = edit(mk.Models[i]));
     }
 
-    static string RegionOf(Db db, User u) => u.Home is { } h && db.Geo.TryGetValue(h, out var g) ? g.Path : "";
+    static string? RegionOf(Db db, User u) => u.Home is { } h && db.Geo.TryGetValue(h, out var g) ? g.Path : null;
 
     static void MapAdmin(RouteGroupBuilder pub, RouteGroupBuilder api)
     {
@@ -61,7 +61,7 @@ public static partial class Api
         {
             var db = c.D();
             if (!c.Staff()) return No();
-            // The stand-in has no moderation model: "violation" lists what staff hid, "manual" what waits
+            // "violation" lists what staff hid, "manual" what the stand-in's model (Chat.cs, Link) left
             // for review, "all" both.
             var q = db.Msgs.Where(m => filter == "all" ? m.Mod is "violation" or "manual_review" : m.Mod == (filter == "manual" ? "manual_review" : "violation"));
             return Results.Ok(q.Reverse().Select(m => new AdminModMessageDto(m.Id, m.Community, db.Nick(m.User), m.Text, m.At, m.Mod, "", null, null, null, null)).ToList());
@@ -85,7 +85,7 @@ public static partial class Api
             {
                 var (u, k) = (db.Users[l.User], l.Clan is { } id ? db.Clans.GetValueOrDefault(id) : null);
                 var near = NearColors(db, u);
-                return new AdminLookDto(l.Id, l.User, u.Nick, l.Kind, l.Color, l.Pixels, l.At, k?.Color ?? u.Color, near,
+                return new AdminLookDto(l.Id, l.User, u.Nick, LookKind(l), l.Color, l.Pixels, l.At, k?.Color ?? u.Color, near,
                     l.Color.Length > 0 ? ColorPalette.Check(l.Color, near, k?.Color ?? u.Color) : IconPixels.Check(l.Pixels), k?.Id, k?.Tag);
             }).ToList());
         });
@@ -151,7 +151,7 @@ public static partial class Api
         });
 
         // ---- wheels catalogue (staff edits) ----
-        pub.MapGet("wheels/manufacturers", (HttpContext c) => c.D().Makers.Select(m => m.Dto with { ModelCount = m.Models.Count }).OrderBy(m => m.SortOrder).ThenBy(m => m.Name).ToList());
+        pub.MapGet("wheels/manufacturers", (HttpContext c) => c.D().Makers.Select(m => m.Dto with { ModelCount = m.Models.Count(x => x.IsPublished || c.Staff()) }).OrderBy(m => m.SortOrder).ThenBy(m => m.Name).ToList());
         api.MapPost("wheels/manufacturers", (ManufacturerCreateRequest r, HttpContext c) =>
         {
             var db = c.D();
@@ -233,13 +233,13 @@ public static partial class Api
             var runs = db.DragRuns.Where(x => x.R.Counted && x.R.Discipline == disc).ToList();
             List<DragBoardCrumb> path = [new("", "Все")];
             List<DragBoardChild> kids;
-            Func<(Guid User, DragRunDto R, string Region), bool> keep;
+            Func<(Guid User, DragRunDto R, string? Region), bool> keep;
             if (mode == "region")
             {
                 // Keys are region paths: countries, then their cities.
                 if (k.Length > 0) path.AddRange(k.Split(" / ").Select((_, i) => new DragBoardCrumb(string.Join(" / ", k.Split(" / ").Take(i + 1)), k.Split(" / ")[i])));
-                keep = x => k.Length == 0 || x.Region == k || x.Region.StartsWith(k + " / ");
-                kids = runs.Where(keep).Where(x => x.Region.Length > k.Length).GroupBy(x => (k.Length == 0 ? x.Region : x.Region[(k.Length + 3)..]).Split(" / ")[0])
+                keep = x => k.Length == 0 || x.Region == k || x.Region?.StartsWith(k + " / ") == true;
+                kids = runs.Where(keep).Where(x => x.Region?.Length > k.Length).GroupBy(x => (k.Length == 0 ? x.Region : x.Region[(k.Length + 3)..]).Split(" / ")[0])
                     .Select(g => new DragBoardChild(k.Length == 0 ? g.Key : k + " / " + g.Key, g.Key, g.Select(x => x.User).Distinct().Count())).ToList();
             }
             else
@@ -252,7 +252,7 @@ public static partial class Api
                 kids = k.Contains('|') ? [] : runs.Where(keep).GroupBy(x => k.Length == 0 ? x.R.WheelBrand : x.R.WheelModel)
                     .Select(g => new DragBoardChild(k.Length == 0 ? g.Key : brand + "|" + g.Key, g.Key, g.Select(x => x.User).Distinct().Count())).ToList();
             }
-            return new DragBoardDto(disc, mode ?? "model", path, kids, Board(db, disc, k, keep, c.Me()), mode == "region" && k.Length == 0 ? runs.Where(x => x.Region.Length == 0).Select(x => x.User).Distinct().Count() : 0);
+            return new DragBoardDto(disc, mode ?? "model", path, kids, Board(db, disc, k, keep, c.Me()), mode == "region" && k.Length == 0 ? runs.Where(x => x.Region == null).Select(x => x.User).Distinct().Count() : 0);
         });
         api.MapGet("admin/drag/phones", (HttpContext c) =>
         {
@@ -272,7 +272,7 @@ public static partial class Api
     }
 
     /// <summary>Best counted run per rider, fastest first.</summary>
-    static List<DragBoardRow> Board(Db db, string disc, string key, Func<(Guid User, DragRunDto R, string Region), bool> keep, User? me) =>
+    static List<DragBoardRow> Board(Db db, string disc, string key, Func<(Guid User, DragRunDto R, string? Region), bool> keep, User? me) =>
         db.DragRuns.Where(x => x.R.Counted && x.R.Discipline == disc).Where(keep).GroupBy(x => x.User).Select(g => g.MinBy(x => x.R.TimeSec))
             .OrderBy(x => x.R.TimeSec).Select((x, i) => new DragBoardRow(i + 1, x.User, db.Nick(x.User), x.User == me?.Id, x.R.TimeSec, x.R.WheelBrand, x.R.WheelModel,
                 x.R.PhoneModel, x.R.ChargePct, x.Region, x.R.CreatedAt, x.R.TimeSource, x.R.DragyModel)).ToList();

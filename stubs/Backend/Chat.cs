@@ -60,6 +60,10 @@ public static partial class Api
             d.Msgs.LastOrDefault()?.Id ?? 0, d.Cleared.GetValueOrDefault(me.Id));
     }
 
+    // Stands in for the server's moderation model, which checks every community message: here a message
+    // with a link in it waits for staff review ("manual_review"), any other passes (no status, read as "ok").
+    static readonly System.Text.RegularExpressions.Regex Link = new(@"https?://\S+|www\.\S+", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
     static void Toggle(Msg m, string emoji, Guid u)
     {
         var set = m.Reactions.TryGetValue(emoji, out var s) ? s : m.Reactions[emoji] = new();
@@ -123,6 +127,7 @@ public static partial class Api
             var text = (r.Text ?? "").Trim();
             if (text.Length == 0 && fwd == null) return Text("Пустое сообщение", 400);
             var m = new Msg { Id = db.Next(), Community = id, Topic = r.TopicId ?? k.Topics[0].Id, User = u.Id, Text = fwd != null && text.Length == 0 ? fwd.Text : text, ReplyTo = r.ReplyToId, FwdNick = fwd == null ? null : db.Nick(fwd.User) };
+            if (Link.IsMatch(m.Text)) m.Mod = "manual_review";
             db.Msgs.Add(m);
             k.Members.Add(u.Id);
             k.Reads[u.Id] = m.Id;

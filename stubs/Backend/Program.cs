@@ -5,8 +5,9 @@
 // Stand-in choices: the first account registered is the supervisor; the social sign-in start
 // page confirms at once (the provider's account the host's browser names gets the same rider
 // each time, a new one a fresh account; the token goes back to eucapp://auth);
-// e-mail codes are written to the console instead of being mailed; there is no chat moderation
-// model, push gateway or Telegram bot (staff hide messages by hand; notices go over the hub).
+// e-mail codes are written to the console instead of being mailed; the chat moderation model is a
+// plain rule (a message with a link waits for staff review, see Chat.cs); there is no push gateway
+// or Telegram bot (notices go over the hub).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

@@ -32,7 +32,7 @@ public sealed class Db
     public readonly List<(Guid User, WheelRideStatUpload R)> WheelStats = new();
     public readonly List<Manufacturer> Makers = new();
     public readonly List<(Guid User, PhoneTestSavedDto T)> PhoneTests = new();
-    public readonly List<(Guid User, DragRunDto R, string Region)> DragRuns = new();
+    public readonly List<(Guid User, DragRunDto R, string? Region)> DragRuns = new();
     public readonly Dictionary<string, string> PhoneStatus = new();
     public bool DragOnlyAllowed;
     public readonly List<JournalEntry> Journal = new();

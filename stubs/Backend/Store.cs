@@ -50,7 +50,9 @@ public static partial class Api
             .Select(p => db.Users.GetValueOrDefault(p.Owner)?.Color).OfType<string>().Distinct().ToList();
     }
 
-    static LookRequestDto LookDto(Look l) => new(l.Id, l.Kind, l.Color, l.Pixels, l.Status, l.Reason, l.At, l.Decided, l.Charged, l.Price);
+    /// <summary>A look is kept under its price kind; the app reads "color" for a colour and anything else as an icon.</summary>
+    static string LookKind(Look l) => l.Kind.Contains("color") ? "color" : "icon";
+    static LookRequestDto LookDto(Look l) => new(l.Id, LookKind(l), l.Color, l.Pixels, l.Status, l.Reason, l.At, l.Decided, l.Charged, l.Price);
     static Look? Pending(Db db, User u, string kind, Guid? clan = null) => db.Looks.LastOrDefault(l => l.Status == "pending" && l.Kind == kind && (clan == null ? l.User == u.Id && l.Clan == null : l.Clan == clan));
 
     /// <summary>A custom look waits for staff; the coins go only when it is approved.</summary>
