@@ -5,6 +5,7 @@ using Xunit;
 namespace EucAppProject.Tests;
 
 /// <summary>Job 39: the activity journal feed and where a tapped entry goes.</summary>
+[Collection("token")]
 public class JournalTests
 {
     public JournalTests() => MapPlatform.Install();   // preferences and folders for the token (tests/Map)

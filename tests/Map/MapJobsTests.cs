@@ -319,6 +319,7 @@ public class MapJobsTests
 }
 
 /// <summary>Jobs 19, 23, 28 and 56 against the backend stand-in (stubs/Backend) through the app's ApiClient.</summary>
+[Collection("token")]
 public class MapServerTests
 {
     public MapServerTests() => MapPlatform.Install();

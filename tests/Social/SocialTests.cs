@@ -10,6 +10,8 @@ namespace EucAppProject.Tests;
 
 /// <summary>Part S jobs (account, profile, chats, DMs, communities, clans, wallet, people, admin)
 /// through the app's own ApiClient and rules, against the FakeApi HTTP stand-in.</summary>
+// Every ApiClient keeps its token in the app's one token store: the classes that sign in share a collection and run one at a time.
+[Collection("token")]
 public class SocialTests
 {
     static T Body<T>(string json) => JsonSerializer.Deserialize<T>(json, JsonSerializerOptions.Web)!;

@@ -5,6 +5,7 @@ using Xunit;
 namespace EucAppProject.Tests;
 
 /// <summary>Jobs 5-13, 54-55: connect card, alerts, logs/overlay, ride history, skill, health, unknown data.</summary>
+[Collection("token")]
 public class WheelJobsTests
 {
     const string Ffe0 = "0000ffe0-0000-1000-8000-00805f9b34fb";
