@@ -128,7 +128,7 @@ public static partial class Api
             if (t == null || t.Owner != u.Id) return Text("Трек не найден", 404);
             var pts = t.Pts.Where(p => p.Seq >= (r.FromSeq ?? 0)).Select(p => new CapturePointDto(p.Lat, p.Lon, p.Ts, p.WheelM, p.WheelTag)).ToList();
             var (ok, no) = Loop(db, u, new CaptureLoopRequest(pts, r.Mode, TrackId: t.Id, RingFound: r.RingFound), true);
-            if (ok != null) { t.Loops++; t.Credited += ok.GainedM2 + ok.StolenM2; t.CreditedAt = DateTime.UtcNow; }
+            if (ok != null) Credit(t, ok);
             return ok != null ? Results.Ok(new CaptureReplayResponse(t.Id, pts.Count, ok)) : Results.Json(no, statusCode: 422);
         });
 

@@ -132,7 +132,7 @@ public static partial class Api
             k.Members.Add(u.Id);
             k.Reads[u.Id] = m.Id;
             // A message line names the group in Text and quotes the message in Preview (JournalTextRule.MessageLine).
-            db.Journal.Add(new JournalEntry(DateTime.UtcNow, k.Scope == "model" ? JournalTextRule.KindMsgWheel : k.Scope == "support" ? JournalTextRule.KindMsgSupport : JournalTextRule.KindMsgGeo, u.Nick, "", 0, k.Title, Preview: TextPreview.Of(m.Text)));
+            db.Log(k.Scope == "model" ? JournalTextRule.KindMsgWheel : k.Scope == "support" ? JournalTextRule.KindMsgSupport : JournalTextRule.KindMsgGeo, u, k.Title, preview: TextPreview.Of(m.Text));
             await db.Hub.Clients.Group("c:" + id).SendAsync("GroupMessage", id, db.MDto(m, null));
             return Results.Ok(db.MDto(m, u.Id));
         });

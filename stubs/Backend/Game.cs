@@ -23,6 +23,9 @@ public static partial class Api
 
     static string? ClanTag(this Db db, User u) => u.Clan is { } k && db.Clans.TryGetValue(k, out var c) && !c.Dissolved ? c.Tag : null;
 
+    /// <summary>A credited loop counts on its capture track.</summary>
+    static void Credit(CaptureTrack t, CaptureLoopResponse ok) { t.Loops++; t.Credited += ok.GainedM2 + ok.StolenM2; t.CreditedAt = DateTime.UtcNow; }
+
     /// <summary>Judges one loop by the shared rules; with save, the land inside changes hands.</summary>
     static (CaptureLoopResponse? Ok, CaptureRejectInfo? No) Loop(Db db, User u, CaptureLoopRequest r, bool save)
     {
@@ -77,7 +80,7 @@ public static partial class Api
         {
             var (db, u) = (c.D(), c.Me());
             var (ok, no) = Loop(db, u, CaptureGeomRule.Rounded(r), true);
-            if (ok != null && r.TrackId is { } tid && db.Tracks.TryGetValue(tid, out var t) && t.Owner == u.Id) { t.Loops++; t.Credited += ok.GainedM2 + ok.StolenM2; t.CreditedAt = DateTime.UtcNow; }
+            if (ok != null && r.TrackId is { } tid && db.Tracks.TryGetValue(tid, out var t) && t.Owner == u.Id) Credit(t, ok);
             return ok != null ? Results.Ok(ok) : Results.Json(no, statusCode: 422);
         });
         api.MapGet("capture/players", (HttpContext c) =>

@@ -126,7 +126,7 @@ public static partial class Api
             var rows = db.WheelStats.Where(s => s.R.StartedAt >= from && db.Users.TryGetValue(s.User, out var u) && (u.StatsPublic || s.User == me?.Id)).GroupBy(s => s.User)
                 .Select(g => (U: g.Key, D: (long)g.Sum(s => s.R.DistM), W: (long)g.Sum(s => s.R.Wh), T: (long)g.Sum(s => s.R.MovingS), N: g.Count(), Wheel: g.OrderBy(s => s.R.StartedAt).Last().R.Wheel ?? ""))
                 .OrderByDescending(x => m == WheelRideStatsRule.MetricEnergy ? x.W : m == WheelRideStatsRule.MetricTime ? x.T : x.D)
-                .Select((x, i) => new WheelRideBoardRow(i + 1, x.U, db.Users[x.U].Name is { Length: > 0 } n ? n : db.Nick(x.U), x.D, x.W, x.T, x.N, x.Wheel, x.U == me?.Id)).ToList();
+                .Select((x, i) => new WheelRideBoardRow(i + 1, x.U, db.Users[x.U] is var u && u.Name.Length > 0 ? u.Name : u.Nick, x.D, x.W, x.T, x.N, x.Wheel, x.U == me?.Id)).ToList();
             return new WheelRideBoardResponse(m, p, region ?? "", [], [], rows.Take(Math.Clamp(take ?? 100, 1, 500)).ToList(), rows.FirstOrDefault(r => r.IsMe), rows.Count, me?.StatsPublic);
         });
         api.MapPut("rides/wheel-stats/visibility", (WheelRideStatsPrefsRequest r, HttpContext c) => new WheelRideStatsPrefsResponse(c.Me().StatsPublic = r.Public));

@@ -63,7 +63,7 @@ public sealed class Db
     }
     public User? ByNick(string? n) => Users.Values.FirstOrDefault(u => string.Equals(u.Nick, n?.Trim(), StringComparison.OrdinalIgnoreCase));
     public string Nick(Guid? id) => id is { } i && Users.TryGetValue(i, out var u) ? u.Nick : "";
-    public void Log(string kind, User u, string text, double num = 0, string nick2 = "") => Journal.Add(new JournalEntry(DateTime.UtcNow, kind, u.Nick, nick2, num, text));
+    public void Log(string kind, User u, string text, double num = 0, string nick2 = "", string? preview = null) => Journal.Add(new JournalEntry(DateTime.UtcNow, kind, u.Nick, nick2, num, text, Preview: preview));
 }
 
 public sealed class User

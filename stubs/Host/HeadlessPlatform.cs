@@ -1,5 +1,6 @@
 // STAND-IN for the MAUI platform (no Windows/Android here): it does only what the platform does for the app,
-// through MAUI's own hooks: Essentials services, the main-thread loop, the window and empty handlers.
+// through MAUI's own hooks where there are any: Essentials services, the main-thread loop, the window and empty
+// handlers. The phone's parts are in Phone.cs, which patches the few members that have no hook (Lib.Harmony).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;

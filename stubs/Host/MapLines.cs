@@ -47,16 +47,13 @@ public static class MapLines
         }
     }
 
-    static GeoPoint Point(string lat, string lon) => new(double.Parse(lat, Inv), double.Parse(lon, Inv));
-
     /// <summary>maphold LAT LON: a long tap on the map shown last.</summary>
-    public static void Hold(string lat, string lon) => _shown!.LongTap(Point(lat, lon));
+    public static void Hold(double lat, double lon) => _shown!.LongTap(new(lat, lon));
 
     /// <summary>mapdrag N LAT LON: the edit point (or draggable marker) of line N pressed, moved there and let go.</summary>
-    public static void Drag(object target, string latLon)
+    public static void Drag(object target, double lat, double lon)
     {
-        var w = latLon.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (Drags.TryGetValue(target, out var drag)) drag(Point(w[0], w[1]));
+        if (Drags.TryGetValue(target, out var drag)) drag(new(lat, lon));
         else Console.WriteLine("? not a point to drag");
     }
 }

@@ -11,9 +11,9 @@ namespace EucAppProject.Host;
 
 public static partial class HeadlessPlatform
 {
-    static Gnss _gnss = new();
-    static Accel3 _accel = new();
-    static Gyro3 _gyro = new();
+    static Gnss _gnss = null!;
+    static Accel3 _accel = null!;
+    static Gyro3 _gyro = null!;
 
     /// <summary>The phone gets a fix: it becomes the last known and current location, and goes to the app while it listens.</summary>
     public static void Gps(double lat, double lon, double? speedKmh = null, double? accuracyM = null) =>

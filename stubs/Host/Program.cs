@@ -93,7 +93,7 @@ public sealed class TextView(Window window)
             _out.AppendLine($"== {Current.Title} ({(window.Page as Shell)?.CurrentState?.Location}) ==");
             Walk(Current, "", false);
         }
-        _out.AppendLine("> tap N | type N text/number | toggle N | pick N index | back | go //route | quit");
+        _out.AppendLine("> tap N | type N text/number | toggle N | pick N index | back | go //route | quit (more in README)");
         return _out.ToString();
     }
 
@@ -203,8 +203,8 @@ public sealed class TextView(Window window)
                 case "toggle" when T() is Switch s: s.IsToggled = !s.IsToggled; break;
                 case "toggle" when T() is CheckBox c: c.IsChecked = !c.IsChecked; break;
                 case "pick" when T() is Picker p: p.SelectedIndex = int.Parse(w[2]); break;
-                case "maphold": MapLines.Hold(w[1], w[2]); break;
-                case "mapdrag": MapLines.Drag(T(), w[2]); break;
+                case "maphold": var h = Num(); MapLines.Hold(h[0], h[1]); break;
+                case "mapdrag": var to = Num(); MapLines.Drag(T(), to[1], to[2]); break;
                 case "back": Back(); break;
                 case "go": Await(Shell.Current.GoToAsync(w[1])); break;
                 case "gps": var g = Num(); HeadlessPlatform.Gps(g[0], g[1], g.Length > 2 ? g[2] : null, g.Length > 3 ? g[3] : null); break;

@@ -51,9 +51,11 @@ public class PageMendsTests
         public void Dispose() => Task.Run(() => _app.DisposeAsync().AsTask()).Wait();
     }
 
-    static T Wait<T>(Task<T> t) { while (!t.IsCompleted) HeadlessPlatform.Main.RunOne(50); return t.Result; }
+    // The test thread is the host's main thread: awaited work goes on while it is pumped.
+    internal static T Wait<T>(Task<T> t) { while (!t.IsCompleted) HeadlessPlatform.Main.RunOne(50); return t.Result; }
+    internal static void Wait(Task t) => Wait(t.ContinueWith(_ => 0));
 
-    static void Go(TextView view, string route) { Wait(Shell.Current.GoToAsync(route).ContinueWith(_ => 0)); Settle(view, 800); }
+    static void Go(TextView view, string route) { Wait(Shell.Current.GoToAsync(route)); Settle(view, 800); }
 
     [Fact] // item 1: with no saved wheel the switch turns back and says so, instead of "disconnected"
     public void A_refused_ride_switch_turns_back_without_acting_as_switched_off()
@@ -77,7 +79,7 @@ public class PageMendsTests
         var api = Get<ApiClient>();
         foreach (var nick in new[] { "ann", "ben" })
         {
-            Wait(api.LogoutAsync().ContinueWith(_ => 0));
+            Wait(api.LogoutAsync());
             Assert.True(Wait(api.RegisterAsync(nick, "secret1")));
             Go(view, "//profile");
             Assert.Contains(L.F("profile.login.sub", nick), Texts(view));
@@ -125,7 +127,7 @@ public class PageMendsTests
         var store = Get<DragStore>();
         store.AddPending(api.DragOwner, new DragRunUploadDto(Guid.NewGuid(),
             new DragRunMetrics("s30", true, 2.7, 10, 30, 0.1, "", 10, 2, 0.1, 1, 0.1, true, 80), "Pixel 8", "Begode", "Master", "1.0", DateTime.UtcNow));
-        Wait(Nav.OpenTesting(view.Current.Navigation).ContinueWith(_ => 0));   // the wheel tab's «Драг-заезд» tile
+        Wait(Nav.OpenTesting(view.Current.Navigation));   // the wheel tab's «Драг-заезд» tile
         Settle(view, 5000, () => store.Pending(api.DragOwner).Count == 0);
         Assert.IsType<DragHubPage>(view.Current);
         Assert.Empty(store.Pending(api.DragOwner));

@@ -324,7 +324,7 @@ public class MapServerTests
 {
     public MapServerTests() => MapPlatform.Install();
 
-    static async Task<(ApiClient Api, IAsyncDisposable App)> SignedIn()
+    internal static async Task<(ApiClient Api, IAsyncDisposable App)> SignedIn()
     {
         var app = await EucAppProject.Backend.Api.StartAsync();
         var api = new ApiClient();

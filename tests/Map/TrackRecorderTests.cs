@@ -16,11 +16,8 @@ public class TrackRecorderTests
         // Off the host's main-thread loop: the recorder needs no UI thread.
         Task.Run(async () =>
         {
-            var app = await EucAppProject.Backend.Api.StartAsync();
+            var (api, app) = await MapServerTests.SignedIn();
             await using var _ = app;
-            var api = new ApiClient();
-            api.SetBaseUrl(app.Urls.First() + "/api/");
-            Assert.True(await api.RegisterAsync("r" + Guid.NewGuid().ToString("N")[..8], "secret1"));
             var rec = new TrackRecorder(api);
             var accepted = new List<RidePointDto>();
             rec.PointAccepted += (_, p) => { lock (accepted) accepted.Add(p); };

@@ -11,9 +11,6 @@ namespace EucAppProject.Tests;
 [Collection("host")]
 public class FallAlarmTests
 {
-    // The test thread is the host's main thread: awaited work goes on while it is pumped.
-    static T Run<T>(Task<T> t) { while (!t.IsCompleted) HeadlessPlatform.Main.RunOne(50); return t.Result; }
-
     [Fact] // an impact at riding speed, then standing still: the alarm page opens and the alert goes to the DM, the group and SMS
     public void ImpactThenStillnessRaisesTheAlarmAndSendsTheAlert()
     {
@@ -31,7 +28,7 @@ public class FallAlarmTests
             .Json($"GET communities/{club}/topics", new[] { new { id = Guid.NewGuid(), title = "Общий" } })
             .Json($"POST communities/{club}/messages", new { id = 2 });
         var rec = IPlatformApplication.Current!.Services.GetRequiredService<TrackRecorder>();
-        Assert.True(Run(rec.StartAsync(localOnly: true)));
+        Assert.True(PageMendsTests.Wait(rec.StartAsync(localOnly: true)));
 
         HeadlessPlatform.Gps(53.9, 27.56, 25);
         // A free-fall dip, then the impact in two readings; after it the phone stands.
@@ -45,12 +42,12 @@ public class FallAlarmTests
         Assert.IsType<FallAlarmPage>(view.Current);
         Assert.InRange(FallAlarmState.RemainingSec(DateTime.UtcNow), 1, FallAlertSettings.ConfirmSeconds);
 
-        var r = Run(rec.SendFallAlertAsync(new FallAlertSender(fake.Client(), new SmsSenderNoop())))!.Value;
+        var r = PageMendsTests.Wait(rec.SendFallAlertAsync(new FallAlertSender(fake.Client(), new SmsSenderNoop())))!.Value;
         Assert.Equal((1, 1, 0), (r.DmSent, r.GroupsSent, r.SmsSent));
         Assert.Contains("53.9001", fake.Last($"POST dm/{convo}/messages").Body);
         Assert.Contains("53.9001", fake.Last($"POST communities/{club}/messages").Body);
         Assert.Equal(L.T("fasend.sms_unsupported"), r.SmsNote);
         rec.ClearFallAlarm();
-        Run(rec.StopAsync(false).ContinueWith(_ => true));
+        PageMendsTests.Wait(rec.StopAsync(false));
     }
 }

@@ -146,13 +146,11 @@ public class SocialTests
     }
 
     [Fact] // a wallet whose stones were all given away holds none: the gift row reads the empty line
-    public async Task GiftRowOfAWalletWithEveryStoneGivenAwayReadsEmpty()
+    public void GiftRowOfAWalletWithEveryStoneGivenAwayReadsEmpty()
     {
         var now = DateTime.UtcNow;
-        var w = new WalletDto(true, 0, 0, [new(1, 3, 5, now, false, Peer: "Ира", GoneAt: now), new(2, 1, 3, now, false, Peer: "Ира", GoneAt: now)],
-            [], [], 12.5, 50m, 8, new(), true, true);
-        var got = await new FakeApi().Json("GET wallet", w).Client().GetWalletAsync();
-        Assert.Equal(LangBook.Ru.T("giftr.row.empty"), GiftRules.RowSub(got.Stones, LangBook.Ru));
+        WalletStoneDto[] given = [new(1, 3, 5, now, false, Peer: "Ира", GoneAt: now), new(2, 1, 3, now, false, Peer: "Ира", GoneAt: now)];
+        Assert.Equal(LangBook.Ru.T("giftr.row.empty"), GiftRules.RowSub(given, LangBook.Ru));
     }
 
     // Job 32: buying a land colour sends the colour with the stones to spend; unknown statuses read as a failure.

@@ -7,7 +7,7 @@ public partial class TrackRecorder
     private readonly FallDetector _fall = new();
 
     /// <summary>Последняя точка записи — место падения в оповещении.</summary>
-    public Microsoft.Maui.Devices.Sensors.Location? FallFix { get; private set; }
+    private Microsoft.Maui.Devices.Sensors.Location? _fallFix;
 
     private void StartFallWatch()
     {
@@ -21,7 +21,7 @@ public partial class TrackRecorder
 
     private void OnFallFix(Microsoft.Maui.Devices.Sensors.Location fix)
     {
-        FallFix = fix;
+        _fallFix = fix;
         // Скорость точки — в м/с, детектору нужны км/ч.
         if (fix.Speed is double ms) _fall.FeedSpeed(ms * 3.6);
     }
@@ -46,8 +46,8 @@ public partial class TrackRecorder
     {
         if (!FallAlarmState.TryMarkSending()) return null;
         FallAlertSending?.Invoke(this, EventArgs.Empty);
-        sender.Lat = FallFix?.Latitude;
-        sender.Lon = FallFix?.Longitude;
+        sender.Lat = _fallFix?.Latitude;
+        sender.Lon = _fallFix?.Longitude;
         return await sender.SendAllAsync();
     }
 }
