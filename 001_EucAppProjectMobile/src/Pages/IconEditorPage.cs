@@ -92,7 +92,7 @@ public sealed class IconEditorPage : ContentPage
         Ui.Tip(_check, L.Book.Get("icon_editor.check_help"));
 
         _send = Ui.Button(PriceText.WithPrice(
-            L.Book.Format(L.T("icon_editor.send_for"), new Dictionary<string, string?> { ["price"] = L.Stones(price) }), price));
+            L.Book.Format(L.T("icon_editor.send_for"), new Dictionary<string, string?> { ["price"] = L.N("wallet.coins.n", price) }), price));
         _send.Clicked += OnSendClicked;
 
         Content = new Ui.Screen(

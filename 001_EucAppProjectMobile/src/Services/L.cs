@@ -85,9 +85,6 @@ public static class L
     public static string Unit(string valueText, string unitKey) =>
         F("unit.value", valueText, T(unitKey));
 
-    // A count of stones with its plural form.
-    public static string Stones(long n) => N("walletr.stones.n", n);
-
     // Makes the book current and drops the cached culture.
     public static void Use(LangBook book)
     {
