@@ -425,8 +425,10 @@ public sealed class ParamChartView : GraphicsView
                 // The 20 equals Inset on both sides, matching the horizontal inset of the data.
                 float x = plot.Left + Inset + (float)f * (plot.Width - 20);
                 var align = i == 0 ? HorizontalAlignment.Left : i == 3 ? HorizontalAlignment.Right : HorizontalAlignment.Center;
-                // Each 88-wide label box is centred on x; the end labels are aligned inward.
-                c.DrawString(TimeText(tm, fmt), x - 44, plot.Bottom + 6, 88, 12, align, VerticalAlignment.Top, TextFlow.ClipBounds);
+                float bx = i == 0 ? x : i == 3 ? x - 88 : x - 44;
+                // Each 88-wide label box is centred on x, except the end boxes, which start or end at x
+                // and are aligned inward.
+                c.DrawString(TimeText(tm, fmt), bx, plot.Bottom + 6, 88, 12, align, VerticalAlignment.Top, TextFlow.ClipBounds);
             }
         }
 
