@@ -171,7 +171,7 @@ public sealed class RangeScrubberView : GraphicsView
             if (xa != null) i0 = Math.Max(0, (int)Math.Floor((xa.Value - bg.X) / w * (n - 1)) - 1);
             if (xb != null) i1 = Math.Min(n - 1, (int)Math.Ceiling((xb.Value - bg.X) / w * (n - 1)) + 1);
             var path = new PathF();
-            bool b = false;
+            bool b = false, any = false;
             PointF? prev = null;
             for (int i = i0; i <= i1; i++)
             {
@@ -191,14 +191,14 @@ public sealed class RangeScrubberView : GraphicsView
                     if (z.X >= hi && a.X < hi) z = Cut(p, cur, hi);
                     if (z.X >= lo && a.X <= hi)
                     {
-                        if (!b) { path.MoveTo(a.X, a.Y); b = true; }
+                        if (!b) { path.MoveTo(a.X, a.Y); b = true; any = true; }
                         path.LineTo(z.X, z.Y);
                     }
                     else b = false;
                 }
                 prev = cur;
             }
-            if (b) c.DrawPath(path);
+            if (any) c.DrawPath(path);
         }
 
         static bool Inside(float x, float? xa, float? xb) => (xa == null || x >= xa.Value) && (xb == null || x <= xb.Value);
