@@ -67,10 +67,13 @@ public sealed class AdminBroadcastPage : ContentPage
             },
         };
 
+        var scroll = new ScrollView { Content = body };
+        Grid.SetRow(scroll, 1);
+
         Content = new Grid
         {
             RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) },
-            Children = { Ui.BackHeader(this, "Широковещательное уведомление"), new ScrollView { Content = body } },
+            Children = { Ui.BackHeader(this, "Широковещательное уведомление"), scroll },
         };
     }
 
