@@ -20,10 +20,12 @@ public sealed class AdminDragPhonesPage : ContentPage
         Background = Ui.PageBrush();
 
         _body = new VerticalStackLayout { Spacing = 10, Padding = new Thickness(16, 6, 16, 24) };
+        var scroll = new ScrollView { Content = _body };
+        Grid.SetRow(scroll, 1);
         Content = new Grid
         {
             RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) },
-            Children = { Ui.BackHeader(this, "Телефоны в драге"), new ScrollView { Content = _body } },
+            Children = { Ui.BackHeader(this, "Телефоны в драге"), scroll },
         };
     }
 
