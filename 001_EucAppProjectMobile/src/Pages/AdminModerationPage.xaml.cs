@@ -15,6 +15,7 @@ public partial class AdminModerationPage : ContentPage
 {
     private readonly ApiClient _api;
     private string _filter = "violation";
+    private int _reloadSeq;
 
     public AdminModerationPage(ApiClient api, string filter = "violation")
     {
@@ -103,6 +104,7 @@ public partial class AdminModerationPage : ContentPage
 
     private async Task ReloadAsync()
     {
+        var seq = ++_reloadSeq;
         StatusLabel.IsVisible = true;
         StatusLabel.Text = "Загрузка…";
         // The cards are cleared before the await, so a failed or slow load never leaves cards from
@@ -110,6 +112,8 @@ public partial class AdminModerationPage : ContentPage
         ItemsHost.Clear();
 
         var items = await _api.AdminModListAsync(_filter);
+        // Only the latest load fills the list; an older one that returns later is dropped.
+        if (seq != _reloadSeq) return;
         // A null result means the request failed, which is kept apart from an empty list; both
         // leave StatusLabel visible with different text.
         if (items == null) { StatusLabel.Text = "Не удалось получить список (сеть или доступ)."; return; }
