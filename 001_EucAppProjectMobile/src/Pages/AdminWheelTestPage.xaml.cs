@@ -133,6 +133,7 @@ public partial class AdminWheelTestPage : ContentPage
             // The finally resets ExploreAnyDevice even if ConnectAsync throws. Otherwise the flag
             // stays set for every later connect made elsewhere in the app.
             try { ok = await _link.ConnectAsync(address); }
+            catch (Exception ex) { ok = false; Line(ex.Message); }
             finally { ConnectPlan.ExploreAnyDevice = false; }
             Say(ok ? "Подключено: " + _link.ConnectedName
                    : "Не вышло. Колесо включено? Не занято другим приложением?");
