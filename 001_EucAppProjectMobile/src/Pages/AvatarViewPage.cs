@@ -100,10 +100,11 @@ public sealed class AvatarViewPage : ContentPage
         content.Add(header, 0, 0);
         if (_count > 1)
         {
-            // Three columns exist only in gallery mode; the header stays in column 0 of row 0.
+            // Three columns exist only in gallery mode; the header spans all three in row 0.
             content.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
             content.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             content.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+            Grid.SetColumnSpan(header, 3);
             _prev = Arrow("‹", L.T("profile.photos.prev"), -1);
             _next = Arrow("›", L.T("profile.photos.next"), 1);
             content.Add(_prev, 0, 1);
