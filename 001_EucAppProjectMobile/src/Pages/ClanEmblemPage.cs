@@ -93,7 +93,7 @@ public sealed class ClanEmblemPage : ContentPage
         var ok = await WalletPay.ConfirmAsync(this, wallet,
             L.F("clan.emblem.what", _tag, IconCatalog.TitleOf(c, L.Book)), _price);
         // Go false means the player backed out of the payment dialog.
-        if (!ok.Go) return;
+        if (!ok.Go || _busy) return;
         _busy = true;
         try
         {

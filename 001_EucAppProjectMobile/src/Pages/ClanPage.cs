@@ -591,7 +591,7 @@ public sealed class ClanPage : ContentPage
         var ch = await WalletPay.ConfirmAsync(this, w,
                                             L.F("clan.what.create", nt.Value.Tag),
                                             price, false);
-        if (!ch.Go) return;
+        if (!ch.Go || _busy) return;
         await RunAsync(() => _api.CreateClanAsync(nt.Value.Name, nt.Value.Tag, ch.StoneList, price, ch.Exact), "создать");
     }
 
@@ -610,7 +610,7 @@ public sealed class ClanPage : ContentPage
         if (w == null) { await DisplayAlertAsync(ClanRules.Title(L.Book), WalletRules.FailText(L.Book), L.T("common.got_it")); return; }
         var price = Price("clan_rename");
         var ch = await WalletPay.ConfirmAsync(this, w, L.F("clan.what.rename", nt.Value.Tag), price, false);
-        if (!ch.Go) return;
+        if (!ch.Go || _busy) return;
         await RunAsync(() => _api.RenameClanAsync(b.Id, nt.Value.Name, nt.Value.Tag, ch.StoneList, price, ch.Exact), "название");
     }
 

@@ -342,7 +342,7 @@ public sealed class ColorShopPage : ContentPage
         // Pay-later is only offered for a custom colour. The _state null check repeats the guard
         // at the top, because _state may be replaced by a reload during the awaits above.
         var pay = await WalletPay.ConfirmAsync(this, _wallet, what, price, custom && (_state?.PayLater ?? false));
-        if (!pay.Go) return;
+        if (!pay.Go || _busy) return;
 
         _busy = true;
         try

@@ -243,7 +243,7 @@ public sealed class IconEditorPage : ContentPage
             return;
         }
         var ch = await WalletPay.ConfirmAsync(this, w, Title1, _price, PayLater);
-        if (!ch.Go) return;
+        if (!ch.Go || _busy) return;
         // The busy flag is set only after the user confirms payment; cancelling the dialog leaves
         // the button usable.
         _busy = true;

@@ -256,7 +256,7 @@ namespace EucAppProject.Mobile.Pages;
             var choice = await WalletPay.ConfirmAsync(this, _wallet, L.F("icon_shop.what", IconCatalog.TitleOf(c, L.Book)), _state.PriceCatalog, false);
             // _busy is set only after confirmation. Other cells can still be tapped while the
             // payment dialog is open.
-            if (!choice.Go) return;
+            if (!choice.Go || _busy) return;
             _busy = true;
             try
             {
