@@ -16,6 +16,7 @@ public partial class CommunityPage : ContentPage
     private bool _searchGlobal;
     private CancellationTokenSource? _searchDebounce;
     private int _searchNo;
+    private int _loadNo;
 
     public CommunityPage(ApiClient api)
     {
@@ -55,6 +56,7 @@ public partial class CommunityPage : ContentPage
     // Грузим детей узла; добавление строк режем Yield'ами, чтобы не подвисал UI.
     private async Task LoadChildrenOf(GeoNodeDto node)
     {
+        var my = ++_loadNo;
         _rows.Clear();
         SetBusy(true);
         // Yielding lets the spinner render before the network call and row building begin.
@@ -62,6 +64,7 @@ public partial class CommunityPage : ContentPage
         try
         {
             var kids = await _api.GetChildrenAsync(node.Id);
+            if (my != _loadNo || _searching) return;
             PathLabel.Text = node.FullPath;
             UpButton.IsVisible = _trail.Count > 1;
 
@@ -83,10 +86,11 @@ public partial class CommunityPage : ContentPage
                     // Yields after every 8th row, e.g. after rows 8, 16, 24, so a long list fills
                     // in frames instead of blocking the UI.
                     if ((i + 1) % 8 == 0) await Task.Yield();   // кадр — чтобы не «залипало»
+                    if (my != _loadNo || _searching) return;
                 }
             }
         }
-        finally { SetBusy(false); }
+        finally { if (my == _loadNo) SetBusy(false); }
     }
 
     // Крутилка — в одном месте, чтобы везде ставилась/снималась единообразно.
