@@ -703,7 +703,7 @@ namespace EucAppProject.Mobile.Pages
             var reactions = new FlexLayout
             {
                 Wrap = FlexWrap.Wrap,
-                Direction = FlexDirection.Column
+                Direction = FlexDirection.Row
             };
             // The reaction chips are built by BindableLayout, not virtualised. Every reaction on a
             // message gets a chip.
