@@ -128,7 +128,7 @@ public partial class DmChatPage : ContentPage
         SelectCount.Text = DmHideRules.Picked(0, L.Book);
 
         // Заглушка на случай, если кружочек не закачался.
-        HeaderInitial.Text = string.IsNullOrEmpty(conv.OtherNick) ? "?" : conv.OtherNick.Trim().Substring(0, 1).ToUpper();
+        HeaderInitial.Text = string.IsNullOrWhiteSpace(conv.OtherNick) ? "?" : conv.OtherNick.Trim().Substring(0, 1).ToUpper();
         var headerUrl = _api.AbsoluteUrl(conv.OtherAvatar);
         if (!string.IsNullOrEmpty(headerUrl))
         {
