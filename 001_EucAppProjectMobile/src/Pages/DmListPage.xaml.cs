@@ -30,9 +30,11 @@ public partial class DmListPage : ContentPage
     }
 
     private readonly ObservableCollection<DmConversationDto> _items = new();
+    private int _reloadGen;
 
     private async Task Reload()
     {
+        int gen = ++_reloadGen;
         // во время загрузки текст пустоты не показываем, только волчок
         SetBusy(true);
         _items.Clear();
@@ -41,6 +43,7 @@ public partial class DmListPage : ContentPage
         await Task.Yield();
 
         var loaded = await _api.GetDmConversationsAsync();
+        if (gen != _reloadGen) return;
         // Null means loading failed, which differs from an empty list: the empty label shows the
         // failure text instead.
         if (loaded is null)
@@ -76,7 +79,7 @@ public partial class DmListPage : ContentPage
             _items.Add(it);
             // Yields to the UI thread after every 8 rows, so adding 20 items yields twice and a
             // long list does not freeze the page.
-            if (++k % 8 == 0) await Task.Yield();
+            if (++k % 8 == 0) { await Task.Yield(); if (gen != _reloadGen) return; }
         }
         SetBusy(false);
         // Set only after the spinner is hidden, so the empty text never shows while loading.
