@@ -75,6 +75,7 @@ public sealed class DragyPage : ContentPage
 
         Rebuild();
 
+        try { _timer?.Stop(); } catch { }
         _timer = Dispatcher.CreateTimer();
         _timer.Interval = TimeSpan.FromMilliseconds(500);
         _timer.Tick += (_, _) =>
