@@ -13,6 +13,7 @@ public partial class FavoritesPage : ContentPage
 {
     private readonly ApiClient _api;
     private readonly ObservableCollection<FavoriteDto> _items = new();
+    private int _reloadGen;
 
     public FavoritesPage(ApiClient api)
     {
@@ -38,6 +39,7 @@ public partial class FavoritesPage : ContentPage
 
     private async Task Reload()
     {
+        var gen = ++_reloadGen;
         SetBusy(true);
         // Clearing first means a refresh shows an empty list with the spinner until the new data
         // arrives.
@@ -47,6 +49,7 @@ public partial class FavoritesPage : ContentPage
         // Даём циклу обработать ввод/перерисовку до тяжёлого GET — UI не «зависает».
         await Task.Yield();
         var items = await _api.GetFavoritesAsync();
+        if (gen != _reloadGen) return;
         // A null result means the request failed, not an empty list; the label then shows the
         // load-failed text, and it keeps that text on later empty loads.
         if (items is null) { SetBusy(false); EmptyLabel.Text = L.T("fav.load_failed"); EmptyLabel.IsVisible = true; return; }
@@ -57,7 +60,7 @@ public partial class FavoritesPage : ContentPage
             _items.Add(it);
             // Yields every 8 cards so adding many items doesn't block input and drawing; with 20
             // favourites the loop yields twice.
-            if (++n % 8 == 0) await Task.Yield();
+            if (++n % 8 == 0) { await Task.Yield(); if (gen != _reloadGen) return; }
         }
         SetBusy(false);
         EmptyLabel.IsVisible = _items.Count == 0;

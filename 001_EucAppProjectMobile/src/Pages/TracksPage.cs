@@ -10,6 +10,7 @@ public partial class TracksPage : ContentPage
 {
     private readonly ApiClient _api;
     private readonly ObservableCollection<RideSummaryDto> _items = new();
+    private int _renderGen;
     private List<RideSummaryDto> _raw = new();
     private const string SortPrefKey = "tracks_sort_online";
     private TrackSort.Option _sort = TrackSort.Load(SortPrefKey, TrackSort.Option.DateDesc);
@@ -66,6 +67,7 @@ public partial class TracksPage : ContentPage
     // Перестроить список из _raw в текущем порядке сортировки, россыпями.
     private async Task RenderSortedAsync()
     {
+        var gen = ++_renderGen;
         _items.Clear();
         var sorted = TrackSort.ApplyOnline(_raw, _sort);
 
@@ -75,7 +77,7 @@ public partial class TracksPage : ContentPage
             _items.Add(r);
             // Yield to the UI after every 8 added items; for example, 20 rides yield after the 8th
             // and 16th so a long list does not freeze the screen.
-            if (++i % 8 == 0) await Task.Yield();
+            if (++i % 8 == 0) { await Task.Yield(); if (gen != _renderGen) return; }
         }
 
         EmptyLabel.IsVisible = _items.Count == 0;

@@ -15,6 +15,7 @@ public partial class WheelModelsPage : ContentPage
     private readonly Guid _manufacturerId;
     private readonly string _manufacturerName;
     private readonly ObservableCollection<WheelModelRow> _items = [];
+    private int _reloadGen;
 
     public WheelModelsPage(ApiClient api, Guid manufacturerId, string manufacturerName)
     {
@@ -45,6 +46,7 @@ public partial class WheelModelsPage : ContentPage
 
     private async Task Reload()
     {
+        var gen = ++_reloadGen;
         SetBusy(true);
         _items.Clear();
         EmptyLabel.IsVisible = false;
@@ -52,6 +54,7 @@ public partial class WheelModelsPage : ContentPage
         // call starts.
         await Task.Yield();
         var list = await _api.GetWheelModelsAsync(_manufacturerId);
+        if (gen != _reloadGen) return;
         // A null result means the load failed, so the empty label is reused for the failure
         // message; an empty list is reported as no models instead.
         if (list is null) { SetBusy(false); EmptyLabel.Text = L.T("wheel.models.load_failed"); EmptyLabel.IsVisible = true; return; }
@@ -61,7 +64,7 @@ public partial class WheelModelsPage : ContentPage
             _items.Add(new WheelModelRow(m.Id, m.Name, ReleaseText(m), m.PhotoUrl));
             // Yield after every eighth row so a long list fills in gradually instead of blocking
             // the UI thread; 20 models yield after rows 8 and 16.
-            if (++i % 8 == 0) await Task.Yield();
+            if (++i % 8 == 0) { await Task.Yield(); if (gen != _reloadGen) return; }
         }
         SetBusy(false);
         EmptyLabel.IsVisible = _items.Count == 0;
