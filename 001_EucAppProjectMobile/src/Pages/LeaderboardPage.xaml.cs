@@ -61,6 +61,7 @@ public partial class LeaderboardPage : ContentPage
     string _regionName = L.T("leaderboard.all_russia");
 
     readonly System.Collections.ObjectModel.ObservableCollection<Row> _rows = new();
+    int _loadSeq;
 
     public LeaderboardPage(ApiClient api)
     {
@@ -157,10 +158,12 @@ public partial class LeaderboardPage : ContentPage
 
     async Task LoadAsync()
     {
+        int seq = ++_loadSeq;
         SetBusy(true);
         LeaderboardResponse? resp = null;
         try { resp = await _api.GetLeaderboardAsync(_kind, _period, _node, 50); }
         catch { resp = null; }
+        if (seq != _loadSeq) return;
         // The spinner is turned off before the result is examined, so it also stops on the failure
         // path, which returns early.
         SetBusy(false);
