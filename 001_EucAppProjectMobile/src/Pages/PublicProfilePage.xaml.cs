@@ -81,6 +81,7 @@ public partial class PublicProfilePage : ContentPage
         if (!string.IsNullOrWhiteSpace(p.WheelModel))
         {
             WheelLabel.TextColor = Ui.AccentText;
+            WheelLabel.GestureRecognizers.Clear();
             Ui.Tap(WheelLabel, () => AvatarViewPage.OpenWheelByNameAsync(Navigation, _api, p.WheelModel!),
                 "колесо из профиля");
         }
