@@ -9,6 +9,7 @@ public partial class RegionPickerPage : ContentPage
     private readonly Action<Guid, string> _onPicked;
     private readonly System.Collections.ObjectModel.ObservableCollection<PickerRow> _rows = new();
     private readonly Stack<GeoNodeDto> _trail = new();
+    private int _loadVersion;
 
     public RegionPickerPage(ApiClient api, Action<Guid, string> onPicked)
     {
@@ -44,6 +45,7 @@ public partial class RegionPickerPage : ContentPage
 
     private async Task LoadChildrenOf(GeoNodeDto node)
     {
+        var version = ++_loadVersion;
         _rows.Clear();
         SetBusy(true);
         // The trail is pushed before this runs, so Up and Choose visibility follow the new depth;
@@ -52,6 +54,7 @@ public partial class RegionPickerPage : ContentPage
         try
         {
             var kids = await _api.GetChildrenAsync(node.Id);
+            if (version != _loadVersion) return;
             PathLabel.Text = node.FullPath;
             UpButton.IsVisible = _trail.Count > 1;
             ChooseThisButton.IsVisible = _trail.Count > 1;
@@ -60,6 +63,7 @@ public partial class RegionPickerPage : ContentPage
                 var added = 0;
                 foreach (var k in kids)
                 {
+                    if (version != _loadVersion) return;
                     _rows.Add(new PickerRow(k));
                     // Yields every 8 rows so a long child list is added in batches and the UI
                     // thread can render between them instead of stalling.
@@ -69,7 +73,7 @@ public partial class RegionPickerPage : ContentPage
         }
         finally
         {
-            SetBusy(false);
+            if (version == _loadVersion) SetBusy(false);
         }
     }
 
