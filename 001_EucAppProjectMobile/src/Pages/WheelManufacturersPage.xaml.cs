@@ -9,6 +9,7 @@ public partial class WheelManufacturersPage : ContentPage
 {
     private readonly ApiClient _api;
     private readonly ObservableCollection<ManufacturerRow> _items = new();
+    private int _reloadGen;
 
     public WheelManufacturersPage(ApiClient api)
     {
@@ -73,6 +74,7 @@ public partial class WheelManufacturersPage : ContentPage
 
     private async Task Reload()
     {
+        int gen = ++_reloadGen;
         SetBusy(true);
         // Rows are cleared before the fetch, so a failed load leaves an empty list under the error
         // label rather than stale rows.
@@ -82,6 +84,10 @@ public partial class WheelManufacturersPage : ContentPage
         // Let the wheel draw before the awaited fetch.
         await Task.Yield();
         var list = await _api.GetManufacturersAsync();
+        if (gen != _reloadGen)
+        {
+            return;
+        }
 
         if (list is null)
         {
@@ -103,6 +109,10 @@ public partial class WheelManufacturersPage : ContentPage
             if (++n % 8 == 0)
             {
                 await Task.Yield();
+                if (gen != _reloadGen)
+                {
+                    return;
+                }
             }
         }
 
