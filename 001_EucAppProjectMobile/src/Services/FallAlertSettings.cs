@@ -138,7 +138,7 @@ public static class FallAlertSettings
     /// <summary>Скорость перед ударом, ниже которой удар не учитывается; 0 = не учитывать скорость вообще.</summary>
     public static double MinRideSpeedKmh
     {
-        // This key is a literal rather than a K* constant, so ResetAll does not remove it.
+        // This key is a literal rather than a K* constant; ResetAll lists it by name.
         get => ClampD(Preferences.Get("fall_min_ride_kmh", 8.0), MinRideSpeedKmhMin, MinRideSpeedKmhMax);
         set => Preferences.Set("fall_min_ride_kmh", ClampD(value, MinRideSpeedKmhMin, MinRideSpeedKmhMax));
     }
@@ -146,7 +146,7 @@ public static class FallAlertSettings
     /// <summary>Тестовый режим: тревога только записывается в журнал, без предупреждения и без отправки.</summary>
     public static bool TestMode
     {
-        // TestMode, LastEvent and TriggerCount use literal keys and are not in the ResetAll list.
+        // TestMode, LastEvent and TriggerCount use literal keys; only TestMode is in the ResetAll list.
         get => Preferences.Get("fall_test_mode", false);
         set => Preferences.Set("fall_test_mode", value);
     }
@@ -277,6 +277,7 @@ public static class FallAlertSettings
             KMasterEnabled, KConfirmSeconds, KLoudSound,
             KImpactThresholdG, KObserveWindowSec, KUseGyroscope,
             KResumeSpeedKmh, KDetectorEnabled,
+            "fall_min_ride_kmh", "fall_test_mode",
             KDmEnabled, KDmText, KDmRecipients,
             KNearbyEnabled, KNearbyText, KNearbyRadiusKm,
             KGroupsEnabled, KGroupsText, KGroupsList,
