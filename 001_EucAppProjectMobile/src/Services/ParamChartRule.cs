@@ -52,8 +52,9 @@ public static class ParamChartRule
         DateTime midnight = local is null
             ? new DateTime(loc.Year, loc.Month, loc.Day, 0, 0, 0, DateTimeKind.Local)
             : new DateTime(loc.Year, loc.Month, loc.Day, 0, 0, 0, DateTimeKind.Unspecified);
-        // For a local midnight that falls in a skipped DST hour, ConvertTimeToUtc throws for an
-        // explicit zone.
+        // A local midnight that falls in a skipped DST hour moves to the first valid minute after
+        // the skip, since converting a skipped time throws.
+        while ((local ?? TimeZoneInfo.Local).IsInvalidTime(midnight)) midnight = midnight.AddMinutes(1);
         return local is null ? TimeZoneInfo.ConvertTimeToUtc(midnight) : TimeZoneInfo.ConvertTimeToUtc(midnight, local);
     }
 
