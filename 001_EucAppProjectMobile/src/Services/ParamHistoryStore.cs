@@ -123,6 +123,7 @@ public sealed class ParamHistoryStore
                     // A new or empty file gets its header first, so its records start at byte 8.
                     _fs.Write(HeaderBytes, 0, HeaderSize);
                     _fileLen = HeaderSize;
+                    prevLen = _fileLen;
                 }
             }
             else prevLen = _fileLen;
