@@ -160,8 +160,10 @@ public class RemoteConfig
     /// <summary>Адрес установщика для текущей платформы.</summary>
     public string DownloadUrlForPlatform()
     {
-        // Always returns the Windows installer address, falling back to the default one when the
-        // config leaves it blank.
+        // Returns the Android package address on Android and the Windows installer address
+        // elsewhere, falling back to the default one when the config leaves it blank.
+        if (OperatingSystem.IsAndroid())
+            return NonEmpty(Current.AndroidApkUrl) ?? Default().AndroidApkUrl;
         return NonEmpty(Current.WindowsMsiUrl) ?? Default().WindowsMsiUrl;
     }
 
