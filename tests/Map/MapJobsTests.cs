@@ -342,14 +342,19 @@ public class MapServerTests
         var (api, app) = await SignedIn();
         await using var _ = app;
         var ride = (await api.CreateRideExAsync("черновик")).Ride!;
-        Assert.Equal(5, await api.ReplaceRidePointsAsync(ride.RideId, Line(5)));
+        var points = Line(5);
+        points[3] = points[3] with { GapReason = 2, Confidence = 40 };
+        Assert.Equal(5, await api.ReplaceRidePointsAsync(ride.RideId, points));
         Assert.True(await api.RenameRideAsync(ride.RideId, "Набережная"));
         var listed = (await api.GetRidesAsync()).Single();
         Assert.Equal("Набережная", listed.Title);
         var store = new LocalTrackStore();
         var moved = await new TrackMover(store, api).MoveCloudToLocalAsync(listed.Id, listed.Title, listed.StartedAt);
         Assert.True(moved.Ok, moved.Message);
-        Assert.Equal(5, (await store.GetAllPointsByLocalIdAsync(moved.NewId!.Value)).Count);
+        var kept = await store.GetAllPointsByLocalIdAsync(moved.NewId!.Value);
+        Assert.Equal(5, kept.Count);
+        // The server copy is deleted, so a gap mark and confidence must come along.
+        Assert.Equal(((short?)2, (short?)40), (kept[3].GapReason, kept[3].Confidence));
     }
 
     [Fact] // job 56: points the phone kept unsent are caught up to the server in batches of 200 and marked sent

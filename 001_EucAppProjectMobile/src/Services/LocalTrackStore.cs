@@ -704,6 +704,7 @@ public sealed class LocalTrackStore
                 {
                     RideId = key, Seq = seq, Lat = p.Lat, Lon = p.Lon, TsUtc = p.TsUtc,
                     SpeedKmh = p.SpeedKmh, AccuracyM = p.AccuracyM, Marker = p.Marker,
+                    GapReason = p.GapReason, Confidence = p.Confidence,
                     Sent = true  // трек с сервера — слать его не нужно
                 });
                 seq++;

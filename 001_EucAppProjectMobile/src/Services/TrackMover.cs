@@ -252,6 +252,7 @@ public sealed class TrackMover
                         {
                             Seq = x.Seq, Lat = x.Lat, Lon = x.Lon, TsUtc = x.Ts,
                             SpeedKmh = x.Speed, AccuracyM = x.Accuracy, Marker = x.Marker,
+                            GapReason = x.GapReason, Confidence = x.Confidence,
                         }).ToList(), false);
                 }
             }
@@ -276,6 +277,7 @@ public sealed class TrackMover
                     {
                         Seq = p.Seq, Lat = p.Lat, Lon = p.Lon, TsUtc = p.Ts,
                         SpeedKmh = p.Speed, AccuracyM = p.Accuracy, Marker = p.Marker,
+                        GapReason = p.GapReason, Confidence = p.Confidence,
                     }).ToList(), true);
             }
             catch (Exception ex) { return new MoveResult(false, L.F("tmover.err.saveLocalFailed", ex.Message), null); }
