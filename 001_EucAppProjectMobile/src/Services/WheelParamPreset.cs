@@ -195,9 +195,9 @@ public sealed class WheelParamPreset
         var p = new WheelParamPreset { Name = name.Trim(), SavedUtc = utc, Protocol = a.Id, Scale = ScaleNow };
         foreach (var param in a.Params)
         {
-            // Unlike FromAdapterPicked, this takes every writable non-action parameter with an
-            // echo, without the NotForPreset exclusions, and does not catch read exceptions.
-            if (!param.Writable || param.IsAction || !param.HasEcho) continue;
+            // Unlike FromAdapterPicked, this takes every parameter outside NotForPreset that has
+            // an echo, and does not catch read exceptions.
+            if (NotForPreset(param) || !param.HasEcho) continue;
             var v = a.Read(param);
             if (v != null) p.Values[param.Id] = v.Value;
         }
@@ -214,7 +214,7 @@ public sealed class WheelParamPreset
         if (!ForAdapter(a)) return plan;
         foreach (var p in a.Params)
         {
-            if (!p.Writable || p.IsAction) continue;
+            if (NotForPreset(p)) continue;
             if (!Values.TryGetValue(p.Id, out var want)) continue;
             if (want < p.Min || want > p.Max) continue;
             var cur = a.Read(p);
