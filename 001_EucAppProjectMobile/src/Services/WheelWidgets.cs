@@ -185,7 +185,7 @@ public static class WheelWidgets {
             case WheelWidgetKind.MaxPower:           return s.PackVoltsKnown ? F(t.MaxPowerW, 0) : "—";
             // A value of zero or less shows as a dash, never as "0".
             case WheelWidgetKind.AvgMovingSpeed:     { double v = s.HasOdometer ? t.AvgMovingKmh(s.TripMeters) : 0; return v > 0 ? F(Spd(v), 1) : "—"; }
-            case WheelWidgetKind.WhPerKm:            { double v = s.HasOdometer && s.PackVoltsKnown ? t.WhPerKm(TripMeters(s, t)) : 0; return v > 0 ? F(v, 0) : "—"; }
+            case WheelWidgetKind.WhPerKm:            { double v = s.HasOdometer && s.PackVoltsKnown ? t.WhPerKm(TripMeters(s, t)) : 0; return v > 0 ? F(v / Dst(1.0), 0) : "—"; }
             // Energy left is estimated as Wh used per percent spent, times the percent left; the
             // divisor is at least 1. Example: 200 Wh over 20 % with 60 % left gives 10 × 60 = 600
             // Wh; at 25 Wh/km that is 24 km.
