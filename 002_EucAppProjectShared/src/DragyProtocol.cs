@@ -50,11 +50,7 @@ public static class DragyProtocol
         if (!char.IsAsciiDigit(s[3]) || !char.IsAsciiDigit(s[4]))
             return "";
 
-        // A third digit means a longer number than the two digit model form, so no model is taken
-        // from it.
-        if (s.Length > 5 && char.IsAsciiDigit(s[5]))
-            return "";
-
+        // Further digits belong to the longer device number; the model is the first two.
         return "DRG" + s.Substring(3, 2);
     }
 
