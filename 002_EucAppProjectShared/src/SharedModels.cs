@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -198,10 +199,10 @@ namespace EucAppProject.Shared
         {
             if (string.IsNullOrWhiteSpace(raw)) throw new FormatException("empty firmware string");
             // A whole-string parse comes first, so "1.23" is read as is. Otherwise only a leading
-            // number is taken, e.g. "1.23b" gives 1.23. Both parses use the current culture's
-            // decimal separator.
-            return decimal.TryParse(raw.Trim(), out var d) ? d
-                 : decimal.TryParse(LeadingNumber.Match(raw).Groups[1].Value, out d) ? d
+            // number is taken, e.g. "1.23b" gives 1.23. Both parses use the invariant culture's
+            // dot decimal separator.
+            return decimal.TryParse(raw.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d
+                 : decimal.TryParse(LeadingNumber.Match(raw).Groups[1].Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d) ? d
                  : throw new FormatException($"invalid firmware string: \"{raw}\"");
         }
 
