@@ -353,7 +353,7 @@ public static class UnitsRule
     {
         if (u == UnitSystem.Metric)
         {
-            return (minMetric, maxMetric);
+            return (ToUser(k, minMetric, u), ToUser(k, maxMetric, u));
         }
         var d = Math.Clamp(digits, 0, 6);
         var step = Math.Pow(10, d);
