@@ -153,8 +153,12 @@ public sealed class DragLive
         // With calibration, distance is integrated from calibrated wheel frames; GPS only fills in
         // when the last wheel frame is older than WheelGapFillSec. Without calibration, GPS speeds
         // are averaged trapezoid-wise, e.g. 5 and 7 m/s over 0.2 s add 1.2 m.
-        if (Calibration == null && _gps is { } prev && g.T > prev.T && Phase == DragPhase.Running)
-            LiveDistanceM += (prev.SpeedMs + g.SpeedMs) / 2 * (g.T - prev.T);
+        if (Calibration == null && _gps is { } prev && g.T > Math.Max(prev.T, _distT) && Phase == DragPhase.Running)
+        {
+            bool fromTrigger = _distT > prev.T;
+            LiveDistanceM += ((fromTrigger ? _distV : prev.SpeedMs) + g.SpeedMs) / 2
+                             * (g.T - (fromTrigger ? _distT : prev.T));
+        }
         else if (Calibration != null && Phase == DragPhase.Running && g.T > _distT
                  && (_wheel is not { } wl || g.T - wl.T > WheelGapFillSec))
         {
