@@ -57,6 +57,10 @@ public class DragPrepTests
         => Assert.Equal(new[] { "none", "ban", "ok" },
             new[] { "ok", "none", "ban" }.Select(DragPhoneStatus.Next));
 
+    [Fact] // job 15: a Dragy box named with a longer device number still gives its model
+    public void DragyNameWithALongerDeviceNumberGivesItsModel()
+        => Assert.Equal("DRG10", DragyProtocol.ModelOf("DRG1055BP-UP"));
+
     static DragRunUploadDto Run() => new(Guid.NewGuid(), new DragRunMetrics("s30", true, 2.7, 10, 30, 0.1, "", 10, 2, 0.1, 1, 0.1, true, 80),
         "Pixel 8", "Begode", "Master", "1.0", Now);
 

@@ -67,6 +67,24 @@ public class DragRunTests
         Assert.Contains("not_finished", Issues(m));
     }
 
+    [Fact] // job 16: the live distance of a GPS-only run starts at its trigger
+    public void LiveGpsDistanceStartsAtTheTriggerNotAtTheFixBeforeIt()
+    {
+        // No calibration, so distance comes from GPS (5 Hz); the wheel (20 Hz) passes 3 km/h at 2.3 s,
+        // between the fixes at 2.2 and 2.4 s.
+        var live = new DragLive(DragDisciplines.D100, DragThresholds.Default, false);
+        for (var i = 0; i <= 60; i++)
+        {
+            var t = i * 0.05;
+            live.OnWheel(new DragWheel(t, V(t) * 3.6, 80));
+            if (i % 4 == 0) live.OnGps(new DragGps(t, 53.9, 27.5, V(t), 2));
+        }
+        Assert.Equal(DragPhase.Running, live.Phase);
+        Assert.Equal(2.3, live.Rec.TriggerT, 3);
+        // From 2.3 s at the 0.6 m/s of the last fix: 0.09 m to the fix at 2.4 s, then 1.26 m to 3.0 s.
+        Assert.Equal(0.09 + 1.26, live.LiveDistanceM, 3);
+    }
+
     [Fact]
     public void CalibrationGaugeMovesFromNoDataThroughTheBandToReadyAndDone()
     {

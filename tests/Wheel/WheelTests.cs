@@ -165,6 +165,15 @@ public class WheelTests
         Assert.Equal(2, d.MinKmh!.Count);
     }
 
+    [Fact] // job 6: on a day whose local midnight is skipped by DST, Today starts at the first local minute
+    public void TodayChartStartsAfterASkippedMidnight()
+    {
+        var saoPaulo = TimeZoneInfo.FindSystemTimeZoneById("America/Sao_Paulo");   // 2018-11-04 went 00:00 → 01:00
+        var now = new DateTime(2018, 11, 4, 15, 0, 0, DateTimeKind.Utc);
+        var (from, _) = ParamChartRule.WindowBounds(ParamChartWindow.Today, now, saoPaulo);
+        Assert.Equal(new DateTime(2018, 11, 4, 3, 0, 0, DateTimeKind.Utc), from);       // 01:00 at UTC−2
+    }
+
     [Fact] // job 8: a preset stored, read back by a new store, and its name reported taken
     public void PresetStoredAndReadBack()
     {
@@ -205,5 +214,21 @@ public class WheelTests
         Assert.Equal(5000, open.Meters);
         new OpenTripStore(file).Close(open);
         Assert.Null(new OpenTripStore(file).LoadOpen());
+    }
+}
+
+/// <summary>Switches the app's units, so it runs apart from the other classes.</summary>
+[Collection("host")]
+public class WheelUnitsTests
+{
+    [Fact] // job 6: with imperial units the energy tile shows Wh per mile
+    public void WhPerKmTileInImperialIsPerMile()
+    {
+        var s = new SvState { HasLive = true, HasOdometer = true, StartMeters = 1000, TotalMeters = 11000 };
+        var trip = new WheelTrip { WattHours = 200 };                                  // 200 Wh over 10 km
+        var was = L.Book;
+        L.Use(was.ForPhone(EucAppProject.Shared.UnitSystem.Imperial, was.NumberCulture!));
+        try { Assert.Equal("32", WheelWidgets.Value(WheelWidgetKind.WhPerKm, s, trip)); }   // 20 × 1.609
+        finally { L.Use(was); }
     }
 }
