@@ -105,7 +105,7 @@ public class MapJobsTests
         if (keepsTimes) Assert.Equal(pts.Select(p => p.TsUtc), back.Points.Select(p => p.TsUtc));
     }
 
-    [Theory] // issue 22: the file the app's saver writes is read by a strict XML reader (the declaration names its encoding)
+    [Theory] // job 18: the file the app's saver writes is read by a strict XML reader (the declaration names its encoding)
     [InlineData(TrackIO.Format.Gpx)]
     [InlineData(TrackIO.Format.Kml)]
     public async Task ExportedTrackFileIsReadByXmlReader(TrackIO.Format format)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EucAppProject.Tests;
 
-/// <summary>Issue 16: the fall chain while recording, on the headless host's sensors, with the alert through FakeApi.</summary>
+/// <summary>Job 41: the fall chain while recording, on the headless host's sensors, with the alert through FakeApi.</summary>
 [Collection("host")]
 public class FallAlarmTests
 {
@@ -28,7 +28,7 @@ public class FallAlarmTests
             .Json($"GET communities/{club}/topics", new[] { new { id = Guid.NewGuid(), title = "Общий" } })
             .Json($"POST communities/{club}/messages", new { id = 2 });
         var rec = IPlatformApplication.Current!.Services.GetRequiredService<TrackRecorder>();
-        Assert.True(PageMendsTests.Wait(rec.StartAsync(localOnly: true)));
+        Assert.True(HostPageTests.Wait(rec.StartAsync(localOnly: true)));
 
         HeadlessPlatform.Gps(53.9, 27.56, 25);
         // A free-fall dip, then the impact in two readings; after it the phone stands.
@@ -42,12 +42,12 @@ public class FallAlarmTests
         Assert.IsType<FallAlarmPage>(view.Current);
         Assert.InRange(FallAlarmState.RemainingSec(DateTime.UtcNow), 1, FallAlertSettings.ConfirmSeconds);
 
-        var r = PageMendsTests.Wait(rec.SendFallAlertAsync(new FallAlertSender(fake.Client(), new SmsSenderNoop())))!.Value;
+        var r = HostPageTests.Wait(rec.SendFallAlertAsync(new FallAlertSender(fake.Client(), new SmsSenderNoop())))!.Value;
         Assert.Equal((1, 1, 0), (r.DmSent, r.GroupsSent, r.SmsSent));
         Assert.Contains("53.9001", fake.Last($"POST dm/{convo}/messages").Body);
         Assert.Contains("53.9001", fake.Last($"POST communities/{club}/messages").Body);
         Assert.Equal(L.T("fasend.sms_unsupported"), r.SmsNote);
         rec.ClearFallAlarm();
-        PageMendsTests.Wait(rec.StopAsync(false));
+        HostPageTests.Wait(rec.StopAsync(false));
     }
 }

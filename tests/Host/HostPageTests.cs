@@ -16,7 +16,7 @@ namespace EucAppProject.Tests;
 
 /// <summary>The ride, profile, map and drag hub pages in the headless host, against the backend stand-in.</summary>
 [Collection("host")]
-public class PageMendsTests
+public class HostPageTests
 {
     static TextView Start(string? api = null)
     {
@@ -57,7 +57,7 @@ public class PageMendsTests
 
     static void Go(TextView view, string route) { Wait(Shell.Current.GoToAsync(route)); Settle(view, 800); }
 
-    [Fact] // item 1: with no saved wheel the switch turns back and says so, instead of "disconnected"
+    [Fact] // job 4: with no saved wheel the switch turns back and says so, instead of "disconnected"
     public void A_refused_ride_switch_turns_back_without_acting_as_switched_off()
     {
         var view = Start();
@@ -71,7 +71,7 @@ public class PageMendsTests
         Assert.DoesNotContain(L.T("control.switch.wheel_off"), said);
     }
 
-    [Fact] // item 2: after logging out and signing in as another rider, profile and ride header show the new one
+    [Fact] // job 1: after logging out and signing in as another rider, profile and ride header show the new one
     public void The_profile_and_ride_header_follow_another_sign_in()
     {
         using var backend = new Backend();
@@ -89,7 +89,7 @@ public class PageMendsTests
         }
     }
 
-    [Fact] // issue 22, item 1: "‹" leaves the profile, a Shell root page, for the main page
+    [Fact] // job 2: "‹" leaves the profile, a Shell root page, for the main page
     public void The_profile_back_button_leaves_for_main()
     {
         using var backend = new Backend();
@@ -102,7 +102,7 @@ public class PageMendsTests
         Assert.IsType<RidePage>(view.Current);
     }
 
-    [Fact] // item 3: the phone's finds and the rider's cloud points are drawn when the map appears
+    [Fact] // job 24: the phone's finds and the rider's cloud points are drawn when the map appears
     public void The_shared_map_draws_own_points_when_it_appears()
     {
         using var backend = new Backend();
@@ -116,7 +116,7 @@ public class PageMendsTests
         Assert.Equal(new[] { "Родник", "Яма" }, map.Markers.Select(m => m.Title).Order());
     }
 
-    [Fact] // item 4: a drag run queued offline goes out when the drag hub opens
+    [Fact] // job 16: a drag run queued offline goes out when the drag hub opens
     public void The_drag_hub_sends_a_queued_run_when_it_opens()
     {
         using var backend = new Backend();
