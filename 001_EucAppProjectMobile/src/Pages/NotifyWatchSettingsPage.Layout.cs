@@ -256,7 +256,7 @@ public partial class NotifyWatchSettingsPage : ContentPage
 
 #if TWIN
     // twin: the built copies of these handlers are in NotifyWatchSettingsPage.xaml.cs and
-    // NotifyWatchSettingsPage.2.xaml.cs
+    // NotifyWatchSettingsPage.Buttons.cs
     async void OnBackClicked(object? sender, EventArgs e) => await Back();
 
     /// <summary>
