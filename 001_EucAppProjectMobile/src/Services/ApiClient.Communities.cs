@@ -37,7 +37,7 @@ public partial class ApiClient
     }
 
 #if TWIN
-    // twin: the built copy is in ApiClient.7.cs
+    // twin: the built copy is in ApiClient.Account.cs
     public async Task<(WheelModelDetailDto wheel, string error)> SaveWheelPhotosAsync(Guid modelId, List<WheelPhotoInput> photos)
     {
         try
@@ -533,7 +533,7 @@ public partial class ApiClient
 
     /// <summary>Данные о себе с сервера; запоминает роль в MyRole.</summary>
 #if TWIN
-    // twin: the built copy is in ApiClient.7.cs (the fuller one, that also keeps role, categories and the profile cache)
+    // twin: the built copy is in ApiClient.Account.cs (the fuller one, that also keeps role, categories and the profile cache)
     public async Task<MeResponse2> GetMe2Async()
     {
         try
