@@ -1,7 +1,7 @@
 namespace EucAppProject.Shared;
 
 /// <summary>
-/// Aktīvs artefakts (RING.md §1.6/§1.8 — spawn).
+/// Aktīvs artefakts (spawn).
 /// </summary>
 public record ArtifactDto(
     long Id,
@@ -11,7 +11,7 @@ public record ArtifactDto(
     DateTime SpawnedAt,
     DateTime ExpiresAt);
 
-/// <summary>Noķeršanas pieprasījums: GPS + riteņa telemetrija (RING.md §1.8).</summary>
+/// <summary>Noķeršanas pieprasījums: GPS + riteņa telemetrija.</summary>
 public record ArtifactClaimRequest(
     double Lat,
     double Lon,
@@ -20,8 +20,8 @@ public record ArtifactClaimRequest(
     double WheelAgeS,
     double WheelKmh);
 
-/// <summary>Noķeršanas atbilde (RING.md CLAIM_2).</summary>
+/// <summary>Noķeršanas atbilde.</summary>
 public record ArtifactClaimResponse(string Status, int Level, int Points);
 
-/// <summary>Vienas rindas līderbords (RING.md §1.8): punkti + visu 7 līmeņu skaiti.</summary>
+/// <summary>Vienas rindas līderbords: punkti + visu 7 līmeņu skaiti.</summary>
 public record ArtifactLeaderDto(Guid UserId, string Nick, int Points, int[] Counts);

@@ -1,7 +1,7 @@
 namespace EucAppProject.Shared;
 
 /// <summary>
-/// Чистый порог для долгого нажатия на точку на карте (§2.3 ТЗ): одно и то же
+/// Чистый порог для долгого нажатия на точку на карте: одно и то же
 /// на WebView‑карте и на мобильной MapsUI.
 /// </summary>
 public static class MapLongPressRule

@@ -1,7 +1,7 @@
 namespace EucAppProject.Shared;
 
 /// <summary>
-/// Чистые правила присутствия и активности (§2.5). Живут здесь, потому что их
+/// Чистые правила присутствия и активности. Живут здесь, потому что их
 /// трогают и телефон (шлёт нагрузку), и сервер (считает тех, кто в сети, и
 /// решает, как подписать человека для остальных), - и эти места не должны
 /// разойтись в толковании слова «онлайн».
@@ -21,7 +21,7 @@ public static class PresenceRule
     /// </summary>
     public static readonly TimeSpan ActivityWindow = TimeSpan.FromMinutes(3);
 
-    /// <summary>Как часто телефон шлёт сердцебиение при неизменных данных (ТЗ §2.3 п.8).</summary>
+    /// <summary>Как часто телефон шлёт сердцебиение при неизменных данных.</summary>
     public static readonly TimeSpan HeartbeatEvery = TimeSpan.FromSeconds(60);
 
     /// <summary>Был ли человек в сети. Никогда не заходивший - не в сети.</summary>
@@ -67,7 +67,7 @@ public static class PresenceRule
                       .Contains(kind);
 
     /// <summary>
-    /// Кто когда заходил - в словах для человека (ТЗ §2.5): люди пишут «был
+    /// Кто когда заходил - в словах для человека: люди пишут «был
     /// вчера» и «был 3 ч назад», и показывать нужно именно так.
     /// </summary>
     public static string Describe(DateTime? lastSeenUtc, DateTime nowUtc)
@@ -189,7 +189,7 @@ public static class PresenceRule
     }
 
     /// <summary>
-    /// Надо ли слать нагрузку снова (ТЗ §2.3): при изменении - сразу, без
+    /// Надо ли слать нагрузку снова: при изменении - сразу, без
     /// изменений - раз в HeartbeatEvery как сердцебиение; пустую нагрузку
     /// повторно не слать.
     /// </summary>
