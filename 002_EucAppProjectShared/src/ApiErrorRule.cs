@@ -18,16 +18,13 @@ public static class ApiErrorRule
 		// parsing; null or blank input yields "".
 		if ((text == null || text.Length == 0) || text![0] != '{')
 		{
-			string text2 = text?.Trim('"');
-			return text2 ?? "";
+			return text?.Trim('"') ?? "";
 		}
 		try
 		{
 			using JsonDocument jsonDocument = JsonDocument.Parse(text);
 			JsonElement rootElement = jsonDocument.RootElement;
-			JsonValueKind valueKind = rootElement.ValueKind;
-			JsonValueKind jsonValueKind = valueKind;
-			if (jsonValueKind != JsonValueKind.Object)
+			if (rootElement.ValueKind != JsonValueKind.Object)
 			{
 				return text;
 			}

@@ -71,7 +71,6 @@ public static class CaptureRingFinder
         if (w < 3 || h < 3) return rings;
 
         var grid = new byte[(int)w * (int)h];
-        double q = cellM * cellM;
 
         foreach (var line in lines)
         {
@@ -93,7 +92,7 @@ public static class CaptureRingFinder
         for (int cy = 0; cy < (int)h; cy++) { Push(0, cy); Push((int)w - 1, cy); }
         Flood(grid, queue, (int)w, (int)h, Outside);
 
-        double cellArea = q;
+        double cellArea = cellM * cellM;
         for (int i = 0; i < grid.Length; i++)
         {
             // Any cell still Free after the outside flood is enclosed; each one not yet taken

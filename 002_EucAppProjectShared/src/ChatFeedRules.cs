@@ -139,7 +139,7 @@ public static class ChatFeedRules
         for (var i = 0; i < rows.Count; i++)
         {
             var r = rows[i];
-            var prev = i > 0 ? (ChatRowKey?)rows[i - 1] : null;
+            var prev = i > 0 ? rows[i - 1] : null;
             // The first row always opens a day. After that, a day opens when the rider's local
             // date changes, not the UTC date.
             var day = prev is null || local(r.AtUtc).Date != local(prev.AtUtc).Date;

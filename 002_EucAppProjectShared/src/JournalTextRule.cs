@@ -302,7 +302,7 @@ public static class JournalTextRule
             }
         // A rank line shows the level name only for newRank 0..4; any other level leaves that slot
         // empty but still shows the points.
-        var body = isLevelUp ? t.F("journal.skill.level", who, (int)newRank is >= 0 and < 5 ? t.T("skill.level." + newRank) : "", (int)Math.Round(num))
+        var body = isLevelUp ? t.F("journal.skill.level", who, newRank is >= 0 and < 5 ? t.T("skill.level." + newRank) : "", (int)Math.Round(num))
             : oldRank is { } origin && origin < (int)Math.Round(num) ? t.F(isMonthly ? "journal.skill.from_month" : "journal.skill.from", who, origin, (int)Math.Round(num))
             : t.F("journal.skill.now", who, (int)Math.Round(num));
         return tops.Count > 0 ? t.F("journal.skill.with_tops", body, List(t, tops)) : body;

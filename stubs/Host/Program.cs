@@ -267,7 +267,7 @@ public sealed class TextView(Window window)
         var size = Laid(g);
         var sketch = DispatchProxy.Create<ICanvas, Sketch>();
         try { g.Drawable?.Draw(sketch, new RectF(0, 0, (float)size.Width, (float)size.Height)); } catch { } // what was drawn before a fault still shows
-        return $"canvas {size.Width:0}x{size.Height:0}: {string.Join(", ", ((Sketch)(object)sketch).Told())}";
+        return $"canvas {size.Width:0}x{size.Height:0}: {string.Join(", ", ((Sketch)sketch).Told())}";
     }
 
     void Back()
