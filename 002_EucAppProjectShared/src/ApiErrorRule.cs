@@ -22,52 +22,52 @@ public static class ApiErrorRule
 		}
 		try
 		{
-			using JsonDocument jsonDocument = JsonDocument.Parse(text);
-			JsonElement rootElement = jsonDocument.RootElement;
-			if (rootElement.ValueKind != JsonValueKind.Object)
+			using JsonDocument doc = JsonDocument.Parse(text);
+			JsonElement root = doc.RootElement;
+			if (root.ValueKind != JsonValueKind.Object)
 			{
 				return text;
 			}
-			if (!rootElement.TryGetProperty("code", out var value) || value.ValueKind != JsonValueKind.String || string.IsNullOrEmpty(value.GetString()))
+			if (!root.TryGetProperty("code", out var codeProp) || codeProp.ValueKind != JsonValueKind.String || string.IsNullOrEmpty(codeProp.GetString()))
 			{
 				return text;
 			}
-			var text2 = value.GetString();
-			List<string> list = new List<string>();
-			JsonElement value2;
+			var code = codeProp.GetString();
+			List<string> args = new List<string>();
+			JsonElement argsProp;
 			// Only string items of "args" are kept; with none, the key is read through T instead
 			// of F.
-			if (rootElement.TryGetProperty("args", out value2) && value2.ValueKind == JsonValueKind.Array)
+			if (root.TryGetProperty("args", out argsProp) && argsProp.ValueKind == JsonValueKind.Array)
 			{
-				foreach (JsonElement item in value2.EnumerateArray())
+				foreach (JsonElement item in argsProp.EnumerateArray())
 				{
 					if (item.ValueKind == JsonValueKind.String)
 					{
-						var text3 = item.GetString();
-						if (text3 != null)
+						var arg = item.GetString();
+						if (arg != null)
 						{
-							list.Add(text3);
+							args.Add(arg);
 						}
 					}
 				}
 			}
-			ILangText obj = tx ?? LangBook.Ru;
-			string[] array = new string[2] { "err." + text2, text2 };
-			foreach (string key in array)
+			ILangText lang = tx ?? LangBook.Ru;
+			string[] keys = new string[2] { "err." + code, code };
+			foreach (string key in keys)
 			{
-				if (obj.Has(key))
+				if (lang.Has(key))
 				{
-					return (list.Count != 0) ? obj.F(key, list.Cast<object>().ToArray()) : obj.T(key);
+					return (args.Count != 0) ? lang.F(key, args.Cast<object>().ToArray()) : lang.T(key);
 				}
 			}
 			// With no known key, a non-empty "error" string is used before falling back to the
 			// whole body.
-			if (rootElement.TryGetProperty("error", out var value3) && value3.ValueKind == JsonValueKind.String)
+			if (root.TryGetProperty("error", out var errorProp) && errorProp.ValueKind == JsonValueKind.String)
 			{
-				var text3 = value3.GetString();
-				if (text3 != null && text3.Length > 0)
+				var error = errorProp.GetString();
+				if (error != null && error.Length > 0)
 				{
-					return text3;
+					return error;
 				}
 			}
 			return text;

@@ -50,11 +50,11 @@ public static class CapturePointsView
     // Подпись строки; в общей таблице — с разбивкой по трём метрикам.
     public static string RowSub(CapturePointsRow r, string table, ILangText tx = null)
     {
-        var Tx1 = Tx(tx);
-        string sub = Points(CapturePointsView.Value(r, table), Tx1);
+        var lang = Tx(tx);
+        string sub = Points(CapturePointsView.Value(r, table), lang);
         return CapturePointsRules.Norm(table) switch
         {
-            CapturePointsRules.TableTotal => Tx1.F("cappts.row.total", new object[]
+            CapturePointsRules.TableTotal => lang.F("cappts.row.total", new object[]
                 { sub, CapturePointsRules.Format(r.New), CapturePointsRules.Format(r.Taken), CapturePointsRules.Format(r.Hold) }),
             _ => sub,
         };
@@ -63,8 +63,8 @@ public static class CapturePointsView
     // Своё место.
     public static string MeLine(CapturePointsRow me, int players, string table, ILangText tx = null)
     {
-        var Tx1 = Tx(tx);
-        return Tx1.F("cappts.me_line", new object[] { me.Place, players, Points(CapturePointsView.Value(me, table), Tx1) });
+        var lang = Tx(tx);
+        return lang.F("cappts.me_line", new object[] { me.Place, players, Points(CapturePointsView.Value(me, table), lang) });
     }
 
     // Путь региона без корня; без региона — «все».
@@ -85,13 +85,13 @@ public static class CapturePointsView
     // Одна строка внизу: сколько игроков, сколько показано и по какой день учтено удержание.
     public static string Footer(CapturePointsBoardDto b, ILangText tx = null)
     {
-        var Tx1 = Tx(tx);
-        string pl = Tx1.F("cappts.footer.players", new object[] { b.Players });
+        var lang = Tx(tx);
+        string pl = lang.F("cappts.footer.players", new object[] { b.Players });
         // The "shown" part appears only when fewer rows than players are sent.
-        string shown = b.Rows.Count < b.Players ? Tx1.F("cappts.footer.shown", new object[] { b.Rows.Count }) : "";
+        string shown = b.Rows.Count < b.Players ? lang.F("cappts.footer.shown", new object[] { b.Rows.Count }) : "";
         // Day and month only, invariant culture so the format is the same on every device.
         string hold = b.HoldThrough is DateTime t
-            ? Tx1.F("cappts.footer.hold", new object[] { t.ToString("dd.MM", System.Globalization.CultureInfo.InvariantCulture) })
+            ? lang.F("cappts.footer.hold", new object[] { t.ToString("dd.MM", System.Globalization.CultureInfo.InvariantCulture) })
             : "";
         return pl + shown + hold;
     }

@@ -203,10 +203,10 @@ public static class CaptureRingFinder
                 }
             }
         FloodOutside();
-        var carriage = new bool[grid.Length]; // cells outside the old loops
+        var outsideOld = new bool[grid.Length]; // cells outside the old loops
         // After the first flood only the old loops' Line cells are kept; Outside is reset to Free
         // so the second flood, with the trail drawn in, starts over.
-        for (int i = 0; i < grid.Length; i++) { carriage[i] = grid[i] == Outside; if (grid[i] != Line) grid[i] = Free; }
+        for (int i = 0; i < grid.Length; i++) { outsideOld[i] = grid[i] == Outside; if (grid[i] != Line) grid[i] = Free; }
 
         // the live trail, remembered per cell
         var trailCell = new List<int>();
@@ -260,9 +260,9 @@ public static class CaptureRingFinder
                 if (y < h - 1 && grid[c + w] == Free) { grid[c + w] = Inside; queue.Enqueue(c + w); }
             }
             double area = blob.Count * cellArea;
-            // The test reads carriage at the blob's first cell only; a pocket the old loops
+            // The test reads outsideOld at the blob's first cell only; a pocket the old loops
             // enclosed was Free in the first flood too, so it has no Outside cells.
-            if (area < minAreaM2 || !carriage[i]) continue; // sliver, or ground the old loops already enclosed
+            if (area < minAreaM2 || !outsideOld[i]) continue; // sliver, or ground the old loops already enclosed
             // Value 4 is a temporary mark used only during the border scan below, and is set back
             // to Inside right after, so later blobs never see it.
             foreach (var c in blob) grid[c] = 4; // marked, to find the trail cells bordering it

@@ -96,7 +96,7 @@ public static class CaptureTrackRules
         // Only the first MaxBatch points are looked at; the rest count as skipped, e.g. 1200
         // incoming gives 200 skipped before the loop.
         if (incoming.Count > MaxBatch) { skipped += incoming.Count - MaxBatch; }
-        double? cur = lastLat; double? curLon = lastLon; DateTime? curT = lastTsUtc;
+        double? curLat = lastLat; double? curLon = lastLon; DateTime? curT = lastTsUtc;
         int curSeq = lastSeq;
         var upper = Math.Min(incoming.Count, MaxBatch);
         for (int i = 0; i < upper; i++)
@@ -110,7 +110,7 @@ public static class CaptureTrackRules
             // Equal or earlier timestamps are skipped, which keeps every dt on an accepted pair
             // positive.
             if (curT is DateTime ct && t <= ct) { skipped++; continue; } // время не идёт вспять/одновременно
-            if (cur is double la && curLon is double lo && curT is DateTime)
+            if (curLat is double la && curLon is double lo && curT is DateTime)
             {
                 var d = HaversineM(la, lo, p.Lat, p.Lon);
                 var dt = (t - (DateTime)curT).TotalSeconds;
@@ -133,7 +133,7 @@ public static class CaptureTrackRules
             }
             // The tail advances only on accepted points, so skipped jitter does not reset the
             // reference and slow drift still adds up once it passes minStep.
-            cur = p.Lat; curLon = p.Lon; curT = t;
+            curLat = p.Lat; curLon = p.Lon; curT = t;
             curSeq = p.Seq;
         }
         return new Result(accepted, skipped, added);

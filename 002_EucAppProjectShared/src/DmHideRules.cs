@@ -51,7 +51,7 @@ public static class DmHideRules
     {
         // The comparison is against the Russian constants, so a string that has already been
         // translated comes back unchanged.
-        var tx2 = tx ?? LangBook.Ru;
+        var lang = tx ?? LangBook.Ru;
         var key = raw switch
         {
             MenuSelect => "dm.hide.menu_select",
@@ -71,7 +71,7 @@ public static class DmHideRules
             Gone => "dm.hide.gone",
             _ => null,
         };
-        return key == null ? raw : tx2.T(key);
+        return key == null ? raw : lang.T(key);
     }
 
     /// Подпись режима выбора: сколько выбрано.

@@ -240,10 +240,10 @@ public sealed class DragCalibrator
     private void Judge(int i)
     {
         var g = _gps[i];
-        var vMs = g.SpeedMs * 3.6;
+        var gpsKmh = g.SpeedMs * 3.6;
         // Slow points are only noted, not counted in Rejected or RejectCounts. Standing and
         // crawling would otherwise swamp the rejection statistics.
-        if (vMs < 8) { LastReject = "медленнее 8 км/ч"; LastRejectCode = "slow"; return; }
+        if (gpsKmh < 8) { LastReject = "медленнее 8 км/ч"; LastRejectCode = "slow"; return; }
         // A point with bad accuracy is not trusted.
         if (g.AccM > 5) { Reject("GPS хуже 5 м", "gps_acc"); return; }
 
@@ -251,10 +251,10 @@ public sealed class DragCalibrator
         var wWin = _wheel.Where(w => w.T >= t0 && w.T <= t1).ToList();
         // Lag observations come from accelerating or braking, exactly the moments that fail the
         // steadiness checks below. That is why this runs before them.
-        CollectLag(g, vMs);     // independent of whether a pair comes out
+        CollectLag(g, gpsKmh);     // independent of whether a pair comes out
 
         // GPS speed must be steady over the window widened by 0.6 s.
-        double mn = vMs, mx = vMs;
+        double mn = gpsKmh, mx = gpsKmh;
         for (int j = Math.Max(0, i - 10); j < Math.Min(_gps.Count, i + 10); j++)
         {
             var t = _gps[j].T;
@@ -276,17 +276,17 @@ public sealed class DragCalibrator
         var before = wWin.Where(w => w.T < g.T).Select(w => w.Kmh).ToList();
         var after = wWin.Where(w => w.T >= g.T).Select(w => w.Kmh).ToList();
         if (before.Count < 2 || after.Count < 2) { Reject("колесо молчало", "wheel_silent"); return; }
-        if (Math.Abs(after.Average() - before.Average()) > DragCalibRules.TrendLimitKmh(vMs)) { Reject("скорость менялась (колесо)", "wheel_speed"); return; }
+        if (Math.Abs(after.Average() - before.Average()) > DragCalibRules.TrendLimitKmh(gpsKmh)) { Reject("скорость менялась (колесо)", "wheel_speed"); return; }
         // A noisy wheel speed over the window gives no usable K.
-        if (DragMath.Std(wWin.Select(w => w.Kmh).ToList()) > DragCalibRules.NoiseLimitKmh(vMs)) { Reject("колесо дёргалось", "wheel_jitter"); return; }
+        if (DragMath.Std(wWin.Select(w => w.Kmh).ToList()) > DragCalibRules.NoiseLimitKmh(gpsKmh)) { Reject("колесо дёргалось", "wheel_jitter"); return; }
 
-        var near2 = wWin.Where(w => Math.Abs(w.T - g.T) <= 0.5).Select(w => w.Kmh).ToList();
-        if (near2.Count < 2) { Reject("колесо молчало", "wheel_silent"); return; }
-        var kmh = near2.Average();
+        var near = wWin.Where(w => Math.Abs(w.T - g.T) <= 0.5).Select(w => w.Kmh).ToList();
+        if (near.Count < 2) { Reject("колесо молчало", "wheel_silent"); return; }
+        var kmh = near.Average();
         if (kmh <= 0.5) { Reject("колесо стоит", "wheel_still"); return; }
 
         // Wheel and GPS must be close; otherwise one of them is wrong.
-        var kRaw = vMs / kmh;
+        var kRaw = gpsKmh / kmh;
         // A ratio outside 0.7…1.3 means one source is wrong. It is dropped before it can shift
         // KEst or a band's median.
         if (kRaw < 0.7 || kRaw > 1.3) { Reject("колесо и GPS не похожи", "k_far"); return; }
@@ -302,7 +302,7 @@ public sealed class DragCalibrator
         // prune emptied the band, starts a new segment. Band needs two segments to be done.
         if (double.IsNaN(_bandLastT[band]) || g.T - _bandLastT[band] > 10) _bandSeg[band]++;   // a new segment after a gap
         _bandLastT[band] = g.T;
-        set.Add(new Pair(g.T, vMs, kmh, _bandSeg[band]));
+        set.Add(new Pair(g.T, gpsKmh, kmh, _bandSeg[band]));
         // The oldest pair is dropped, so only the most recent 300 pairs per band count. The
         // segment numbers of the remaining pairs keep their values.
         if (set.Count > 300) set.RemoveAt(0);   // at most 300 pairs per band

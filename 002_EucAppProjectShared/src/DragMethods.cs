@@ -41,7 +41,7 @@ public static class PhoneTestAnalyzer
         // Sensor timing is usable when at least 99% of time steps increase for both the
         // accelerometer and GPS at rest, and no more than half the samples lag. A NaN lag share
         // passes, because the comparison is negated.
-        bool sensorTimeedOut = Increasing(r.AccTimes) >= 0.99
+        bool clockOk = Increasing(r.AccTimes) >= 0.99
             && Increasing(r.GpsStill.Select(g => g.T).ToList()) >= 0.99
             && !(r.SensorLagShare > MaxSensorLagShare);
 
@@ -68,7 +68,7 @@ public static class PhoneTestAnalyzer
                 "wheel_silent");
 
         var s = new PhoneTestSummary(phoneModel, android, gpsHz, rideShare, accM,
-            accelHz, accelStd, hasAccel, r.HasRotation, hasBaro, baroStd, spread, sensorTimeedOut);
+            accelHz, accelStd, hasAccel, r.HasRotation, hasBaro, baroStd, spread, clockOk);
         return new PhoneTestOutcome(s, null, "");
     }
 
@@ -111,9 +111,9 @@ public static class DragChart
         // Y grows downward: 0 km/h sits at h and vmax at 0. Values are clamped so they stay inside
         // the chart.
         float fy(double v) => (float)(h - Math.Clamp(v, 0, vmax) / vmax * h);
-        var G = gp.Select(p => new P(fx(p.T), fy(p.V))).ToList();
-        var rw = wp.Select(p => new P(fx(p.T), fy(p.V))).ToList();
-        return (G, rw, targetKmh > 0 ? fy(targetKmh) : float.NaN, fx(finishT), vmax);
+        var gpsPoints = gp.Select(p => new P(fx(p.T), fy(p.V))).ToList();
+        var wheelPoints = wp.Select(p => new P(fx(p.T), fy(p.V))).ToList();
+        return (gpsPoints, wheelPoints, targetKmh > 0 ? fy(targetKmh) : float.NaN, fx(finishT), vmax);
     }
 }
 

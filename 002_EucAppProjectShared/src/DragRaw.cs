@@ -57,14 +57,14 @@ public static class DragRaw
             var a = t0 - BeforeSec;
             var b = WindowEnd(t0, o.TFinish, rec.StopT);
             // All times in the JSON are seconds relative to t0, so t0 itself serialises as 0.
-            string o2(double t) => F(t - t0, 3);
+            string Rel(double t) => F(t - t0, 3);
             var sb = new StringBuilder(64 * 1024);
             sb.Append("{\"v\":").Append(Version).Append(",\"src\":\"").Append(o.Metrics.TimeSource)
               .Append("\",\"disc\":\"").Append(o.Metrics.Discipline).Append("\",\"time\":")
               .Append(F(o.Metrics.TimeSec, 3))
-              .Append(",\"tF\":").Append(double.IsNaN(o.TFinish) ? "null" : o2(o.TFinish))
-              .Append(",\"trigger\":").Append(double.IsNaN(rec.TriggerT) ? "null" : o2(rec.TriggerT))
-              .Append(",\"stop\":").Append(double.IsNaN(rec.StopT) ? "null" : o2(rec.StopT));
+              .Append(",\"tF\":").Append(double.IsNaN(o.TFinish) ? "null" : Rel(o.TFinish))
+              .Append(",\"trigger\":").Append(double.IsNaN(rec.TriggerT) ? "null" : Rel(rec.TriggerT))
+              .Append(",\"stop\":").Append(double.IsNaN(rec.StopT) ? "null" : Rel(rec.StopT));
             if (rec.FromDragy)
                 sb.Append(",\"dragy\":\"").Append(DragyProtocol.CleanModel(rec.DragyModel) is { Length: > 0 } m ? m : "Dragy").Append('"');
             // Тень второго анализатора (колесо / GPS) — только если передана.
@@ -98,7 +98,7 @@ public static class DragRaw
             foreach (var w in rec.Wheel.Where(w => w.T >= a && w.T <= b).OrderBy(w => w.T))
             {
                 if (!first) sb.Append(','); first = false;
-                sb.Append('[').Append(o2(w.T)).Append(',').Append(F(w.Kmh, 2)).Append(']');
+                sb.Append('[').Append(Rel(w.T)).Append(',').Append(F(w.Kmh, 2)).Append(']');
             }
 
             sb.Append("],\"gps\":[");
@@ -106,7 +106,7 @@ public static class DragRaw
             foreach (var g in rec.Gps.Where(g => g.T >= a && g.T <= b).OrderBy(g => g.T))
             {
                 if (!first) sb.Append(','); first = false;
-                sb.Append('[').Append(o2(g.T)).Append(',').Append(F(g.SpeedMs, 3)).Append(',').Append(F(g.AccM, 1)).Append(']');
+                sb.Append('[').Append(Rel(g.T)).Append(',').Append(F(g.SpeedMs, 3)).Append(',').Append(F(g.AccM, 1)).Append(']');
             }
             // pgps: GPS телефона — только у записей с Dragy.
             if (rec.FromDragy)
@@ -118,7 +118,7 @@ public static class DragRaw
                 foreach (var g in rec.PhoneGps.Where(g => g.T >= a && g.T <= b).OrderBy(g => g.T))
                 {
                     if (!first) sb.Append(','); first = false;
-                    sb.Append('[').Append(o2(g.T)).Append(',').Append(F(g.SpeedMs, 3)).Append(',').Append(F(g.AccM, 1)).Append(']');
+                    sb.Append('[').Append(Rel(g.T)).Append(',').Append(F(g.SpeedMs, 3)).Append(',').Append(F(g.AccM, 1)).Append(']');
                 }
             }
 
@@ -145,7 +145,7 @@ public static class DragRaw
                     if (!first) sb.Append(','); first = false;
                     // Projects the horizontal (E, N) acceleration onto the unit run axis, giving
                     // the signed forward acceleration.
-                    sb.Append('[').Append(o2(x.T)).Append(',').Append(F(x.E * al + x.N * an, 3)).Append(']');
+                    sb.Append('[').Append(Rel(x.T)).Append(',').Append(F(x.E * al + x.N * an, 3)).Append(']');
                 }
                 sb.Append("]}");
             }

@@ -120,8 +120,8 @@ public static class JournalTextRule
                 var catchTime = Chase(num, t); // num>0 — chase time in seconds
                 return catchTime is null ? t.F("journal.hunt_caught", who, Who(nick2, t)) : t.F("journal.hunt_caught.time", who, Who(nick2, t), catchTime);
             case KindHuntEscaped:
-                var t3 = Chase(num, t);
-                return t3 is null ? t.F("journal.hunt_escaped", who, Who(nick2, t)) : t.F("journal.hunt_escaped.time", who, Who(nick2, t), t3);
+                var escapeTime = Chase(num, t);
+                return escapeTime is null ? t.F("journal.hunt_escaped", who, Who(nick2, t)) : t.F("journal.hunt_escaped.time", who, Who(nick2, t), escapeTime);
             case KindCommunity:
                 return body is null ? t.F("journal.community", who) : t.F("journal.community.named", who, body);
             case KindNewbie:
@@ -281,10 +281,10 @@ public static class JournalTextRule
     {
         var inv = CultureInfo.InvariantCulture;
         var parts = (info ?? "").Split(ClanSep); // oldPoints SEP newLevel SEP levelUp SEP skillId:level,... SEP monthFlag
-        int? oldRank = parts.Length > 0 && int.TryParse(parts[0], NumberStyles.Integer, inv, out var o) ? o : null;
+        int? oldPoints = parts.Length > 0 && int.TryParse(parts[0], NumberStyles.Integer, inv, out var o) ? o : null;
         // Without a parsed level in the second part, the level is derived from the points in num
         // via SkillRules.Level.
-        var newRank = parts.Length > 1 && int.TryParse(parts[1], NumberStyles.Integer, inv, out var r) ? r : SkillRules.Level((int)Math.Round(num));
+        var newLevel = parts.Length > 1 && int.TryParse(parts[1], NumberStyles.Integer, inv, out var r) ? r : SkillRules.Level((int)Math.Round(num));
         var isLevelUp = parts.Length > 2 && parts[2] == "1";
         // The monthly flag is the fifth part; with fewer parts the event reads as all-time.
         var isMonthly = parts.Length > 4 && parts[4] == "m";
@@ -300,10 +300,10 @@ public static class JournalTextRule
                     && int.TryParse(kv[1], NumberStyles.Integer, inv, out var l) && l > 0)
                     tops.Add(t.F("journal.skill.top", t.T("skill.crit_low." + k), l.ToString(inv)));
             }
-        // A rank line shows the level name only for newRank 0..4; any other level leaves that slot
+        // A rank line shows the level name only for newLevel 0..4; any other level leaves that slot
         // empty but still shows the points.
-        var body = isLevelUp ? t.F("journal.skill.level", who, newRank is >= 0 and < 5 ? t.T("skill.level." + newRank) : "", (int)Math.Round(num))
-            : oldRank is { } origin && origin < (int)Math.Round(num) ? t.F(isMonthly ? "journal.skill.from_month" : "journal.skill.from", who, origin, (int)Math.Round(num))
+        var body = isLevelUp ? t.F("journal.skill.level", who, newLevel is >= 0 and < 5 ? t.T("skill.level." + newLevel) : "", (int)Math.Round(num))
+            : oldPoints is { } origin && origin < (int)Math.Round(num) ? t.F(isMonthly ? "journal.skill.from_month" : "journal.skill.from", who, origin, (int)Math.Round(num))
             : t.F("journal.skill.now", who, (int)Math.Round(num));
         return tops.Count > 0 ? t.F("journal.skill.with_tops", body, List(t, tops)) : body;
     }

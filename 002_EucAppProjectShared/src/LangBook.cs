@@ -242,18 +242,18 @@ public sealed class LangBook : ILangText
                 }
                 if (reader.TokenType != JsonTokenType.String) { problems.Add("not_string:" + key); reader.Skip(); continue; }
 
-                var v2 = reader.GetString() ?? "";
+                var value = reader.GetString() ?? "";
                 // Bad entries are skipped one by one, so a single broken value does not cost the
                 // rest of the file.
                 if (key.Length == 0 || key.Length > 200) problems.Add("bad_key");
-                else if (v2.Length > MaxValueChars) problems.Add("too_long:" + key);
-                else if (LangRule.HasUnsafeHole(v2)) problems.Add("bad_hole:" + key);
-                else if (key == NameKey) nativeName = v2;
+                else if (value.Length > MaxValueChars) problems.Add("too_long:" + key);
+                else if (LangRule.HasUnsafeHole(value)) problems.Add("bad_hole:" + key);
+                else if (key == NameKey) nativeName = value;
                 else if (!LangRule.IsServiceKey(key))
                 {
                     // With a duplicate key the later value wins.
                     if (map.ContainsKey(key)) problems.Add("dup_key:" + key);
-                    map[key] = v2;
+                    map[key] = value;
                     // Reading stops once MaxKeys entries are stored, so anything after that is
                     // silently ignored apart from this problem entry.
                     if (map.Count >= MaxKeys) { problems.Add("too_many_keys"); break; }

@@ -86,11 +86,11 @@ public static class LangRule
     {
         // available is compared exactly, so it must hold normalised codes or Contains will miss
         // them.
-        bool bak(string? c) => c != null && available.Contains(c);
-        string? p = Norm(pref); if (bak(p)) return p!;
-        string? s = Norm(systemLang); if (bak(s)) return s!;
-        string? b = Base(systemLang); if (bak(b)) return b!;
-        if (bak(En)) return En;
+        bool IsAvailable(string? c) => c != null && available.Contains(c);
+        string? p = Norm(pref); if (IsAvailable(p)) return p!;
+        string? s = Norm(systemLang); if (IsAvailable(s)) return s!;
+        string? b = Base(systemLang); if (IsAvailable(b)) return b!;
+        if (IsAvailable(En)) return En;
         // Ru is returned without a check against available, so the result is never null even when
         // available is empty.
         return Ru;
