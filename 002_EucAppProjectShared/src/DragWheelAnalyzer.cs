@@ -121,11 +121,11 @@ public static class DragWheelAnalyzer
         { for (var k = iZ; k < wheel.Count; k++) if (wheel[k].Kmh >= d.Target) { tTarget = wheel[k].T; break; } }
         else // Расстояние
         {
-            var acc2 = 0.0;
+            var covered = 0.0;
             for (var k = iZ + 1; k < wheel.Count; k++)
             {
-                acc2 += (wheel[k - 1].Kmh + wheel[k].Kmh) / 2 / 3.6 * (wheel[k].T - wheel[k - 1].T);
-                if (acc2 >= d.Target) { tTarget = wheel[k].T; break; }
+                covered += (wheel[k - 1].Kmh + wheel[k].Kmh) / 2 / 3.6 * (wheel[k].T - wheel[k - 1].T);
+                if (covered >= d.Target) { tTarget = wheel[k].T; break; }
             }
         }
 
@@ -158,8 +158,8 @@ public static class DragWheelAnalyzer
 
         var dist = profile.Distance(iZ, t0, tF);
         // фактор калибровки по сырой скорости колеса в момент финиша
-        var k8 = RawAt(wheelRaw, tF);
-        if (!double.IsNaN(k8)) kAtTarget = cal.Factor(k8);
+        var rawAtFinish = RawAt(wheelRaw, tF);
+        if (!double.IsNaN(rawAtFinish)) kAtTarget = cal.Factor(rawAtFinish);
 
         // 3) проверка GPS
         var w0 = t0 - 1.0;
@@ -240,8 +240,8 @@ public static class DragWheelAnalyzer
           return raw; }
         // The shrink factor is 2.5 squared over (2.5 squared + sigma squared): for sigma 2.5 it
         // halves the correction.
-        var stitch = 6.25 / (6.25 + checkSe * checkSe);
-        corrected = Math.Clamp(Math.Sign(check) * e * stitch, -MaxCorrPct, MaxCorrPct);
+        var shrink = 6.25 / (6.25 + checkSe * checkSe);
+        corrected = Math.Clamp(Math.Sign(check) * e * shrink, -MaxCorrPct, MaxCorrPct);
         // Corrections smaller than 0.05 % are returned as zero.
         return Math.Abs(corrected) < GpsNoiseMinMs ? 0 : corrected;
     }
@@ -262,17 +262,17 @@ public static class DragWheelAnalyzer
       if (gps[i].T <= t0 + 0.2) continue; break; }
     // The path to the stop is used only when the stop comes after the start and within 15 s of the
     // finish, and a GPS point lies within 2.5 s before the start.
-    var outOfTrack = l0 >= 0 && !double.IsNaN(stopT) && stopT > t0 && (double.IsNaN(tF) || stopT <= tF + 15);
-    if (outOfTrack)
+    var usePath = l0 >= 0 && !double.IsNaN(stopT) && stopT > t0 && (double.IsNaN(tF) || stopT <= tF + 15);
+    if (usePath)
     { for (var i = l0; i < gps.Count; i++)
       { if (gps[i].T > stopT + 2.5) break; if (gps[i].T >= stopT - 0.5) sIdx = i; if (gps[i].T >= stopT + 1.0) break; }
-      outOfTrack = sIdx > l0;
+      usePath = sIdx > l0;
     }
     var lT = l0 >= 0 ? gps[l0].T : t0 - 1;
     var fastEnd = double.IsNaN(tF) ? double.NaN : tF + FastAfterFinishSec;
     // Without a usable stop the window ends 10 s after the finish, or 2.5 s after the stop if that
     // is sooner; with no finish either, the check is unknown.
-    var maxT = outOfTrack ? gps[sIdx].T : !double.IsNaN(fastEnd) ? (double.IsNaN(stopT) ? fastEnd : Math.Min(fastEnd, stopT + 2.5)) : double.NaN;
+    var maxT = usePath ? gps[sIdx].T : !double.IsNaN(fastEnd) ? (double.IsNaN(stopT) ? fastEnd : Math.Min(fastEnd, stopT + 2.5)) : double.NaN;
     if (double.IsNaN(maxT)) return unknown;
     var gG = new List<(double T, double MPS)>();
     foreach (var g in gps)
@@ -280,11 +280,11 @@ public static class DragWheelAnalyzer
       if (gG.Count > 0 && g.T <= gG[^1].T) continue;
       // A GPS gap longer than 3.5 s disables the path estimate, though the point is still kept for
       // the fast-point fit.
-      if (gG.Count > 0 && g.T - gG[^1].T > PathMaxGapSec) outOfTrack = false; gG.Add((g.T, g.SpeedMs)); }
+      if (gG.Count > 0 && g.T - gG[^1].T > PathMaxGapSec) usePath = false; gG.Add((g.T, g.SpeedMs)); }
     // The path estimate needs at least three GPS points at 8 km/h or more.
-    if (gG.Count(x => x.MPS*3.6 >= 8) < 3) outOfTrack = false;
+    if (gG.Count(x => x.MPS*3.6 >= 8) < 3) usePath = false;
     var vFast = double.IsNaN(topKmh) || topKmh <= 0 ? double.NaN : FastShare * topKmh / 3.6;
-    if (!outOfTrack && double.IsNaN(vFast)) return unknown;
+    if (!usePath && double.IsNaN(vFast)) return unknown;
     var wt = wheel.Select(x => x.T).ToArray();
     var gDt = new double[gG.Count];
     for (var i = 0; i < gG.Count; i++)
@@ -319,37 +319,37 @@ public static class DragWheelAnalyzer
           w[k] = est < cS ? 0 : est; gk[k] = w[k] > 0 ? gG[k].MPS : 0.0;
           num += gk[k] * w[k]; den += w[k] * w[k]; }
         if (!any || den <= 0) continue;
-        var sS = 0.0; var sF = 0.0; var cnS = 0.0; var cnF = 0.0;   // быстрые точки и остальные подгоняются отдельно
+        var slowNum = 0.0; var slowDen = 0.0; var fastDen = 0.0; var fastNum = 0.0;   // быстрые точки и остальные подгоняются отдельно
         for (var k = 0; k < gG.Count; k++)
             if (Fast(k))
-            { cnF += gk[k] * w[k]; cnS += w[k]*w[k]; }
-            else { sS += gk[k] * w[k]; sF += w[k] * w[k]; }
-        var cS0 = num/den; var cSl = sF>0 ? sS/sF : cS0; var cF = cnS>0 ? cnF/cnS : cS0;
-        var res = 0.0; var dS = 0.0; var Ld0 = 0.0; var Sw0 = 0.0; var Lowk = 0;
+            { fastNum += gk[k] * w[k]; fastDen += w[k]*w[k]; }
+            else { slowNum += gk[k] * w[k]; slowDen += w[k] * w[k]; }
+        var cS0 = num/den; var cSl = slowDen>0 ? slowNum/slowDen : cS0; var cF = fastDen>0 ? fastNum/fastDen : cS0;
+        var res = 0.0; var gpsPath = 0.0; var moveSpan = 0.0; var wheelPath = 0.0; var moving = 0;
         for (var k = 0; k < gG.Count; k++)
-        { var ek = gk[k] - cS0 * w[k]; res += ek * ek; if (w[k] > 0) Lowk++;
-          if (k > 0) { var dt = gG[k].T - gG[k-1].T; dS += (gk[k-1]+gk[k]) / 2 * dt; Sw0 += (w[k-1]+w[k]) / 2 * dt;
-                       if (w[k] > 0 || w[k-1] > 0) Ld0 += dt; } }
-        var km = double.NaN; var Hn = 0.0; var hn = 0.0; var rms = 0.0;
+        { var ek = gk[k] - cS0 * w[k]; res += ek * ek; if (w[k] > 0) moving++;
+          if (k > 0) { var dt = gG[k].T - gG[k-1].T; gpsPath += (gk[k-1]+gk[k]) / 2 * dt; wheelPath += (w[k-1]+w[k]) / 2 * dt;
+                       if (w[k] > 0 || w[k-1] > 0) moveSpan += dt; } }
+        var fastK = double.NaN; var fastWeight = 0.0; var fastWheel = 0.0; var rms = 0.0;
         if (!double.IsNaN(vFast))
-        { var ufs = 0.0; var ufw = 0.0; var Gun = 0;
+        { var ufs = 0.0; var ufw = 0.0; var fastCount = 0;
           for (var k = 0; k < gG.Count; k++)
           { if (w[k] < vFast || gG[k].T < t0 || (!double.IsNaN(fastEnd) && gG[k].T > fastEnd)) continue;
-            ufs += gk[k] * w[k] * gDt[k]; ufw += w[k] * w[k] * gDt[k]; Hn += gDt[k]; Gun++; }
-          if (Gun >= 2 && ufw > 0)
-          { km = ufs / ufw; hn = Math.Sqrt(ufw / Hn);
+            ufs += gk[k] * w[k] * gDt[k]; ufw += w[k] * w[k] * gDt[k]; fastWeight += gDt[k]; fastCount++; }
+          if (fastCount >= 2 && ufw > 0)
+          { fastK = ufs / ufw; fastWheel = Math.Sqrt(ufw / fastWeight);
             var ufr = 0.0;
             for (var k = 0; k < gG.Count; k++)
               if (w[k] >= vFast && gG[k].T >= t0 && (double.IsNaN(fastEnd) || gG[k].T <= fastEnd))
-              { var ur = gk[k] - km * w[k]; ufr += ur * ur; }
-            rms = Math.Sqrt(ufr / Math.Max(1, Gun - 1)); } }
+              { var ur = gk[k] - fastK * w[k]; ufr += ur * ur; }
+            rms = Math.Sqrt(ufr / Math.Max(1, fastCount - 1)); } }
         var bb = 0.0; var rr = 0.0;
         double Resid(int j) => gk[j] - (Fast(j) ? cF : cSl) * w[j];
         for (var k = 0; k < gG.Count; k++)
         { if (w[k] <= 0) continue; var xk = Resid(k);
           bb += xk * xk; if (k + 1 < gG.Count && w[k+1] > 0) rr += xk * Resid(k+1); }
-        cand.Add(new Cand(res, Lowk, anchored, outOfTrack && Sw0>1 ? dS / Sw0 : double.NaN, Sw0, Ld0,
-                          km, hn, Hn, rms, bb>0 ? rr/bb : 0)); } }
+        cand.Add(new Cand(res, moving, anchored, usePath && wheelPath>1 ? gpsPath / wheelPath : double.NaN, wheelPath, moveSpan,
+                          fastK, fastWheel, fastWeight, rms, bb>0 ? rr/bb : 0)); } }
     if (cand.Count == 0) return unknown;
     // Among candidates with equal least squared error the first one found wins, that is the
     // smallest smoothing tau and then the smallest lag; sigma is the fit's per-point residual,
