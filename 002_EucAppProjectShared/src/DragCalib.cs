@@ -101,7 +101,7 @@ public sealed class DragCalibGauge
     public string WhyCode { get; private set; } = "";
 
     public int FromKmh { get; private set; }
-    public int ToKmh => FromKmh + 10;
+    public int ToKmh => FromKmh + DragCalibRules.BandKmh;
     /// <summary>Сколько ждать следующего прохода, сек, 0 когда не ждем.</summary>
     public int WaitSec { get; private set; }
 
@@ -133,8 +133,8 @@ public sealed class DragCalibGauge
         if (double.IsNaN(kmh)) return open[0];
         // Band edges are widened by EdgeKmh both ways; with no band containing the speed, the
         // closest band edge wins, e.g. 47 km/h picks 50..60 (distance 3) over 30..40 (distance 7).
-        return open.FirstOrDefault(p => kmh >= p.FromKmh - EdgeKmh && kmh < p.FromKmh + 10 + EdgeKmh)
-            ?? open.OrderBy(p => Math.Min(Math.Abs(kmh - p.FromKmh), Math.Abs(kmh - p.FromKmh - 10))).First();
+        return open.FirstOrDefault(p => kmh >= p.FromKmh - EdgeKmh && kmh < p.FromKmh + DragCalibRules.BandKmh + EdgeKmh)
+            ?? open.OrderBy(p => Math.Min(Math.Abs(kmh - p.FromKmh), Math.Abs(kmh - p.FromKmh - DragCalibRules.BandKmh))).First();
     }
 
     /// <summary>Один тик круга, из кадра колеса, now от колеса.</summary>
@@ -168,7 +168,7 @@ public sealed class DragCalibGauge
 
         // Запоминаем, когда скорость была в каждом шаге.
         foreach (var p in needed)
-            if (SpeedKmh >= p.FromKmh - EdgeKmh && SpeedKmh < p.FromKmh + 10 + EdgeKmh)
+            if (SpeedKmh >= p.FromKmh - EdgeKmh && SpeedKmh < p.FromKmh + DragCalibRules.BandKmh + EdgeKmh)
                 _lastIn[p.FromKmh] = now;
 
         // Uses the same widened edges as PickBand, so a speed chosen there is never treated as
@@ -216,7 +216,7 @@ public sealed class DragCalibGauge
         if (gap > 0.8) return (false, "колесо пропадает", "gaps");
 
         var avg = ws.Average(w => w.Kmh);
-        if (avg < 8) return (false, "медленнее 8 км/ч", "slow");
+        if (avg < DragCalibRules.MinSteadyKmh) return (false, "медленнее 8 км/ч", "slow");
 
         // Compares the averages of the two window halves to catch a slow drift that a spread check
         // could miss.
@@ -230,12 +230,12 @@ public sealed class DragCalibGauge
             return (false, "колесо дёргается", "jitter");
 
         if (_g.Count == 0 || now - _g[^1].T > GpsFreshSec) return (false, "ждём GPS", "gps");
-        if (_g[^1].AccM > 5) return (false, "GPS неточный", "gpsacc");
+        if (_g[^1].AccM > DragCalibRules.MaxGpsAccM) return (false, "GPS неточный", "gpsacc");
         // GPS samples reach 0.6 s before the window so a sparse fix still counts; speed is m/s,
         // times 3.6 for km/h.
         var gv = _g.Where(g => g.T >= t0 - 0.6)
             .Select(g => g.SpeedMs * 3.6).Where(x => !double.IsNaN(x)).ToList();
-        if (gv.Count > 0 && gv.Max() - gv.Min() > 1.5) return (false, "скорость меняется (GPS)", "gpsspeed");
+        if (gv.Count > 0 && gv.Max() - gv.Min() > DragCalibRules.MaxSteadyGpsKmh) return (false, "скорость меняется (GPS)", "gpsspeed");
         return (true, "", "");
     }
 
@@ -264,7 +264,7 @@ public sealed class DragCalibGauge
 
     /// <summary>Диапазону нужен еще один проезд: набран не весь.</summary>
     public static bool NeedsAnotherPass(DragCalibProgress? band) =>
-        band is { Done: false, Seconds: >= 15, Segments: < 2 };
+        band is { Done: false, Seconds: >= DragCalibRules.MinBandSec, Segments: < DragCalibRules.MinBandSegments };
 }
 
 /// <summary>

@@ -14,8 +14,8 @@ public sealed record DragCalibProgress(
         ILangText t = tx ?? LangBook.Ru;
         if (double.IsNaN(K)) return t.T("dcalib.why.none");
         // Reports how many seconds are still missing, for example 6 collected gives 9.
-        if (Seconds < 15) return t.F("dcalib.why.secs", 15 - Seconds);
-        if (Segments < 2) return t.T("dcalib.why.pass");
+        if (Seconds < DragCalibRules.MinBandSec) return t.F("dcalib.why.secs", DragCalibRules.MinBandSec - Seconds);
+        if (Segments < DragCalibRules.MinBandSegments) return t.T("dcalib.why.pass");
         if (SpreadPct > DragCalibRules.SpreadLimitPct(FromKmh))
             return t.F("dcalib.why.spread", DragText.Num(SpreadPct, 1));
         return t.T("dcalib.why.more");

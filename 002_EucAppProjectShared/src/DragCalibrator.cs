@@ -113,11 +113,11 @@ public sealed class DragCalibrator
             var seg = 0;
             DateTime prev = default;
             // At most the last 300 pairs per band.
-            foreach (var p in g.OrderBy(x => x.Utc).TakeLast(300))
+            foreach (var p in g.OrderBy(x => x.Utc).TakeLast(DragCalibRules.PairsPerBand))
             {
                 // Segments are rebuilt from saved times with the same 10 s gap rule. The saved
                 // segment numbers are not used.
-                if (seg == 0 || (p.Utc - prev).TotalSeconds > 10) seg++;
+                if (seg == 0 || (p.Utc - prev).TotalSeconds > DragCalibRules.SegmentGapSec) seg++;
                 prev = p.Utc;
                 // The wall-clock age is mapped back to calibrator time. A pair saved 60 s before
                 // nowUtc gets T = now − 60.
@@ -208,7 +208,7 @@ public sealed class DragCalibrator
     {
         // A GPS point is judged only once 3 s have passed. That covers its +1.5 s window, the 0.6
         // s widening and some lateness of wheel delivery.
-        while (_done < _gps.Count && _gps[_done].T + 3 <= now) { Judge(_done); _done++; }
+        while (_done < _gps.Count && _gps[_done].T + DragCalibRules.JudgeDelaySec <= now) { Judge(_done); _done++; }
         // Once more than 200 points are judged, everything but the last 50 judged ones is dropped.
         // Those 50 stay as neighbours for the GPS steadiness scan of later points.
         if (_done > 200) { _gps.RemoveRange(0, _done - 50); _done = 50; }
@@ -243,11 +243,11 @@ public sealed class DragCalibrator
         var gpsKmh = g.SpeedMs * 3.6;
         // Slow points are only noted, not counted in Rejected or RejectCounts. Standing and
         // crawling would otherwise swamp the rejection statistics.
-        if (gpsKmh < 8) { LastReject = "медленнее 8 км/ч"; LastRejectCode = "slow"; return; }
+        if (gpsKmh < DragCalibRules.MinSteadyKmh) { LastReject = "медленнее 8 км/ч"; LastRejectCode = "slow"; return; }
         // A point with bad accuracy is not trusted.
-        if (g.AccM > 5) { Reject("GPS хуже 5 м", "gps_acc"); return; }
+        if (g.AccM > DragCalibRules.MaxGpsAccM) { Reject("GPS хуже 5 м", "gps_acc"); return; }
 
-        var t0 = g.T - 1.5; var t1 = g.T + 1.5;   // ±1.5 s
+        var t0 = g.T - DragCalibRules.SteadySec; var t1 = g.T + DragCalibRules.SteadySec;   // ±1.5 s
         var wWin = _wheel.Where(w => w.T >= t0 && w.T <= t1).ToList();
         // Lag observations come from accelerating or braking, exactly the moments that fail the
         // steadiness checks below. That is why this runs before them.
@@ -263,7 +263,7 @@ public sealed class DragCalibrator
             if (v < mn) mn = v;
             if (v > mx) mx = v;
         }
-        if (mx - mn > 1.5) { Reject("скорость менялась (GPS)", "gps_speed"); return; }
+        if (mx - mn > DragCalibRules.MaxSteadyGpsKmh) { Reject("скорость менялась (GPS)", "gps_speed"); return; }
         if (wWin.Count < 4) { Reject("колесо молчало", "wheel_silent"); return; }
         // The wheel must report without gaps over the whole window.
         double maxGap = 0;
@@ -272,7 +272,7 @@ public sealed class DragCalibrator
         // wheel point at t0+0.7 therefore rejects the sample even if the rest is dense.
         maxGap = Math.Max(maxGap, wWin[0].T - t0);
         maxGap = Math.Max(maxGap, t1 - wWin[^1].T);
-        if (maxGap > 0.6) { Reject("колесо пропадало", "wheel_gaps"); return; }
+        if (maxGap > DragCalibRules.MaxWheelGapSec) { Reject("колесо пропадало", "wheel_gaps"); return; }
         var before = wWin.Where(w => w.T < g.T).Select(w => w.Kmh).ToList();
         var after = wWin.Where(w => w.T >= g.T).Select(w => w.Kmh).ToList();
         if (before.Count < 2 || after.Count < 2) { Reject("колесо молчало", "wheel_silent"); return; }
@@ -280,7 +280,7 @@ public sealed class DragCalibrator
         // A noisy wheel speed over the window gives no usable K.
         if (DragMath.Std(wWin.Select(w => w.Kmh).ToList()) > DragCalibRules.NoiseLimitKmh(gpsKmh)) { Reject("колесо дёргалось", "wheel_jitter"); return; }
 
-        var near = wWin.Where(w => Math.Abs(w.T - g.T) <= 0.5).Select(w => w.Kmh).ToList();
+        var near = wWin.Where(w => Math.Abs(w.T - g.T) <= DragCalibRules.PairSec).Select(w => w.Kmh).ToList();
         if (near.Count < 2) { Reject("колесо молчало", "wheel_silent"); return; }
         var kmh = near.Average();
         if (kmh <= 0.5) { Reject("колесо стоит", "wheel_still"); return; }
@@ -289,7 +289,7 @@ public sealed class DragCalibrator
         var kRaw = gpsKmh / kmh;
         // A ratio outside 0.7…1.3 means one source is wrong. It is dropped before it can shift
         // KEst or a band's median.
-        if (kRaw < 0.7 || kRaw > 1.3) { Reject("колесо и GPS не похожи", "k_far"); return; }
+        if (kRaw < DragCalibRules.MinK || kRaw > DragCalibRules.MaxK) { Reject("колесо и GPS не похожи", "k_far"); return; }
         UpdateKEst();
 
         // The band is chosen by the wheel speed corrected with the overall K, so a wheel reading 4
@@ -300,12 +300,12 @@ public sealed class DragCalibrator
         var set = _bands[band];
         // A pair more than 10 s after the band's previous pair, or the first pair after a reset or
         // prune emptied the band, starts a new segment. Band needs two segments to be done.
-        if (double.IsNaN(_bandLastT[band]) || g.T - _bandLastT[band] > 10) _bandSeg[band]++;   // a new segment after a gap
+        if (double.IsNaN(_bandLastT[band]) || g.T - _bandLastT[band] > DragCalibRules.SegmentGapSec) _bandSeg[band]++;   // a new segment after a gap
         _bandLastT[band] = g.T;
         set.Add(new Pair(g.T, gpsKmh, kmh, _bandSeg[band]));
         // The oldest pair is dropped, so only the most recent 300 pairs per band count. The
         // segment numbers of the remaining pairs keep their values.
-        if (set.Count > 300) set.RemoveAt(0);   // at most 300 pairs per band
+        if (set.Count > DragCalibRules.PairsPerBand) set.RemoveAt(0);   // at most 300 pairs per band
         _cache[band] = null;
         _pairsTotal++;
         _pairsSinceK++;
@@ -338,8 +338,8 @@ public sealed class DragCalibrator
             // difference is 2 %.
             var diff = Math.Abs(ln.K / lp.K - 1) * 100;
             if (diff <= DragCalibRules.NeighbourLimitPct(lp, ln)) continue;
-            LastReset = $"полосы {lp.FromKmh}–{lp.FromKmh + 10} и {ln.FromKmh}–{ln.FromKmh + 10} км/ч разошлись на {DragText.Num(diff, 1)} % — их данные сброшены: проверьте давление в шине и проедьте их ещё раз";
-            _reset = (lp.FromKmh, lp.FromKmh + 10, ln.FromKmh, ln.FromKmh + 10, DragText.Num(diff, 1));
+            LastReset = $"полосы {lp.FromKmh}–{lp.FromKmh + DragCalibRules.BandKmh} и {ln.FromKmh}–{ln.FromKmh + DragCalibRules.BandKmh} км/ч разошлись на {DragText.Num(diff, 1)} % — их данные сброшены: проверьте давление в шине и проедьте их ещё раз";
+            _reset = (lp.FromKmh, lp.FromKmh + DragCalibRules.BandKmh, ln.FromKmh, ln.FromKmh + DragCalibRules.BandKmh, DragText.Num(diff, 1));
             Resets++;
             // Both bands are cleared, since the code cannot tell which one is wrong. Their segment
             // counters keep counting.
@@ -366,10 +366,10 @@ public sealed class DragCalibrator
         var w02 = Interp(win, g.T + 0.2);
         // The change from −1.2 s to +0.2 s is divided by 1.4 s to give km/h per second. For
         // example, 20→23 km/h gives 2.1, which is kept.
-        if (double.IsNaN(w12) || double.IsNaN(w02) || Math.Abs(w02 - w12) / 1.4 < 1.5) return;
+        if (double.IsNaN(w12) || double.IsNaN(w02) || Math.Abs(w02 - w12) / 1.4 < DragCalibRules.RampKmhPerSec) return;
         _lag.Add(new LagObs(g.T, v, win.Select(w => w.T).ToArray(), win.Select(w => w.Kmh).ToArray()));
         // Only the last 400 observations are kept.
-        if (_lag.Count > 400) _lag.RemoveAt(0);
+        if (_lag.Count > DragCalibRules.LagMaxObs) _lag.RemoveAt(0);
     }
 
     private static double Interp(IReadOnlyList<DragWheel> w, double t)
@@ -393,13 +393,13 @@ public sealed class DragCalibrator
     /// too little data or the minimum lies at the edge of the range.</summary>
     public double Lag(Func<double, double> factor)   // factor: correction of the wheel speed
     {
-        if (_lag.Count < 12) return -1;
+        if (_lag.Count < DragCalibRules.LagMinObs) return -1;
         double best = double.NaN, bestVar = double.MaxValue;
         // There are 91 shifts, from −0.3 to +1.5 s. A shift counts only if at least 12
         // observations cover it.
         for (int n = 90, i = 0; i <= n; i++)
         {
-            var dt = -0.3 + i * 0.02;
+            var dt = DragCalibRules.LagMinSec + i * DragCalibRules.LagStepSec;
             double sum = 0; int cnt = 0;
             foreach (var o in _lag)
             {
@@ -410,7 +410,7 @@ public sealed class DragCalibrator
                 var d = o.Gps - w * factor(w);
                 sum += d * d; cnt++;
             }
-            if (cnt < 12) continue;
+            if (cnt < DragCalibRules.LagMinObs) continue;
             sum /= cnt;
             if (sum < bestVar) { bestVar = sum; best = dt; }
         }
@@ -422,7 +422,7 @@ public sealed class DragCalibrator
     public DragCalibProgress Band(int band)
     {
         if (band >= 0 && band < _cache.Length && _cache[band] is { } c) return c;
-        var from = 10 + band * 10;
+        var from = DragCalibRules.FirstBandKmh + band * DragCalibRules.BandKmh;
         var set = band >= 0 && band < _bands.Length ? _bands[band] : new List<Pair>();
         DragCalibProgress r;
         if (set.Count == 0)
@@ -439,8 +439,8 @@ public sealed class DragCalibrator
             // Standard error of the median, counting whole seconds rather than pairs.
             var std = ratios.Count < 2 ? 100.0 : 1.2533 * DragMath.Std(ratios) / Math.Sqrt(Math.Max(1, sec)) / med * 100;
             // Done: at least 15 s of riding, two segments, small spread and small error.
-            var need = sec < 15 ? "ещё " + (15 - sec) + " с ровной езды"
-                : seg < 2 ? "нужен ещё заход: уйдите из полосы и вернитесь"
+            var need = sec < DragCalibRules.MinBandSec ? "ещё " + (DragCalibRules.MinBandSec - sec) + " с ровной езды"
+                : seg < DragCalibRules.MinBandSegments ? "нужен ещё заход: уйдите из полосы и вернитесь"
                 : spread > DragCalibRules.SpreadLimitPct(from) ? "пары разные (±" + DragText.Num(spread, 1) + " %) — ровнее"
                 : std > DragCalibRules.SeLimitPct(from) ? "ещё немного ровной езды"
                 : "";
@@ -467,7 +467,7 @@ public sealed class DragCalibrator
         {
             if (!bands[i].Done || !bands[i - 1].Done) continue;
             double pct = Math.Abs(bands[i].K / bands[i - 1].K - 1) * 100;
-            if (pct > DragCalibRules.NeighbourLimitPct(bands[i - 1], bands[i])) return (tx ?? LangBook.Ru).F("dcalib.neighbours", bands[i - 1].FromKmh, bands[i - 1].FromKmh + 10, bands[i].FromKmh, bands[i].FromKmh + 10, DragText.Num(pct, 1));
+            if (pct > DragCalibRules.NeighbourLimitPct(bands[i - 1], bands[i])) return (tx ?? LangBook.Ru).F("dcalib.neighbours", bands[i - 1].FromKmh, bands[i - 1].FromKmh + DragCalibRules.BandKmh, bands[i].FromKmh, bands[i].FromKmh + DragCalibRules.BandKmh, DragText.Num(pct, 1));
         }
         return null;
     }

@@ -50,7 +50,7 @@ public static class DragVoiceText
     public static string BandDone(int fromKmh, int toKmh, int nextFrom,
                                   ILangText? tx = null) =>
         Tx(tx).F("voice.drag.band_done", fromKmh, toKmh) +
-        (nextFrom > 0 ? Tx(tx).F("voice.drag.band_next", nextFrom, nextFrom + 10) : "");
+        (nextFrom > 0 ? Tx(tx).F("voice.drag.band_next", nextFrom, nextFrom + DragCalibRules.BandKmh) : "");
 
     public static string CalibSaved(int topKmh) =>
         "Готово. Калибровка до " + topKmh + " сохранена";
