@@ -154,7 +154,7 @@ public static class DragWheelAnalyzer
         }
         else tF = profile.TimeAtDistance(iZ, t0, d.Target);
         // A run shorter than 0.3 s or longer than 300 s counts as unfinished.
-        if (double.IsNaN(tF) || tF - t0 < GpsNoiseMaxMs || tF - t0 > 300) return Fail(t0);
+        if (double.IsNaN(tF) || tF - t0 < GpsNoiseMaxMs || tF - t0 > DragAnalyzer.MaxRunSec) return Fail(t0);
 
         var dist = profile.Distance(iZ, t0, tF);
         // фактор калибровки по сырой скорости колеса в момент финиша
@@ -165,7 +165,7 @@ public static class DragWheelAnalyzer
         var w0 = t0 - 1.0;
         var inW = gps.Where(g => g.T >= w0 && g.T <= tF).ToList();
         var gpsHz = inW.Count / (tF - w0);
-        var gpsAcc = inW.Count == 0 ? 9999 : inW.Max(g => g.AccM);
+        var gpsAcc = inW.Count == 0 ? DragRules.UnknownAccM : inW.Max(g => g.AccM);
         var gap = DragAnalyzer.MaxGap(gps.Select(g => g.T).ToList(), w0, tF);
         var slopeT = !double.IsNaN(rec.StopT) ? rec.StopT : tF + 20;
         var lag0 = cal.LagKnown ? cal.LagSec : double.NaN;
@@ -173,7 +173,7 @@ public static class DragWheelAnalyzer
         // Speed-ratio checking is the fallback when the path comparison gives no answer; its
         // window runs at least 2 s and at most 15 s past the finish, or up to the stop if that
         // comes sooner.
-        if (check >= CheckUnknownPct) { var r = GpsCheck(gps, wheel, t0 + GpsNoiseMaxMs, Math.Max(tF + 2, Math.Min(slopeT, tF + 15)), lag0); (check, checkSe) = r; }
+        if (check >= CheckUnknownPct) { var r = GpsCheck(gps, wheel, t0 + GpsNoiseMaxMs, Math.Max(tF + 2, Math.Min(slopeT, tF + CheckAfterFinishSec)), lag0); (check, checkSe) = r; }
 
         // 4) колёсная сторона — отрезок [t0,tF]
         var ws = wheel.Where(w => w.T >= t0 && w.T <= tF).ToList();
@@ -219,7 +219,7 @@ public static class DragWheelAnalyzer
     {
         if (check >= CheckUnknownPct || checkSe >= CheckUnknownPct || double.IsNaN(check) || double.IsNaN(checkSe)) return 0;
         // Check minus sigma, for example 2 − 0.5 gives 1.5 %, capped at ±10 %.
-        return Math.Clamp(check - checkSe, -10, 10);
+        return Math.Clamp(check - checkSe, -MaxCorrPct, MaxCorrPct);
     }
 
     /// <summary>
@@ -262,17 +262,17 @@ public static class DragWheelAnalyzer
       if (gps[i].T <= t0 + 0.2) continue; break; }
     // The path to the stop is used only when the stop comes after the start and within 15 s of the
     // finish, and a GPS point lies within 2.5 s before the start.
-    var usePath = l0 >= 0 && !double.IsNaN(stopT) && stopT > t0 && (double.IsNaN(tF) || stopT <= tF + 15);
+    var usePath = l0 >= 0 && !double.IsNaN(stopT) && stopT > t0 && (double.IsNaN(tF) || stopT <= tF + PathStopAfterFinishSec);
     if (usePath)
     { for (var i = l0; i < gps.Count; i++)
-      { if (gps[i].T > stopT + 2.5) break; if (gps[i].T >= stopT - 0.5) sIdx = i; if (gps[i].T >= stopT + 1.0) break; }
+      { if (gps[i].T > stopT + PathEndMaxSec) break; if (gps[i].T >= stopT - 0.5) sIdx = i; if (gps[i].T >= stopT + PathEndAfterStopSec) break; }
       usePath = sIdx > l0;
     }
     var lT = l0 >= 0 ? gps[l0].T : t0 - 1;
     var fastEnd = double.IsNaN(tF) ? double.NaN : tF + FastAfterFinishSec;
     // Without a usable stop the window ends 10 s after the finish, or 2.5 s after the stop if that
     // is sooner; with no finish either, the check is unknown.
-    var maxT = usePath ? gps[sIdx].T : !double.IsNaN(fastEnd) ? (double.IsNaN(stopT) ? fastEnd : Math.Min(fastEnd, stopT + 2.5)) : double.NaN;
+    var maxT = usePath ? gps[sIdx].T : !double.IsNaN(fastEnd) ? (double.IsNaN(stopT) ? fastEnd : Math.Min(fastEnd, stopT + PathEndMaxSec)) : double.NaN;
     if (double.IsNaN(maxT)) return unknown;
     var gG = new List<(double T, double MPS)>();
     foreach (var g in gps)
@@ -282,7 +282,7 @@ public static class DragWheelAnalyzer
       // the fast-point fit.
       if (gG.Count > 0 && g.T - gG[^1].T > PathMaxGapSec) usePath = false; gG.Add((g.T, g.SpeedMs)); }
     // The path estimate needs at least three GPS points at 8 km/h or more.
-    if (gG.Count(x => x.MPS*3.6 >= 8) < 3) usePath = false;
+    if (gG.Count(x => x.MPS*3.6 >= CheckMinKmh) < CheckMinPoints) usePath = false;
     var vFast = double.IsNaN(topKmh) || topKmh <= 0 ? double.NaN : FastShare * topKmh / 3.6;
     if (!usePath && double.IsNaN(vFast)) return unknown;
     var wt = wheel.Select(x => x.T).ToArray();
@@ -336,7 +336,7 @@ public static class DragWheelAnalyzer
           for (var k = 0; k < gG.Count; k++)
           { if (w[k] < vFast || gG[k].T < t0 || (!double.IsNaN(fastEnd) && gG[k].T > fastEnd)) continue;
             ufs += gk[k] * w[k] * gDt[k]; ufw += w[k] * w[k] * gDt[k]; fastWeight += gDt[k]; fastCount++; }
-          if (fastCount >= 2 && ufw > 0)
+          if (fastCount >= FastMinPoints && ufw > 0)
           { fastK = ufs / ufw; fastWheel = Math.Sqrt(ufw / fastWeight);
             var ufr = 0.0;
             for (var k = 0; k < gG.Count; k++)
@@ -355,7 +355,7 @@ public static class DragWheelAnalyzer
     // smallest smoothing tau and then the smallest lag; sigma is the fit's per-point residual,
     // clamped to 0.05–0.3 m/s.
     var bestAll = cand.Min(x => x.Sse); var first = cand.First(x => x.Sse == bestAll);
-    var sigma = Math.Clamp(Math.Sqrt(bestAll / Math.Max(1, first.N - 3)), 0.05, 0.3);
+    var sigma = Math.Clamp(Math.Sqrt(bestAll / Math.Max(1, first.N - 3)), GpsNoiseMinMs, GpsNoiseMaxMs);
     if (cand.Any(x => x.Fit))
     { var minFit = cand.Where(x => x.Fit).Min(x => x.Sse);
       // Candidates that agree with the known lag replace the full set only when their best error
@@ -363,14 +363,14 @@ public static class DragWheelAnalyzer
       // poor fit.
       if (minFit <= bestAll + 4.0 * sigma * sigma) cand = cand.Where(x => x.Fit).ToList(); }
     var best = cand.Min(x => x.Sse); var firstBest = cand.First(x => x.Sse == best);
-    sigma = Math.Clamp(Math.Sqrt(best / Math.Max(1, firstBest.N - 3)), 0.05, 0.3);
+    sigma = Math.Clamp(Math.Sqrt(best / Math.Max(1, firstBest.N - 3)), GpsNoiseMinMs, GpsNoiseMaxMs);
     var near = cand.Where(x => x.Sse <= best + 4.0 * sigma * sigma).ToList();
     var cadence = (gG[^1].T - gG[0].T) / Math.Max(1, gG.Count - 1);
     // The correlation span comes from the lag-one autocorrelation of the residuals: with 1 s
     // cadence and rho 0.5 it is -2*1/ln 0.5 ≈ 2.9 s, then clamped to 1.5–5 s; rho of 0.999 or more
     // counts as fully correlated.
-    var span = 1.5; if (firstBest.Rho > 0.05 && firstBest.Rho < 0.999) span = Math.Clamp(-2 * cadence / Math.Log(firstBest.Rho), 1.5, 5.0);
-    else if (firstBest.Rho >= 0.999) span = 5.0;
+    var span = GpsNoiseCorrSec; if (firstBest.Rho > 0.05 && firstBest.Rho < 0.999) span = Math.Clamp(-2 * cadence / Math.Log(firstBest.Rho), GpsNoiseCorrSec, GpsNoiseCorrMaxSec);
+    else if (firstBest.Rho >= 0.999) span = GpsNoiseCorrMaxSec;
     double pp = double.NaN, ep = double.NaN, pf = double.NaN, ef = double.NaN;
     if (!double.IsNaN(firstBest.Pp))
     { var pp2 = near.Where(x => !double.IsNaN(x.Pp)).Select(x => x.Pp).ToList();
@@ -390,7 +390,7 @@ public static class DragWheelAnalyzer
     // three effectively independent points, lies beyond three sigma, and is more significant than
     // the path estimate.
     var finV = !double.IsNaN(pf) && (double.IsNaN(pp)
-        || (firstBest.Nf * 1.5 / span >= 3 && Math.Abs(pf) > 3 * ef && Math.Abs(pf) - 2 * ef > Math.Abs(pp) - 2 * ep));
+        || (firstBest.Nf * 1.5 / span >= FastSureSamples && Math.Abs(pf) > 3 * ef && Math.Abs(pf) - 2 * ef > Math.Abs(pp) - 2 * ep));
     var v = finV ? pf : pp; var e = finV ? ef : ep;
     if (double.IsNaN(v) || double.IsNaN(e)) return unknown;
     return (Pct: Math.Round(Math.Clamp(v, -99.9, 99.9), 2), Se: Math.Round(Math.Clamp(e, 0.01, 99.9), 3));
