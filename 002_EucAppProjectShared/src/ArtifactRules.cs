@@ -61,7 +61,7 @@ public static class ArtifactRules
     };
 
     /// <summary>Уровень по номеру, номер ограничен 1..10.</summary>
-    public static ArtifactLevel Of(int level) => Levels[Math.Clamp(level, 1, 10) - 1];
+    public static ArtifactLevel Of(int level) => Levels[Math.Clamp(level, 1, MaxLevel) - 1];
 
     public static int TotalWeight => Levels.Sum(l => l.Weight);
 
@@ -76,7 +76,7 @@ public static class ArtifactRules
             if (x < l.Weight) return l.Level;
             x -= l.Weight;
         }
-        return 10;
+        return MaxLevel;
     }
 
     /// <summary>Число камней по км региона: max(round(км/50), min(15, floor(км/2))),
@@ -84,8 +84,8 @@ public static class ArtifactRules
     public static int CountFor(double km)
     {
         if (double.IsNaN(km) || km <= 0) return 0;
-        var count = (int)Math.Round(km / 50, MidpointRounding.AwayFromZero);
-        var dense = Math.Min(MinPerRegion, (int)Math.Floor(km / 2));
+        var count = (int)Math.Round(km / SparseKm, MidpointRounding.AwayFromZero);
+        var dense = Math.Min(MinPerRegion, (int)Math.Floor(km / DenseKm));
         var full = Math.Max(count, dense);
         return km >= SmallKm ? Math.Max(full, SmallMin) : full;
     }
@@ -306,7 +306,7 @@ public static class ArtifactRules
     /// clamped, so 0 and 1 merge into one "1" group.
     /// </summary>
     public static string Summary(IEnumerable<int> levels) =>
-        string.Join(",", levels.GroupBy(x => Math.Clamp(x, 1, 10)).OrderByDescending(g => g.Key)
+        string.Join(",", levels.GroupBy(x => Math.Clamp(x, 1, MaxLevel)).OrderByDescending(g => g.Key)
             .Select(g => g.Key.ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + g.Count().ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
     public static List<(int Level, int Count)> ParseSummary(string? s)
@@ -321,15 +321,15 @@ public static class ArtifactRules
             if (kv.Length == 2
                 && int.TryParse(kv[0], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var lvl)
                 && int.TryParse(kv[1], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var cnt)
-                && lvl is >= 1 and <= 10 && cnt > 0) list.Add((lvl, cnt));
+                && lvl is >= 1 and <= MaxLevel && cnt > 0) list.Add((lvl, cnt));
         }
         return list.OrderByDescending(x => x.Item1).ToList();
     }
 
     /// <summary>Имена уровней по ключам каталога; по умолчанию — LangBook.Ru.</summary>
-    public static string LevelName(int level, ILangText? tx = null) => (tx ?? LangBook.Ru).T($"stone.{Math.Clamp(level, 1, 10).ToString(System.Globalization.CultureInfo.InvariantCulture)}.name");
-    public static string LevelAcc(int level, ILangText? tx = null) => (tx ?? LangBook.Ru).T($"stone.{Math.Clamp(level, 1, 10).ToString(System.Globalization.CultureInfo.InvariantCulture)}.acc");
-    public static string CountName(int level, int count, ILangText? tx = null) { var t = tx ?? LangBook.Ru; var l = Math.Clamp(level, 1, 10).ToString(System.Globalization.CultureInfo.InvariantCulture); return count == 1 ? t.T($"stone.{l}.name") : t.N($"stone.{l}.count.n", count); }
+    public static string LevelName(int level, ILangText? tx = null) => (tx ?? LangBook.Ru).T($"stone.{Math.Clamp(level, 1, MaxLevel).ToString(System.Globalization.CultureInfo.InvariantCulture)}.name");
+    public static string LevelAcc(int level, ILangText? tx = null) => (tx ?? LangBook.Ru).T($"stone.{Math.Clamp(level, 1, MaxLevel).ToString(System.Globalization.CultureInfo.InvariantCulture)}.acc");
+    public static string CountName(int level, int count, ILangText? tx = null) { var t = tx ?? LangBook.Ru; var l = Math.Clamp(level, 1, MaxLevel).ToString(System.Globalization.CultureInfo.InvariantCulture); return count == 1 ? t.T($"stone.{l}.name") : t.N($"stone.{l}.count.n", count); }
 
     /// <summary>Строка о появлении камней: «N камней: 7 Бриллиант, 11 Рубин».</summary>
     public static string SpawnLine(int total, string summary, ILangText? tx = null)
@@ -382,7 +382,7 @@ public static class ArtifactRules
     public static List<(int Level, int Count)> Strip(int[] counts)
     {
         var rows = new List<(int, int)>();
-        for (var l = 10; l >= 1; l--) if (counts.Length >= l && counts[l - 1] > 0) rows.Add((l, counts[l - 1]));
+        for (var l = MaxLevel; l >= 1; l--) if (counts.Length >= l && counts[l - 1] > 0) rows.Add((l, counts[l - 1]));
         return rows;
     }
 

@@ -41,7 +41,7 @@ public static class CapturePointsRules
         // Linear from 10 at a zero-area pair to 1 when the pair equals the largest: pair 5e7 of
         // max 1e8 gives 10 - 9 × 0.5 = 5.5.
         return Math.Clamp(
-            CapturePointsRules.MaxFactor - (CapturePointsRules.MaxFactor - 1) * Math.Max(0, pairM2) / maxM2,
+            CapturePointsRules.MaxFactor - (CapturePointsRules.MaxFactor - CapturePointsRules.MinFactor) * Math.Max(0, pairM2) / maxM2,
             CapturePointsRules.MinFactor, CapturePointsRules.MaxFactor);
     }
 

@@ -128,7 +128,7 @@ public static class CaptureRingFinder
         void Push(int x, int y)
         {
             int i = y * (int)w + x;
-            if (grid[i] != 0) return;
+            if (grid[i] != Free) return;
             grid[i] = Outside;
             queue.Enqueue(i);
         }
@@ -339,7 +339,7 @@ public static class CaptureRingFinder
     private static void Push(byte[] grid, Queue<int> q, int w, int x, int y)
     {
         int i = y * w + x;
-        if (grid[i] != 0) return;
+        if (grid[i] != Free) return;
         grid[i] = Outside;
         q.Enqueue(i);
     }
@@ -356,22 +356,22 @@ public static class CaptureRingFinder
             int i = q.Dequeue();
             size++;
             int x = i % w, y = i / w;
-            if (x > 0 && grid[i - 1] == 0)
+            if (x > 0 && grid[i - 1] == Free)
             {
                 grid[i - 1] = mark;
                 q.Enqueue(i - 1);
             }
-            if (x < w - 1 && grid[i + 1] == 0)
+            if (x < w - 1 && grid[i + 1] == Free)
             {
                 grid[i + 1] = mark;
                 q.Enqueue(i + 1);
             }
-            if (y > 0 && grid[i - w] == 0)
+            if (y > 0 && grid[i - w] == Free)
             {
                 grid[i - w] = mark;
                 q.Enqueue(i - w);
             }
-            if (y < h - 1 && grid[i + w] == 0)
+            if (y < h - 1 && grid[i + w] == Free)
             {
                 grid[i + w] = mark;
                 q.Enqueue(i + w);

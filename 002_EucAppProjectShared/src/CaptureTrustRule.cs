@@ -50,9 +50,9 @@ public static class CaptureTrustRule
         //
         //  Consumption. A recorded Wh/km below the sane floor.
         bool agree = (double)p.Agree / p.Samples >= MinAgreeShare;
-        // No GPS peak (zero or below) passes this check. The factor is the literal 0.5, not
-        // MinSpeedShare. Example: a GPS peak of 40 needs a wheel peak of 20 or more.
-        bool speed = p.MaxGpsKmh <= 0 || p.MaxWheelKmh >= p.MaxGpsKmh * 0.5;
+        // No GPS peak (zero or below) passes this check. Example: a GPS peak of 40 needs a wheel
+        // peak of 20 or more.
+        bool speed = p.MaxGpsKmh <= 0 || p.MaxWheelKmh >= p.MaxGpsKmh * MinSpeedShare;
         // Zero or negative Wh/km passes as a speed-only ride. Example: 3.2 fails, and 5.0 passes.
         bool cons  = p.WhPerKm <= 0 || p.WhPerKm >= MinWhPerKm;
 

@@ -203,8 +203,8 @@ public static class ColorPalette
             for (var n = 0; n < Hues; n++)
             {
                 // Hues are spaced evenly by perceived distance along the contour, not by hue
-                // angle, so gaps look equal. The 32.0 divisor has to match Hues.
-                var want = n * total / 32.0;
+                // angle, so gaps look equal.
+                var want = n * total / Hues;
                 var i = Array.BinarySearch(cum, want);
                 if (i < 0)
                 {

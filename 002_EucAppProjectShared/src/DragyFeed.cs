@@ -70,7 +70,7 @@ namespace EucAppProject.Shared
                 var frame = _frames[i];
                 // Only class 0x01 id 0x07 frames that parse are used; other frames are skipped
                 // without counting as dropped.
-                if (frame.Class != 0x01 || frame.Id != 0x07
+                if (frame.Class != DragyProtocol.ClassNav || frame.Id != DragyProtocol.IdPvt
                     || !DragyProtocol.TryParseNavPvt(frame.Payload, out var f))
                 {
                     continue;

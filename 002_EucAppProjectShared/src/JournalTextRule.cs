@@ -194,8 +194,8 @@ public static class JournalTextRule
     {
         var c = NumCulture(t);
         if (t.Units == UnitSystem.Imperial)
-            return m2 >= 2_589_988.110336 ? t.F("journal.area.mi2", (m2 / 2_589_988.110336).ToString("0.##", c))
-                                          : t.F("journal.area.acre", (m2 / 4046.8564224).ToString("0.#", c));
+            return m2 >= UnitsRule.M2PerSqMile ? t.F("journal.area.mi2", (m2 / UnitsRule.M2PerSqMile).ToString("0.##", c))
+                                          : t.F("journal.area.acre", (m2 / UnitsRule.M2PerAcre).ToString("0.#", c));
         // Metric switches to km² at 0.1 km², e.g. 250,000 m² shows as "0.25" km² and 50,000 m² as
         // "5" ha.
         return m2 >= 100_000 ? t.F("journal.area.km2", (m2 / 1_000_000).ToString("0.##", c)) : t.F("journal.area.ha", (m2 / 10_000).ToString("0.#", c));
@@ -206,8 +206,8 @@ public static class JournalTextRule
     {
         var c = NumCulture(t);
         if (t.Units == UnitSystem.Imperial)
-            return m2 >= 2_589_988.110336 ? t.F("journal.area_short.mi2", (m2 / 2_589_988.110336).ToString("0.##", c))
-                                          : t.F("journal.area_short.acre", (m2 / 4046.8564224).ToString("0.#", c));
+            return m2 >= UnitsRule.M2PerSqMile ? t.F("journal.area_short.mi2", (m2 / UnitsRule.M2PerSqMile).ToString("0.##", c))
+                                          : t.F("journal.area_short.acre", (m2 / UnitsRule.M2PerAcre).ToString("0.#", c));
         return m2 >= 100_000 ? t.F("journal.area_short.km2", (m2 / 1_000_000).ToString("0.##", c)) : t.F("journal.area_short.ha", (m2 / 10_000).ToString("0.#", c));
     }
 
@@ -265,7 +265,7 @@ public static class JournalTextRule
     {
         // Non-numeric, out-of-range or null text falls back to level 1, so the stone keys built
         // from it always exist for 1..10.
-        return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var lv) && lv >= 1 && lv <= 10 ? lv : 1;
+        return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var lv) && lv >= 1 && lv <= ArtifactRules.MaxLevel ? lv : 1;
     }
 
     // Spawn summary as a list of stones ("2 stones, ..."), or just the total when the summary is empty.
@@ -296,13 +296,13 @@ public static class JournalTextRule
                 // A top entry is kept only when it has exactly one ':', an id 0..5 and a positive
                 // level; anything else is skipped silently.
                 if (kv.Length == 2 && int.TryParse(kv[0], NumberStyles.Integer, inv, out var k)
-                    && k >= 0 && k < 6
+                    && k >= 0 && k < SkillRules.Criteria
                     && int.TryParse(kv[1], NumberStyles.Integer, inv, out var l) && l > 0)
                     tops.Add(t.F("journal.skill.top", t.T("skill.crit_low." + k), l.ToString(inv)));
             }
         // A rank line shows the level name only for newLevel 0..4; any other level leaves that slot
         // empty but still shows the points.
-        var body = isLevelUp ? t.F("journal.skill.level", who, newLevel is >= 0 and < 5 ? t.T("skill.level." + newLevel) : "", (int)Math.Round(num))
+        var body = isLevelUp ? t.F("journal.skill.level", who, newLevel is >= 0 and < SkillRules.Levels ? t.T("skill.level." + newLevel) : "", (int)Math.Round(num))
             : oldPoints is { } origin && origin < (int)Math.Round(num) ? t.F(isMonthly ? "journal.skill.from_month" : "journal.skill.from", who, origin, (int)Math.Round(num))
             : t.F("journal.skill.now", who, (int)Math.Round(num));
         return tops.Count > 0 ? t.F("journal.skill.with_tops", body, List(t, tops)) : body;
@@ -319,7 +319,7 @@ public static class JournalTextRule
                                    : t.F("journal.msg.text" + suffix, who, where ?? "", snippet);
     }
 
-    public static string Preview(string? text, int max = 90) => TextPreview.Of(text, max);
+    public static string Preview(string? text, int max = TextPreview.Max) => TextPreview.Of(text, max);
 
     // Moderation status: "approved"/"rejected" in the gender of the object, anything else pending.
     private static string ModStatus(string? status, bool female, ILangText t) => status switch
@@ -340,7 +340,7 @@ public static class JournalTextRule
             : t.F("journal.drag.dist", ((int)Math.Floor(discipline.Target)).ToString(CultureInfo.InvariantCulture));
         // The wheel title needs both name and model parts; each is cleaned to at most 40
         // characters by DragRules.Clean.
-        var wheel = parts.Length >= 3 ? DragServerRules.WheelTitle(DragRules.Clean(parts[1], 40), DragRules.Clean(parts[2], 40)) : "";
+        var wheel = parts.Length >= 3 ? DragServerRules.WheelTitle(DragRules.Clean(parts[1], DragRules.MaxNameLen), DragRules.Clean(parts[2], DragRules.MaxNameLen)) : "";
         // A time is shown only when positive and not NaN; zero or negative seconds leave just the
         // discipline.
         var line = sec > 0 && !double.IsNaN(sec) ? t.F("journal.drag.time", what, Dec(t, sec, 2)) : what;
