@@ -52,11 +52,11 @@ public static class CapturePointsRules
         if (double.IsNaN(points) || points <= 0) return "0";
         // The 1e-9 nudge keeps values like 11.9999999999 from float error flooring one step too
         // low; 12.7 shows as 12.
-        if (points >= CapturePointsRules.MaxFactor) return DragText.Num(Math.Floor(points + 1e-9), 0);
+        if (points >= 10) return DragText.Num(Math.Floor(points + 1e-9), 0);
         if (points >= 1)
         {
             // Floor to tenths: 3.47 becomes 3.4; an exact 3.0 drops the decimal.
-            double v = Math.Floor(points * CapturePointsRules.MaxFactor + 1e-9) / CapturePointsRules.MaxFactor;
+            double v = Math.Floor(points * 10 + 1e-9) / 10;
             return v == Math.Floor(v) ? DragText.Num(v, 0) : DragText.Num(v, 1);
         }
         if (points < 0.01) return "< 0,01";

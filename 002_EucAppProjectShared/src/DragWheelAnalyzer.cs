@@ -130,9 +130,9 @@ public static class DragWheelAnalyzer
         }
 
         // ==== ЕДИНЫЙ ПРОФИЛЬ СКОРОСТИ =================
-        var tEnd = double.IsNaN(tTarget) ? wheel[^1].T : tTarget + GpsNoiseMaxMs;
+        var tEnd = double.IsNaN(tTarget) ? wheel[^1].T : tTarget + DragAnalyzer.MinRunSec;
         var pr = wheel.Select(w => (T: w.T, MPS: w.Kmh / 3.6)).ToList();
-        var dir = DragAccFit.Direction(pr, acc, wheel[iZ].T - GpsNoiseMaxMs, tEnd);
+        var dir = DragAccFit.Direction(pr, acc, wheel[iZ].T - DragAnalyzer.MinRunSec, tEnd);
         var profile = new Profile(pr, acc, dir.Item1, dir.Item2);
         // The start time is where the refined profile first rises through 1 km/h; without a rest
         // point before the start, the previous sample is used.
@@ -154,7 +154,7 @@ public static class DragWheelAnalyzer
         }
         else tF = profile.TimeAtDistance(iZ, t0, d.Target);
         // A run shorter than 0.3 s or longer than 300 s counts as unfinished.
-        if (double.IsNaN(tF) || tF - t0 < GpsNoiseMaxMs || tF - t0 > DragAnalyzer.MaxRunSec) return Fail(t0);
+        if (double.IsNaN(tF) || tF - t0 < DragAnalyzer.MinRunSec || tF - t0 > DragAnalyzer.MaxRunSec) return Fail(t0);
 
         var dist = profile.Distance(iZ, t0, tF);
         // фактор калибровки по сырой скорости колеса в момент финиша
@@ -173,7 +173,7 @@ public static class DragWheelAnalyzer
         // Speed-ratio checking is the fallback when the path comparison gives no answer; its
         // window runs at least 2 s and at most 15 s past the finish, or up to the stop if that
         // comes sooner.
-        if (check >= CheckUnknownPct) { var r = GpsCheck(gps, wheel, t0 + GpsNoiseMaxMs, Math.Max(tF + 2, Math.Min(slopeT, tF + CheckAfterFinishSec)), lag0); (check, checkSe) = r; }
+        if (check >= CheckUnknownPct) { var r = GpsCheck(gps, wheel, t0 + DragAnalyzer.MinRunSec, Math.Max(tF + 2, Math.Min(slopeT, tF + CheckAfterFinishSec)), lag0); (check, checkSe) = r; }
 
         // 4) колёсная сторона — отрезок [t0,tF]
         var ws = wheel.Where(w => w.T >= t0 && w.T <= tF).ToList();
@@ -194,11 +194,11 @@ public static class DragWheelAnalyzer
         {
             // The run is repeated once with the wheel scaled by the correction; correct=false
             // stops further recursion.
-            var re = corr != 0 ? Analyze(d, rec, cal.Scaled(1 + corr / CheckUnknownPct), nowUtc, false, th) : null;
+            var re = corr != 0 ? Analyze(d, rec, cal.Scaled(1 + corr / 100), nowUtc, false, th) : null;
             var finish = corrFinish;
             // финишная поправка берётся, если с ней заезд не засчитывается
             if ((re?.Metrics.Finished ?? true) && finish < Math.Min(0.0, corr))
-            { var re2 = Analyze(d, rec, cal.Scaled(1 + finish / CheckUnknownPct), nowUtc, false, th);
+            { var re2 = Analyze(d, rec, cal.Scaled(1 + finish / 100), nowUtc, false, th);
               if (!re2.Metrics.Finished) { re = re2; corr = finish; } }
             if (re != null)
                 return re with { Metrics = re.Metrics with { GpsCheckPct = check, GpsCheckSePct = checkSe,
@@ -236,14 +236,14 @@ public static class DragWheelAnalyzer
         // and is capped at -10 %.
         if (check < -DragRules.DriftLimitPct(checkSe, th ?? DragThresholds.Default))
         { var raw = Math.Max(-e, -MaxCorrPct);
-          if (Math.Abs(raw) < GpsNoiseMinMs) return 0;
+          if (Math.Abs(raw) < 0.05) return 0;
           return raw; }
         // The shrink factor is 2.5 squared over (2.5 squared + sigma squared): for sigma 2.5 it
         // halves the correction.
         var shrink = 6.25 / (6.25 + checkSe * checkSe);
         corrected = Math.Clamp(Math.Sign(check) * e * shrink, -MaxCorrPct, MaxCorrPct);
         // Corrections smaller than 0.05 % are returned as zero.
-        return Math.Abs(corrected) < GpsNoiseMinMs ? 0 : corrected;
+        return Math.Abs(corrected) < 0.05 ? 0 : corrected;
     }
 
     /// <summary>
