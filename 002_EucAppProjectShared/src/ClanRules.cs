@@ -253,7 +253,7 @@ public static class ClanRules
 
     // --- Своя эмблема ---
 
-    public static bool IsOwnEmblem(string? key) => key != null && key.StartsWith("own:", StringComparison.Ordinal);
+    public static bool IsOwnEmblem(string? key) => key != null && key.StartsWith(IconCatalog.OwnPrefix, StringComparison.Ordinal);
 
     public static string EmblemEditorHint(ILangText? tx = null) => Tx(tx).T("clanr.emblem_editor_hint");
 

@@ -26,15 +26,15 @@ public static class DragRules
     {
         var unfit = new List<DragIssue>();
         if (!s.HasAccel)
-            unfit.Add(new DragIssue("phone_unfit", "нет акселерометра — момент старта и финиша не поймать"));
+            unfit.Add(new DragIssue(DragIssueCodes.PhoneUnfit, "нет акселерометра — момент старта и финиша не поймать"));
         if (!s.ClockOk)
-            unfit.Add(new DragIssue("phone_unfit", "метки времени датчиков сбиваются"));
+            unfit.Add(new DragIssue(DragIssueCodes.PhoneUnfit, "метки времени датчиков сбиваются"));
         if (unfit.Count > 0)
             return (PhoneVerdict.Unfit, unfit);
 
         var limits = new List<DragIssue>();
         if (!s.HasBaro)
-            limits.Add(new DragIssue("slope_unknown", "нет барометра — уклон не проверить"));
+            limits.Add(new DragIssue(DragIssueCodes.SlopeUnknown, "нет барометра — уклон не проверить"));
         return (limits.Count == 0 ? PhoneVerdict.Records : PhoneVerdict.TrainingOnly, limits);
     }
 
@@ -56,61 +56,61 @@ public static class DragRules
         {
             // For a wheel-timed run with a nonzero GPS correction, the message carries the signed
             // correction, e.g. -2.34 gives "−" and "2.3".
-            issues.Add(new DragIssue("not_finished", m.GpsCorrPct != 0d && m.TimeSource == "wheel"
+            issues.Add(new DragIssue(DragIssueCodes.NotFinished, m.GpsCorrPct != 0d && m.TimeSource == DragTimeSource.Wheel
                 ? t.F("dragissue.not_finished.corr", m.GpsCorrPct > 0d ? "+" : "−", Num(Math.Abs(m.GpsCorrPct), 1, t))
                 : t.T("dragissue.not_finished")));
         }
         if (!DragDisciplines.IsStandard(m.Discipline))
-            issues.Add(new DragIssue("own_target", t.T("dragissue.own_target")));
+            issues.Add(new DragIssue(DragIssueCodes.OwnTarget, t.T("dragissue.own_target")));
 
-        bool dragy = m.TimeSource == "dragy";
+        bool dragy = m.TimeSource == DragTimeSource.Dragy;
         // Dragy runs are timed by the external receiver, so the phone's own verdict is not checked
         // for them.
         if (!dragy)
         {
             if (!phone.HasValue)
-                issues.Add(new DragIssue("phone_unchecked", t.T("dragissue.phone_unchecked")));
+                issues.Add(new DragIssue(DragIssueCodes.PhoneUnchecked, t.T("dragissue.phone_unchecked")));
             else if (phone.Value == PhoneVerdict.Unfit)
-                issues.Add(new DragIssue("phone_unfit", t.T("dragissue.phone_unfit")));
+                issues.Add(new DragIssue(DragIssueCodes.PhoneUnfit, t.T("dragissue.phone_unfit")));
             else if (phone.Value == PhoneVerdict.TrainingOnly)
-                issues.Add(new DragIssue("phone_training", t.T("dragissue.phone_training")));
+                issues.Add(new DragIssue(DragIssueCodes.PhoneTraining, t.T("dragissue.phone_training")));
         }
 
         var status = DragPhoneStatus.Norm(phoneStatus);
-        if (status == "ban")
-            issues.Add(new DragIssue("phone_banned", t.T("dragissue.phone_banned")));
-        else if (onlyAllowed && !dragy && status != "ok")
-            issues.Add(new DragIssue("phone_not_allowed", t.T("dragissue.phone_not_allowed")));
+        if (status == DragPhoneStatus.Ban)
+            issues.Add(new DragIssue(DragIssueCodes.PhoneBanned, t.T("dragissue.phone_banned")));
+        else if (onlyAllowed && !dragy && status != DragPhoneStatus.Ok)
+            issues.Add(new DragIssue(DragIssueCodes.PhoneNotAllowed, t.T("dragissue.phone_not_allowed")));
 
-        bool wheel = m.TimeSource == "wheel";
+        bool wheel = m.TimeSource == DragTimeSource.Wheel;
         // Quality checks apply only to finished runs; an unfinished run reports just the status,
         // target, and phone issues above.
         if (m.Finished)
         {
             if (!m.StartStill)
-                issues.Add(new DragIssue("not_still", t.T("dragissue.not_still")));
+                issues.Add(new DragIssue(DragIssueCodes.NotStill, t.T("dragissue.not_still")));
 
             if (wheel)
             {
                 // Negative age, nonpositive factor or zero top speed means no usable calibration,
                 // reported apart from an expired one.
                 if (m.CalibAgeDays < 0d || m.CalibK <= 0d || m.CalibTopKmh <= 0)
-                    issues.Add(new DragIssue("calib_old", t.T("dragissue.calib_old.none")));
+                    issues.Add(new DragIssue(DragIssueCodes.CalibOld, t.T("dragissue.calib_old.none")));
                 else if (m.CalibAgeDays > th.MaxCalibAgeDays)
-                    issues.Add(new DragIssue("calib_old", t.F("dragissue.calib_old.age", Num(th.MaxCalibAgeDays, 0, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.CalibOld, t.F("dragissue.calib_old.age", Num(th.MaxCalibAgeDays, 0, t))));
 
                 var discipline = DragDisciplines.Find(m.Discipline);
                 // Prefers the run's own top speed and falls back to MaxKmh when it is zero.
                 double topKmh = m.RunTopKmh > 0d ? m.RunTopKmh : m.MaxKmh;
                 double needKmh = discipline is null ? topKmh : DragCalibUse.NeedKmh(discipline, topKmh);
                 if (m.CalibTopKmh > 0 && !DragCalibUse.Covers(m.CalibTopKmh, needKmh))
-                    issues.Add(new DragIssue("calib_range", t.F("dragissue.calib_range", m.CalibTopKmh, Kmh(needKmh, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.CalibRange, t.F("dragissue.calib_range", m.CalibTopKmh, Kmh(needKmh, t))));
 
                 // Written as a negated comparison so a NaN rate is flagged as well.
                 if (!(m.WheelHz >= th.MinWheelHz))
-                    issues.Add(new DragIssue("wheel_rate", t.F("dragissue.wheel_rate", HzText(m.WheelHz, t), Num(th.MinWheelHz, 0, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.WheelRate, t.F("dragissue.wheel_rate", HzText(m.WheelHz, t), Num(th.MinWheelHz, 0, t))));
                 if (m.WheelMaxGapSec > th.MaxWheelTimeGapSec)
-                    issues.Add(new DragIssue("wheel_lost", t.F("dragissue.wheel_lost.lim",
+                    issues.Add(new DragIssue(DragIssueCodes.WheelLost, t.F("dragissue.wheel_lost.lim",
                         Num(m.WheelMaxGapSec, 2, t), Num(th.MaxWheelTimeGapSec, 2, t))));
 
                 double se = m.GpsCheckSePct;
@@ -120,7 +120,7 @@ public static class DragRules
                 // possible.
                 if (check >= 100d || se >= 100d)
                 {
-                    issues.Add(new DragIssue("gps_weak", t.T("dragissue.gps_weak.no_check")));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.T("dragissue.gps_weak.no_check")));
                 }
                 else if (!(Math.Abs(check) <= drift))
                 {
@@ -132,79 +132,79 @@ public static class DragRules
                     {
                         double limit = CheckLimitPct(se, th);
                         if (limit > CheckCapPct)
-                            issues.Add(new DragIssue("gps_weak", t.F("dragissue.gps_weak.se", Num(se, 1, t))));
+                            issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.F("dragissue.gps_weak.se", Num(se, 1, t))));
                         else if (-check > limit)
-                            issues.Add(new DragIssue("calib_drift", t.F("dragissue.calib_drift", Num(-check, 1, t), Num(limit, 1, t))));
+                            issues.Add(new DragIssue(DragIssueCodes.CalibDrift, t.F("dragissue.calib_drift", Num(-check, 1, t), Num(limit, 1, t))));
                         else if (m.GpsCorrPct > check + se + 0.01)
-                            issues.Add(new DragIssue("calib_drift", t.F("dragissue.calib_drift", Num(-check, 1, t), Num(drift, 1, t))));
+                            issues.Add(new DragIssue(DragIssueCodes.CalibDrift, t.F("dragissue.calib_drift", Num(-check, 1, t), Num(drift, 1, t))));
                     }
                     else
                     {
-                        issues.Add(new DragIssue("calib_drift", t.F("dragissue.calib_drift", Num(Math.Abs(check), 1, t), Num(drift, 1, t))));
+                        issues.Add(new DragIssue(DragIssueCodes.CalibDrift, t.F("dragissue.calib_drift", Num(Math.Abs(check), 1, t), Num(drift, 1, t))));
                     }
                 }
 
                 // UnknownAccM marks an unreported accuracy, so it is excluded from this check.
                 if (m.GpsMaxAccM > th.MaxRunAccM && m.GpsMaxAccM < UnknownAccM)
-                    issues.Add(new DragIssue("gps_weak", t.F("dragissue.gps_weak.m", Num(m.GpsMaxAccM, 0, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.F("dragissue.gps_weak.m", Num(m.GpsMaxAccM, 0, t))));
             }
             else if (dragy)
             {
                 if (!(m.GpsHz >= th.MinDragyHz))
-                    issues.Add(new DragIssue("gps_rate", t.F("dragissue.gps_rate.dragy", HzText(m.GpsHz, t), Num(th.MinDragyHz, 0, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsRate, t.F("dragissue.gps_rate.dragy", HzText(m.GpsHz, t), Num(th.MinDragyHz, 0, t))));
 
                 // A large gap is reported instead of poor accuracy, so at most one gps_weak issue
                 // comes from this pair.
                 if (m.GpsMaxGapSec > th.MaxGpsGapSec)
-                    issues.Add(new DragIssue("gps_weak", t.F("dragissue.gps_weak.dragy_gap", Num(m.GpsMaxGapSec, 1, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.F("dragissue.gps_weak.dragy_gap", Num(m.GpsMaxGapSec, 1, t))));
                 else if (m.GpsMaxAccM > th.MaxRunAccM)
-                    issues.Add(new DragIssue("gps_weak", t.F("dragissue.gps_weak.dragy_m", Num(m.GpsMaxAccM, 0, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.F("dragissue.gps_weak.dragy_m", Num(m.GpsMaxAccM, 0, t))));
 
                 double drift = DragyDriftLimitPct(m.GpsCheckSePct, th);
                 if (m.GpsCheckPct >= 100d || m.GpsCheckSePct >= 100d)
-                    issues.Add(new DragIssue("gps_weak", t.T("dragissue.gps_weak.phone_no_check")));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.T("dragissue.gps_weak.phone_no_check")));
                 else if (drift > DragyCheckCapPct)
-                    issues.Add(new DragIssue("gps_weak", t.F("dragissue.gps_weak.phone_se", Num(m.GpsCheckSePct, 1, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.F("dragissue.gps_weak.phone_se", Num(m.GpsCheckSePct, 1, t))));
                 else if (Math.Abs(m.GpsCheckPct) > drift)
-                    issues.Add(new DragIssue("dragy_drift", t.F("dragissue.dragy_drift", Num(Math.Abs(m.GpsCheckPct), 1, t), Num(drift, 1, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.DragyDrift, t.F("dragissue.dragy_drift", Num(Math.Abs(m.GpsCheckPct), 1, t), Num(drift, 1, t))));
             }
             else
             {
                 // With AdmitRule set, a phone-GPS run is flagged for having no wheel calibration.
                 if (m.AdmitRule >= 1)
-                    issues.Add(new DragIssue("calib_none", t.T("dragissue.calib_none")));
+                    issues.Add(new DragIssue(DragIssueCodes.CalibNone, t.T("dragissue.calib_none")));
                 if (!(m.GpsHz >= th.MinGpsHz))
-                    issues.Add(new DragIssue("gps_rate", t.F("dragissue.gps_rate", HzText(m.GpsHz, t), Num(th.MinGpsHz, 0, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsRate, t.F("dragissue.gps_rate", HzText(m.GpsHz, t), Num(th.MinGpsHz, 0, t))));
 
                 if (m.GpsMaxGapSec > th.MaxGpsGapSec)
-                    issues.Add(new DragIssue("gps_weak", t.F("dragissue.gps_weak.gap", Num(m.GpsMaxGapSec, 1, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.F("dragissue.gps_weak.gap", Num(m.GpsMaxGapSec, 1, t))));
                 else if (m.GpsMaxAccM > th.MaxRunAccM)
-                    issues.Add(new DragIssue("gps_weak", t.F("dragissue.gps_weak.m", Num(m.GpsMaxAccM, 0, t))));
+                    issues.Add(new DragIssue(DragIssueCodes.GpsWeak, t.F("dragissue.gps_weak.m", Num(m.GpsMaxAccM, 0, t))));
             }
 
             if (!m.SlopePct.HasValue)
             {
-                issues.Add(new DragIssue("slope_unknown", t.F("dragissue.slope_unknown", DragSlopeNotes.Text(m.SlopeNote, t))));
+                issues.Add(new DragIssue(DragIssueCodes.SlopeUnknown, t.F("dragissue.slope_unknown", DragSlopeNotes.Text(m.SlopeNote, t))));
             }
             else if (Math.Abs(m.SlopePct.Value) > SlopeLimitPct(m.SlopeSePct, th))
             {
                 double limit = SlopeLimitPct(m.SlopeSePct, th);
                 // The limit is quoted only when it was widened past the plain maximum.
-                issues.Add(new DragIssue("slope", limit > th.MaxSlopePct
+                issues.Add(new DragIssue(DragIssueCodes.Slope, limit > th.MaxSlopePct
                     ? t.F("dragissue.slope.lim", SlopeText(m.SlopePct.Value, t), Num(limit, 1, t))
                     : t.F("dragissue.slope", SlopeText(m.SlopePct.Value, t))));
             }
 
             // Wheel-timed runs already checked gaps against the tighter timing limit above.
             if (!wheel && m.WheelMaxGapSec > th.MaxWheelGapSec)
-                issues.Add(new DragIssue("wheel_lost", t.F("dragissue.wheel_lost", Num(m.WheelMaxGapSec, 1, t))));
+                issues.Add(new DragIssue(DragIssueCodes.WheelLost, t.F("dragissue.wheel_lost", Num(m.WheelMaxGapSec, 1, t))));
             if (!wheel && m.WheelSpreadPct > th.MaxWheelSpreadPct)
-                issues.Add(new DragIssue("wheel_gps", dragy
+                issues.Add(new DragIssue(DragIssueCodes.WheelGps, dragy
                     ? t.F("dragissue.wheel_gps.dragy", Num(m.WheelSpreadPct, 1, t))
                     : t.F("dragissue.wheel_gps.phone", Num(m.WheelSpreadPct, 1, t))));
             // Sanitize stores -1 for an unknown charge.
             if (m.ChargePct < 0d)
-                issues.Add(new DragIssue("charge_unknown", t.T("dragissue.charge_unknown")));
+                issues.Add(new DragIssue(DragIssueCodes.ChargeUnknown, t.T("dragissue.charge_unknown")));
         }
         return issues;
     }
@@ -264,7 +264,7 @@ public static class DragRules
         DistanceM = Fit(m.DistanceM, 0d, 0d, 5000d),
         MaxKmh = Fit(m.MaxKmh, 0d, 0d, 250d),
         SlopePct = SlopeBad(m.SlopePct) ? null : m.SlopePct,
-        SlopeNote = SlopeBad(m.SlopePct) ? "baro_gap" : m.SlopeNote,
+        SlopeNote = SlopeBad(m.SlopePct) ? DragSlopeNotes.BaroGap : m.SlopeNote,
         GpsHz = Fit(m.GpsHz, 0d, 0d, 100d),
         GpsMaxAccM = Fit(m.GpsMaxAccM, UnknownAccM, 0d, UnknownAccM),
         GpsMaxGapSec = Fit(m.GpsMaxGapSec, 3600d, 0d, 3600d),

@@ -89,7 +89,7 @@ public static class DragWheelAnalyzer
                                bool still, double charge, double wheelHz, double check, int shaped,
                                double checkSe = CheckUnknownPct, double runTop = 0)
             => new(d.Code, fin, time, dist, maxKmh, slope, note, gpsHz, gpsAcc, gpsGap, spread, wheelGap,
-                   still, charge, "wheel", Math.Round(kAtTarget, 5), cal.TopKmh, age, wheelHz, check, shaped,
+                   still, charge, DragTimeSource.Wheel, Math.Round(kAtTarget, 5), cal.TopKmh, age, wheelHz, check, shaped,
                    checkSe, 0, runTop, -1, 0, 0);
         DragOutcome Fail(double t0) => new(Metrics(false, 0, 0, MaxKmh(wheel, t0, double.MaxValue), null, "",
                                                0, 0, 0, 0, 0, false, ChargeNear(wheel, double.IsNaN(rec.TriggerT) ? double.MaxValue : rec.TriggerT), 0,
@@ -486,20 +486,20 @@ public static class DragWheelAnalyzer
     /// </summary>
     private static (double? Pct, double Se, string Note) Slope(DragRecording rec, List<DragWheel> wheel, double t0)
     {
-        if (!rec.HasBaroSensor) return (null, -1, "no_baro");
-        if (double.IsNaN(rec.StopT)) return (null, -1, rec.EndedEarly ? "early" : "no_stop");
+        if (!rec.HasBaroSensor) return (null, -1, DragSlopeNotes.NoBaro);
+        if (double.IsNaN(rec.StopT)) return (null, -1, rec.EndedEarly ? DragSlopeNotes.Early : DragSlopeNotes.NoStop);
         var before = rec.Baro.Where(b => b.T >= t0 - 2 && b.T <= t0 - 0.3).Select(b => b.Hpa).ToList();
         var after  = rec.Baro.Where(b => b.T >= rec.StopT && b.T <= rec.StopT + 1.5).Select(b => b.Hpa).ToList();
-        if (before.Count < 3 || after.Count < 3) return (null, -1, rec.EndedEarly && before.Count >= 3 ? "early" : "baro_gap");
+        if (before.Count < 3 || after.Count < 3) return (null, -1, rec.EndedEarly && before.Count >= 3 ? DragSlopeNotes.Early : DragSlopeNotes.BaroGap);
         // пройденный путь между t0 и остановкой
         double dist = 0;
         var segW = wheel.Where(w => w.T >= t0 && w.T <= rec.StopT).ToList();
         for (var i = 1; i < segW.Count; i++)
             dist += (segW[i - 1].Kmh + segW[i].Kmh) / 2.0 / 3.6 * (segW[i].T - segW[i - 1].T);
         // Paths shorter than 15 m give no slope, since the height difference would dominate.
-        if (dist < 15) return (null, -1, "short");
+        if (dist < 15) return (null, -1, DragSlopeNotes.Short);
         var dAlt = DragMath.Altitude(after.Average()) - DragMath.Altitude(before.Average());
-        return (100.0 * dAlt / dist, DragAnalyzer.SlopeSePct(before, after, dist), "");
+        return (100.0 * dAlt / dist, DragAnalyzer.SlopeSePct(before, after, dist), DragSlopeNotes.Measured);
     }
 
     private readonly record struct Cand(double Sse, int N, bool Fit, double Pp, double Dw, double MoveSpan,

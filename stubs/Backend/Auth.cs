@@ -139,7 +139,7 @@ public static partial class Api
         {
             var u = c.Me();
             u.Activity = PresenceRule.Compose(r.Broadcast, r.Record, r.Capture, r.Wheel);
-            (u.ActAt, u.Lang, u.Version, u.Platform) = (DateTime.UtcNow, r.Lang, c.Request.Headers["X-App-Version"].ToString(), c.Request.Headers["X-App-Platform"].ToString());
+            (u.ActAt, u.Lang, u.Version, u.Platform) = (DateTime.UtcNow, r.Lang, c.Request.Headers[PresenceRule.VersionHeader].ToString(), c.Request.Headers[PresenceRule.PlatformHeader].ToString());
             return Results.Ok();
         });
         api.MapGet("profile/online-count", (HttpContext c) => new { Count = c.D().Users.Values.Count(u => u.Online) });
