@@ -133,7 +133,7 @@ public static class DragWheelAnalyzer
         var tEnd = double.IsNaN(tTarget) ? wheel[^1].T : tTarget + DragAnalyzer.MinRunSec;
         var pr = wheel.Select(w => (T: w.T, MPS: w.Kmh / 3.6)).ToList();
         var dir = DragAccFit.Direction(pr, acc, wheel[iZ].T - DragAnalyzer.MinRunSec, tEnd);
-        var profile = new Profile(pr, acc, dir.Item1, dir.Item2);
+        var profile = new Profile(pr, acc, dir.UX, dir.UY);
         // The start time is where the refined profile first rises through 1 km/h; without a rest
         // point before the start, the previous sample is used.
         var t0 = approached ? profile.CrossUp(iZ, StartKmh / 3.6) : wheel[iZ].T;
@@ -211,7 +211,7 @@ public static class DragWheelAnalyzer
                           .Select(g => (T: g.T - t0, Kmh: g.SpeedMs * 3.6)).ToList();
         var pathWheel = wheel.Where(w => w.T >= t0 - 0.5 && w.T <= tF + 0.5)
                              .Select(w => (T: w.T - t0, Kmh: w.Kmh)).ToList();
-        return new DragOutcome(wheelBase, t0, tF, profile.Shaped, dir.Item3 > 0 ? 1 : 0, pathFull, pathWheel);
+        return new DragOutcome(wheelBase, t0, tF, profile.Shaped, dir.PerTurn > 0 ? 1 : 0, pathFull, pathWheel);
     }
 
     /// <summary>Поправка по финишу: проверка минус её сигма, в пределах ±10 %; неизвестная проверка — 0.</summary>

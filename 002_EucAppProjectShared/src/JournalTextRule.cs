@@ -272,7 +272,7 @@ public static class JournalTextRule
     private static string SpawnLine(int total, string? summary, ILangText t)
     {
         var parts = ArtifactRules.ParseSummary(summary).Select(x =>
-            x.Item2 == 1 ? t.T("stone." + x.Item1 + ".name") : t.N("stone." + x.Item1 + ".count.n", x.Item2)).ToList();
+            x.Count == 1 ? t.T("stone." + x.Level + ".name") : t.N("stone." + x.Level + ".count.n", x.Count)).ToList();
         // An empty or unparsable summary still shows the total count.
         return parts.Count != 0 ? t.N("journal.art_spawn.list.n", total, List(t, parts)) : t.N("journal.art_spawn.n", total);
     }
