@@ -110,10 +110,10 @@ public static class CaptureTrackRules
             // Equal or earlier timestamps are skipped, which keeps every dt on an accepted pair
             // positive.
             if (curT is DateTime ct && t <= ct) { skipped++; continue; } // время не идёт вспять/одновременно
-            if (curLat is double la && curLon is double lo && curT is DateTime)
+            if (curLat is double la && curLon is double lo && curT is DateTime prevT)
             {
                 var d = HaversineM(la, lo, p.Lat, p.Lon);
-                var dt = (t - (DateTime)curT).TotalSeconds;
+                var dt = (t - prevT).TotalSeconds;
                 // A gap is the client's flag, a jump over 2 km, or a silence over 120 s that also
                 // moved more than 100 m; a long silence in place is not a gap.
                 var gap = p.Gap || d > JumpM || (dt > GapSec && d > GapMinMoveM);
