@@ -12,7 +12,7 @@ public static class DragCalibUse
 
     /// <summary>Скорость, которую калибровка должна покрыть для дисциплины.</summary>
     public static double NeedKmh(DragDiscipline d, double maxKmh) =>
-        d.Kind != default ? maxKmh : d.Target;
+        d.Kind != DragKind.Speed ? maxKmh : d.Target;
 
     /// <summary>Покрывает ли набор чтение этого потолка</summary>
     public static bool Covers(int topKmh, double needKmh) =>
@@ -24,9 +24,9 @@ public static class DragCalibUse
     {
         if (c?.Bands is not { Count: > 0 }) return false;
         if (c.AgeDays(nowUtc) > th.MaxCalibAgeDays) return false;
-        // Disciplines with a nonzero Kind skip the coverage check here; their need depends on the
+        // Disciplines other than Speed skip the coverage check here; their need depends on the
         // run's top speed and is checked in Analyze.
-        return d.Kind != default || Covers(c.TopKmh, d.Target);
+        return d.Kind != DragKind.Speed || Covers(c.TopKmh, d.Target);
     }
 
     /// <summary>
