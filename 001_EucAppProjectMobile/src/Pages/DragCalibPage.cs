@@ -494,11 +494,11 @@ public sealed class DragCalibPage : ContentPage, IDragSensorSink, IBackGuard
     {
         var allowed = Allowed();
         // The last allowed step is the highest one.
-        var vyshe = allowed[^1];
+        var highest = allowed[^1];
         var had = _wheelKey.Length > 0 ? _store.Calibration(_wheelKey, _sensors.PhoneModel) : null;
         // A next step exists only when something is stored and the highest allowed step is above
         // its top speed.
-        return had is { } && vyshe > had.TopKmh ? vyshe : null;
+        return had is { } && highest > had.TopKmh ? highest : null;
     }
 
     // После сохранения — продолжить калибровку до следующей ступени.
@@ -722,10 +722,10 @@ public sealed class DragCalibPage : ContentPage, IDragSensorSink, IBackGuard
             double.IsNaN(kmh) ? "—" : L.Unit(DragNum.Num(kmh, 1), "unit.kmh"), gps);
 
         var n = _notice;
-        var rej = _cal.LastResetText(L.Book);
+        var resetText = _cal.LastResetText(L.Book);
         // The reset text gets its first letter capitalised. The length check guarantees at least
         // one character.
-        if (rej.Length > 0) n = (n.Length > 0 ? n + "\n" : "") + rej[..1].ToUpperInvariant() + rej[1..] + ".";
+        if (resetText.Length > 0) n = (n.Length > 0 ? n + "\n" : "") + resetText[..1].ToUpperInvariant() + resetText[1..] + ".";
         _noticeLabel.Text = n;
         _noticeLabel.IsVisible = n.Length > 0;
 

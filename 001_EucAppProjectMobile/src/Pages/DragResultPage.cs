@@ -220,8 +220,7 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
             // check, so it cannot add an issue the server would not add.
             var m = _cfg is null || _cfg.Rules213 ? metrics
                 : metrics! with { CorrRule = 0 };
-            DragThresholds dsthp = _cfg?.Thresholds ?? DragThresholds.Default;
-            issues = DragRules.Issues(m, dsthp,
+            issues = DragRules.Issues(m, _cfg?.Thresholds ?? DragThresholds.Default,
                 phone is null ? null : DragViews.VerdictOf(phone, _cfg?.Thresholds),
                 _cfg?.PhoneStatus, _cfg?.OnlyAllowed ?? false, L.Book);
             // Locally, a run counts only when the rule check finds no issues. This is a
@@ -232,17 +231,17 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
         double time = _past?.TimeSec ?? metrics?.TimeSec ?? 0;
         if (_store != null && _past == null && _shown && !_left)
         {
-            bool dfinal = _saved != null || _rejected;
+            bool verdictFinal = _saved != null || _rejected;
             // The verdict is spoken once: when the server's answer arrives, when the run gets
             // queued, or when the wait timer fires, whichever comes first. Any suffix says whether
             // the verdict is final.
-            if (!_spoken && (dfinal || _queued || _voiceDue))
+            if (!_spoken && (verdictFinal || _queued || _voiceDue))
             {
-                _spoken = true; _spokenFinal = dfinal; _spokenCounted = counted;
+                _spoken = true; _spokenFinal = verdictFinal; _spokenCounted = counted;
                 DragVoice.Say(DragVoiceText.Result(_d, time, fin, counted, issues.FirstOrDefault()?.Text)
                     + (_saved != null ? "" : _rejected ? ". Сервер заезд не принял" : ". Предварительно: сервер ещё не ответил"), true);
             }
-            else if (_spoken && !_spokenFinal && dfinal)
+            else if (_spoken && !_spokenFinal && verdictFinal)
             {
                 _spokenFinal = true; if (_rejected) DragVoice.Say(L.T("voice.drag.result.rejected"), true);
                 else if (counted != _spokenCounted)
@@ -252,21 +251,21 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
         }
 
         var top = new VerticalStackLayout { Spacing = 6 };
-        var hasGrid = new Grid { ColumnDefinitions =
+        var timeGrid = new Grid { ColumnDefinitions =
             { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
-        var time_ = new FormattedString();
-        time_.Spans.Add(new Span { Text = fin ? DragNum.Time(time) : "—", FontSize = 56,
+        var timeText = new FormattedString();
+        timeText.Spans.Add(new Span { Text = fin ? DragNum.Time(time) : "—", FontSize = 56,
             FontAttributes = FontAttributes.Bold, TextColor = Ui.Ink, FontFamily = "monospace" });
-        time_.Spans.Add(new Span { Text = fin ? "  " + L.T("unit.sec") : "", FontSize = 18, TextColor = Ui.Muted });
-        hasGrid.Add(new Label { FormattedText = time_ }, 0, 0);
-        // "staff" means the verdict is still the local one, so the pill shows the questioned
+        timeText.Spans.Add(new Span { Text = fin ? "  " + L.T("unit.sec") : "", FontSize = 18, TextColor = Ui.Muted });
+        timeGrid.Add(new Label { FormattedText = timeText }, 0, 0);
+        // While the verdict is still the local one, the pill shows the questioned
         // "counted?" label and a preliminary note is added.
-        var staff = _past == null && _saved == null;
-        hasGrid.Add(DragUi.Pill(counted ? (staff ? L.T("drag.result.counted_q") : L.T("drag.counted"))
+        var preliminary = _past == null && _saved == null;
+        timeGrid.Add(DragUi.Pill(counted ? (preliminary ? L.T("drag.result.counted_q") : L.T("drag.counted"))
             : L.T("drag.training"),
             counted ? DragUi.GreenChip : DragUi.AmberChip,
             counted ? Ui.OkText : DragUi.AmberText), 1, 0);
-        top.Add(hasGrid);
+        top.Add(timeGrid);
         top.Add(DragUi.Text(DragViews.Verdict(counted, issues, pb, prev),
             15, counted ? Ui.OkText : DragUi.AmberText, true));
         if (!counted && issues.Count > 1)
@@ -283,7 +282,7 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
                 13, Ui.Soft));
         if (counted && places.Count > 0) top.Add(DragUi.Text(DragViews.Places(places) + ".",
             13, Ui.Soft));
-        if (staff) top.Add(DragUi.Text(L.T("drag.result.prelim"), 12, Ui.Muted));
+        if (preliminary) top.Add(DragUi.Text(L.T("drag.result.prelim"), 12, Ui.Muted));
         _body.Add(Ui.Card(top, counted ? DragUi.GreenBg : DragUi.AmberBg,
             counted ? DragUi.GreenEdge : DragUi.AmberEdge, 20, new Thickness(16, 14)));
 
@@ -310,21 +309,21 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
             _body.Add(Ui.Card(lcol, Ui.Surface, Ui.Edge, 16, new Thickness(12, 10)));
         }
 
-        var dct = _cfg?.Thresholds ?? DragThresholds.Default;
+        var thresholds = _cfg?.Thresholds ?? DragThresholds.Default;
         // When the wheel is the time source, the wheel-versus-reference spread is shown for
         // information only and is not compared against MaxWheelSpreadPct.
-        var personal = DragTimeSource.Norm(_past?.TimeSource ?? metrics?.TimeSource) == "wheel";
+        var wheelTimed = DragTimeSource.Norm(_past?.TimeSource ?? metrics?.TimeSource) == "wheel";
         var dragy = DragTimeSource.Norm(_past?.TimeSource ?? metrics?.TimeSource) == "dragy";
-        var spreadRow = personal
+        var spreadRow = wheelTimed
             ? DragUi.Metric(dragy ? L.T("drag.result.pair_dragy") : L.T("drag.result.pair_phone"),
                 L.F("drag.pm_pct", DragNum.Num((_past?.WheelSpreadPct ?? metrics!.WheelSpreadPct), 1)),
                 L.T("drag.result.for_info"))
             : DragUi.Metric(dragy ? L.T("drag.result.pair_dragy") : L.T("drag.result.pair_phone"),
                 L.F("drag.pm_pct", DragNum.Num((_past?.WheelSpreadPct ?? metrics!.WheelSpreadPct), 1)),
                 (_past?.WheelSpreadPct ?? metrics!.WheelSpreadPct) >
-                    dct.MaxWheelSpreadPct ? L.T("drag.result.no_match")
+                    thresholds.MaxWheelSpreadPct ? L.T("drag.result.no_match")
                     : L.T("drag.result.match"),
-                (_past?.WheelSpreadPct ?? metrics!.WheelSpreadPct) > dct.MaxWheelSpreadPct);
+                (_past?.WheelSpreadPct ?? metrics!.WheelSpreadPct) > thresholds.MaxWheelSpreadPct);
         // _past.SlopePct stays null when the slope was not measured. In that case the slope note
         // is taken from the metrics when they exist, and the row is flagged.
         var slope = _past != null ? _past.SlopePct : metrics!.SlopePct;
@@ -346,12 +345,12 @@ public sealed class DragResultPage : global::Microsoft.Maui.Controls.ContentPage
             DragUi.Metric(_d.Kind == DragKind.Speed ? L.T("drag.result.m_dist") : L.T("drag.result.m_max"),
                 _d.Kind == DragKind.Speed ? DragNum.Meters((_past?.DistanceM ?? metrics!.DistanceM), 0)
                     : DragNum.Kmh(_past?.MaxKmh ?? metrics!.MaxKmh))));
-        var tsrc = _past?.TimeSource ?? metrics?.TimeSource;
-        var tmod = _past?.DragyModel ?? _dto?.DragyModel;
-        var zt = DragViews.TimeSourceText(tsrc, tmod);
+        var timeSource = _past?.TimeSource ?? metrics?.TimeSource;
+        var dragyModel = _past?.DragyModel ?? _dto?.DragyModel;
+        var sourceText = DragViews.TimeSourceText(timeSource, dragyModel);
         // Capitalises the first character of the time-source text. The text must not be empty, or
-        // zt[0] throws.
-        _body.Add(DragUi.Text(char.ToUpperInvariant(zt[0]) + zt[1..] + ".", 12, Ui.Muted));
+        // sourceText[0] throws.
+        _body.Add(DragUi.Text(char.ToUpperInvariant(sourceText[0]) + sourceText[1..] + ".", 12, Ui.Muted));
         if (metrics != null && metrics.TimeSource == "wheel")
             _body.Add(DragUi.Text(metrics.GpsCheckPct >= 100
                 ? L.F("drag.result.wheel_unknown", DragNum.Hz(metrics.WheelHz),
