@@ -729,9 +729,8 @@ public sealed class RideViewPage : ContentPage
             }
 
             RefreshPubUi(L.F("ride.view.sending", pack.CutPoints, (pack.Gzip.Length / 1024.0).ToString("0.0", L.NumCulture)));
-            var sumJson2 = pack.SummaryJson;
             // The first argument is null here and in the retry.
-            var res = await api.PublishRideLogAsync(null, sumJson2, pack.Gzip, ct);
+            var res = await api.PublishRideLogAsync(null, pack.SummaryJson, pack.Gzip, ct);
             if (res.Outcome == ApiClient.PublishLogOutcome.LimitReached)
             {
                 RefreshPubUi(null);
@@ -740,7 +739,7 @@ public sealed class RideViewPage : ContentPage
                 if (await HandlePublishLimitAsync(api, res.Limit))
                 {
                     RefreshPubUi(L.T("ride.view.freed")); // место освобождено — повтор сразу
-                    res = await api.PublishRideLogAsync(null, sumJson2, pack.Gzip, ct);
+                    res = await api.PublishRideLogAsync(null, pack.SummaryJson, pack.Gzip, ct);
                 }
             }
 
