@@ -208,7 +208,7 @@ public sealed class RiderFollow
             End.Button => RiderFollowRule.StopPhrase,
             _ => "" };
         if (back.Length > 0) VoiceOut.Speak("FOLLOW", back);
-        var what = why switch { End.Arrived => "цель ближе " + 30 + " м",
+        var what = why switch { End.Arrived => "цель ближе " + RiderFollowRule.ArriveM + " м",
             End.Gone => _artId != 0 ? "камень забрал другой или он исчез" : "райдер не вернулся в эфир за " + 2 + " мин",
             End.Taken => "камень забран", End.Button => "кнопка «Стоп»", _ => "выбран другой райдер" };
         int mins = (int)Math.Round((DateTime.UtcNow - _startedUtc).TotalMinutes);
@@ -723,10 +723,10 @@ public sealed class RiderFollow
             : null;
         int gpsAge = Math.Max(0, (int)(now - lastFix).TotalSeconds);
         int targetAge = _tAgeSec + (int)(now - _tSeenUtc).TotalSeconds;
-        // A fix up to SourceRetrySec old counts as fresh. This gates arrival, the sub line and
-        // speech.
-        bool gpsFresh = gpsAge <= SourceRetrySec;
-        bool targetFresh = targetAge <= 45;
+        // A fix up to RiderFollowRule.MyFixFreshSec old counts as fresh. This gates arrival, the
+        // sub line and speech.
+        bool gpsFresh = gpsAge <= RiderFollowRule.MyFixFreshSec;
+        bool targetFresh = targetAge <= RiderFollowRule.TargetFreshSec;
         // Arrival is checked only for riders. An artifact ends through its state callback instead.
         if (_artId == 0 && _arrival.Tick(dist, gpsFresh, _me.AccM, _tFromServer, targetAge, _tKmh))
         {
