@@ -6,7 +6,7 @@ using Microsoft.Maui.Layouts;
 namespace EucAppProject.Mobile.Pages;
 
 /// <summary>
-/// 7.4.41: раздел «Другие игроки» → «Где чья земля»: игроки с захваченной
+/// Раздел «Другие игроки» → «Где чья земля»: игроки с захваченной
 /// землёй. Тап по игроку — показать на карте. Тексты — из CapturePlayersView.
 /// </summary>
 public sealed class CapturePlayersPage : ContentPage
@@ -55,7 +55,7 @@ public sealed class CapturePlayersPage : ContentPage
                     LineBreakMode = LineBreakMode.WordWrap,
                     Margin = new Thickness(4, 0),
                 },
-                // 7.6.24: очки захвата — отдельная кнопка,
+                // Очки захвата — отдельная кнопка,
                 // не вкладка таблицы.
                 Ui.Card(new Ui.Row(
                     "trophy", Ui.AccentText, L.T("capture.points.title"),
@@ -172,7 +172,7 @@ public sealed class CapturePlayersPage : ContentPage
 }
 
 /// <summary>
-/// 7.6.24: очки захвата — рейтинг по таблицам (вкладки) и регионам.
+/// Очки захвата — рейтинг по таблицам (вкладки) и регионам.
 /// Тексты и правила — в CapturePointsRules/CapturePointsView.
 /// </summary>
 public sealed class CapturePointsPage : ContentPage
@@ -183,24 +183,24 @@ public sealed class CapturePointsPage : ContentPage
     readonly Label _status;
     readonly View _rowsCard;
 
-    // 7.6.27: своя строка вынесена отдельной карточкой.
+    // Своя строка вынесена отдельной карточкой.
     Border? _meCard;
     /// <summary>
     /// Must be one of CapturePointsRules.Tables, otherwise IndexOf in Build returns -1 and no tab
     /// is selected.
     /// </summary>
     string _table; // активная таблица (вкладки из CapturePointsRules.Tables)
-    string _region = ""; // 7.6.28: регион игроков таблицы; "" — вся страна
+    string _region = ""; // Регион игроков таблицы; "" — вся страна
     readonly VerticalStackLayout _regionBox;
     int _gen;
 
-    // 8.5.3, п.4: площадь круга рейтинга текстом
+    // Площадь круга рейтинга текстом
     static string AreaKm2(double km2) => UnitText.Setting(Shared.UnitKind.Distance, km2 * 1e6,
         L.Unit(km2.ToString("#,0", L.Book.NumberCulture != null ? L.NumCulture : SpaceGroups), "unit.km2"));
 
     /// <summary>
-    /// 7.6.24, п.6: подсказка — что считается и что даёт каждая таблица.
-    /// 8.5.3 п.4: площади кругов — 100, 10 и 10000 км².
+    /// Подсказка — что считается и что даёт каждая таблица.
+    /// Площади кругов — 100, 10 и 10000 км².
     /// </summary>
     public static string Hint => L.F("capture.points.hint",
         AreaKm2(100),
@@ -227,7 +227,7 @@ public sealed class CapturePointsPage : ContentPage
                 new RowDefinition { Height = GridLength.Star },
             },
         };
-        // 7.6.24, п.6: в шапке справа — справка, что считается
+        // В шапке справа — справка, что считается
         grid.Add(Ui.BackHeader(this, L.T("capture.points.title"),
             PresetHint.Button(this, L.T("capture.points.title"), Hint)), 0, 0);
         grid.Add(new ScrollView { Content = _body }, 0, 1);
@@ -345,7 +345,7 @@ public sealed class CapturePointsPage : ContentPage
     static readonly System.Globalization.NumberFormatInfo SpaceGroups = new() { NumberGroupSeparator = " ", NumberGroupSizes = [3] };
 
     /// <summary>
-    /// 7.6.28, п.6: «хлебные крошки» рейтинга + регионы следующего уровня плашками.
+    /// «хлебные крошки» рейтинга + регионы следующего уровня плашками.
     /// </summary>
     void ShowRegions(CapturePointsBoardDto? b)
     {

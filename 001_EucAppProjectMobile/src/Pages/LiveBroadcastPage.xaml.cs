@@ -37,7 +37,7 @@ public partial class LiveBroadcastPage : ContentPage
     }
 
     // =====================================================================
-    //   V151: индикатор «на меня охотятся» + отмена охоты
+    //   Индикатор «на меня охотятся» + отмена охоты
     // =====================================================================
 
     private void RefreshHuntIndicator()
@@ -128,7 +128,7 @@ public partial class LiveBroadcastPage : ContentPage
     {
         bool enabled = LiveBroadcastSettings.Enabled;
 
-        // V11: визуально различаем «вкл, живая трансляция идёт» (акцент) ·
+        // Визуально различаем «вкл, живая трансляция идёт» (акцент) ·
         // «включено, но wait GPS-fix» (золотой) · «выключено» (серый).
         if (_recorder is not null && _recorder.IsBroadcasting)
         {

@@ -13,7 +13,7 @@ namespace EucAppProject.Mobile.Pages;
 public partial class RecordingSettingsPage : ContentPage
 {
     /// <summary>Открыть настройку автозапуска у производителя (Honor/Xiaomi/
-    /// Huawei/Oppo). Без неё фоной отслеживание маршрута прибивается. (ADR-0027)</summary>
+    /// Huawei/Oppo). Без неё фоной отслеживание маршрута прибивается.</summary>
     void OnVendorAutostartClicked(object sender, EventArgs e)
         => _battery?.OpenVendorAutostartSettings();
 
@@ -39,15 +39,15 @@ public partial class RecordingSettingsPage : ContentPage
         RecordingSettings.GpsIntervalMs               = 1000;
         RecordingSettings.GpsAllSources               = false;
         RecordingSettings.KeepScreenOn                = false;
-        RecordingSettings.WakeLock                    = true; // ADR-0027
+        RecordingSettings.WakeLock                    = true;
         RecordingSettings.GpsAlarm                    = true;
         RecordingSettings.GpsAlarmSilenceSec           = 15;
         RecordingSettings.GpsAlarmAccuracyM            = 50;
         RecordingSettings.Voice                       = true;
         RecordingSettings.VoiceMilestoneKm             = 1;
         RecordingSettings.VoiceStillMin                = 7;
-        RecordingSettings.WarmupEnabled                = true; // ADR-0020
-        RecordingSettings.AutoRestartRecording         = false; // ADR-0020
+        RecordingSettings.WarmupEnabled                = true;
+        RecordingSettings.AutoRestartRecording         = false;
         RecordingSettings.WarmupChainLength            = 3;
         RecordingSettings.WarmupAccuracyMeters         = 30;
         RecordingSettings.VoicePulseMinutes            = 10;

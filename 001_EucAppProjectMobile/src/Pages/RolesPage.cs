@@ -74,7 +74,7 @@ public partial class RolesPage : global::Microsoft.Maui.Controls.ContentPage
         }
     }
 
-    // Назначение модератора по нику: поиск пользователя → список → выбор (UASC-007).
+    // Назначение модератора по нику: поиск пользователя → список → выбор.
     private async void OnAssignClicked(object sender, System.EventArgs e)
     {
         var q = NickEntry.Text?.Trim();

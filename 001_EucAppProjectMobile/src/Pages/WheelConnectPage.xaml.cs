@@ -5,7 +5,7 @@ using MauiColors = Microsoft.Maui.Graphics.Colors;
 
 namespace EucAppProject.Mobile.Pages;
 
-/// <summary>Подключение — отдельный раздел шапки: состояние, действия, журнал, найденное и знакомое (план 16, окно поиска)</summary>
+/// <summary>Подключение — отдельный раздел шапки: состояние, действия, журнал, найденное и знакомое (окно поиска)</summary>
 public partial class WheelConnectPage : ContentPage
 {
     readonly WheelSession _s;
@@ -87,7 +87,7 @@ public partial class WheelConnectPage : ContentPage
         _card = Ui.Card(cardStack, null, null, 20, new Thickness(16));
         Body.Add(_card);
 
-        // без «не оптимизировать» фон добивают системно (план 17.2). Совет, не экран.
+        // без «не оптимизировать» фон добивают системно. Совет, не экран.
         var battRow = new Grid { ColumnSpacing = 10 };
         battRow.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         battRow.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
@@ -106,7 +106,7 @@ public partial class WheelConnectPage : ContentPage
         _battStrip.IsVisible = false;
         Body.Add(_battStrip);
 
-        // геолокация выключена — сканер скорее всего будет молчать (план 17.3)
+        // геолокация выключена — сканер скорее всего будет молчать
         var geoRow = new Grid { ColumnSpacing = 10 };
         geoRow.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         geoRow.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
@@ -236,7 +236,7 @@ public partial class WheelConnectPage : ContentPage
         // "Bluetooth off" state.
         bool adapterOn = true;
         try { adapterOn = _s.IsAdapterOn(); } catch { }
-        // Что сейчас делает линк — читают и целевой приёмник, и карточка себя (план 16.26):
+        // Что сейчас делает линк — читают и целевой приёмник, и карточка себя:
         // они видят один снимок, иначе тост и вывод расходятся.
         string stage = "";
         // If the stage description throws, the stage is left empty and the rest of the snapshot is
@@ -263,7 +263,7 @@ public partial class WheelConnectPage : ContentPage
             HasLive = _s.State.HasLive,
             Rssi = _s.Signal.LastFresh(at),
             Scanning = _myScan && _s.IsScanning,
-            ScanBroken = _s.ScanBroken          // скан не тронули, а его обрывает (план 16.23)
+            ScanBroken = _s.ScanBroken          // скан не тронули, а его обрывает
         };
     }
 
@@ -403,7 +403,7 @@ public partial class WheelConnectPage : ContentPage
     }
 
     bool _connecting;
-    string? _connectingName;          // только на время попытки — отказ по имени (план 16.27)
+    string? _connectingName;          // только на время попытки — отказ по имени
     string? _connectingAddress;
 
     async Task ConnectAsync(string address, string? name, string title)
@@ -628,7 +628,7 @@ public partial class WheelConnectPage : ContentPage
                 // If the wheel being forgotten is the wanted one, disconnect first so the session
                 // does not keep waiting for a wheel that is no longer saved.
                 if (_s.Wanted && string.Equals(_s.Wish.Address, address, StringComparison.OrdinalIgnoreCase))
-                    _s.Disconnect();                       // забудут — не дожидаться видимости места (план 16.17)
+                    _s.Disconnect();                       // забудут — не дожидаться видимости места
                 _s.Store.Remove(address);
             }
         }
@@ -680,7 +680,7 @@ public partial class WheelConnectPage : ContentPage
         // The scan counts as this page's own only if the start succeeded and the session reports
         // it is scanning.
         _myScan = _s.StartManualScan(out bool throttled) && _s.IsScanning;
-        if (throttled) Note(L.T("wheel.connect.scan_throttled"));   // жать снова бессмысленно — скан не запустится (план 16.38)
+        if (throttled) Note(L.T("wheel.connect.scan_throttled"));   // жать снова бессмысленно — скан не запустится
         _scannedOnce = true;
         // The 30 s window runs from the moment the start is attempted.
         _scanUntil = DateTime.UtcNow.AddSeconds(30);
