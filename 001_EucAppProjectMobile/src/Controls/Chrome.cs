@@ -116,7 +116,7 @@ public static class Chrome
         try
         {
             // The first BreadcrumbBar anywhere in the page's visual tree is used.
-            foreach (var v in ((Microsoft.Maui.IVisualTreeElement)page).GetVisualTreeDescendants())
+            foreach (var v in page.GetVisualTreeDescendants())
                 if (v is BreadcrumbBar b)
                     return b;
         }

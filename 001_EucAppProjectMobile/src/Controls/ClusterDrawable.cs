@@ -217,7 +217,7 @@ internal sealed class ClusterDrawable : IDrawable {
             c.FillRoundedRectangle(x0 + i * cw, y, cw * 0.72f, h, 1.5f);
         }
         if (r?.ShowStartMark == true) {
-            float sx = x0 + (float)width * (float)r.StartFraction;
+            float sx = x0 + width * (float)r.StartFraction;
             c.StrokeColor = Batt; c.StrokeSize = 2f;
             c.StrokeDashPattern = new float[] { 3, 3 };
             c.DrawLine(sx, y - 3, sx, y + h + 3);

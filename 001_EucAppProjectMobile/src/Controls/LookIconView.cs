@@ -34,7 +34,7 @@ public sealed class LookIconView : Grid
         var icon = IconCatalog.IsCatalogKey(key)
             ? IconCatalog.Find(key[IconCatalog.CatPrefix.Length..]) : IconCatalog.Default;
         // This scales catalog coordinates from the IconCatalog.Grid space to size.
-        var k = (double)size / IconCatalog.Grid;
+        var k = size / IconCatalog.Grid;
 
         // Под значком каталога — тёмный круг.
         if (icon != IconCatalog.Default)

@@ -137,7 +137,7 @@ public sealed class PresetButtonsLayer : Microsoft.Maui.Controls.Grid
     {
         b.VerticalOptions = v;
         b.Margin = m;
-        Microsoft.Maui.Controls.GridExtensions.Add(this, (Microsoft.Maui.IView)b, col, row);
+        Microsoft.Maui.Controls.GridExtensions.Add(this, b, col, row);
     }
 
     public void Show(PresetBtnView[] views)

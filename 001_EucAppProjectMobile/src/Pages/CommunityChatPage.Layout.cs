@@ -879,7 +879,7 @@ public partial class CommunityChatPage : ContentPage
     }
 
     private static string Translate(string key) =>
-        ((IMarkupExtension<string>)new TExtension { Key = key }).ProvideValue(null);
+        new TExtension { Key = key }.ProvideValue(null);
 
     /// <summary>
     /// Looks in page resources first, then application resources; a missing key throws instead of

@@ -210,7 +210,7 @@ public partial class NavigationSettingsPage : ContentPage
     /// passed.
     /// </summary>
     private static string T(string key) =>
-        ((IMarkupExtension<string>)new TExtension { Key = key }).ProvideValue(null!);
+        new TExtension { Key = key }.ProvideValue(null!);
 
     private static Label TitleLabel(string key) =>
         new Label { Text = T(key), Style = (Style)Res("MenuTitle") };

@@ -174,7 +174,7 @@ public partial class NotifyWatchSettingsPage : ContentPage
     /// text set in XAML.
     /// </summary>
     static string T(string key) =>
-        ((IMarkupExtension<string>)new TExtension { Key = key }).ProvideValue(null!);
+        new TExtension { Key = key }.ProvideValue(null!);
 
     static Label TextLabel(string text, string colorKey, string sizeKey, bool bold = false)
     {

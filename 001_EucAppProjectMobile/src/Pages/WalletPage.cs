@@ -71,7 +71,7 @@ public sealed class WalletPage : ContentPage
             RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition { Height = GridLength.Star } },
         };
         grid.Add(Ui.BackHeader(this, WalletRules.Title(L.Book),
-            PresetHint.Button((Page)this, WalletRules.Title(L.Book), WalletRules.Hint(L.Book))), 0, 0);
+            PresetHint.Button(this, WalletRules.Title(L.Book), WalletRules.Hint(L.Book))), 0, 0);
         grid.Add(new ScrollView
         {
             Content = new VerticalStackLayout

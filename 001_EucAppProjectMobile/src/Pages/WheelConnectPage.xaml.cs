@@ -669,7 +669,7 @@ public partial class WheelConnectPage : ContentPage
         // Геолокацию просим сами, до разрешений скана: на старых Android без неё поиск
         // обрывают. Отказ блокирует поиск только на Android младше 12.
         if (!await AskLocationAsync() && DeviceInfo.Platform == DevicePlatform.Android &&
-            (int)DeviceInfo.Version.Major < 12)
+            DeviceInfo.Version.Major < 12)
         {
             Note(L.T("wheel.connect.need_geo")); return;
         }
