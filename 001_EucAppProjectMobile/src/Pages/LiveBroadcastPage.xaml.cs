@@ -42,8 +42,8 @@ public partial class LiveBroadcastPage : ContentPage
 
     private void RefreshHuntIndicator()
     {
-        int chasing = LiveBroadcastService_HuntersOnMe();
-        int myTargets = LiveBroadcastService_MyHuntTargets();
+        int chasing = LiveBroadcastService.HuntersOnMe;
+        int myTargets = LiveBroadcastService.MyHuntTargets;
         // The indicator is shown only when at least one counter is positive.
         if (chasing <= 0 && myTargets <= 0)
         {
@@ -96,9 +96,6 @@ public partial class LiveBroadcastPage : ContentPage
             CancelHuntButton.IsEnabled = true;
         }
     }
-
-    private static int LiveBroadcastService_HuntersOnMe() => LiveBroadcastService.HuntersOnMe;
-    private static int LiveBroadcastService_MyHuntTargets() => LiveBroadcastService.MyHuntTargets;
 
     private void LoadValues()
     {
