@@ -59,12 +59,12 @@ public partial class HelpPage : ContentPage
     {
         InitializeComponent();
         // If no IWebViewRuntime is registered, the no-op runtime is used as the default.
-        var wvR = Microsoft.Maui.IPlatformApplication.Current?.Services
+        var runtime = Microsoft.Maui.IPlatformApplication.Current?.Services
                       .GetService<IWebViewRuntime>()
                   ?? new WebViewRuntimeNoop();
         // A WebView is created when the runtime check does not apply on this platform, or when the
         // runtime is present. Otherwise _helpView stays null and the text fallback is used.
-        if (!wvR.IsRelevant || wvR.IsAvailable())
+        if (!runtime.IsRelevant || runtime.IsAvailable())
         {
             _helpView = new WebView();
             HelpHost.Content = _helpView;

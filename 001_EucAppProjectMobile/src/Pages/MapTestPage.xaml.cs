@@ -1390,10 +1390,10 @@ public partial class MapTestPage : ContentPage
                 var labels = targets.Select((t, idx) => CaptureFormat.TargetLabel(idx + 1, t)).ToArray();
                 if (startBreak != null)
                     await DisplayAlertAsync(CaptureFormat.StartBreakTitle, startBreak, CaptureFormat.StartBreakOk);
-                var choosed = await DisplayActionSheet(CaptureFormat.CloseAskTitle,
+                var chosen = await DisplayActionSheet(CaptureFormat.CloseAskTitle,
                     CaptureFormat.CloseCancel, null, labels);
                 // A null or unknown sheet answer maps to -1 and picks nothing.
-                int pos = choosed == null ? -1 : Array.IndexOf(labels, choosed);
+                int pos = chosen == null ? -1 : Array.IndexOf(labels, chosen);
                 if (pos >= 0) pick = targets[pos];
             }
         }

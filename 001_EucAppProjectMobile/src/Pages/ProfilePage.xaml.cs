@@ -163,10 +163,10 @@ public partial class ProfilePage : ContentPage
             var g = Nav.Garage;
             if (g is null) return;
             var u     = L.Units;
-            var poLb  = u == UnitSystem.Imperial;
+            var inPounds = u == UnitSystem.Imperial;
             var init  = WeightInput.Shown(g.RiderWeightKg, u);
             var s = await DisplayPromptAsync(GarageText.WeightTitle,
-                poLb ? L.T("profile.weight.prompt_lb") : L.T("profile.weight.prompt"),
+                inPounds ? L.T("profile.weight.prompt_lb") : L.T("profile.weight.prompt"),
                 L.T("common.save"), L.T("common.cancel"), null, 5,
                 Keyboard.Numeric, init);
             if (s is null) return;
@@ -186,7 +186,7 @@ public partial class ProfilePage : ContentPage
             }
             else
             {
-                if (poLb)
+                if (inPounds)
                 {
                     // In imperial units the 30 to 250 kg limits are converted to pounds for the
                     // message.

@@ -173,9 +173,9 @@ public partial class WheelLogsPage : ContentPage
         {
             log = OverlayExport.Read(File.ReadAllText(files[idx]), System.IO.Path.GetFileName(files[idx]));
         }
-        catch (Exception exu)
+        catch (Exception ex)
         {
-            await DisplayAlert(L.T("wheel.logs.exp"), L.F("wheel.logs.read_failed", exu.Message), L.T("common.ok"));
+            await DisplayAlert(L.T("wheel.logs.exp"), L.F("wheel.logs.read_failed", ex.Message), L.T("common.ok"));
             return;
         }
         if (log.Samples.Count == 0)
@@ -242,9 +242,9 @@ public partial class WheelLogsPage : ContentPage
                 File = new ShareFile(outPath),
             });
         }
-        catch (Exception exo)
+        catch (Exception ex)
         {
-            await DisplayAlert(L.T("wheel.logs.exp"), L.F("wheel.logs.failed", exo.Message), L.T("common.ok"));
+            await DisplayAlert(L.T("wheel.logs.exp"), L.F("wheel.logs.failed", ex.Message), L.T("common.ok"));
         }
     }
 
