@@ -418,9 +418,9 @@ public sealed class PowerCard : ContentView
 /// <summary>Цвета кнопок пресетов заезда и всплывающих тостов.</summary>
 public static class PresetRideColors
 {
-    /// <summary>Заливка, цвет рамки, толщина рамки, есть ли точка-индикатор и её цвет —
+    /// <summary>Заливка, цвет рамки, толщина рамки, пунктирная ли рамка и цвет номера —
     /// по виду кнопки пресета.</summary>
-    public static (Color fill, Color border, double border_width, bool dot, Color dot_color)
+    public static (Color fill, Color border, double borderWidth, bool dashed, Color ink)
         Of(PresetBtnKind k) => k switch
         {
             PresetBtnKind.Empty => (Ui.Surface, Ui.Edge, 1, false, Ui.Faint),

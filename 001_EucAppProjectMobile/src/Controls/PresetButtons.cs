@@ -65,11 +65,11 @@ public sealed class PresetButton : Microsoft.Maui.Controls.Grid
         if (_shown != v.Kind)
         {
             _shown = v.Kind;
-            var (stroke, ring, thick, dash, ink) = PresetRideColors.Of(v.Kind);
-            _box.BackgroundColor = stroke;
-            _box.Stroke = new Microsoft.Maui.Controls.SolidColorBrush(ring);
-            _box.StrokeThickness = thick;
-            _box.StrokeDashArray = dash ? new Microsoft.Maui.Controls.DoubleCollection { 3, 2 } : null;
+            var (fill, border, borderWidth, dashed, ink) = PresetRideColors.Of(v.Kind);
+            _box.BackgroundColor = fill;
+            _box.Stroke = new Microsoft.Maui.Controls.SolidColorBrush(border);
+            _box.StrokeThickness = borderWidth;
+            _box.StrokeDashArray = dashed ? new Microsoft.Maui.Controls.DoubleCollection { 3, 2 } : null;
             _n.TextColor = ink;
             _offline.IsVisible = v.Kind == PresetBtnKind.Offline;
         }
