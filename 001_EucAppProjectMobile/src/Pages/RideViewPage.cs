@@ -35,7 +35,7 @@ public sealed class RideViewPage : ContentPage
     private int _holdDir;
     private readonly VerticalStackLayout _events;     // события поездки
     private readonly ScrollView _evScroll;
-    private readonly List<(long Ms, Label Row, bool Flag)> _evItems;
+    private readonly List<(long Ms, Label Row, bool IsAlert)> _evItems;
     private int _evCur = -1;
     private readonly Label _state;
     private readonly Label _trkState;
@@ -366,17 +366,17 @@ public sealed class RideViewPage : ContentPage
         {
             // Alerts are recognised only by this text prefix, in any letter case. Other events
             // keep the normal colour.
-            bool flag = ev.Text.StartsWith("оповещение", StringComparison.OrdinalIgnoreCase);
+            bool isAlert = ev.Text.StartsWith("оповещение", StringComparison.OrdinalIgnoreCase);
             var ts = TimeSpan.FromMilliseconds(ev.Ms);
             var row = new Label
             {
                 Text = $"{(int)ts.TotalMinutes:00}:{ts.Seconds:00}   {ev.Text}",
-                TextColor = flag ? Ui.Red : Ui.Body,
+                TextColor = isAlert ? Ui.Red : Ui.Body,
                 FontSize = 12, LineBreakMode = LineBreakMode.TailTruncation,
                 Padding = new Thickness(6, 2),
             };
             _events.Add(row);
-            _evItems.Add((ev.Ms, row, flag));
+            _evItems.Add((ev.Ms, row, isAlert));
         }
     }
 
@@ -420,9 +420,9 @@ public sealed class RideViewPage : ContentPage
         // colour back, red for alerts.
         if (_evCur >= 0 && _evCur < _evItems.Count)
         {
-            var (_, row, flag) = _evItems[_evCur];
+            var (_, row, isAlert) = _evItems[_evCur];
             row.BackgroundColor = Colors.Transparent;
-            row.TextColor = flag ? Ui.Red : Ui.Body;
+            row.TextColor = isAlert ? Ui.Red : Ui.Body;
         }
         _evCur = cur;
         if (cur >= 0)
