@@ -94,8 +94,8 @@ public class RideStackView : GraphicsView
       float X(long ms) => r.X + PadL + (float)(ms - t0) / span * PlotW;
 
       // вся высота минус полоса внизу; участки делят её по StackChart.Height
-      float charts = 0;
-      foreach (var c in d.Charts) charts += c.Height;
+      float totalHeight = 0;
+      foreach (var c in d.Charts) totalHeight += c.Height;
       // Height left for the plots: the GPS band with its 6 px gap, one title row per chart and 8
       // px of top and bottom padding. Each chart then takes its share of this, e.g. heights 2 and
       // 1 split 300 px into 200 and 100.
@@ -104,8 +104,8 @@ public class RideStackView : GraphicsView
 
       foreach (var c in d.Charts)
       {
-        // If every Height is zero, charts is zero and h becomes NaN.
-        float h = chartH * c.Height / charts;
+        // If every Height is zero, totalHeight is zero and h becomes NaN.
+        float h = chartH * c.Height / totalHeight;
         var plot = new RectF(r.X + PadL, y + TitleH, PlotW, h);
 
         // название и единица — над участком

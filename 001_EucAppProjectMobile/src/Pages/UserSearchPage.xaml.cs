@@ -129,12 +129,12 @@ public partial class UserSearchPage : ContentPage
         if (state != PeopleLoad.Ok)
         { // failed: keeping the cache if there is one
             _fails++;
-            var er = PeopleLoadRule.DelaySec(_fails);
-            StatusLabel.Text = _all.Count == 0 ? PeopleLoadRule.Human(state, 0, _fails, er)
-                : PeopleLoadRule.Human(state, 0, _fails, er) + L.T("usearch.stale");
+            var delaySec = PeopleLoadRule.DelaySec(_fails);
+            StatusLabel.Text = _all.Count == 0 ? PeopleLoadRule.Human(state, 0, _fails, delaySec)
+                : PeopleLoadRule.Human(state, 0, _fails, delaySec) + L.T("usearch.stale");
             StatusLabel.IsVisible = true;
             RenderAll();
-            ScheduleRetry(er);
+            ScheduleRetry(delaySec);
             return;
         }
         // A success resets the failure count and cancels any pending retry, so the next failure
