@@ -112,9 +112,9 @@ public sealed class HealthChartView : GraphicsView
             c.FontSize = 10;
             // The top axis label shows m.Max and the bottom one shows m.Min, both right-aligned in
             // the left margin.
-            c.DrawString(Tok(m.Max, card), new RectF(r.X, plot.Y - 2, pad - 3, 12),
+            c.DrawString(AxisLabel(m.Max, card), new RectF(r.X, plot.Y - 2, pad - 3, 12),
                          HorizontalAlignment.Right, VerticalAlignment.Top);
-            c.DrawString(Tok(m.Min, card), new RectF(r.X, plot.Bottom - 10, pad - 3, 12),
+            c.DrawString(AxisLabel(m.Min, card), new RectF(r.X, plot.Bottom - 10, pad - 3, 12),
                          HorizontalAlignment.Right, VerticalAlignment.Top);
 
             c.DrawString(Left, new RectF(plot.X, plot.Bottom + 2, plot.Width / 2, 12),
@@ -128,7 +128,7 @@ public sealed class HealthChartView : GraphicsView
         /// Percent values go through HealthText.Fmt. Other units are rounded to a whole number in
         /// invariant culture, so 12.6 with unit "V" becomes "13V".
         /// </summary>
-        static string Tok(double v, HealthCard card)
+        static string AxisLabel(double v, HealthCard card)
             => card.Unit == "%"
                    ? HealthText.Fmt(v) + "%"
                    : Math.Round(v).ToString(CultureInfo.InvariantCulture) + card.Unit;

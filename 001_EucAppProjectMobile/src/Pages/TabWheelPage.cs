@@ -205,9 +205,9 @@ public sealed class TabWheelPage : ContentPage
         {
             // The returned text goes into the note under the switch. NeedWheel means there is no
             // wheel to act on, so the connect list opens after the note is set.
-            var (break_, say) = await RideSwitches.WheelAsync(_wheel, on);
+            var (result, say) = await RideSwitches.WheelAsync(_wheel, on);
             Say(say);
-            if (break_ == SwitchResult.NeedWheel) await Nav.OpenWheelConnect(Navigation);
+            if (result == SwitchResult.NeedWheel) await Nav.OpenWheelConnect(Navigation);
         }
         catch (Exception ex) { AppLog.Warn("UI", $"вкладка «Колесо»: тумблер: " + ex.GetType().Name); }
         finally { _busy = false; Refresh(); }
@@ -409,10 +409,10 @@ public sealed class TabWheelPage : ContentPage
                 var verdict = test != null ? DragViews.VerdictOf(test, null) : (PhoneVerdict?)null;
                 // An unknown server flag counts as off.
                 var dragy = store.ServerDragy ?? false;
-                var drv = Nav.Dragy;
+                var device = Nav.Dragy;
                 // The device counts as usable only if the server allows it and the device is both
                 // known and connected.
-                var dragyUsable = dragy && (drv?.Known ?? false) && (drv?.Connected ?? false);
+                var dragyUsable = dragy && (device?.Known ?? false) && (device?.Connected ?? false);
                 // Calibration is keyed by wheel address and phone. With no address there is no
                 // calibration to look up.
                 var calib = wheel.Address.Length > 0 ? store.Calibration(wheel.Address, phone) : null;
