@@ -32,7 +32,7 @@ public sealed class LineIcon : Grid
 
         // Paths are drawn on a 24-unit grid. For size 48, k = 2, and a thickness of 1.8 becomes a
         // 3.6 stroke.
-        var k = size / 24.0;
+        var k = size / IconPaths.Grid;
 
         // There is one Path per (Filled, Color) pair. Merging paths into a group keeps the child
         // count low, while every member of a group shares one brush.

@@ -85,10 +85,10 @@ internal sealed class RideDialDrawable : IDrawable
         {
             c.StrokeColor = pc;
             c.StrokeSize = 1.2f;
-            for (double d = -45; d <= -45 + sw - 1.5; d += 2.2) Line(c, cx, cy, d, rSweep, d + 3, r);
-            Chord(c, cx, cy, r, -45, -45 + sw);
-            Chord(c, cx, cy, rSweep, -45, -45 + sw);
-            Radial(c, cx, cy, -45 + sw, rSweep, r);
+            for (double d = RideDial.StartPwmDeg; d <= RideDial.StartPwmDeg + sw - 1.5; d += 2.2) Line(c, cx, cy, d, rSweep, d + 3, r);
+            Chord(c, cx, cy, r, RideDial.StartPwmDeg, RideDial.StartPwmDeg + sw);
+            Chord(c, cx, cy, rSweep, RideDial.StartPwmDeg, RideDial.StartPwmDeg + sw);
+            Radial(c, cx, cy, RideDial.StartPwmDeg + sw, rSweep, r);
             Label(c, cx, cy, r + r * 0.10f, RideDial.PwmAngle(Pwm), $"{Pwm:0}%", pc, r * 0.10f);
         }
         c.StrokeSize = segW;

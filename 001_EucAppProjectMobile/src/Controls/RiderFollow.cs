@@ -548,7 +548,7 @@ public sealed class RiderFollow
             if (!_badAccLogged)
             {
                 _badAccLogged = true;
-                AppLog.Info("FOLLOW", "GPS: точность " + AccText(acc) + " — хуже " + 150 + " м, такую точку не беру");
+                AppLog.Info("FOLLOW", "GPS: точность " + AccText(acc) + " — хуже " + FollowHeading.PosAccM + " м, такую точку не беру");
             }
             return;
         }
@@ -741,7 +741,7 @@ public sealed class RiderFollow
         else if (_netFailSince is DateTime fail && (now - fail).TotalSeconds >= 6)
             sub = L.F("control.follow.sub_offline", targetAge);
         else if (gpsFresh)
-            sub = targetAge <= 35 ? L.T("control.follow.sub_straight") : L.F("control.follow.sub_rider_was", targetAge);
+            sub = targetAge <= RiderFollowRule.TargetLateSec ? L.T("control.follow.sub_straight") : L.F("control.follow.sub_rider_was", targetAge);
         else
             sub = L.F("control.follow.sub_gps_quiet", gpsAge);
         _subLabel.Text = sub;

@@ -190,14 +190,14 @@ public partial class ProfilePage : ContentPage
                 {
                     // In imperial units the 30 to 250 kg limits are converted to pounds for the
                     // message.
-                    var (lo, hi) = UnitsRule.RangeUser(UnitKind.Weight, 30d, 250d, u, 0);
+                    var (lo, hi) = UnitsRule.RangeUser(UnitKind.Weight, GarageBook.MinWeightKg, GarageBook.MaxWeightKg, u, 0);
                     await DisplayAlert(GarageText.WeightTitle,
                         L.F("profile.weight.range_lb", lo.ToString("0", L.NumCulture), hi.ToString("0", L.NumCulture)),
                         L.T("common.got_it"));
                 }
                 else
                     await DisplayAlert(GarageText.WeightTitle,
-                        L.F("profile.weight.range", 30d.ToString("0", L.NumCulture), 250d.ToString("0", L.NumCulture)),
+                        L.F("profile.weight.range", GarageBook.MinWeightKg.ToString("0", L.NumCulture), GarageBook.MaxWeightKg.ToString("0", L.NumCulture)),
                         L.T("common.got_it"));
                 return;
             }
@@ -221,7 +221,7 @@ public partial class ProfilePage : ContentPage
     {
         var s = await DisplayPromptAsync(L.T("profile.name"), L.T("profile.name.prompt"),
             L.T("common.save"), L.T("common.cancel"), L.T("profile.name"),
-            maxLength: 32, keyboard: Keyboard.Text,
+            maxLength: ProfileName.MaxLength, keyboard: Keyboard.Text,
             initialValue: ProfileName.IsAutomatic(_name) || ProfileName.ShowsLogin(_name, _login) ? "" : _name);
         if (s is null) return;
         var name = s.Trim();
