@@ -7,7 +7,7 @@ using Microsoft.Maui.Controls;
 namespace EucAppProject.Mobile.Pages;
 
 /// <summary>
-/// Все параметры ведения маршрута — наружу из PageRecorder'а. Синглтон
+/// Все параметры ведения маршрута — наружу из TrackRecorder'а. Синглтон
 /// RecordingSettings → Preferences.
 /// </summary>
 public partial class RecordingSettingsPage : ContentPage

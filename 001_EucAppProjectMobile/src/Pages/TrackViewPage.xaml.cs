@@ -65,7 +65,7 @@ public partial class TrackViewPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // масштаб подписей на карте из настроек (как в StatsPage/RecordPage)
+        // масштаб подписей на карте из настроек
         try { _map.SetMapTextScale(RecordingSettings.MapTextScale); } catch { }
         // WakeMap runs 300 ms later on the main thread, after the page has appeared; the load
         // below does not wait for it.
@@ -180,7 +180,7 @@ public partial class TrackViewPage : ContentPage
         MaxLabel.Text = detail.MaxSpeed is float m ? ScreenUnits.Kmh(m, "F0") : "—";
     }
 
-    // ----- тема карты (как StatsPage/RecordPage) -----
+    // ----- тема карты -----
 
     private void OnToggleThemeClicked(object? sender, EventArgs e)
     {
