@@ -171,13 +171,13 @@ public sealed class RangeScrubberView : GraphicsView
             if (xa != null) i0 = Math.Max(0, (int)Math.Floor((xa.Value - bg.X) / w * (n - 1)) - 1);
             if (xb != null) i1 = Math.Min(n - 1, (int)Math.Ceiling((xb.Value - bg.X) / w * (n - 1)) + 1);
             var path = new PathF();
-            bool b = false, any = false;
+            bool open = false, any = false;
             PointF? prev = null;
             for (int i = i0; i <= i1; i++)
             {
                 double v = ov[i];
                 // A NaN bucket breaks the line, so no segment bridges a gap.
-                if (double.IsNaN(v)) { b = false; prev = null; continue; } // a gap (BLE break)
+                if (double.IsNaN(v)) { open = false; prev = null; continue; } // a gap (BLE break)
                 // The last point is pinned to the right edge so float rounding can't leave the
                 // curve short of it.
                 float x = i == n - 1 ? bg.X + w : bg.X + (float)i / (n - 1) * w;
@@ -191,10 +191,10 @@ public sealed class RangeScrubberView : GraphicsView
                     if (z.X >= hi && a.X < hi) z = Cut(p, cur, hi);
                     if (z.X >= lo && a.X <= hi)
                     {
-                        if (!b) { path.MoveTo(a.X, a.Y); b = true; any = true; }
+                        if (!open) { path.MoveTo(a.X, a.Y); open = true; any = true; }
                         path.LineTo(z.X, z.Y);
                     }
-                    else b = false;
+                    else open = false;
                 }
                 prev = cur;
             }
