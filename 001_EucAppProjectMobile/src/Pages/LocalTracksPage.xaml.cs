@@ -8,7 +8,7 @@ using EucAppProject.Mobile.Services;
 
 namespace EucAppProject.Mobile.Pages;
 
-/// <summary>Ride #136 — локальные треки (БД на устройстве, без сервера).</summary>
+/// <summary>Локальные треки (БД на устройстве, без сервера).</summary>
 public partial class LocalTracksPage : ContentPage
 {
     readonly LocalTrackStore _store;
@@ -160,7 +160,7 @@ public partial class LocalTracksPage : ContentPage
 
     private async void OnRefreshClicked(object sender, EventArgs e) => await Reload();
 
-    /// <summary>Ride #136 — создать пустой локальный трек (точки дорисовать на карте).</summary>
+    /// <summary>Создать пустой локальный трек (точки дорисовать на карте).</summary>
     private async void OnNewTrackClicked(object sender, EventArgs e)
     {
         var name = await DisplayPromptAsync(L.T("track.new.title"), L.T("track.new.name"),
