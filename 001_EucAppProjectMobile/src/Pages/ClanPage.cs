@@ -315,14 +315,12 @@ public sealed class ClanPage : ContentPage
         foreach (var m in c.Members)
         {
             if (i++ > 0) list.Add(Line());
-            // Copied so each row's callback acts on its own member.
-            var mm = m;
             var detail = L.F(m.Leader ? "clan.member.leader" : "clan.member",
                                m.PiecesM2 >= 1 ? Km2(m.PiecesM2) : "—",
                                m.Points.ToString("0.##", L.NumCulture))
                           + (string.IsNullOrWhiteSpace(m.WheelModel) ? "" : " · " + m.WheelModel.Trim());
             list.Add(new Ui.Row("user", m.Leader ? Ui.Amber : Ui.Sky, ProfileName.Short(m.Name), detail,
-                () => MemberAsync(c, mm), null, "клан: участник"));
+                () => MemberAsync(c, m), null, "клан: участник"));
         }
         _content.Add(Ui.Card(list));
 
@@ -523,9 +521,8 @@ public sealed class ClanPage : ContentPage
             // At most 20 results are listed.
             foreach (var u in found.Take(20))
             {
-                var uu = u;
                 people.Add(new Ui.Row("user", Ui.Sky, ProfileName.Short(u.DisplayName ?? u.Nickname), PeopleListRules.SubLine(u),
-                    () => InviteAsync(b, uu), null, "клан: пригласить игрока"));
+                    () => InviteAsync(b, u), null, "клан: пригласить игрока"));
             }
             }
             catch (Exception e) { AppLog.Warn("CLAN", "клан: поиск: " + e.GetType().Name); }

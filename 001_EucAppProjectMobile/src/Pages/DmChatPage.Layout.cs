@@ -59,7 +59,7 @@ namespace EucAppProject.Mobile.Pages
         /// </summary>
         private static string Localized(string key)
         {
-            return ((IMarkupExtension<string>)new TExtension { Key = key }).ProvideValue(null);
+            return new TExtension { Key = key }.ProvideValue(null);
         }
 
         /// <summary>

@@ -252,9 +252,9 @@ public sealed class IconEditorPage : ContentPage
         {
             (string Status, string Text)? r = _clan is Guid c
                 ? await _api.ClanEmblemCustomAsync(c, pix, ch.StoneList, _price, ch.Exact) is { } ce
-                    ? (ce.Status, ce.Text) : ((string, string)?)null
+                    ? (ce.Status, ce.Text) : null
                 : await _api.SendCustomIconAsync(pix, ch.StoneList, _price, ch.Exact) is { } wp
-                    ? (wp.Status, wp.Text) : ((string, string)?)null;
+                    ? (wp.Status, wp.Text) : null;
             AppLog.Info("LOOKS", (_clan is null ? "значки" : "эмблема клана") + ": свой рисунок — " + (r?.Status ?? "нет связи"));
             await DisplayAlertAsync(Title1, r is { Text.Length: > 0 } rr ? rr.Text : WalletRules.FailText(L.Book), L.T("common.got_it"));
             // The page closes only on "ok"; any other status keeps the drawing so the user can
