@@ -239,7 +239,7 @@ public static class RideDigestCalc
 
     /// <summary>Merge digests (one per chunk of a ride): bins SUM, p50 is the
     /// sample-weighted mean of the parts' p50s, p95 takes the max.</summary>
-    public static RideDigest? Merge(IReadOnlyList<(RideDigest? Digest, long StartEpoch, int StartTs, int SampleCount)> parts)
+    public static RideDigest? Merge(IReadOnlyList<(RideDigest? Digest, long StartEpoch, int DurationSec, int SampleCount)> parts)
     {
         var have = parts.Where(p => p.Digest != null).ToList();
         if (have.Count == 0) return null;
@@ -306,7 +306,7 @@ public static class RideDigestCalc
 
         // Fold each part's minute series onto one grid: a part starts at slot
         // StartEpoch/60, a later part wins a slot, and the grid caps at one day.
-        var total = (int)Math.Min(MaxMinutes, parts.Max(p => (p.StartEpoch + p.StartTs + 59) / 60));
+        var total = (int)Math.Min(MaxMinutes, parts.Max(p => (p.StartEpoch + p.DurationSec + 59) / 60));
         List<double?>? dip(Func<RideDigest, List<double?>?> pick)
         {
             if (!have.Any(p => pick(p.Digest!) != null) || total <= 0) return null;
