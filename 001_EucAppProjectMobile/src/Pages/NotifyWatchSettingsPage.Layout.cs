@@ -31,7 +31,7 @@ public partial class NotifyWatchSettingsPage : ContentPage
     Label JournalLabel = null!;
 
 #if TWIN
-    // twin: the built copy is in NotifyWatchSettingsPage.xaml.cs
+    // twin: the built copy is in NotifyWatchSettingsPage.cs
     public NotifyWatchSettingsPage()
     {
         InitializeComponent();
@@ -255,7 +255,7 @@ public partial class NotifyWatchSettingsPage : ContentPage
     }
 
 #if TWIN
-    // twin: the built copies of these handlers are in NotifyWatchSettingsPage.xaml.cs and
+    // twin: the built copies of these handlers are in NotifyWatchSettingsPage.cs and
     // NotifyWatchSettingsPage.Buttons.cs
     async void OnBackClicked(object? sender, EventArgs e) => await Back();
 
