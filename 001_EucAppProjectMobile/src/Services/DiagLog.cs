@@ -4,7 +4,7 @@ using System.Text;
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>
-/// Диагностический лог ЗАПИСИ трека — параметры вынесены из кода в настройки (#114).
+/// Диагностический лог ЗАПИСИ трека — параметры вынесены из кода в настройки.
 /// Два выхода: (1) OnScreen — события на экран в рамке (DebugScreenBorder);
 /// (2) файл <data>/logs/euc.log, вывод — «Отправить лог» (share).
 /// Оба выхода работают только при включённой диагностике; AppLog и сессии DiagFileLog — всегда.
@@ -45,14 +45,14 @@ public static class DiagLog
 
     public static bool IsEnabled => _enabled;
 
-    /// <summary>Записать событие. AppLog-зеркало (#349) и сессии модулей — всегда; файл и экран —
+    /// <summary>Записать событие. AppLog-зеркало и сессии модулей — всегда; файл и экран —
     /// только при включённой диагностике. journal — расшифровка, ТОЛЬКО в зеркало/сессии.
     /// По умолчанию в зеркало идёт message.</summary>
     public static void Write(string tag, string message, bool screen = false, string? journal = null)
     {
         // The AppLog mirror and the session tee run before the _enabled check, so they work even
         // with file diagnostics off.
-        AppLog.Info(tag, journal ?? message); // зеркало в AppLog (#349) — копия message/journal
+        AppLog.Info(tag, journal ?? message); // зеркало в AppLog — копия message/journal
         DiagFileLog.Tee(tag, message, journal); // сессионные файлы открытых модулей
         if (!_enabled) return;
         try
@@ -74,7 +74,7 @@ public static class DiagLog
         catch { }
     }
 
-    /// <summary>#349: запись об установке/восстановлении route-точки. Строки формирует JournalPlace.Lines;
+    /// <summary>Запись об установке/восстановлении route-точки. Строки формирует JournalPlace.Lines;
     /// первая идёт как сообщение, вторая — как расшифровка для зеркала.</summary>
     public static void WritePlace(string tag, string before, double lat, double lon, string after,
         bool journalPlace, bool pair = false, bool screen = false)
@@ -140,7 +140,7 @@ public static class DiagLog
     private static void EnsureWriter()
     {
         if (Interlocked.CompareExchange(ref _started, 1, 0) != 0) return; // писатель файла уже запущен
-        _ = Task.Run(WriterLoopAsync); // ошибка прохода → повтор через секунду (#121)
+        _ = Task.Run(WriterLoopAsync); // ошибка прохода → повтор через секунду
     }
 
     private static async Task WriterLoopAsync()

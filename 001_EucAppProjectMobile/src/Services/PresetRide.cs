@@ -464,7 +464,7 @@ public sealed class PresetRide
         {
             // With an empty plan, values outside the wheel's range mean the preset was not
             // applied. It is reported as unfit and is not marked active.
-            if (outside > 0) return (Ret(L.F("wpreset.why.unfit", outside)), false);   // набор не трогали (из M19); свои значения — в колесе как есть
+            if (outside > 0) return (Ret(L.F("wpreset.why.unfit", outside)), false);   // набор не трогали; свои значения — в колесе как есть
             // всё сходится с колесом: подключаем набор, пусть всё горит зелёным (контроль пришёл ровно тем, что лежит в наборе)
             var clean = NoEchoTitles(p, a);                        // свои значения всего набора (не только этого модуля), но не PRESET
             _slots.SetActive(w, p.Id, clean);

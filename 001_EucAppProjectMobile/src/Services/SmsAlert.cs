@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 
-/// <summary>Шаг 47: SMS-оповещение о падении.</summary>
+/// <summary>SMS-оповещение о падении.</summary>
 public static class SmsAlert
 {
     /// <summary>Метка, которой шаблон заменяется на имя профиля.</summary>
@@ -194,7 +194,7 @@ public static class SmsAlert
         return sb.ToString();
     }
 
-    /// <summary>Шаг 49: дописывает к тексту строку о месте; без координат — строку, что места нет.</summary>
+    /// <summary>Дописывает к тексту строку о месте; без координат — строку, что места нет.</summary>
     public static string WithPlace(string text, double? lat, double? lon)
     {
         var body = (text ?? "").Trim();

@@ -6,7 +6,7 @@ using System.Linq;
 using EucAppProject.Shared.Protocols;
 
 /// <summary>
-/// Драйвер колёс с протоколом SV168 (шаг 125): опознавание по имени и кадрам, разбор пуша
+/// Драйвер колёс с протоколом SV168: опознавание по имени и кадрам, разбор пуша
 /// и два разовых действия подменю.
 /// </summary>
 public sealed class SvAdapter : IWheelAdapter

@@ -4,7 +4,7 @@ using EucAppProject.Shared;
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>
-/// Sjednocená session pro editaci trasy (EDIT-1). Drží pracovní seznam
+/// Sjednocená session pro editaci trasy. Drží pracovní seznam
 /// <see cref="RidePointDto"/>, který mutují všechny editační pohledy nad TOUŽ
 /// instancí listu.
 ///
@@ -270,7 +270,7 @@ public sealed class ServerEditTarget : ITrackEditTarget
 }
 
 /// <summary>
-/// Cíl: <b>mapová trasa</b> na serveru (MAP-1). Body se odešlou jako nová verze
+/// Cíl: <b>mapová trasa</b> na serveru. Body se odešlou jako nová verze
 /// trasy, která nahrazuje trasu <c>replacesId</c>.
 /// </summary>
 public sealed class MapTrackEditTarget : ITrackEditTarget

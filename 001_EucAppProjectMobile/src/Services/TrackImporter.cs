@@ -5,7 +5,7 @@ using EucAppProject.Shared;
 namespace EucAppProject.Mobile.Services;
 
 /// <summary>
-/// NJ-2: import externí trasy ze souboru <b>GPX</b> nebo <b>KML</b>.
+/// Import externí trasy ze souboru <b>GPX</b> nebo <b>KML</b>.
 ///
 /// Import bere <b>polohu a čas</b> (lat/lon/time); rychlost z GPX extensions
 /// (m/s) jde do <see cref="LocalPoint.SpeedKmh"/> v km/h.
