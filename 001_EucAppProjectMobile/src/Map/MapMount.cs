@@ -123,10 +123,10 @@ public static class MapMount
         };
         // Both children share the single grid cell, so the tools are laid over the map at its
         // bottom-right corner.
-        var host2 = new Microsoft.Maui.Controls.Grid();
-        host2.Children.Add(mapView);
-        host2.Children.Add(tools);
-        return host2;
+        var grid = new Microsoft.Maui.Controls.Grid();
+        grid.Children.Add(mapView);
+        grid.Children.Add(tools);
+        return grid;
     }
 
     /// <summary>Плашка «WebView2 не установлен + кнопка Установить».</summary>

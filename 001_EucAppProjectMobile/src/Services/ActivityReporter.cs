@@ -36,11 +36,11 @@ public sealed class ActivityReporter
     {
         // A provider that throws counts as off, so one faulty flag still lets the other three be
         // reported.
-        bool L(Func<bool> f)
+        bool Safe(Func<bool> f)
         {
             try { return f(); } catch { return false; }
         }
-        return PresenceRule.Compose(L(_broadcast), L(_record), L(_capture), L(_wheel));
+        return PresenceRule.Compose(Safe(_broadcast), Safe(_record), Safe(_capture), Safe(_wheel));
     }
 
     public async Task TickAsync()

@@ -28,24 +28,24 @@ public sealed class FallAlertSender
     // Отменяет повторы и запрещает новые до следующей рассылки.
     public void CancelRetries(string why)
     {
-		CancellationTokenSource? gasla;
+		CancellationTokenSource? cts;
         lock (_retryGate)
         {
             _retryAllowed = false;
-            gasla = _retryCts;
+            cts = _retryCts;
             _retryCts = null;
             // PendingRetries is only zeroed when a run existed, so a cancel with nothing pending
             // changes nothing and raises no event.
-            if (gasla != null) 
+            if (cts != null) 
 				PendingRetries = 0;
         }
-        if (gasla == null) 
+        if (cts == null) 
 			return;
         try 
 		{
 			// Cancel is called outside the lock because token callbacks run synchronously and
 			// could otherwise run while holding _retryGate.
-			gasla.Cancel(); 
+			cts.Cancel(); 
 		} 
 		catch 
 		{

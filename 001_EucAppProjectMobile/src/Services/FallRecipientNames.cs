@@ -29,12 +29,12 @@ public static class FallRecipientNames
         {
             // The comparison is ordinal and case-sensitive. Only an actual change sets changed =
             // true.
-            if (byId.TryGetValue(id, out var fresh_)
-                && fresh_ != name)
+            if (byId.TryGetValue(id, out var freshName)
+                && freshName != name)
             {
                 // The order and count of saved entries are kept. Ids that are in fresh but not in
                 // saved are not added.
-                result.Add((id, fresh_));
+                result.Add((id, freshName));
                 changed = true;
             }
             else

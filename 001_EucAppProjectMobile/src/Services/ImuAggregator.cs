@@ -191,9 +191,9 @@ public sealed class ImuAggregator
             if (_ready.Count == 0) return [];
             // A second starting at 100 ends at 101; drained at 101.25 its age is 250 ms, never
             // below zero.
-            var same = _ready.Select(r => new ImuSecond(r.N, r.Wob, r.Rot, r.RotJ, Math.Max(0, (long)Math.Round((now - (r.Sec + 1)) * 1000)))).ToList();
+            var drained = _ready.Select(r => new ImuSecond(r.N, r.Wob, r.Rot, r.RotJ, Math.Max(0, (long)Math.Round((now - (r.Sec + 1)) * 1000)))).ToList();
             _ready.Clear();
-            return same;
+            return drained;
         }
     }
 

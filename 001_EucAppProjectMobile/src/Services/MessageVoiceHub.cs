@@ -385,15 +385,15 @@ public sealed class MessageVoiceHub
         string nodeJson = "{\"node\":\"" + Hash(pid) + "\"}";
         // Only the watchdog logs the stall before stopping; other callers log only if the phrase
         // was really still stuck.
-        bool sainya = who == "сторож";
-        if (sainya) AppLog.Anomaly("VOICE", "stall", "фраза не закончилась (исхода нет или дольше предела) — освобождаю очередь", nodeJson);
+        bool byWatchdog = who == "сторож";
+        if (byWatchdog) AppLog.Anomaly("VOICE", "stall", "фраза не закончилась (исхода нет или дольше предела) — освобождаю очередь", nodeJson);
         try { _voice.Stop(); } catch { }
         // The id is compared under the lock, so a phrase whose callback already arrived is not
         // cleared again.
         bool stuck; lock (_gate) { stuck = _playing == pid; if (stuck) _playing = null; }
         _playingSince = default; _playingSinceId = null;
         if (!stuck) return;
-        if (!sainya) AppLog.Anomaly("VOICE", "lost", who + ": исход прежней фразы потерян — очередь освобождена", nodeJson);
+        if (!byWatchdog) AppLog.Anomaly("VOICE", "lost", who + ": исход прежней фразы потерян — очередь освобождена", nodeJson);
         lock (_pendingRead) _pendingRead.Remove(pid);
         if (_replying == pid) _replying = null;
         if (_dismissing == pid) _dismissing = null;

@@ -278,8 +278,8 @@ public sealed class RideSummary
             if (gapRatios.Count >= 30) { gapRatios.Sort(); s.GpsSpeedRatio = Math.Round(gapRatios[gapRatios.Count / 2], 3); }
             try
             {
-                var priiti = RideMetrics.GpsBands(log);
-                s.GpsBands = priiti.Count > 0 ? priiti : null;
+                var bands = RideMetrics.GpsBands(log);
+                s.GpsBands = bands.Count > 0 ? bands : null;
                 var rb = RideMetrics.BatteryResistance(log);
                 if (rb is { } bb) { s.BatteryMilliOhm = bb.Item1; s.BatteryWindows = bb.Item2; }
                 var st = RideMetrics.Temps(log);

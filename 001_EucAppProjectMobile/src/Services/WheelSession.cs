@@ -1604,7 +1604,7 @@ public sealed class WheelSession
         var gate = new object();
         // Keeps the lowest index in the auto-connect list, so it picks the first-priority wheel
         // among those seen.
-        void knn(object? _, BleDeviceInfo d)
+        void OnDeviceFound(object? _, BleDeviceInfo d)
         {
             if (string.IsNullOrEmpty(d.Address)) return;
             int idx = wanted.FindIndex(a => string.Equals(a, d.Address, StringComparison.OrdinalIgnoreCase));
@@ -1615,7 +1615,7 @@ public sealed class WheelSession
                 bestIdx = idx; best = d.Address;
             }
         }
-        _link.DeviceFound += knn;
+        _link.DeviceFound += OnDeviceFound;
         try
         {
             _link.StartScan();
@@ -1628,7 +1628,7 @@ public sealed class WheelSession
         }
         finally
         {
-            _link.DeviceFound -= knn;
+            _link.DeviceFound -= OnDeviceFound;
             try { _link.StopScan(); } catch { }
         }
 
