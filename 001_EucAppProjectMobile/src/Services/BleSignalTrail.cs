@@ -82,12 +82,12 @@ public sealed class BleSignalTrail
             int tail = Math.Min(FadedTailN, Math.Max(1, n / 3));
             int head = Math.Min(FadedHeadN, n - tail);
             if (head < 1) return false;
-            // headMed is taken from the last tail points and tailMed from the first head points.
+            // tailMed is taken from the last tail points and headMed from the first head points.
             // The test compares the end of the window against its start.
-            double headMed = Median(xs.Skip(n - tail));
-            double tailMed = Median(xs.Take(head));
-            return headMed <= FadedDbm
-                && tailMed - headMed >= FadedDropDb;
+            double tailMed = Median(xs.Skip(n - tail));
+            double headMed = Median(xs.Take(head));
+            return tailMed <= FadedDbm
+                && headMed - tailMed >= FadedDropDb;
         }
     }
 
@@ -110,17 +110,17 @@ public sealed class BleSignalTrail
             return "сигнал до обрыва: замеров нет";
 
         // Последние 5 с против остального окна.
-        var last1 = pts.Where(p => (nowUtc - p.At).TotalSeconds <= 5).Select(p => p.Dbm).ToList();
+        var recent = pts.Where(p => (nowUtc - p.At).TotalSeconds <= 5).Select(p => p.Dbm).ToList();
         // Points exactly 5 s old fall into the recent group, not this one.
-        var last2 = pts.Where(p => (nowUtc - p.At).TotalSeconds >  5).Select(p => p.Dbm).ToList();
+        var earlier = pts.Where(p => (nowUtc - p.At).TotalSeconds >  5).Select(p => p.Dbm).ToList();
 
         string verdict;
         // A fall needs readings on both sides of the 5 s mark. Otherwise only the weak threshold
         // is checked.
-        if (last1.Count > 0 && last2.Count > 0
-            && last2.Average() - last1.Average() >= FallDb)
+        if (recent.Count > 0 && earlier.Count > 0
+            && earlier.Average() - recent.Average() >= FallDb)
             verdict = "падал";
-        else if (last1.Count > 0 && last1.Min() <= WeakDbm)
+        else if (recent.Count > 0 && recent.Min() <= WeakDbm)
             verdict = "был на грани";
         else
             verdict = "ровный";

@@ -24,13 +24,12 @@ public static class CaptureSpeedRef
     /// <summary>Kmh from a reference to a fresh fix; NaN below 1 s.</summary>
     public static double Kmh(Ref r, double lat, double lon, DateTime ts)
     {
-        // Despite the name, this holds seconds; the division by 3600 below turns it into hours.
-        double hours = (ts - r.Ts).TotalSeconds;
+        double seconds = (ts - r.Ts).TotalSeconds;
         // Intervals under one second give no speed, so a duplicate or out-of-order fix yields NaN
         // rather than dividing by zero or going negative.
-        if (hours < 1) return double.NaN;
+        if (seconds < 1) return double.NaN;
         // Example: 500 m in 60 s is 0.5 km / (60/3600 h) = 30 km/h.
         return CaptureJumpGuard.HaversineM(r.Lat, r.Lon, lat, lon)
-               / 1000.0 / (hours / 3600.0);
+               / 1000.0 / (seconds / 3600.0);
     }
 }

@@ -175,10 +175,10 @@ public sealed class ReconnectWatch
 
         _seenSinceLoss = true;
 
-        var sinceLoss = nowUtc != default && (nowUtc - _lostUtc).TotalSeconds >= EagerSec;
+        var pastEager = nowUtc != default && (nowUtc - _lostUtc).TotalSeconds >= EagerSec;
         // Only checked after the eager 15 min and only with a known level: rssi 0 or a default
         // time always counts as seen.
-        LastSeenTooWeak = sinceLoss && rssi < 0 && rssi < MinRssiDbm;
+        LastSeenTooWeak = pastEager && rssi < 0 && rssi < MinRssiDbm;
         if (LastSeenTooWeak) return false;
         _seen = true;
         return true;

@@ -78,16 +78,16 @@ public static class TileFit
         if (tileW <= 0 || tileH <= 0) return MinLabel;
         double innerW = Math.Max(1, tileW - 2 * Padding);
         // The area term keeps the label proportionate: a 100×100 tile allows about 11.5.
-        double byH = Math.Sqrt(tileW * tileH) * 0.115;
-        double fs = LabelWidth(label, 1);
+        double byArea = Math.Sqrt(tileW * tileH) * 0.115;
+        double widthAt1 = LabelWidth(label, 1);
         // An empty label puts no width limit, leaving height and area to decide.
-        double byW = fs > 1e-4 ? innerW / fs : MaxLabel;
+        double byW = widthAt1 > 1e-4 ? innerW / widthAt1 : MaxLabel;
         // The label takes at most 30 % of the inner height, expressed as a font size by dividing
         // by the line factor.
         double byBox = InnerHeight(tileH) * LabelHeightShare / LineFactor;
         // The smallest of the three limits wins, then the bounds; MinLabel may still overflow a
         // tiny tile.
-        return Math.Clamp(Math.Min(Math.Min(byH, byW), byBox), MinLabel, MaxLabel);
+        return Math.Clamp(Math.Min(Math.Min(byArea, byW), byBox), MinLabel, MaxLabel);
     }
 
     /// <summary>
@@ -101,16 +101,16 @@ public static class TileFit
         if (tileW <= 0 || tileH <= 0) return MinValue;
         double innerW = Math.Max(1, tileW - 2 * Padding);
         // Beside a gauge the area factor drops from 0.44 to 0.26, leaving room for the gauge.
-        double byH = Math.Sqrt(tileW * tileH) * (hasGauge ? 0.26 : 0.44);
+        double byArea = Math.Sqrt(tileW * tileH) * (hasGauge ? 0.26 : 0.44);
         double innerH = InnerHeight(tileH);
         // Without a gauge the value gets whatever height the label's line leaves, so label sizing
         // comes first.
-        double byTheH = hasGauge ? innerH * ValueHeightShareWithGauge : (innerH - LabelSize(tileW, tileH, label) * LineFactor) / LineFactor;
-        double fs = TextWidth(value, unit, 1);
-        double byW = fs > 1e-4 ? innerW / fs : MaxValue;
+        double byHeight = hasGauge ? innerH * ValueHeightShareWithGauge : (innerH - LabelSize(tileW, tileH, label) * LineFactor) / LineFactor;
+        double widthAt1 = TextWidth(value, unit, 1);
+        double byW = widthAt1 > 1e-4 ? innerW / widthAt1 : MaxValue;
         // Clamping to MinValue can return a size that still does not fit; TooNarrow reports that
         // case.
-        return Math.Clamp(Math.Min(Math.Min(byH, byTheH), byW), MinValue, MaxValue);
+        return Math.Clamp(Math.Min(Math.Min(byArea, byHeight), byW), MinValue, MaxValue);
     }
 
     /// <summary>True if the value fits the tile's width at this font size.</summary>
