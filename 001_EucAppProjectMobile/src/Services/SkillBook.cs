@@ -72,11 +72,11 @@ public sealed class SkillBook
     /// </summary>
     public static void Renew(SkillBookData d)
     {
-        // Method 2 marks a record that is already renewed, so calling this again changes nothing.
-        if (d.Method == 2) return;
+        // The current MethodVersion marks a record that is already renewed, so calling this again changes nothing.
+        if (d.Method == SkillRules.MethodVersion) return;
         d.AnnouncedLevel = null;
         d.SentUtc = null;
-        d.Method = 2;
+        d.Method = SkillRules.MethodVersion;
     }
     /// <summary>
     /// Копия записи.

@@ -128,16 +128,16 @@ public static class SkillRule
     {
         double sum = 0, wsum = 0;
         int known = 0;
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < Criteria; i++)
         {
             double? kk = i < k.Length ? k[i] : null;
             if (kk is not null) known++;
             // A missing criterion counts as 50 but still adds its weight. At least three known
             // criteria are required for a total.
-            sum += (kk ?? 50) * Weights[i];
+            sum += (kk ?? EmptyScore) * Weights[i];
             wsum += Weights[i];
         }
-        return known >= 3 && wsum > 0 ? Math.Round(sum / wsum, 1) : null;
+        return known >= RideMinCriteria && wsum > 0 ? Math.Round(sum / wsum, 1) : null;
     }
 
     public static SkillRide Rate(RideSummary ride, double? wheelSafeKmh)
@@ -147,7 +147,7 @@ public static class SkillRule
         if (f is null)
         {
             // The checks run from oldest schema to shortest ride, and the first match wins.
-            x.WhyNot = ride.Schema < 6 ? L.T("skillrule.why.not_recounted") : ride.MovingSec < SafeWindowDays ? L.T("skillrule.why.too_short") : L.T("skillrule.why.failed");
+            x.WhyNot = ride.Schema < RideSummary.SchemaNow ? L.T("skillrule.why.not_recounted") : ride.MovingSec < SafeWindowDays ? L.T("skillrule.why.too_short") : L.T("skillrule.why.failed");
             return x;
         }
         if (f.Version < 2)
@@ -164,7 +164,7 @@ public static class SkillRule
         // The total is still computed for rides that are not counted.
         if (string.IsNullOrWhiteSpace(ride.Wheel) && string.IsNullOrWhiteSpace(ride.Address)) x.WhyNot = L.T("skillrule.why.no_wheel");
         else if (f.MovingSec < SafeMinSteadySec) x.WhyNot = L.T("skillrule.why.lt10min");
-        else if (f.Meters < 2000) x.WhyNot = L.T("skillrule.why.lt2km");
+        else if (f.Meters < RideMinMeters) x.WhyNot = L.T("skillrule.why.lt2km");
         else if (!f.HasPwm) x.WhyNot = L.T("skillrule.why.no_pwm_k6");
         else if (f.GpsM < GpsMinMeters) x.WhyNot = L.T("skillrule.why.gps_lt_1km");
         else if (f.GpsM < GpsShareLo * f.GpsWheelM) x.WhyNot = L.T("skillrule.why.gps_lt_half");
@@ -192,23 +192,23 @@ public static class SkillRule
             if (!safeKmh.TryGetValue(key, out var safe)) safeKmh[key] = safe = WheelSafeKmh(byWheel[key], nowUtc);
             st.All.Add(Rate(r, safe));
         }
-        var win = st.All.Where(x => x.Counted && (nowUtc - x.Ride.StartedUtc).TotalDays <= 30).ToList();
+        var win = st.All.Where(x => x.Counted && (nowUtc - x.Ride.StartedUtc).TotalDays <= WindowDays).ToList();
         st.CountedInWindow = win.Count;
-        st.Used = win.Take(10).ToList();
+        st.Used = win.Take(TopRides).ToList();
         if (st.Used.Count == 0) return st;
 
         // The median total is scaled to points, so a median of 73.45 becomes 735, then clamped to
         // 0..1000.
         st.Points = (int)Math.Round(HealthText.Median(st.Used.Select(x => x.Total!.Value)) * 10, MidpointRounding.AwayFromZero);
-        st.Points = Math.Clamp(st.Points.Value, 0, 1000);
-        for (int i = 0; i < 6; i++)
+        st.Points = Math.Clamp(st.Points.Value, 0, MaxPoints);
+        for (int i = 0; i < Criteria; i++)
         {
             var vals = st.Used.Where(x => x.K[i] is not null).Select(x => x.K[i]!.Value).ToList();
             if (vals.Count > 0) st.K[i] = Math.Round(HealthText.Median(vals), 0);
         }
         double worst = double.MaxValue;
         // On a tie the lower index stays weakest because the comparison is strict.
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < Criteria; i++)
             if (st.K[i] is { } kk && kk < worst)
             {
                 worst = kk;
@@ -226,7 +226,7 @@ public static class SkillRule
         // Growth is reported only for a new level or for more points than a month ago.
         if (!newLevel && !(monthAgo.Points is { } month && month < g)) return null;
         var top = new List<SkillDelta>();
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < Criteria; i++)
             if (now.K[i] is { } nowK && monthAgo.K[i] is { } monthK && nowK - monthK >= 1)
                 top.Add(new SkillDelta { K = i, Delta = (int)Math.Round(nowK - monthK) });
         return new SkillUp
@@ -239,9 +239,9 @@ public static class SkillRule
 
     public static SkillUpload Upload(SkillState st, string wheelModel, SkillUp up) => new()
     {
-        Method = 2,
+        Method = MethodVersion,
         Points = st.Points ?? 0,
-        Rides = Math.Clamp(st.Used.Count, 0, 10),
+        Rides = Math.Clamp(st.Used.Count, 0, TopRides),
         Criteria = st.K.Select(x => x is { } v ? (int?)Math.Clamp((int)Math.Round(v), 0, 100) : null).ToArray(),
         Wheel = CleanWheel(wheelModel),
         Up = up,
@@ -278,13 +278,13 @@ public static class SkillText
         int n = st.Used.Count;
         if (n == 0) return L.T("skillrule.confidence.none");
         int kk = st.K.Count(x => x is not null);
-        string line = L.N("skillrule.confidence.n", n, 30, kk, 6);
-        return n < 5 ? line + L.T("skillrule.confidence.prelim") : line;
+        string line = L.N("skillrule.confidence.n", n, SkillRules.WindowDays, kk, SkillRules.Criteria);
+        return n < SkillRules.LevelMinRides ? line + L.T("skillrule.confidence.prelim") : line;
     }
 
     public static string BoardLine(SkillState st) => st.InBoard
         ? L.F("skillrule.board.enough", st.CountedInWindow)
-        : L.N("skillrule.board.need.n", 5 - st.CountedInWindow);
+        : L.N("skillrule.board.need.n", SkillRules.BoardMinRides - st.CountedInWindow);
 
     public static string Rule => L.T("skillrule.rule");
 
@@ -354,7 +354,7 @@ public static class SkillText
 
     public static string MethodLine => L.T("skillrule.method.line");
 
-    public static string LevelPending(int rides) => L.F("skillrule.level.pending", 5, rides);
+    public static string LevelPending(int rides) => L.F("skillrule.level.pending", SkillRules.LevelMinRides, rides);
 
     public static string EmptyNote => L.T("skillrule.empty_note");
 }

@@ -6,7 +6,7 @@ namespace EucAppProject.Mobile.Services;
 public sealed class SkillRide
 {
     public RideSummary Ride = null!;
-    public double?[] K = new double?[6];
+    public double?[] K = new double?[SkillRules.Criteria];
     public double? Total;
     /// <summary>
     /// Only counted rides enter the score; WhyNot holds the reason otherwise.
@@ -24,7 +24,7 @@ public sealed class SkillRide
 public sealed class SkillState
 {
     public int? Points;
-    public double?[] K = new double?[6];
+    public double?[] K = new double?[SkillRules.Criteria];
     public int? Weakest;
     public List<SkillRide> Used = new();
     public List<SkillRide> All = new();
@@ -38,6 +38,6 @@ public sealed class SkillState
     /// A level needs at least five used rides; appearing on the board needs five counted rides
     /// within the window.
     /// </summary>
-    public bool HasLevel => Points != null && Used.Count >= 5;
-    public bool InBoard => CountedInWindow >= 5;
+    public bool HasLevel => Points != null && Used.Count >= SkillRules.LevelMinRides;
+    public bool InBoard => CountedInWindow >= SkillRules.BoardMinRides;
 }

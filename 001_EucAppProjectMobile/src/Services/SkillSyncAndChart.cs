@@ -154,7 +154,7 @@ public sealed class SkillPoint
     public DateTime Utc;
     public int Points;
     public SkillRide Ride = null!;
-    public double?[] K = new double?[6];
+    public double?[] K = new double?[SkillRules.Criteria];
 }
 
 /// <summary>Как значения ложатся в окно графика. По оси Y и деления уровней.</summary>
