@@ -61,7 +61,7 @@ public static class BatteryRule
             }
             // This counts usable timed chains even when they have no resistance data, so the
             // no-resistance message can be told apart from simply too few rides.
-            if (chain.All(x => x.Schema >= 4) && chain.Sum(x => Math.Max(0, x.MovingSec)) >= MinMovingSec) timed++;
+            if (chain.All(x => x.Schema >= RideSummary.SchemaGarage) && chain.Sum(x => Math.Max(0, x.MovingSec)) >= MinMovingSec) timed++;
             // Chains with fewer than 12 windows in total give no point.
             if (n < MinWindows) continue;
             pts.Add(new BatteryPoint(chain[0].StartedUtc, o / n, ts > 0 ? t / ts : null));
@@ -76,7 +76,7 @@ public static class BatteryRule
             h.Level = HealthLevel.None;
             h.OtherWeather = v0 == Outcome.OtherWeather;
             if (v0 == Outcome.NoTemp) { h.NoTemp = true; h.Why = L.T("ghealth.batt.why.no_temp"); }
-            else if (pts.Count == 0 && own.Any(x => x.Schema < 4)) h.Why = HealthText.StaleWhy;
+            else if (pts.Count == 0 && own.Any(x => x.Schema < RideSummary.SchemaGarage)) h.Why = HealthText.StaleWhy;
             else if (pts.Count == 0 && timed >= NoDataRides) h.Why = L.T("ghealth.batt.why.no_ohm");
             else
             {

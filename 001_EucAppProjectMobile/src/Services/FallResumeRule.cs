@@ -32,7 +32,7 @@ public sealed class FallResumeRule
     public const double GraceSec = 12.0;
 
     /// <summary>Треть окна, но не больше <see cref="SettleSecMax"/>.</summary>
-    public static double SettleSec(double windowSec) => Math.Min(3.0, Math.Max(0, windowSec) / 3.0);
+    public static double SettleSec(double windowSec) => Math.Min(SettleSecMax, Math.Max(0, windowSec) / 3.0);
     /// <summary>
     /// For a 20 s window, SettleSec is 3 and SpanSec is 2. For a 3 s window, both are 1.
     /// </summary>

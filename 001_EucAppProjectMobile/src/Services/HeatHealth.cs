@@ -50,7 +50,7 @@ public static class HeatRule
             // Chains under 600 s of moving time are skipped before they are counted as timed, so
             // short hops never count toward the no-temperature message.
             if (moving < MinMovingSec) continue;
-            if (chain.All(x => x.Schema >= 4)) timed++;
+            if (chain.All(x => x.Schema >= RideSummary.SchemaGarage)) timed++;
             // A chain with no valid temperature adds no point.
             if (peak == double.MinValue) continue;
             pts.Add(new HeatPoint(chain[0].StartedUtc, peak));
@@ -61,7 +61,7 @@ public static class HeatRule
         if (!Verdict(pts, nowUtc, h))
         {
             h.Level = HealthLevel.None;
-            if (pts.Count == 0 && own.Any(x => x.Schema < 4)) h.Why = HealthText.StaleWhy;
+            if (pts.Count == 0 && own.Any(x => x.Schema < RideSummary.SchemaGarage)) h.Why = HealthText.StaleWhy;
             else if (pts.Count == 0 && timed >= NoDataRides) h.Why = L.T("ghealth.heat.why.no_temp");
             else
             {

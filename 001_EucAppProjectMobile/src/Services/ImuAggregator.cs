@@ -46,8 +46,8 @@ public sealed class ImuAggregator
     private int _an, _gn;
     /// <summary>Start of the current whole second.</summary>
     private long _sec = long.MinValue;
-    private readonly Band _ax = new(3, 8), _ay = new(3, 8), _az = new(3, 8);
-    private readonly Band _gx = new(1, 3), _gy = new(1, 3), _gz = new(1, 3);
+    private readonly Band _ax = new(WobLoHz, WobHiHz), _ay = new(WobLoHz, WobHiHz), _az = new(WobLoHz, WobHiHz);
+    private readonly Band _gx = new(RotLoHz, RotHiHz), _gy = new(RotLoHz, RotHiHz), _gz = new(RotLoHz, RotHiHz);
     private double _wobSq, _rotSum, _rotjSq;
 
     /// <summary>Three first-order high-pass stages at the lower edge followed by three first-order low-pass stages at the upper edge.</summary>

@@ -17,7 +17,7 @@ public static class LangSync
     {
         try
         {
-            var json = Preferences.Get("lang_index_json", "");
+            var json = Preferences.Get(LangSyncRule.PrefIndex, "");
             if (json.Length == 0) return new List<LangIndexEntry>();
             return LangSyncRule.ParseIndex(Encoding.UTF8.GetBytes(json)).Item1;
         }
@@ -33,7 +33,7 @@ public static class LangSync
             DateTime? last = null;
             try
             {
-                var ticks = Preferences.Get("lang_index_checked", 0L);
+                var ticks = Preferences.Get(LangSyncRule.PrefLastCheck, 0L);
                 if (ticks > 0) last = new DateTime(ticks, DateTimeKind.Utc);
             }
             catch { }
@@ -45,16 +45,16 @@ public static class LangSync
                 return;
             }
 
-            var bytes = await GetAsync(LangSyncRule.IndexUrl, 64 * 1024);
+            var bytes = await GetAsync(LangSyncRule.IndexUrl, LangSyncRule.IndexMaxBytes);
             // The check time is saved even when the download fails, so an unreachable site is not
             // retried before the next due time.
-            try { Preferences.Set("lang_index_checked", DateTime.UtcNow.Ticks); } catch { }
+            try { Preferences.Set(LangSyncRule.PrefLastCheck, DateTime.UtcNow.Ticks); } catch { }
             if (bytes == null) return;
             var (entries, error) = LangSyncRule.ParseIndex(bytes);
             if (error != null) { AppLog.Warn("LANG", "список языков отвергнут: " + error); return; }
 
             // Only a list that parsed is cached, so CachedIndex never holds one that was rejected.
-            try { Preferences.Set("lang_index_json", Encoding.UTF8.GetString(bytes)); }
+            try { Preferences.Set(LangSyncRule.PrefIndex, Encoding.UTF8.GetString(bytes)); }
             catch { }
 
             L.MatchWish(entries.Select(x => x.Code));

@@ -66,7 +66,7 @@ public static class PresetRideText
     /// Строка под набором слотов: для какого колеса и сколько режимов.
     public static string SlotsFoot(string? wheelTitle)
         => L.F("wpreset.slots.foot", (string.IsNullOrEmpty(wheelTitle) ? L.T("wpreset.slots.this_wheel") : wheelTitle),
-            3d.ToString("0", System.Globalization.CultureInfo.InvariantCulture));
+            WheelParams.MaxSpeedForWrite.ToString("0", System.Globalization.CultureInfo.InvariantCulture));
 
     // -------- заметки про параметры --------
 

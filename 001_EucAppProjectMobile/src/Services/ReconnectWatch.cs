@@ -190,8 +190,7 @@ public sealed class ReconnectWatch
         if (connecting) return ReconnectAction.Sleep;
 
         var sec = (nowUtc - _lostUtc).TotalSeconds;
-        // Hard-coded 3 here matches GraceSec.
-        if (sec < 3) return ReconnectAction.Sleep;
+        if (sec < GraceSec) return ReconnectAction.Sleep;
 
         // После неудачной попытки — пауза.
         if (_failedUtc != default && (nowUtc - _failedUtc).TotalSeconds < RetryPauseSecAt(nowUtc))

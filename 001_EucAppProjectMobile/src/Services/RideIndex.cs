@@ -47,9 +47,9 @@ public static class RideIndex {
     public static string SidecarPath(string logPath) => logPath + RideIndex.Ext;
 
     /// <summary>
-    /// Summaries written with a schema below 6 are reported as stale.
+    /// Summaries written with a schema below RideSummary.SchemaNow are reported as stale.
     /// </summary>
-    public static bool IsStale(RideSummary r) => r.Schema < 6;
+    public static bool IsStale(RideSummary r) => r.Schema < RideSummary.SchemaNow;
 
     public static void Save(RideSummary r, string logPath) {
         // Write failures are swallowed; the ride log remains the source of truth.

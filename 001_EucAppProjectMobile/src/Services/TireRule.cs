@@ -86,7 +86,7 @@ namespace EucAppProject.Mobile.Services
                 // looked and recentLooked count long-enough chains whose parts all have Schema 4
                 // or higher, whatever their GPS quality. They feed the "no usable GPS" reasons
                 // further down.
-                if (chain.All(x => x.Schema >= 4))
+                if (chain.All(x => x.Schema >= RideSummary.SchemaGarage))
                 {
                     if (chain.Sum(x => Math.Max(0, x.DistanceM)) >= MinDistanceM)
                     {
@@ -166,7 +166,7 @@ namespace EucAppProject.Mobile.Services
                 h.Why = L.T("ghealth.tire.why.uneven");                              // too wide a spread over too few baseline rides
             }
             else if (res == Outcome.None && pts.Count == 0
-                     && mine.Any(x => x.Schema < 4))
+                     && mine.Any(x => x.Schema < RideSummary.SchemaGarage))
             {
                 h.Level = HealthLevel.None;
                 h.Why = HealthText.StaleWhy;

@@ -17,11 +17,11 @@ public static class VoiceAudioRule
         // Below 10% speech could become silent, so it is raised to 10%: 5 becomes 0.1f, 150
         // becomes 1.0f.
         if (percent < MinPercent) percent = MinPercent;
-        if (percent > 100) percent = 100;
+        if (percent > MaxPercent) percent = MaxPercent;
         return percent / 100f;
     }
 
-    public static int Percent(int percent) => percent < MinPercent ? MinPercent : (percent > 100 ? 100 : percent);
+    public static int Percent(int percent) => percent < MinPercent ? MinPercent : (percent > MaxPercent ? MaxPercent : percent);
 
     public const string KeyVolume = "voice_volume", KeyDuck = "voice_duck";
 

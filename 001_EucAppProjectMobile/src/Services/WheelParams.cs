@@ -36,7 +36,7 @@ public static class WheelParams
     /// </summary>
     public static IReadOnlyList<WheelParam> All => new List<WheelParam>
     {
-        new("pedal",L.T("wparam.p.pedal.title"),"pm",WheelParamFrame.Modes,4,WheelParamKind.Mode,1,4,"",GroupMain,
+        new("pedal",L.T("wparam.p.pedal.title"),"pm",WheelParamFrame.Modes,4,WheelParamKind.Mode,PedalModeMin,PedalModeMax,"",GroupMain,
             L.T("wparam.p.pedal.note"),false,-1),
         new("brake",L.T("wparam.p.brake.title"),"BA",WheelParamFrame.Settings,1,WheelParamKind.Percent,0,100,"%",GroupMain,
             L.T("wparam.p.brake.note")),
