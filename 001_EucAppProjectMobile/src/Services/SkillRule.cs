@@ -110,8 +110,7 @@ public static class SkillRule
 
     public static double? K6(RideSkill f, double? wheelSafeKmh)
     {
-        // This compares moving seconds against SafeWindowDays, which is 120.
-        if (!f.HasPwm || f.MovingSec < SafeWindowDays) return null;
+        if (!f.HasPwm || f.MovingSec < RideSkillCalc.MinMovingSec) return null;
         // Any moment at 85% load zeroes the criterion regardless of margin.
         if (f.Pwm85Count > 0) return 0;
         if (wheelSafeKmh is not { } safe) return 0;
@@ -147,7 +146,7 @@ public static class SkillRule
         if (f is null)
         {
             // The checks run from oldest schema to shortest ride, and the first match wins.
-            x.WhyNot = ride.Schema < RideSummary.SchemaNow ? L.T("skillrule.why.not_recounted") : ride.MovingSec < SafeWindowDays ? L.T("skillrule.why.too_short") : L.T("skillrule.why.failed");
+            x.WhyNot = ride.Schema < RideSummary.SchemaNow ? L.T("skillrule.why.not_recounted") : ride.MovingSec < RideSkillCalc.MinMovingSec ? L.T("skillrule.why.too_short") : L.T("skillrule.why.failed");
             return x;
         }
         if (f.Version < 2)
@@ -163,7 +162,7 @@ public static class SkillRule
         // Only the first failing check is reported, and Counted is set only when all checks pass.
         // The total is still computed for rides that are not counted.
         if (string.IsNullOrWhiteSpace(ride.Wheel) && string.IsNullOrWhiteSpace(ride.Address)) x.WhyNot = L.T("skillrule.why.no_wheel");
-        else if (f.MovingSec < SafeMinSteadySec) x.WhyNot = L.T("skillrule.why.lt10min");
+        else if (f.MovingSec < RideMinMovingSec) x.WhyNot = L.T("skillrule.why.lt10min");
         else if (f.Meters < RideMinMeters) x.WhyNot = L.T("skillrule.why.lt2km");
         else if (!f.HasPwm) x.WhyNot = L.T("skillrule.why.no_pwm_k6");
         else if (f.GpsM < GpsMinMeters) x.WhyNot = L.T("skillrule.why.gps_lt_1km");
