@@ -91,7 +91,7 @@ public static class HeatRule
         // Ages are measured from the latest ride, not from now.
         double ageD(HeatPoint p) => (asOf - p.StartedUtc).TotalDays;
         var recent = pts.Where(p => ageD(p) <= RecentDays)
-                        .TakeLast(Math.Clamp(pts.Count - 5, RecentMin, RecentCount)).ToList();
+                        .TakeLast(Math.Clamp(pts.Count - RefMin, RecentMin, RecentCount)).ToList();
         if (recent.Count < RecentMin) return false;
         var refs = pts.Where(p => ageD(p) > RecentDays && ageD(p) <= RefMaxDays).ToList();
         // If fewer than five rides fall 14 to 120 days back, the references fall back to any ride

@@ -116,7 +116,7 @@ public static class RideMetrics
         // excluded from every window.
         double knee = volts[volts.Count / 2] * 0.5;
         // Marked current sign flips invert the current of the samples before them.
-        List<long> flips = log.Marks.Where(m => m.Item2 == "знак тока перевёрнут").Select(m => m.Item1).OrderBy(x => x).ToList();
+        List<long> flips = log.Marks.Where(m => m.Item2 == CurrentSignRule.FlipMark).Select(m => m.Item1).OrderBy(x => x).ToList();
         List<double> ohm = [];
         int lo = 0;
         while (lo < s.Count)

@@ -175,7 +175,7 @@ public static class RidePublishPack
             foreach (var (ms, kind) in log.Marks)
             {
                 // пустые и служебные «знак тока перевёрнут» не публикуются
-                if (string.IsNullOrWhiteSpace(kind) || kind == "знак тока перевёрнут") continue;
+                if (string.IsNullOrWhiteSpace(kind) || kind == CurrentSignRule.FlipMark) continue;
                 w.WriteStartArray(); w.WriteNumberValue(ms); w.WriteStringValue(kind); w.WriteEndArray();
             }
             w.WriteEndArray();

@@ -125,7 +125,7 @@ public sealed class RideSummary
         long firstOdo = 0, lastOdo = 0;
         bool haveOdo = false;
         // отметки переворота знака тока: после каждой из них знак энергии меняется
-        var sewMs = log.Marks.Where(m => m.Item2 == "знак тока перевёрнут").Select(m => m.Item1).OrderBy(x => x).ToList();
+        var sewMs = log.Marks.Where(m => m.Item2 == CurrentSignRule.FlipMark).Select(m => m.Item1).OrderBy(x => x).ToList();
 
         for (int i = 0; i < log.Samples.Count; i++)
         {
@@ -218,7 +218,7 @@ public sealed class RideSummary
 
         foreach (var (ms, text) in log.Marks)
         {
-            if (string.IsNullOrWhiteSpace(text) || text == "знак тока перевёрнут") continue;
+            if (string.IsNullOrWhiteSpace(text) || text == CurrentSignRule.FlipMark) continue;
             s.Events.Add(new RideEvent { Ms = ms, Text = text });
             if (text.StartsWith("оповещение", StringComparison.OrdinalIgnoreCase)) s.AlarmCount++;
         }

@@ -72,7 +72,7 @@ public sealed class SvAdapter : IWheelAdapter
             }
 
             // Кадр 0xFF00 или метка BF — это точно SV168.
-            if (Sv.FrameCounts.ContainsKey(0xFF00) || Sv.FirmwareTag == "BF")
+            if (Sv.FrameCounts.ContainsKey(SvDecoder.ClassSettings) || Sv.FirmwareTag == "BF")
             {
                 return true;
             }
@@ -96,7 +96,7 @@ public sealed class SvAdapter : IWheelAdapter
     }
 
     /// <summary>Уверенно SV168: по кадру 0xFF00, метке BF или имени, начинающемуся на «SV».</summary>
-    public bool SureSv => Sv.FrameCounts.ContainsKey(0xFF00) || Sv.FirmwareTag == "BF" || (BleName ?? "").TrimStart().StartsWith("SV", StringComparison.OrdinalIgnoreCase);
+    public bool SureSv => Sv.FrameCounts.ContainsKey(SvDecoder.ClassSettings) || Sv.FirmwareTag == "BF" || (BleName ?? "").TrimStart().StartsWith("SV", StringComparison.OrdinalIgnoreCase);
 
     public int Push(byte[] data) => Sv.Push(data);
 

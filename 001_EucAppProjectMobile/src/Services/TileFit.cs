@@ -151,12 +151,12 @@ public static class TilePercent
     public static readonly int[] HeightRows = [1, 2, 3, 4, 5, 6, 7, 8];
 
     /// <summary>Share, rounded to whole percent; halves round away from zero.</summary>
-    public static int WidthPercent(int cols) => (int)Math.Round(100.0 * cols / 12, MidpointRounding.AwayFromZero);
+    public static int WidthPercent(int cols) => (int)Math.Round(100.0 * cols / WidgetSizes.Columns, MidpointRounding.AwayFromZero);
     /// <summary>
     /// Eighths give halves: 1 row is 12.5, rounded away from zero to 13 %; 3 rows is 37.5, giving
     /// 38 %.
     /// </summary>
-    public static int HeightPercent(int rows) => (int)Math.Round(100.0 * rows / 8, MidpointRounding.AwayFromZero);
+    public static int HeightPercent(int rows) => (int)Math.Round(100.0 * rows / WidgetSizes.Rows, MidpointRounding.AwayFromZero);
 
     /// <summary>
     /// Widths in twelfths: 4 columns give 33 %, 8 give 67 %.

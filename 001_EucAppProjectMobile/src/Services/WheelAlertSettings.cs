@@ -25,7 +25,7 @@ public static class WheelAlertSettings
             {
                 // A stored value equal to the old default 40 is treated as never chosen and yields
                 // 0.
-                return WheelCells.LegacyFrom(Preferences.ContainsKey(KeyCells), Preferences.Get(KeyCells, 40));
+                return WheelCells.LegacyFrom(Preferences.ContainsKey(KeyCells), Preferences.Get(KeyCells, WheelCells.LegacyDefault));
             }
             catch { return 0; }
         }

@@ -1342,7 +1342,7 @@ public sealed class WheelSession
         try { SaveCurrentSign?.Invoke(_lastAddress, got); } catch { }
         // Stored trip totals are flipped too, so energy already counted matches the new sign.
         Trip.FlipCurrentSign();
-        try { _log.Mark("знак тока перевёрнут"); } catch { }
+        try { _log.Mark(CurrentSignRule.FlipMark); } catch { }
         try
         {
             AppLog.Info("WHEEL", got < 0 ? "знак тока: обратный — переворачиваю" : "знак тока: прямой — переворачиваю обратно",
