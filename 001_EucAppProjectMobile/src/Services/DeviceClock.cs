@@ -61,17 +61,17 @@ namespace EucAppProject.Mobile.Services
                 var off = Offset(serverDate, deviceUtc);
                 // A response without a Date header changes nothing, not even LastOffsetSec.
                 if (off is not { } ofs) return;
-                bool when;
+                bool report;
                 // The measurement is stored and the report decision made together, so two
                 // concurrent responses cannot both log the same shift.
                 lock (Gate)
                 {
                     LastOffsetSec = ofs;
-                    when = ShouldReport(ofs, _reported);
-                    if (when) _reported = ofs;
+                    report = ShouldReport(ofs, _reported);
+                    if (report) _reported = ofs;
                 }
                 // The log write happens outside the lock.
-                if (when)
+                if (report)
                     AppLog.Warn("APP", Text(ofs),
                         "{\"offsetSec\":" + ((int)Math.Round(ofs)).ToString(CultureInfo.InvariantCulture) + "}");
             }

@@ -70,22 +70,22 @@ public static class RidePublishPack
         opt ??= new RidePublishOptions();
         var src = log.Samples;
         var samples = new List<TelemetrySample>();
-        long curMin = long.MinValue;
+        long curSec = long.MinValue;
         TelemetrySample? acc = null;
         foreach (var s in src) // бакет — одна секунда
         {
             // Buckets are whole seconds of Ms; for example, Ms 4999 and 4000 share bucket 4 and
             // the record is stamped 4000.
-            long min = s.Ms / 1000;
+            long sec = s.Ms / 1000;
             // Input must be time-ordered: a second seen again after another one opens a fresh
             // bucket, which duplicates its timestamp.
-            if (min != curMin)
+            if (sec != curSec)
             {
                 if (acc != null) samples.Add(acc);
-                curMin = min;
+                curSec = sec;
                 acc = new TelemetrySample
                 {
-                    Ms = min * 1000, Lat = s.Lat, Lon = s.Lon, SpeedKmh = Math.Abs(s.SpeedKmh),
+                    Ms = sec * 1000, Lat = s.Lat, Lon = s.Lon, SpeedKmh = Math.Abs(s.SpeedKmh),
                     VoltageV = s.VoltageV, PwmPercent = s.PwmPercent, BatteryA = s.BatteryA, PhaseA = s.PhaseA, TempC = s.TempC,
                     TotalMeters = s.TotalMeters,
                 };

@@ -242,12 +242,12 @@ public static class TripResumeRule
         // changes the explanation text.
         bool rode = rodeMeters >= RodeWithoutUsM;
         // сколько колесо проехало без связи, для пояснения решения
-        string usM = rode ? ", без связи колесо проехало " + TripContinueRule.Km(rodeMeters / 1000.0) : "";
+        string rodeNote = rode ? ", без связи колесо проехало " + TripContinueRule.Km(rodeMeters / 1000.0) : "";
         // На ходу и перерыв не слишком длинный — поездка продолжается.
         if (moving && gap.TotalHours <= MovingMaxHours)
         {
             why = "связь вернулась через " + pause
-                + " на ходу (" + Math.Abs(speedKmh!.Value).ToString("0", CultureInfo.InvariantCulture) + " км/ч)" + usM
+                + " на ходу (" + Math.Abs(speedKmh!.Value).ToString("0", CultureInfo.InvariantCulture) + " км/ч)" + rodeNote
                 + " — та же поездка";
             return TripResume.Same;
         }

@@ -40,15 +40,15 @@ public sealed class WheelPresetSlots
     {
         // Slot numbers are 1-based (1..Count); anything else is ignored without saving.
         if (n < 1 || n > Count) return;
-        var ghost = PresetWheelKey.Of(wheel);
-        if (ghost.Length == 0) return;
+        var key = PresetWheelKey.Of(wheel);
+        if (key.Length == 0) return;
         lock (_gate)
         {
             EnsureLoaded();
             // Get returns a fresh array of exactly Count entries, so storing it below also pads or
             // trims an older, differently sized saved array. The nested lock is fine because
             // Monitor locks are re-entrant.
-            var arr = Get(ghost);
+            var arr = Get(key);
             var prev = arr[n - 1];
             if (!string.IsNullOrEmpty(presetId))
             {
@@ -59,7 +59,7 @@ public sealed class WheelPresetSlots
             }
             // An empty or null id clears the slot.
             arr[n - 1] = string.IsNullOrEmpty(presetId) ? null : presetId;
-            _d.Slots[ghost] = arr;
+            _d.Slots[key] = arr;
             SaveLocked();
         }
     }
@@ -90,21 +90,21 @@ public sealed class WheelPresetSlots
     /// </summary>
     public void SetActive(string wheel, string presetId, string[] unconfirmed = null)
     {
-        var ghost = PresetWheelKey.Of(wheel);
-        if (ghost.Length == 0) return;
+        var key = PresetWheelKey.Of(wheel);
+        if (key.Length == 0) return;
         lock (_gate)
         {
             EnsureLoaded();
             if (string.IsNullOrEmpty(presetId))
             {
-                _d.Active.Remove(ghost);
-                _d.Unconfirmed.Remove(ghost);
+                _d.Active.Remove(key);
+                _d.Unconfirmed.Remove(key);
             }
             else
             {
-                _d.Active[ghost] = presetId;
-                if (unconfirmed != null && unconfirmed.Length > 0) _d.Unconfirmed[ghost] = unconfirmed;
-                else _d.Unconfirmed.Remove(ghost);
+                _d.Active[key] = presetId;
+                if (unconfirmed != null && unconfirmed.Length > 0) _d.Unconfirmed[key] = unconfirmed;
+                else _d.Unconfirmed.Remove(key);
             }
             SaveLocked();
         }
