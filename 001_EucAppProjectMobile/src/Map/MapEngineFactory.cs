@@ -22,7 +22,6 @@ public static class MapEngineFactory
     public static IMapEngine Create(string apiBaseUrl)
     {
         var styleUrl = StyleUrlFrom(apiBaseUrl);
-        IMapEngine engine = new MapLibreWebEngine(styleUrl);  // WebView+MapLibre: консистентно на любой платформе
-        return engine;
+        return new MapLibreWebEngine(styleUrl);  // WebView+MapLibre: консистентно на любой платформе
     }
 }

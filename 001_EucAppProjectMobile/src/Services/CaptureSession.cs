@@ -837,10 +837,9 @@ public sealed class CaptureSession
                 Seams: loopSeams.Length > 0 ? loopSeams : null));
         // No answer and no reject means no network. Points from the trim start are marked unsent
         // so a later upload sends them again.
-        if (ok is null && reject is null && trimFrom is int tfNx)
+        if (ok is null && reject is null && trimFrom is int fromSeq)
         {
-            var segNx = tfNx;
-            if (api is not null) await api.MarkUnsentFromAsync(segNx);
+            if (api is not null) await api.MarkUnsentFromAsync(fromSeq);
         }
         // If the session stopped during the request and nothing was credited, there is no outcome
         // to apply.

@@ -180,8 +180,7 @@ public sealed class CatchUpUploader
             var (resp, reason) = await _api.AppendPointsWithReasonAsync(rideId, dtos);
             if (resp is null)
             {
-                var action = "CATCHUP";
-		                DiagLog.Write(action, $"трек {rideId}: не принято ({reason ?? "?"}), дослано {sent}, остановка", screen: false);
+		                DiagLog.Write("CATCHUP", $"трек {rideId}: не принято ({reason ?? "?"}), дослано {sent}, остановка", screen: false);
                 // The loop breaks right after the first refusal, so the count grows by at most one
                 // per run for each track.
                 var nextCount = CatchUpRule.NextCount(NotFoundCount(rideId), reason ?? "?");

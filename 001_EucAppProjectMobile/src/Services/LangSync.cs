@@ -59,7 +59,7 @@ public static class LangSync
 
             L.MatchWish(entries.Select(x => x.Code));
 
-            var wish = (string?)null;
+            string? wish = null;
             try { wish = Preferences.Get("ui_lang_wish", ""); } catch { }
             // The current, chosen and wished languages are the candidates; the wish may be null or
             // empty.

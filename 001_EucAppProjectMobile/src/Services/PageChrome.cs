@@ -36,10 +36,9 @@ public static class PageChrome
     {
         // Priority: a hint that names an existing tab, then the section's tab, then an existing
         // parent tab, then "main".
-        var t = (hint != null && AppTabs.Find(hint) != null) ? hint
+        return (hint != null && AppTabs.Find(hint) != null) ? hint
               : TabForSection(section)
         ?? ((parentTab == null || AppTabs.Find(parentTab) == null) ? "main" : parentTab);
-        return t;
     }
 
     /// <summary>Страницы, которые показываются без полосы вкладок.</summary>

@@ -45,7 +45,7 @@ public static class TrackFromLog
             res.FedFixes++;
 
             var fix = new RawFix(lat, lon, null,
-                s.GpsKmh is double g ? (float?)(float)g : null,
+                s.GpsKmh is double g ? (float?)g : null,
                 t0.AddMilliseconds(s.Ms));
 
             // The filter can return zero or more points for one fix, so Points may be shorter than

@@ -216,7 +216,6 @@ public sealed class WheelAlerts
 
     public string Phrase(WheelAlertKind k, double v)
     {
-        var _ = CultureInfo.InvariantCulture;
         return k switch
         {
             WheelAlertKind.PwmCritical => L.F("voice.walert.pwm_critical", Round(v)),
