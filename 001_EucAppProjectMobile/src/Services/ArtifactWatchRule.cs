@@ -50,7 +50,7 @@ public sealed class ArtifactWatchRule
                      IReadOnlyList<ArtifactDto> live) =>
         TickFixes(nowUtc, fix is { } f ? new[] { f } : Array.Empty<Fix>(), wheelAgeS, wheelKmh, signedIn, live);
 
-    static bool Good(Fix x) => !double.IsNaN(x.AccM) && x.AccM <= 50;
+    static bool Good(Fix x) => !double.IsNaN(x.AccM) && x.AccM <= ArtifactRules.MaxAccM;
     static bool InWindow(Fix x) => !double.IsNaN(x.AgeS) && x.AgeS >= 0 && x.AgeS <= BestWindowS;
 
     /// <summary>Takes every recent fix; the newest one must be fresh. Pending retries go first,
@@ -184,7 +184,7 @@ public sealed class ArtifactWatchRule
             if (_blocked.Contains(id)) return new Step(id, 0, "", "", 0, null);
 
             if (!signedIn)
-                return SayOnce(id, SaidSignIn, "Войдите, чтобы забирать артефакты", id, "рядом камень, нет входа");
+                return SayOnce(id, SaidSignIn, ArtifactRules.SignInPhrase, id, "рядом камень, нет входа");
 
             // This checks the exact fix that gave the nearest distance, not the newest one.
             var ok = ArtifactRules.Check(d, via.AccM, via.AgeS, wheelAgeS, wheelKmh);
@@ -213,7 +213,7 @@ public sealed class ArtifactWatchRule
             if (_blocked.Contains(id)) return new Step(id, 0, "", "", 0, null);
 
             if (!signedIn)
-                return SayOnce(id, SaidSignIn, "Войдите, чтобы забирать артефакты", id, "рядом камень, нет входа");
+                return SayOnce(id, SaidSignIn, ArtifactRules.SignInPhrase, id, "рядом камень, нет входа");
 
             // The good-fix distance is passed only when that fix picked the same stone; otherwise
             // it is NaN and GpsLog omits it.
@@ -236,7 +236,7 @@ public sealed class ArtifactWatchRule
         // A stone already seen by a good fix gets no GPS hint
         if (_seenGood.Contains(a.Id)) return new Step(near, 0, "", "");
         // No hint without fresh wheel data
-        if (double.IsNaN(wheelAgeS) || wheelAgeS > 3) return new Step(near, 0, "", "");
+        if (double.IsNaN(wheelAgeS) || wheelAgeS > ArtifactRules.MaxWheelAgeS) return new Step(near, 0, "", "");
 
         if (_gpsSaid.TryGetValue(a.Id, out var at))
             if ((nowUtc - at).TotalSeconds < GpsRepeatS) return new Step(near, 0, "", "");

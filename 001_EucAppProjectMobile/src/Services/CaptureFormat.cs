@@ -168,13 +168,13 @@ public static class CaptureFormat
     {
         // The 500 m threshold is written out here and in the sibling methods. A NaN start gap
         // leaves out the gap clause.
-        return L.F("voice.capfmt.close.nothing", 500d)
+        return L.F("voice.capfmt.close.nothing", CaptureCloseRule.MaxGapM)
                + (double.IsNaN(startGapM) ? "" : L.F("voice.capfmt.close.gap", Distance(startGapM)));
     }
 
-    public static string CloseNothingText(double startGapM) => L.F("capfmt.nothing.text", CaptureCloseRule.Written(500), double.IsNaN(startGapM) ? "." : L.F("capfmt.nothing.text.gap", CaptureCloseRule.Written(startGapM)));
+    public static string CloseNothingText(double startGapM) => L.F("capfmt.nothing.text", CaptureCloseRule.Written(CaptureCloseRule.MaxGapM), double.IsNaN(startGapM) ? "." : L.F("capfmt.nothing.text.gap", CaptureCloseRule.Written(startGapM)));
 
-    public static string CloseNothingShort(double startGapM) => L.F("capfmt.nothing.short", CaptureCloseRule.Written(500)) + (double.IsNaN(startGapM) ? "" : L.F("capfmt.nothing.short.gap", CaptureCloseRule.Written(startGapM)));
+    public static string CloseNothingShort(double startGapM) => L.F("capfmt.nothing.short", CaptureCloseRule.Written(CaptureCloseRule.MaxGapM)) + (double.IsNaN(startGapM) ? "" : L.F("capfmt.nothing.short.gap", CaptureCloseRule.Written(startGapM)));
 
     /// <summary>
     /// Reads as (Kind is StartFar or Other) &amp;&amp; both areas... A loop counts as small when
@@ -225,8 +225,8 @@ public static class CaptureFormat
             CloseRefuseKind.BehindPause => L.F("capfmt.nothing.text.pause", CaptureCloseRule.Written(r.StartGapM), Clock(r.PauseFromUtc), Clock(r.PauseToUtc), PauseJumpFragment(r)),
             CloseRefuseKind.BehindHole => double.IsNaN(r.LoopM)
                 ? L.F("capfmt.nothing.text.hole_start", CaptureCloseRule.Written(r.StartGapM), Clock(r.PauseFromUtc), Clock(r.PauseToUtc), PauseJumpFragment(r))
-                : L.F("capfmt.nothing.text.hole_loop", CaptureCloseRule.Written(r.StartGapM), CaptureCloseRule.Written(r.PauseJumpM), Clock(r.PauseFromUtc), Clock(r.PauseToUtc), CaptureCloseRule.Written(r.LoopM), CaptureCloseRule.Written(500)),
-            CloseRefuseKind.LandBehindHole => L.F("capfmt.nothing.text.land_hole", CaptureCloseRule.Written(r.PauseJumpM), Clock(r.PauseFromUtc), Clock(r.PauseToUtc), CaptureCloseRule.Written(r.LoopM), CaptureCloseRule.Written(500)),
+                : L.F("capfmt.nothing.text.hole_loop", CaptureCloseRule.Written(r.StartGapM), CaptureCloseRule.Written(r.PauseJumpM), Clock(r.PauseFromUtc), Clock(r.PauseToUtc), CaptureCloseRule.Written(r.LoopM), CaptureCloseRule.Written(CaptureCloseRule.MaxGapM)),
+            CloseRefuseKind.LandBehindHole => L.F("capfmt.nothing.text.land_hole", CaptureCloseRule.Written(r.PauseJumpM), Clock(r.PauseFromUtc), Clock(r.PauseToUtc), CaptureCloseRule.Written(r.LoopM), CaptureCloseRule.Written(CaptureCloseRule.MaxGapM)),
             CloseRefuseKind.AfterHole => L.F("capfmt.nothing.text.after_hole", Clock(r.PauseFromUtc), Clock(r.PauseToUtc), PauseJumpFragment(r)),
             CloseRefuseKind.Other => CloseTargetGone + L.T("capfmt.frag.contour_kept"),
             _ => CloseNothingText(r.StartGapM)

@@ -73,7 +73,7 @@ public static class CaptureTrailDraw
                 if (proved.Contains(s))                         // wave: 시작점이 PROVED
                     waves.Add(new Line(WaveId(waves.Count), Wave(a, b), true));
                 else                                            // bridge: 500m 이하 공백
-                    if (EucAppProject.Shared.CaptureTrackRules.HaversineM(a.Item1,a.Item2,b.Item1,b.Item2) <= 500)
+                    if (EucAppProject.Shared.CaptureTrackRules.HaversineM(a.Item1,a.Item2,b.Item1,b.Item2) <= EucAppProject.Shared.CaptureTrackRules.GapBreakM)
                     bridges.Add(new Line(BridgeId(bridges.Count), new List<(double,double)>{a, b}, true));
             }
             // Recorded before the length check, so a one-point piece still counts as the previous

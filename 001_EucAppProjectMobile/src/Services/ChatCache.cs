@@ -107,7 +107,7 @@ public static class ChatCache
     /// <summary>Записать хвост ленты (последние шестьдесят записей) атомарно
     /// (временный файл с переименованием).</summary>
     public static void Save<T>(string key, IEnumerable<T> items, Func<T, long> id, int? epoch = null, Guid? owner = null, long? seq = null)
-        => SaveList(key, EucAppProject.Shared.ChatFeedRules.Tail(items, id, 60), epoch, owner, seq);
+        => SaveList(key, EucAppProject.Shared.ChatFeedRules.Tail(items, id, EucAppProject.Shared.ChatFeedRules.CacheSize), epoch, owner, seq);
 
     /// <summary>Как <see cref="Save{T}"/>, но список пишется как есть. Запись пропускается,
     /// если уже записан более новый номер, если поколение копий сменилось, если владелец

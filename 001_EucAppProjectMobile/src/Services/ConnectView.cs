@@ -88,7 +88,7 @@ namespace EucAppProject.Mobile.Services
                 // The scan-failure hint replaces the stopped note only while the radio is on; with
                 // the radio off, restarting Bluetooth would not apply.
                 if (i.ScanBroken && i.AdapterOn)
-                    stopped = "Поиск Bluetooth в телефоне сбоит (Android не даёт искать устройства) — выключите и включите Bluetooth, обычно это помогает.";
+                    stopped = ScanFailWatch.Advice;
                 return new ConnectCard(ConnectKind.Lost, name, note,
                     stopped,
                     L.T("connview.btn.stopwait"), ConnectAction.Disconnect);
@@ -112,7 +112,7 @@ namespace EucAppProject.Mobile.Services
                                 : L.F("connview.status.lost.dur", WheelWishRule.Duration(i.WaitSec)));
                 // Радио включено, но поиск сбоит — подсказываем перезапустить Bluetooth.
                 var waiting = !i.AdapterOn ? NoteBluetoothOff
-                            : i.ScanBroken ? "Поиск Bluetooth в телефоне сбоит (Android не даёт искать устройства) — выключите и включите Bluetooth, обычно это помогает."
+                            : i.ScanBroken ? ScanFailWatch.Advice
                             : NoteWaiting;
                 return new ConnectCard(ConnectKind.Waiting, name, status,
                     waiting, L.T("connview.btn.stopwait"), ConnectAction.Disconnect);
@@ -282,7 +282,7 @@ namespace EucAppProject.Mobile.Services
             // When scanning is not allowed at all, its reason outranks every other hint.
             if (!ConnectPlan.CanScan(connected, connecting, out var whyNot)) return whyNot;
             // Поиск сбоит и ничего не нашёл — подсказываем перезапустить Bluetooth.
-            if (scanBroken && found == 0 && (scanning || scannedOnce)) return "Поиск Bluetooth в телефоне сбоит (Android не даёт искать устройства) — выключите и включите Bluetooth, обычно это помогает.";
+            if (scanBroken && found == 0 && (scanning || scannedOnce)) return ScanFailWatch.Advice;
             // While scanning, the hint disappears as soon as anything is found, since the list
             // speaks for itself.
             if (scanning) return found == 0 ? L.T("connview.nearby.searching") : "";

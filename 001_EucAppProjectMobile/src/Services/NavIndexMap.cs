@@ -164,8 +164,7 @@ public static class NavMarkerPlan
     public static List<NavMarkerItem> Collapse(IEnumerable<(double CumM, string Kind)> markers)
     {
         var outList = new List<NavMarkerItem>();
-        // Sorting first means the earliest marker of a cluster survives. The 15 m in HasNear
-        // matches DupM.
+        // Sorting first means the earliest marker of a cluster survives.
         foreach (var m in markers.OrderBy(m => m.CumM))
         {
             if (string.IsNullOrEmpty(m.Kind)) continue;
@@ -177,7 +176,7 @@ public static class NavMarkerPlan
 
     /// <summary>Есть ли рядом маркер того же вида.</summary>
     public static bool HasNear(IEnumerable<NavMarkerItem> ms, double cumM, string kind)
-        => ms.Any(m => m.Kind == kind && Math.Abs(m.CumM - cumM) < 15);
+        => ms.Any(m => m.Kind == kind && Math.Abs(m.CumM - cumM) < DupM);
 
     /// <summary>
     /// Стадия маркера, добавленного посреди поездки: если он уже рядом, его считают сказанным,

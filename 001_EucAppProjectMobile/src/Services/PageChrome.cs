@@ -38,7 +38,7 @@ public static class PageChrome
         // parent tab, then "main".
         return (hint != null && AppTabs.Find(hint) != null) ? hint
               : TabForSection(section)
-        ?? ((parentTab == null || AppTabs.Find(parentTab) == null) ? "main" : parentTab);
+        ?? ((parentTab == null || AppTabs.Find(parentTab) == null) ? AppTabs.HomeRoute : parentTab);
     }
 
     /// <summary>Страницы, которые показываются без полосы вкладок.</summary>

@@ -263,7 +263,7 @@ public sealed class RideSummary
                 filled++;
                 // A hole is a jump of more than 5 s between consecutive GPS fixes. Samples without
                 // a fix are skipped and do not reset lastHole.
-                if (lastHole != long.MinValue && p2.Ms - lastHole > 5000) holes++;
+                if (lastHole != long.MinValue && p2.Ms - lastHole > RideScreen.GpsGapMs) holes++;
                 lastHole = p2.Ms;
                 // Only samples where both speeds are above 10 km/h are used, so slow speeds do not
                 // distort the ratio.
