@@ -225,7 +225,7 @@ namespace EucAppProject.Mobile.Services
                     stamp = line.Substring(14).Replace("========", "").Trim();
                 }
                 else if (line.StartsWith("версия: ", StringComparison.Ordinal)) version = line.Substring(8);
-                else if (line.StartsWith("источник: ", StringComparison.Ordinal)) source = line.Substring(DigestFrames);
+                else if (line.StartsWith("источник: ", StringComparison.Ordinal)) source = line.Substring(10);
                 else if (line.StartsWith("исключение: ", StringComparison.Ordinal)
                       || line.StartsWith("внутреннее: ", StringComparison.Ordinal))
                 {

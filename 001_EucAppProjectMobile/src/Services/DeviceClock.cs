@@ -41,7 +41,7 @@ namespace EucAppProject.Mobile.Services
         {
             // Rounded to whole minutes. For example 200 s gives 3 min, and -200 s gives the same 3
             // with the "fast" wording.
-            var m = (int)Math.Round(Math.Abs(offsetSec) / ReportChangeSec);
+            var m = (int)Math.Round(Math.Abs(offsetSec) / 60.0);
             // A positive offset means the server is ahead, so the phone is behind.
             return "часы телефона " + (offsetSec > 0 ? "отстают от" : "спешат относительно")
                  + " сервера на " + m + " мин — время в этом журнале сдвинуто на столько же";
