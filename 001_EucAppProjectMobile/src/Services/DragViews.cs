@@ -213,8 +213,8 @@ public static class DragViews
         if (shown.All(b => b.Seconds == 0)) return "";
         return L.F("dragview.autocalib.head", targetKmh)
             + string.Join(" · ", shown.Select(b =>
-                b.FromKmh + "–" + (b.FromKmh + 10)
-                + (b.Done ? " ✓" : L.F("dragview.autocalib.sec", Math.Min(b.Seconds, 15), 15)
+                b.FromKmh + "–" + (b.FromKmh + DragCalibRules.BandKmh)
+                + (b.Done ? " ✓" : L.F("dragview.autocalib.sec", Math.Min(b.Seconds, DragCalibRules.MinBandSec), DragCalibRules.MinBandSec)
                     + (DragCalibGauge.NeedsAnotherPass(b) ? L.T("dragview.autocalib.pass") : ""))));
     }
 
@@ -330,10 +330,10 @@ public static class DragViews
     {
         var ps = DragPhoneStatus.Norm(phoneStatus);
         // A ban blocks even runs timed by the sensor.
-        if (ps == "ban") return L.T("dragview.block.ban");
+        if (ps == DragPhoneStatus.Ban) return L.T("dragview.block.ban");
         // Pending status applies only when the list is limited to allowed phones; a null flag is
         // treated as no limit.
-        if (onlyAllowed == true && ps != "ok"
+        if (onlyAllowed == true && ps != DragPhoneStatus.Ok
             && !byDragy) return L.T("dragview.block.pending");
         return null;
     }

@@ -35,7 +35,7 @@ public sealed partial class VeteranDecoder
     public const double OldPwmMax = 150;
     public const int OldCodeMax = 9;
     /// <summary>
-    /// Kept in step with the 150 ms literal in Push; change both together.
+    /// An unfinished old frame left longer than this between pushes is dropped as a fragment.
     /// </summary>
     public const double OldGapMs = 150;
     public const int CommonPayload = 32;
@@ -118,7 +118,7 @@ public sealed partial class VeteranDecoder
 
         // Недополученный старый кадр, пролежавший дольше 150 мс, — обрывок: сбрасываем.
         if (_lastPushUtc != default
-            && (now - _lastPushUtc).TotalMilliseconds > 150.0
+            && (now - _lastPushUtc).TotalMilliseconds > OldGapMs
             && _buf.Count >= HeaderLen && _buf[0] == H0 && _buf[1] == H1 && _buf[2] == H2
             && IsOldLen(_buf[3]) && !_seenCrc && _buf.Count < _buf[3] + HeaderLen)
         {
@@ -221,7 +221,7 @@ public sealed partial class VeteranDecoder
         int o = HeaderLen, end = p.Length - o - (withCrc ? CrcLen : 0);
         // Old frames need 32 payload bytes and CRC frames 36; shorter frames leave the state
         // unchanged.
-        if (end < (withCrc ? 36 : 32)) return;
+        if (end < (withCrc ? 36 : CommonPayload)) return;
         double voltage = U16(p, o + 0) / 100.0;
         double kmh = S16(p, o + 2) / 10.0;
         // The two 16-bit halves are stored low word first: bytes 00 01 00 02 at o+8 read as
