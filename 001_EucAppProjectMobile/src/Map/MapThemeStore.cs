@@ -25,8 +25,8 @@ public static class MapThemeStore
     {
         // This key is separate from the theme key, so following and the chosen theme are stored
         // independently.
-        get => Preferences.Get("map_follow_theme", true);
-        set => Preferences.Set("map_follow_theme", value);
+        get => Preferences.Get(UiThemeSwitchRule.MapFollowKey, UiThemeSwitchRule.MapFollowDefault);
+        set => Preferences.Set(UiThemeSwitchRule.MapFollowKey, value);
     }
 
     /// <summary>Гонит тему карты следом за активной темой приложения. Чистое

@@ -268,7 +268,7 @@ public sealed class WheelSniffLog
         bool hasJournal = false;
         try { hasJournal = File.Exists(journal); } catch { }
         bool hasCrash = false;
-        try { hasCrash = File.Exists(Path.Combine(_dir, "crash-report.txt")); } catch { }
+        try { hasCrash = File.Exists(Path.Combine(_dir, CrashCatcher.FileName)); } catch { }
         if (files.Length == 0 && !hasJournal && !hasCrash) return null;
         try
         {
@@ -288,8 +288,8 @@ public sealed class WheelSniffLog
                 if (hasJournal) try { za.CreateEntryFromFile(journal, ConnectJournalName, CompressionLevel.Optimal); } catch { }
                 try
                 {
-                    var crash = Path.Combine(_dir, "crash-report.txt");
-                    if (File.Exists(crash)) za.CreateEntryFromFile(crash, "crash-report.txt", CompressionLevel.Optimal);
+                    var crash = Path.Combine(_dir, CrashCatcher.FileName);
+                    if (File.Exists(crash)) za.CreateEntryFromFile(crash, CrashCatcher.FileName, CompressionLevel.Optimal);
                 }
                 catch { }
             }
