@@ -24,7 +24,7 @@ public sealed class DragyLinkNone : IDragyLink
 
     public Task<bool> EnsurePermissionsAsync() => Task.FromResult(false);
     public Task<DragySearch> SearchAsync(int ms, CancellationToken ct)
-        => Task.FromResult(new DragySearch(Array.Empty<DragyFound>(), "bluetooth_off"));
+        => Task.FromResult(new DragySearch(Array.Empty<DragyFound>(), DragySearch.BluetoothOff));
     public Task<bool> ConnectAsync(string address) => Task.FromResult(false);
     public void Disconnect() { }
 }

@@ -23,8 +23,7 @@ public sealed class DragySession
     public const int ReleaseAfterMs = 30000;
     public const int SearchMs = 8000;
     /// <summary>
-    /// Failed uses a literal 3, so changing this constant alone does not change when auto-connect
-    /// gives up.
+    /// Auto-connect gives up after this many failed tries in a row.
     /// </summary>
     public const int MaxAutoTries = 3;
 
@@ -372,7 +371,7 @@ public sealed class DragySession
         _fails++;
         // With the retry delays in ScheduleRetry this gives at most three attempts before
         // stopping.
-        if (_fails >= 3)
+        if (_fails >= MaxAutoTries)
         {
             _gaveUp = true;
             AppLog.Info("DRAGY", $"Dragy не отвечает {_fails} раза подряд — " +
@@ -438,11 +437,11 @@ public sealed class DragySession
     {
         if (!_link.AdapterOn)
         {
-            return new DragySearch(Array.Empty<DragyFound>(), "bluetooth_off");
+            return new DragySearch(Array.Empty<DragyFound>(), DragySearch.BluetoothOff);
         }
         if (!await _link.EnsurePermissionsAsync())
         {
-            return new DragySearch(Array.Empty<DragyFound>(), "no_permission");
+            return new DragySearch(Array.Empty<DragyFound>(), DragySearch.NoPermission);
         }
         // The search needs the radio free, and the drop it causes must not start a retry.
         _manualOff = true;                 // наше отключение не считается «связь сама отвалилась»

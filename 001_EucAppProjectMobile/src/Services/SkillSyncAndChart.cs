@@ -57,12 +57,12 @@ public static class SkillSync
         bool want = ownPts == pts && book.SentRides == now.Used.Count && book.SentWheel == wheel;
         // A send time in the future is not fresh, so a wrong clock forces a refresh instead of
         // blocking it forever.
-        bool fresh = sentUtc.HasValue && (nowUtc - sentUtc.Value).TotalHours < 24 && sentUtc.Value <= nowUtc;
+        bool fresh = sentUtc.HasValue && (nowUtc - sentUtc.Value).TotalHours < RefreshHours && sentUtc.Value <= nowUtc;
         // A journal entry is due seven days after the last one, or at once if that time lies in
         // the future; before any entry, seven days after joining. With neither time known it is
         // never due.
-        bool monthDue = jrnUtc.HasValue ? (nowUtc - jrnUtc.Value).TotalDays >= 7 || jrnUtc.Value > nowUtc
-            : joined.HasValue && (nowUtc - joined.Value).TotalDays >= 7;
+        bool monthDue = jrnUtc.HasValue ? (nowUtc - jrnUtc.Value).TotalDays >= SkillRules.JournalEveryDays || jrnUtc.Value > nowUtc
+            : joined.HasValue && (nowUtc - joined.Value).TotalDays >= SkillRules.JournalEveryDays;
 
         SkillUp? up = null;
         if (journal && monthDue)
@@ -193,7 +193,7 @@ public static class SkillChart
 
     public static SkillChartMap Map(IReadOnlyList<SkillPoint> s, float w, float h)
     {
-        var m = new SkillChartMap { Min = 0, Max = 1000 };
+        var m = new SkillChartMap { Min = 0, Max = SkillRules.MaxPoints };
         if (s.Count == 0 || w <= 0 || h <= 0) return m;
 
         // Bounds are rounded to hundreds with 30 points of margin: lo 430 and hi 560 give 400 and
@@ -201,12 +201,12 @@ public static class SkillChart
         int lo = s.Min(x => x.Points), hi = s.Max(x => x.Points);
         /// <summary>Запас сверху и снизу, но не до потолка и дна: иначе график превращается в прямую.</summary>
         m.Min = Math.Max(0, (lo - 30) / 100 * 100);
-        m.Max = Math.Min(1000, (hi + 30 + 99) / 100 * 100);
+        m.Max = Math.Min(SkillRules.MaxPoints, (hi + 30 + 99) / 100 * 100);
         // The window is at least 200 points wide, shifted down when capped at 1000: a 900..1000
         // range becomes 800..1000.
         if (m.Max - m.Min < 200)
         {
-            m.Max = Math.Min(1000, m.Min + 200);
+            m.Max = Math.Min(SkillRules.MaxPoints, m.Min + 200);
             m.Min = Math.Max(0, m.Max - 200);
         }
         /// <summary>По времени, не по порядку: между поездками иногда месяцы.</summary>
@@ -218,7 +218,7 @@ public static class SkillChart
             m.Pts.Add((x, Y(p.Points, m, h)));
         }
         // Lines are drawn only for the thresholds of levels 1 to 4.
-        for (int i = 1; i < 5; i++)
+        for (int i = 1; i < SkillRules.Levels; i++)
         {
             int floor = SkillRules.LevelFloor(i);
             /// <summary>Только если порог попадает в окно: иначе рисуется пунктир у самого края.</summary>
@@ -280,15 +280,15 @@ public static class SkillChart
     /// <summary>Итог шкалы из одной поездки.</summary>
     public static int Contribution(double?[] k, int i)
     {
-        if (i < 0 || i >= 6) return 0;
+        if (i < 0 || i >= SkillRules.Criteria) return 0;
         // A missing scale counts as 50. With a value of 80 and weight 20 the result is
         // round(80*20/100*10) = 160.
-        double v = i < k.Length && k[i] != null ? k[i]!.Value : 50;
+        double v = i < k.Length && k[i] != null ? k[i]!.Value : SkillRules.EmptyScore;
         return (int)Math.Round(v * SkillRules.Weights[i] / 100 * 10);
     }
 
     public static int WeightPct(double?[] k, int i)
-        => i < 0 || i >= 6 ? 0 : SkillRules.Weights[i];
+        => i < 0 || i >= SkillRules.Criteria ? 0 : SkillRules.Weights[i];
 }
 
 /// <summary>Готовое к выводу. Состояние страницы.</summary>
