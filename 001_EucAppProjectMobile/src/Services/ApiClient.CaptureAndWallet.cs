@@ -280,7 +280,7 @@ public partial class ApiClient
                 {
                     // не принял — до следующей проверки шлём по-старому
                     AppLog.Debug("CAP", "сервер не принимает точку в теле запроса (" + (int)resp.StatusCode
-                        + ") — шлю по-старому, проверю снова через " + 6 + " ч");
+                        + ") — шлю по-старому, проверю снова через " + BodyRoute.RecheckHours + " ч");
                     resp.Dispose();
                     resp = null;
                 }

@@ -271,7 +271,7 @@ public partial class ApiClient
                 if (!_nearbyRoute.OnBodyAnswer((int)resp.StatusCode, DateTime.UtcNow))
                     return resp.IsSuccessStatusCode
                         ? await resp.Content.ReadFromJsonAsync<List<LivePositionDto>>() : null;
-                AppLog.Debug("LIVE", $"сервер не принимает рамку карты в теле запроса ({(int)resp.StatusCode}) — шлю по-старому, проверю снова через {6} ч");
+                AppLog.Debug("LIVE", $"сервер не принимает рамку карты в теле запроса ({(int)resp.StatusCode}) — шлю по-старому, проверю снова через {BodyRoute.RecheckHours} ч");
             }
             // InvariantCulture keeps the decimal point as '.'. A comma decimal separator would
             // clash with the comma between the four values. For example, 37.6, 55.7, 37.7, 55.8

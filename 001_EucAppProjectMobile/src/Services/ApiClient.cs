@@ -74,7 +74,7 @@ public partial class ApiClient
               using var resp = await _http.GetAsync("clans/me");
               // A 404 becomes an empty "not in clan" result instead of null, so callers can tell
               // it from a failure.
-              if (resp.StatusCode == HttpStatusCode.NotFound) return new ClanMeDto(false, null, false, new List<ClanRequestDto>(), 0d, 0d, new Dictionary<string, int>(), null, 7);
+              if (resp.StatusCode == HttpStatusCode.NotFound) return new ClanMeDto(false, null, false, new List<ClanRequestDto>(), 0d, 0d, new Dictionary<string, int>(), null, ClanRules.RenameDays);
               return resp.IsSuccessStatusCode ? await resp.Content.ReadFromJsonAsync<ClanMeDto>() : null;
         } catch { return null; }
     }

@@ -294,7 +294,7 @@ public sealed class CaptureContour
             int i = IndexOfSeq(seq);
             if (i <= 0) return null;
             int kind = KindAt(i);
-            if (kind == 0 && !_nodes[i].Gap) return null;
+            if (kind == CaptureHoleKind.None && !_nodes[i].Gap) return null;
             var gapM = Dist(_nodes[i - 1], _nodes[i]);
             var gapSec = (_nodes[i].Ts - _nodes[i - 1].Ts).TotalSeconds;
             var proof = ProofEnabled ? CaptureHoleProof.Find(_nodes.Count, k => Dto(_nodes[k]), i) : null;

@@ -164,7 +164,7 @@ public sealed class CaptureSession
         _smallLoopM2 = 0; _smallLoopUtc = DateTime.MinValue;
         _voiceOn.Clear();
         foreach (var v in CaptureVoice.All) _voiceOn[v.Item1] = CaptureSettings.VoiceOn(v.Item1);
-        _rejectGuard = new CaptureRejectGuard(_closeM, 60);   // после реального отказа сервера
+        _rejectGuard = new CaptureRejectGuard(_closeM, CaptureRejectGuard.DefaultMinIntervalSec);   // после реального отказа сервера
         _ringRefused.Clear(); _ringRetryAt.Clear();            // между заходами — с нуля
         try
         {
@@ -416,7 +416,7 @@ public sealed class CaptureSession
         // to 120 s we wait for a live fix, so a stale position does not become the first point
         // after the hole.
         if (_deathPending && knownFix && !freshFix
-            && (DateTime.UtcNow - _resumedUtc).TotalSeconds < 120)
+            && (DateTime.UtcNow - _resumedUtc).TotalSeconds < StaleWaitSec)
         {
             DiagFileLog.Write("capture", "gap", $"после подъёма: фикс {age/1000.0:0} с назад — жду живой (смерть процесса)");
             return;
@@ -500,7 +500,7 @@ public sealed class CaptureSession
         { qualified = true; DiagFileLog.Write("capture", "gap", $"шов после среза: {stepM:F0} м до последней точки следа — разрыв"); }
         var listening = qualified && _listenFresh && !hole && !deathHole;
         // вид разрыва: 1 — дыра на ходу, 2 — смерть процесса, 3 — после паузы, 0 — нет
-        var runHole = hole ? 1 : deathHole ? 2 : listening ? 3 : 0;
+        var runHole = hole ? CaptureHoleKind.Run : deathHole ? CaptureHoleKind.Death : listening ? CaptureHoleKind.Pause : CaptureHoleKind.None;
         var silGap = _lastPtUtc == DateTime.MinValue ? 0.0 : (pt.Ts - _lastPtUtc).TotalSeconds;
         // номер точки — один источник для сервера и контура
         var seq = _sync is { } syncRef ? syncRef.Add(pt.Lat, pt.Lon, pt.Ts, qualified, odoBefore, odoTagBefore, runHole) : ++_localSeq;
@@ -522,9 +522,9 @@ public sealed class CaptureSession
         { _contour.MarkDeathHole(seq, pt.Ts); CaptureSession.SavedDeathHoles = _contour.DeathHolesText(300); _deathPending = false;
             var hs = (pt.Ts - _lastPtUtc).TotalSeconds;
             DiagFileLog.Write("capture", "gap", $"смерть процесса посреди захвата: {hs:F0} с, {stepM:F0} м (seq={seq})" +
-                (CaptureHoleKind.Eligible(2, hs) ? "" : " — дольше 2 ч: колесом не подтверждаю, это пауза"));
+                (CaptureHoleKind.Eligible(CaptureHoleKind.Death, hs) ? "" : " — дольше 2 ч: колесом не подтверждаю, это пауза"));
             AppLog.Info("CAP", $"смерть процесса посреди захвата: {hs/60:F0} мин, {stepM/1000:F1} км" +
-                (CaptureHoleKind.Eligible(2, hs) ? "" : " — дольше 2 ч, колесом не подтверждается"));
+                (CaptureHoleKind.Eligible(CaptureHoleKind.Death, hs) ? "" : " — дольше 2 ч, колесом не подтверждается"));
         }
         if (listening)
         { _contour.MarkPauseHole(seq, pt.Ts); CaptureSession.SavedPauseHoles = _contour.PauseHolesText(300);
@@ -1039,9 +1039,7 @@ public sealed class CaptureSession
 
     private void QuietClosure(int hit, string why)
     {
-        // The quiet window uses TerritoryRetrySec, 30 s, which is the same value as
-        // ClosureQuietSec used in the log line.
-        _closureQuietHit = hit; _closureQuietUntil = DateTime.UtcNow.AddSeconds(TerritoryRetrySec);
+        _closureQuietHit = hit; _closureQuietUntil = DateTime.UtcNow.AddSeconds(ClosureQuietSec);
         DiagFileLog.Write("capture", "loop", $"замыкание #{hit} не прошло ({why}) — тихое окно {ClosureQuietSec} с");
     }
 
@@ -1229,7 +1227,7 @@ public sealed class CaptureSession
             var hv = _contour.HoleAt(_holeVoiceSeq);
             // Holes of 500 m or less, and holes that cannot be confirmed, are dropped without any
             // voice.
-            if (hv is not { } h || !h.Eligible || h.GapM <= 500) { _holeVoiceSeq = 0; return; }
+            if (hv is not { } h || !h.Eligible || h.GapM <= CaptureTrackRules.GapBreakM) { _holeVoiceSeq = 0; return; }
             var late = (nowTs - _holeVoiceTs).TotalSeconds > 60;
             // Wheel proof is awaited for up to 60 s after the hole. After that the hole is
             // announced anyway.

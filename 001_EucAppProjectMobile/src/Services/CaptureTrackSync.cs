@@ -140,7 +140,7 @@ public sealed class CaptureTrackSync
                 var pts = rows.Select(r => new CaptureTrackPointDto(r.Seq, r.Lat, r.Lon,
                     new DateTime(r.TsTicks, DateTimeKind.Utc), r.Gap,
                     r.WheelTag == 0 ? null : r.WheelM, r.WheelTag == 0 ? null : r.WheelTag,
-                    r.Hole == 0 ? null : r.Hole)).ToList();
+                    r.Hole == CaptureHoleKind.None ? null : r.Hole)).ToList();
                 var resp = await _api.AppendCaptureTrackAsync(new CaptureTrackAppendRequest(pts, TrackId, device));
                 if (resp is null) return;   // нет связи — точки ждут на телефоне
                 ServerHoleProof = resp.HoleProof;

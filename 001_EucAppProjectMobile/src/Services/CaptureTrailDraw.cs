@@ -59,7 +59,7 @@ public static class CaptureTrailDraw
         (int s, int e, bool cur)? prevPiece = null;
         // A gap link is made only when a current piece follows another current piece and starts at
         // a silent sample other than 0; it joins the previous piece's end to the new start.
-        foreach (var (s, e, isCurrent) in CaptureContour.Pieces(v, 60))
+        foreach (var (s, e, isCurrent) in CaptureContour.Pieces(v, CaptureContour.CrackMin))
         {
             // 샌드위치: 직전 조각이 현재 루프이고 새 현재 조각이 무신호 점에서 시작하면 그 공백을 잇는다.
             // 새 조각 시작점이 PROVED면 파형(wave), 아니면 500m 이하일 때만 회색 직선(bridge).

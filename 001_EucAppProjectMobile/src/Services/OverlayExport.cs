@@ -58,7 +58,7 @@ public static class OverlayExport
                 log.DeviceAddress = address;
             }
             else if (ln.StartsWith("#columns ")
-                && ln.Contains("P=ШИМ у предела", StringComparison.Ordinal))
+                && ln.Contains(WheelSniffLog.PwmNearHeader, StringComparison.Ordinal))
                 log.PwmNearKnown = true;
             else if (!raw && ln.Length > 2 && ln[0] != '#')
             {
