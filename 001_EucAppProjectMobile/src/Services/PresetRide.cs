@@ -86,7 +86,7 @@ public sealed class PresetRide
     public WheelParamPreset? PresetOn(int n)
     {
         // Buttons are numbered 1..4. Any other number yields no preset.
-        if (n is < 1 or > 4) return null;
+        if (n is < 1 or > WheelPresetSlots.Count) return null;
         var wheel = _host.ButtonsWheel;                           // под какими кнопки — их выбирали под этим колесом
         if (string.IsNullOrEmpty(wheel)) return null;
         var id = _slots.Get(wheel)[n - 1];
@@ -130,7 +130,7 @@ public sealed class PresetRide
 
     public PresetBtnView[] View(DateTime nowUtc)
     {
-        var views = new PresetBtnView[4];
+        var views = new PresetBtnView[WheelPresetSlots.Count];
         var wheel = _host.ButtonsWheel;
         // Buttons show live states only when the wheel they were chosen under is the connected
         // wheel and an adapter exists. Otherwise every filled button reads Offline or Pending.
@@ -138,7 +138,7 @@ public sealed class PresetRide
         var active = live ? ActiveId() : null;
         lock (_gate)
         {
-            for (var n = 1; n <= 4; n++)
+            for (var n = 1; n <= WheelPresetSlots.Count; n++)
             {
                 var p = PresetOn(n);
                 if (p == null) { views[n - 1] = new PresetBtnView(n, PresetBtnKind.Empty, "", false, 0); continue; }

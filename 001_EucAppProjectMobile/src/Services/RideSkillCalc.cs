@@ -61,7 +61,7 @@ public sealed class RideSkill
     [JsonIgnore] public int SlowMaxSec => SlowTop is { Count: > 0 } ? SlowTop[0] : 0;
     [JsonIgnore]
     public double? ImuPct => ImuSec is int s && MovingSec > 0 ? Math.Round(100.0 * s / MovingSec, 0) : null;
-    [JsonIgnore] public bool ImuGood => ImuPct is double p && p >= 60;
+    [JsonIgnore] public bool ImuGood => ImuPct is double p && p >= RideSkillCalc.ImuMinPct;
 }
 
 /// <summary>
@@ -375,7 +375,7 @@ public static class RideSkillCalc
                 {
                     var prev = t.Kmh[j - 1] - t.Kmh[j];
                     var rate = t.Kmh[j] - t.Kmh[j + 1];
-                    if (Math.Abs(rate - prev) > 5.0) smooth = false;
+                    if (Math.Abs(rate - prev) > BrakeJumpKmhPerSec) smooth = false;
                 }
                 if (smooth) r.BrakesSmooth++;
             }
@@ -481,8 +481,8 @@ public static class RideSkillCalc
                 if (double.IsNaN(t.Kmh[i]) || double.IsNaN(t.Kmh[i - 1]) || double.IsNaN(t.Pwm[i])) continue;
                 // Band evidence needs a speed step of at most 1 km/h, while the histogram allows 3
                 // km/h; both skip seconds with missing PWM or speed.
-                var stepOk = Math.Abs(t.Kmh[i] - t.Kmh[i - 1]) <= 1.0;
-                if (t.Kmh[i] >= BandFromKmh && t.Pwm[i] >= 10 && stepOk)
+                var stepOk = Math.Abs(t.Kmh[i] - t.Kmh[i - 1]) <= SafeSteadyKmh;
+                if (t.Kmh[i] >= BandFromKmh && t.Pwm[i] >= SafeMinPwm && stepOk)
                 {
                     // Band index example: 37 km/h gives (37 - 20) / 5 = 3, which is the 35-40 km/h
                     // band. Speeds of 150 km/h or more fall past band 25 and are dropped.

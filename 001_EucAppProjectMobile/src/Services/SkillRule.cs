@@ -33,8 +33,8 @@ public static class SkillRule
 
     public static double? WheelSafeKmh(IEnumerable<RideSummary> wheelRides, DateTime asOfUtc)
     {
-        var m = new long[26];
-        var sum = new double[26];
+        var m = new long[RideSkillCalc.BandCount];
+        var sum = new double[RideSkillCalc.BandCount];
         foreach (var r in wheelRides)
         {
             if (r.Skill?.PwmBandSec is not { } band || r.Skill.PwmBandMed is not { } bandMed) continue;
@@ -58,13 +58,13 @@ public static class SkillRule
 
         var pts = new List<(double Kmh, double Med)>();
         for (int i = 0; i < n.Length; i++)
-            if (n[i] >= SafeBandMinSec) pts.Add((SafeLoKmh + (i + 0.5) * 5, sum[i] / n[i]));
+            if (n[i] >= SafeBandMinSec) pts.Add((SafeLoKmh + (i + 0.5) * RideSkillCalc.BandStepKmh, sum[i] / n[i]));
         if (pts.Count < 2) return null;
 
         double v;
         // The safe speed is where the median load reaches 75. If the first reliable band already
         // hits it, that band's speed is used.
-        int j = pts.FindIndex(p => p.Med >= 75);
+        int j = pts.FindIndex(p => p.Med >= RideSkillCalc.SafePwm);
         if (j == 0) v = pts[0].Kmh;
         else if (j > 0)
         {
@@ -72,7 +72,7 @@ public static class SkillRule
             // Linear interpolation between the two bands around 75. With 37.5 at 70 and 42.5 at 80
             // it gives 40. A near-flat pair falls back to the upper band so the divisor never
             // nears zero.
-            v = b.Med - a.Med > 0.01 ? a.Kmh + (75 - a.Med) * (b.Kmh - a.Kmh) / (b.Med - a.Med) : b.Kmh;
+            v = b.Med - a.Med > 0.01 ? a.Kmh + (RideSkillCalc.SafePwm - a.Med) * (b.Kmh - a.Kmh) / (b.Med - a.Med) : b.Kmh;
         }
         else
         {
@@ -80,7 +80,7 @@ public static class SkillRule
             // most four of the fastest reliable bands, each weighted by its seconds.
             var top = new List<(double Kmh, double Med, double Weight)>();
             for (int i = n.Length - 1; i >= 0 && top.Count < SafeFitBands; i--)
-                if (n[i] >= SafeBandMinSec) top.Add((SafeLoKmh + (i + 0.5) * 5, sum[i] / n[i], n[i]));
+                if (n[i] >= SafeBandMinSec) top.Add((SafeLoKmh + (i + 0.5) * RideSkillCalc.BandStepKmh, sum[i] / n[i], n[i]));
             double w = top.Sum(x => x.Weight);
             double mk = top.Sum(x => x.Kmh * x.Weight) / w, mp = top.Sum(x => x.Med * x.Weight) / w;
             double varK = top.Sum(x => x.Weight * (x.Kmh - mk) * (x.Kmh - mk));
@@ -91,7 +91,7 @@ public static class SkillRule
             double maxKmh = pts[^1].Kmh;
             // The result is capped at 30 km/h beyond the fastest band and never falls below it.
             // For example, a projection of 90 from a top band of 47.5 becomes 77.5.
-            v = Math.Min(mk + (75 - mp) / slope, maxKmh + SafeMaxBeyondKmh);
+            v = Math.Min(mk + (RideSkillCalc.SafePwm - mp) / slope, maxKmh + SafeMaxBeyondKmh);
             v = Math.Max(v, maxKmh);
         }
         // Anything under 20 km/h yields null, and anything above 150 km/h is cut to 150.
@@ -104,7 +104,7 @@ public static class SkillRule
         if (f.MarginHist is not { } hist || !(safeKmh > 0)) return 0;
         double secs = 0;
         for (int i = 0; i < hist.Count; i++)
-            secs += Math.Clamp(((10 + (i + 0.5) * 2) / safeKmh - SafeSharePart) / (SafeShareFrom - SafeSharePart), 0, 1) * hist[i];
+            secs += Math.Clamp(((RideSkillCalc.HistFromKmh + (i + 0.5) * RideSkillCalc.HistStepKmh) / safeKmh - SafeSharePart) / (SafeShareFrom - SafeSharePart), 0, 1) * hist[i];
         return (int)Math.Round(secs);
     }
 
