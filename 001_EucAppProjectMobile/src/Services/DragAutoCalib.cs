@@ -252,7 +252,7 @@ public sealed class DragAutoCalib : IDragBackgroundSink, IDragSensorSink
         }
 
         // With no calibrator loaded, the gate defaults to 10 km/h.
-        double gate = _cal == null ? 10 : DragAutoCalibRules.GateKmh(_cal.Needed(_cal.Progress()), _cal.KEst);
+        double gate = _cal == null ? DragAutoCalibRules.StartKmh : DragAutoCalibRules.GateKmh(_cal.Needed(_cal.Progress()), _cal.KEst);
         double idle = DragAutoCalibRules.IdleBelowKmh(gate);
         // A wheel reading older than 2 s counts as stale. A stale wheel is never "moving" but
         // always "still", so losing the connection leads to GPS switching off rather than staying
@@ -281,7 +281,7 @@ public sealed class DragAutoCalib : IDragBackgroundSink, IDragSensorSink
         }
         if (now - _stillSince >= StillMin * 60)
         {
-            StopSensingLocked(now, nowUtc, idle <= 3
+            StopSensingLocked(now, nowUtc, idle <= DragAutoCalibRules.StillKmh
                 ? "стоим " + StillMin.ToString() + " мин"
                 : "медленнее " + DragText.Num(idle, 0) + " км/ч " + StillMin.ToString() + " мин (нужные полосы — от " + DragText.Num(gate, 0) + ")");
         }
