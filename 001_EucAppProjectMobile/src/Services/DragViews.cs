@@ -139,9 +139,8 @@ public static class DragViews
         // was.
         if (double.IsNaN(accM) || ageSec > 3) return (L.T("dragview.gps.searching"), false);
         var now = L.F("dragview.gps.now", DragText.Num(accM, 0), DragText.Hz(hz));
-        var v = accM <= maxStartAccM ? (L.F("dragview.gps.ok", now), true)
+        return accM <= maxStartAccM ? (L.F("dragview.gps.ok", now), true)
             : (L.F("dragview.gps.poor", now, DragText.Num(maxStartAccM, 0)), false);
-        return (v.Item1, v.Item2);
     }
 
     /// <summary>Вердикт готовности текстом — из той же проверки допуска (DragAdmit),
@@ -273,9 +272,8 @@ public static class DragViews
     {
         var d = DragDisciplines.Find(code);
         // An unknown code is shown as it is; only rolling-start disciplines get the km/h unit.
-        var raw = d is null ? code
+        return d is null ? code
             : d.Kind != DragKind.Speed ? DragDisciplines.Short(d, L.Book) : L.Unit(DragDisciplines.Short(d, L.Book), "unit.kmh");
-        return raw;
     }
 
     /// <summary>Строка мест: «область — место», по одному на область.</summary>

@@ -558,12 +558,11 @@ public sealed class NinebotAdapter : IWheelAdapter
         // not applying it, and outgoing frames go out plain again.
         if (KeyActive && (nowUtc - _keyUtc).TotalSeconds >= 2 && _okSeq == _okSeqAtKey)
             KeyActive = false;   // no frame accepted since the key arrived: talk plain again
-        const int liveMs = LiveMs;
         // Live polling waits for an answer and then asks again every 150 ms. With no answer, it
         // asks again after 1 s, so a lost reply does not stop polling.
         bool live = _lastLiveUtc >= _lastLiveReqUtc;
         double ms = (nowUtc - _lastLiveReqUtc).TotalMilliseconds;
-        if ((live && ms >= liveMs) || ms >= 1000)
+        if ((live && ms >= LiveMs) || ms >= 1000)
         {
             _lastLiveReqUtc = nowUtc;
             l.Add(Family == NinebotFamily.Legacy ? LegacyRead(PLive, 32) : ZRead(PLive, 32));
@@ -653,7 +652,7 @@ public sealed class NinebotAdapter : IWheelAdapter
     };
 
     public IReadOnlyList<string> Groups => Family == NinebotFamily.Legacy ? Array.Empty<string>() : ZGroups;
-    public IReadOnlyList<WheelParam> Params => Family == NinebotFamily.Legacy ? Array.Empty<WheelParam>() : (IReadOnlyList<WheelParam>)ZParams;
+    public IReadOnlyList<WheelParam> Params => Family == NinebotFamily.Legacy ? Array.Empty<WheelParam>() : ZParams;
 
     // ----------------------------------------------------------- values ------
     int? Bit(int flags, int bit, bool inverted)

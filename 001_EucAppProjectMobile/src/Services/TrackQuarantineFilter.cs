@@ -252,7 +252,7 @@ public sealed class TrackQuarantineFilter
                 || IsGoodCoordsRung(prev.Lat, prev.Lon, prev.Ts, q.Lat, q.Lon, q.Ts, forRung: 1);
             if (ok)
             {
-                var p = q with { Seq = _nextSeq++, Confidence = (short)1 }; // rung 1
+                var p = q with { Seq = _nextSeq++, Confidence = 1 }; // rung 1
                 accepted.Add(p);
                 prev = p;
             }
