@@ -170,7 +170,7 @@ public sealed class WheelSession
         else
         {
             _lossSpoken = false;
-            try { ConnectLog.Note("голос о связи молчит: колесо не ехало последние " + 10 + " мин"); } catch { }
+            try { ConnectLog.Note("голос о связи молчит: колесо не ехало последние " + LinkVoiceRule.MovedWithinMin + " мин"); } catch { }
         }
     }
 
@@ -233,7 +233,7 @@ public sealed class WheelSession
             try { s = InMotionV1Adapter.MaskPin(s); } catch { }
             // Repeated send lines are throttled before they reach the journal.
             try { if (_sendLog.Pass(s, DateTime.UtcNow)) ConnectLog.Note(s); } catch { }
-            try { if (_scanFail.Note(s, DateTime.UtcNow)) ConnectLog.Note("поиск Bluetooth отказал " + 3 + " раза за " + 10 + " мин — на экране совет: выключить и включить Bluetooth"); } catch { }
+            try { if (_scanFail.Note(s, DateTime.UtcNow)) ConnectLog.Note("поиск Bluetooth отказал " + ScanFailWatch.Threshold + " раза за " + ScanFailWatch.WindowMin + " мин — на экране совет: выключить и включить Bluetooth"); } catch { }
             Status?.Invoke(s);
         };
 
@@ -877,7 +877,7 @@ public sealed class WheelSession
                     if (!await SendOneAsync(chr, cmd, chunk)) { sent = false; break; }
                     // Multi-command writes on stock Begode get a 150 ms gap; everything else uses
                     // SendGapMs (50 ms).
-                    await Task.Delay(cmds.Count > 1 && adapter.Kind == WheelProtocolKind.BegodeStock ? 150 : SendGapMs);
+                    await Task.Delay(cmds.Count > 1 && adapter.Kind == WheelProtocolKind.BegodeStock ? BegodeAdapter.GapMs : SendGapMs);
                 }
             }
             catch { sent = false; }
@@ -983,7 +983,7 @@ public sealed class WheelSession
     {
         // For the PIN parameter the journal gets no before or echo value and zero for the sent
         // value, so the PIN never reaches the file.
-        try { WheelParamJournal.Append(ParamJournalFile, WheelParamJournal.Line(DateTime.UtcNow, p, p.Id == "i1_pin" ? null : before, p.Id == "i1_pin" ? 0 : r.Sent, r.Status, p.Id == "i1_pin" ? (int?)null : r.Echoed)); }
+        try { WheelParamJournal.Append(ParamJournalFile, WheelParamJournal.Line(DateTime.UtcNow, p, p.Id == InMotionV1Adapter.PPin ? null : before, p.Id == InMotionV1Adapter.PPin ? 0 : r.Sent, r.Status, p.Id == InMotionV1Adapter.PPin ? (int?)null : r.Echoed)); }
         catch { }
         try { ParamWritten?.Invoke(p, r); } catch { }
         return r;
@@ -2424,7 +2424,7 @@ public sealed class WheelSession
                     if (_link.IsScanning) break;
                     // When scanning is flagged as broken, a new watch scan is not started within
                     // 60 s of the previous one.
-                    if (_scanFail.IsBroken(DateTime.UtcNow) && (DateTime.UtcNow - _rewatchScanStartUtc).TotalSeconds < 60) break;
+                    if (_scanFail.IsBroken(DateTime.UtcNow) && (DateTime.UtcNow - _rewatchScanStartUtc).TotalSeconds < ScanFailWatch.BrokenRetrySec) break;
                     bool started;
                     string gateWhy;
                     // ScanGate is shared with manual scans from the connect screen; locking on it
@@ -2536,16 +2536,16 @@ public sealed class WheelSession
         if (lostUtc != _nearLossUtc) { _nearLossUtc = lostUtc; _nearTries = 0; }
         // The near bypass is given at most three times per loss and once per poke window, so a far
         // wheel is not retried over and over.
-        if (_nearTries >= 3 || _nearWinTries >= 1) near = false;
+        if (_nearTries >= ReconnectWatch.NearMaxTries || _nearWinTries >= ReconnectWatch.NearPerWindow) near = false;
         // Weaker than -90 dBm and lost for 15 minutes or more; combined with the near bypass it
         // marks the attempt in _seenNearWeak.
-        bool weakLong = d.Rssi < 0 && d.Rssi < -90 && (DateTime.UtcNow - lostUtc).TotalSeconds >= 900;
+        bool weakLong = d.Rssi < 0 && d.Rssi < ReconnectWatch.MinRssiDbm && (DateTime.UtcNow - lostUtc).TotalSeconds >= ReconnectWatch.EagerSec;
         if (!Rewatch.OnSeen(d.Address, near ? 0 : d.Rssi, DateTime.UtcNow))
         {
             if (Rewatch.LastSeenTooWeak && (DateTime.UtcNow - _seenNotedUtc).TotalSeconds >= 60)
             {
                 _seenNotedUtc = DateTime.UtcNow;
-                ConnectLog.Note("дозор: вижу колесо, RSSI " + d.Rssi + " — слабее " + (-90) + " дБм, не подключаюсь: жду, пока будет ближе");
+                ConnectLog.Note("дозор: вижу колесо, RSSI " + d.Rssi + " — слабее " + ReconnectWatch.MinRssiDbm + " дБм, не подключаюсь: жду, пока будет ближе");
             }
             return;
         }
@@ -2654,7 +2654,7 @@ public sealed class WheelSession
         {
             int pause = Rewatch.RetryPauseSec;
             // Only pauses over 15 s are logged, shown in whole minutes, so 90 s shows as 1 min.
-            if (pause > 15)
+            if (pause > ReconnectWatch.RetryAfterFailSec)
                 ConnectLog.Note("дозор: пустых возвращений подряд " + Rewatch.EmptyReturns + " — пауза " + (pause / 60) + " мин (включите экран или тумблер — попробую сразу)");
         }
         catch { }
@@ -2687,7 +2687,7 @@ public sealed class WheelSession
         }
         // After two failed pokes in one outage the watch stops poking and waits for the wheel to
         // appear in a scan.
-        ConnectLog.Note(fails >= 2
+        ConnectLog.Note(fails >= ReconnectWatch.PokeMaxFails
             ? "сразу не вышло (" + fails + " раза за обрыв) — больше «по экрану» не пробую, подключу, когда колесо появится в эфире"
             : "сразу не вышло — слушаю эфир дальше");
     }
@@ -2701,7 +2701,7 @@ public sealed class WheelSession
             try { on = _link.IsAdapterOn(); } catch { on = false; }
             if (!on) return;
             // Each poke opens a 180 s window in which a weak scan result is still tried.
-            _nearUntilUtc = now.AddSeconds(180);
+            _nearUntilUtc = now.AddSeconds(ReconnectWatch.NearWindowSec);
             _nearWinTries = 0;
             bool due;
             lock (_gate)
