@@ -500,12 +500,12 @@ public sealed class CaptureSession
         { qualified = true; DiagFileLog.Write("capture", "gap", $"шов после среза: {stepM:F0} м до последней точки следа — разрыв"); }
         var listening = qualified && _listenFresh && !hole && !deathHole;
         // вид разрыва: 1 — дыра на ходу, 2 — смерть процесса, 3 — после паузы, 0 — нет
-        var runHole = hole ? CaptureHoleKind.Run : deathHole ? CaptureHoleKind.Death : listening ? CaptureHoleKind.Pause : CaptureHoleKind.None;
+        var holeKind = hole ? CaptureHoleKind.Run : deathHole ? CaptureHoleKind.Death : listening ? CaptureHoleKind.Pause : CaptureHoleKind.None;
         var silGap = _lastPtUtc == DateTime.MinValue ? 0.0 : (pt.Ts - _lastPtUtc).TotalSeconds;
         // номер точки — один источник для сервера и контура
-        var seq = _sync is { } syncRef ? syncRef.Add(pt.Lat, pt.Lon, pt.Ts, qualified, odoBefore, odoTagBefore, runHole) : ++_localSeq;
+        var seq = _sync is { } syncRef ? syncRef.Add(pt.Lat, pt.Lon, pt.Ts, qualified, odoBefore, odoTagBefore, holeKind) : ++_localSeq;
         _contour.ProofEnabled = CaptureTrackSync.ServerHoleProof;
-        _contour.Add(pt.Lat, pt.Lon, pt.Ts, seq, qualified, odoBefore, odoTagBefore, runHole);
+        _contour.Add(pt.Lat, pt.Lon, pt.Ts, seq, qualified, odoBefore, odoTagBefore, holeKind);
         // Saving the session start lets a restart after process death keep its start point.
         PersistStart();
         _jump.Reset();
@@ -775,24 +775,24 @@ public sealed class CaptureSession
         DiagFileLog.Write("capture", "ring", $"{_ringWhy}, ячейка {rg.CellM:F0} м, кусок следа #{rg.From}–#{rg.To} из {_contour.Count} точек");
         // говорим и показываем до запроса
         StatusChanged?.Invoke(this, L.T("capses.ring_credit"));
-        var out_ = await SubmitAsync(pt, territory: false, rg.From, ringFound: true, ringEstM2: rg.AreaM2, lastSeq: rg.To, acrossPause: rg.From < pause);
+        var outcome = await SubmitAsync(pt, territory: false, rg.From, ringFound: true, ringEstM2: rg.AreaM2, lastIndex: rg.To, acrossPause: rg.From < pause);
         // Once the server has given an answer, either credit or reject, that range is never sent
         // again. After a network failure, only a ring across the pause is retried, and not for 5
         // minutes.
-        if (out_ is SubmitOutcome.Credited or SubmitOutcome.Rejected) _ringRefused.Add(sig);   // принято или отказано — больше не пробуем
-        else if (out_ == SubmitOutcome.NoNet && rg.From < pause) _ringRetryAt[sig] = DateTime.UtcNow.AddMinutes(RingRetryMin);
+        if (outcome is SubmitOutcome.Credited or SubmitOutcome.Rejected) _ringRefused.Add(sig);   // принято или отказано — больше не пробуем
+        else if (outcome == SubmitOutcome.NoNet && rg.From < pause) _ringRetryAt[sig] = DateTime.UtcNow.AddMinutes(RingRetryMin);
     }
 
 
     private async Task<SubmitOutcome> SubmitAsync(CapturePointDto pt, bool territory, int hit,
-        bool ringFound = false, CapturePointDto? extra = null, int lastSeq = -1, double ringEstM2 = 0, bool manual = false, bool acrossPause = false)
+        bool ringFound = false, CapturePointDto? extra = null, int lastIndex = -1, double ringEstM2 = 0, bool manual = false, bool acrossPause = false)
     {
         if (territory)
             StatusChanged?.Invoke(this, (_clanLand ? L.T("capses.back_clan") : L.T("capses.back_own")) + L.T("capses.credit_tail"));
         // A negative hit index means the range starts at the beginning of the trail.
         if (hit < 0) hit = 0;
-        // lastSeq is an index despite its name; it is capped at the last trail index.
-        var last0 = lastSeq >= 0 ? Math.Min(lastSeq, _contour.Count - 1) : _contour.Count - 1;
+        // lastIndex is capped at the last trail index.
+        var last0 = lastIndex >= 0 ? Math.Min(lastIndex, _contour.Count - 1) : _contour.Count - 1;
         var (loopPts, loopBreaks, loopHoles, ctxBefore, ctxAfter, loopSeams) = _contour.PeekRangeWithSeams(hit, last0);
         if (extra is not null) loopPts.Add(extra);
 

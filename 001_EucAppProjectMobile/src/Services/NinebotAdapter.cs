@@ -311,22 +311,22 @@ public sealed class NinebotAdapter : IWheelAdapter
             // dropped whole, so a bogus length byte cannot stall the parser for good.
             if (_buf.Count < total) { if (_buf.Count > 1024) { GarbageBytes += _buf.Count; _buf.Clear(); } return ok; }
             var frame = _buf.GetRange(0, total).ToArray();
-            byte[]? ciph = null; bool viaKey = false;
+            byte[]? plain = null; bool viaKey = false;
             // Z frames ride gamma-XORed as soon as a gamma is in hand; legacy frames are never XORed
             if (z && Gamma != null)
             {
                 var dx = Xor(frame, Gamma);
-                if (CheckOk(dx)) { ciph = dx; viaKey = true; }
+                if (CheckOk(dx)) { plain = dx; viaKey = true; }
             }
-            if (ciph == null && CheckOk(frame)) ciph = frame;
+            if (plain == null && CheckOk(frame)) plain = frame;
             // On a check-sum failure only the 2-byte leader is skipped, not the whole claimed
             // length. A real frame that starts inside the bytes that failed is still found.
-            if (ciph == null) { FramesBad++; GarbageBytes += 2; _buf.RemoveRange(0, 2); continue; }
+            if (plain == null) { FramesBad++; GarbageBytes += 2; _buf.RemoveRange(0, 2); continue; }
             _buf.RemoveRange(0, total);
             bool accepted;
             // A parser exception counts the frame as bad, but the frame is already removed from
             // the buffer, so it is never retried.
-            try { accepted = z ? ParseZ(ciph, viaKey) : ParseLegacy(ciph); }
+            try { accepted = z ? ParseZ(plain, viaKey) : ParseLegacy(plain); }
             catch { accepted = false; FramesBad++; }
             if (accepted) ok++;
         }

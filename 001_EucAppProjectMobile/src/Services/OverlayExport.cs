@@ -67,21 +67,21 @@ public static class OverlayExport
             }
         }
         log.FromRawFrames = raw;
-        var glass = raw ? new WheelProtocolRouter() : null;
-        if (glass != null)
+        var router = raw ? new WheelProtocolRouter() : null;
+        if (router != null)
         {
             // имя для разбора — то же BestName, что и вживую, иначе живой и
             // офлайн-разбор могли бы выбрать разные семейства; ручное число
             // ячеек — по адресу устройства
             var name = WheelCells.BestName(log.DeviceName, null, null);
-            glass.SetBleName(name);
+            router.SetBleName(name);
             int manual = 0;
             // Callbacks supplied by the app may throw; a failure counts as 0, meaning no value,
             // and never aborts reading.
             try { manual = ManualCellsFor?.Invoke(address) ?? 0; } catch { manual = 0; }
             int legacy = 0;
             try { legacy = LegacyCells?.Invoke() ?? 0; } catch { legacy = 0; }
-            glass.SetCellsContext(manual, WheelCells.FromBleName(name), legacy);
+            router.SetCellsContext(manual, WheelCells.FromBleName(name), legacy);
         }
         // Разбор берёт время из Clock. Для журнала это миллисекунды кадра от
         // условной эпохи: важна лишь разница между кадрами.
@@ -89,7 +89,7 @@ public static class OverlayExport
         var epoch = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         // The router reads the time through this closure, and clockMs is set just before each
         // Push, so it sees the frame's own log time.
-        if (glass != null) glass.Clock = () => epoch.AddMilliseconds(clockMs);
+        if (router != null) router.Clock = () => epoch.AddMilliseconds(clockMs);
         DateTime last = DateTime.MinValue;
         double lastLat = double.NaN, lastLon = double.NaN;
         double? lastSog = null; long lastGpsMs = long.MinValue;
@@ -147,26 +147,26 @@ public static class OverlayExport
                     });
                     continue;
                 case "F":
-                    if (glass == null || p.Length < 4) break;
+                    if (router == null || p.Length < 4) break;
                     var pkt = FromHex(p[3]); if (pkt == null) break;
                     // The clock has to move before Push, or the router would stamp the state with
                     // the previous frame's time.
                     clockMs = ms;
-                    glass.Push(pkt);
-                    var liveStamp = glass.State.LiveUtc;
+                    router.Push(pkt);
+                    var liveStamp = router.State.LiveUtc;
                     // One snapshot per new live state: a frame that did not advance LiveUtc, such
                     // as a partial or auxiliary packet, adds no duplicate.
-                    if (!glass.Recognized || !glass.State.HasLive
+                    if (!router.Recognized || !router.State.HasLive
                         || liveStamp == last) continue;
                     last = liveStamp;
                     // A fix older than 5 s is not attached; for example, a fix at 10000 ms still
                     // counts for a frame at 15000 ms but not at 15001 ms.
                     bool gpsFresh = ms - lastGpsMs <= 5000;
-                    var snap = Snapshot(glass.State, ms,
+                    var snap = Snapshot(router.State, ms,
                         gpsFresh ? lastLat : double.NaN, gpsFresh ? lastLon : double.NaN,
                         gpsFresh ? lastSog : null);
                     // напряжение пакета ещё неизвестно — 0 V вместо ложного значения
-                    if (!glass.State.PackVoltsKnown)
+                    if (!router.State.PackVoltsKnown)
                     {
                         snap.VoltageV = 0;
                         log.VoltsUnknown = true;

@@ -130,11 +130,11 @@ public static class RideMetrics
             {
                 TelemetrySample e = s[k];
                 if (e.VoltageV <= knee || double.IsNaN(e.BatteryA) || double.IsInfinity(e.BatteryA) || double.IsInfinity(e.VoltageV)) continue;
-                int flipsBefore = 0;
+                int flipsAfter = 0;
                 // Counts the marks later than this sample; an odd count inverts its current, so
                 // each flip mark corrects all samples before it.
-                for (int fi = flips.Count - 1; fi >= 0 && flips[fi] > e.Ms; fi--) flipsBefore++;
-                double a = (flipsBefore & 1) == 1 ? -e.BatteryA : e.BatteryA;
+                for (int fi = flips.Count - 1; fi >= 0 && flips[fi] > e.Ms; fi--) flipsAfter++;
+                double a = (flipsAfter & 1) == 1 ? -e.BatteryA : e.BatteryA;
                 pairs.Add((a, e.VoltageV));
                 amp.Add(a);
                 sa += a; sv += e.VoltageV; n++;

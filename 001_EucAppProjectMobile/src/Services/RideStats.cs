@@ -125,7 +125,7 @@ public sealed class RideSummary
         long firstOdo = 0, lastOdo = 0;
         bool haveOdo = false;
         // отметки переворота знака тока: после каждой из них знак энергии меняется
-        var sewMs = log.Marks.Where(m => m.Item2 == CurrentSignRule.FlipMark).Select(m => m.Item1).OrderBy(x => x).ToList();
+        var flipMs = log.Marks.Where(m => m.Item2 == CurrentSignRule.FlipMark).Select(m => m.Item1).OrderBy(x => x).ToList();
 
         for (int i = 0; i < log.Samples.Count; i++)
         {
@@ -158,11 +158,11 @@ public sealed class RideSummary
                     // current was recorded inverted at this moment, so the energy step is negated.
                     // Example: with marks at 5 s and 9 s, a sample at 7 s has one later mark and
                     // is flipped, while a sample at 3 s has two and is not.
-                    int sewn = 0;
-                    for (int k = sewMs.Count - 1; k >= 0 && sewMs[k] > p.Ms; k--) sewn++;
+                    int flipsAfter = 0;
+                    for (int k = flipMs.Count - 1; k >= 0 && flipMs[k] > p.Ms; k--) flipsAfter++;
                     // A sample with voltage 0 adds nothing here, so an unread voltage produces no
                     // energy instead of a wrong figure.
-                    wh += ((sewn & 1) == 1 ? -1 : 1) * p.VoltageV * p.BatteryA * dtSec / 3600.0;
+                    wh += ((flipsAfter & 1) == 1 ? -1 : 1) * p.VoltageV * p.BatteryA * dtSec / 3600.0;
 
                     if (kmh >= MovingKmh)
                     {

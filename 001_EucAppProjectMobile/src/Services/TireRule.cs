@@ -306,7 +306,7 @@ namespace EucAppProject.Mobile.Services
             var held = new bool[pts.Count];
             bool hold = false;
             DateTime first = default;
-            var hheld = new List<int>();
+            var episodeHeld = new List<int>();
             var runs = new List<(DateTime, List<int>)>();
             int normFrom = 0;
             var last = new RunResult();
@@ -316,16 +316,16 @@ namespace EucAppProject.Mobile.Services
                 // A hold older than RefMaxDays is dropped, and its rides count in the baseline
                 // again.
                 if (hold && (t - first).TotalDays > RefMaxDays)
-                { foreach (var h in hheld) held[h] = false; hold = false; hheld = new List<int>(); }
+                { foreach (var h in episodeHeld) held[h] = false; hold = false; episodeHeld = new List<int>(); }
                 var st = Judge(pts, i, held, normFrom, hold);
                 last.Res = st.Res; last.Holding = false;
                 if (st.Res is Outcome.Warn or Outcome.Bad)
                 {
-                    if (!hold) { hold = true; first = t; hheld = new List<int>(); }
+                    if (!hold) { hold = true; first = t; episodeHeld = new List<int>(); }
                     last.Shown = st;
                     foreach (var j in st.Recent)
                         if (pts[j].LeadPct - st.Ref >= st.WarnAt * HoldRelease && !held[j])
-                        { held[j] = true; hheld.Add(j); }
+                        { held[j] = true; episodeHeld.Add(j); }
                 }
                 else if (st.Res == Outcome.Ok)
                 {
@@ -334,23 +334,23 @@ namespace EucAppProject.Mobile.Services
                     // reported as a holding warn.
                     if (hold && st.Delta >= st.WarnAt * HoldRelease)
                     {                                            // not back on track yet:
-                        if (!held[i]) { held[i] = true; hheld.Add(i); }   // this ride is held too
+                        if (!held[i]) { held[i] = true; episodeHeld.Add(i); }   // this ride is held too
                         last.Res = Outcome.Warn; last.Holding = true;            // and the warn stays.
                         continue;
                     }
                     if (hold)
                     {
                         hold = false;
-                        if (hheld.Count <= ShortEpisode)                    // short episodes: two within 45 days release their held rides
+                        if (episodeHeld.Count <= ShortEpisode)                    // short episodes: two within 45 days release their held rides
                         {
-                            runs.Add((t, hheld));
+                            runs.Add((t, episodeHeld));
                             var recent = runs.Where(e => (t - e.Item1).TotalDays <= RefToDays).ToList();
                             // Episodes of at most ShortEpisode held rides are kept. If two or more
                             // ended within RefToDays of this one, their held rides are released as
                             // ordinary variation.
                             if (recent.Count >= 2) foreach (var e in recent) foreach (var j in e.Item2) held[j] = false;
                         }
-                        hheld = new List<int>();
+                        episodeHeld = new List<int>();
                     }
                     // The norm restarts at the first recent ride, so earlier rides drop out of
                     // later baselines. The result is None until a new baseline forms.
@@ -358,10 +358,10 @@ namespace EucAppProject.Mobile.Services
                 }
                 else if (hold)
                 {
-                    if (!held[i]) { held[i] = true; hheld.Add(i); }
+                    if (!held[i]) { held[i] = true; episodeHeld.Add(i); }
                     last.Res = Outcome.Warn; last.Holding = true;
                 }
-                else { hold = false; hheld = new List<int>(); last.Shown = null; }
+                else { hold = false; episodeHeld = new List<int>(); last.Shown = null; }
             }
             last.Held = held.Count(x => x);
             // Restarted is set only while fewer than 2·RecentCount points exist since the restart

@@ -243,46 +243,46 @@ public sealed partial class VeteranDecoder
         ModelCode = VeteranModels.CodeOf(versionRaw);
 
         // Число ячеек: по модели колеса, иначе из BMS, иначе не задано.
-        var snap = State;
+        var state = State;
         int wheelCells = VeteranModels.CellsOf(ModelCode);
         if (wheelCells > 0)
         {
-            snap.CellsOverride = wheelCells;
-            snap.CellsOverrideSource = CellsSource.Wheel;
+            state.CellsOverride = wheelCells;
+            state.CellsOverrideSource = CellsSource.Wheel;
         }
         else if (BmsCells > 0)
         {
-            snap.CellsOverride = BmsCells;
-            snap.CellsOverrideSource = CellsSource.Bms;
+            state.CellsOverride = BmsCells;
+            state.CellsOverrideSource = CellsSource.Bms;
         }
-        else snap.CellsOverride = 0;
+        else state.CellsOverride = 0;
 
         // Напряжение проверяем до прочих полей: отвергнутый пакет состояние не меняет.
         var now = Clock();
-        if (!Volts.Accept(voltage, snap.CellsOverride, now)) return;
-        snap.VoltageV = voltage;
-        snap.SpeedKmh = kmh;
-        snap.PhaseA = phaseA;
-        snap.TempC = temp;
-        snap.PwmPercent = pwm;
+        if (!Volts.Accept(voltage, state.CellsOverride, now)) return;
+        state.VoltageV = voltage;
+        state.SpeedKmh = kmh;
+        state.PhaseA = phaseA;
+        state.TempC = temp;
+        state.PwmPercent = pwm;
         // Battery current is estimated as phase current scaled by PWM share: 20 A at 50% gives 10
         // A.
-        snap.BatteryA = phaseA * pwm / 100.0;
-        snap.LiveUtc = now;
-        snap.HasLive = true;
-        snap.TotalMeters = total;
-        snap.HasOdometer = true;
+        state.BatteryA = phaseA * pwm / 100.0;
+        state.LiveUtc = now;
+        state.HasLive = true;
+        state.TotalMeters = total;
+        state.HasOdometer = true;
         // The trip start is fixed at the first accepted odometer reading and is kept until State
         // is reset.
-        if (snap.StartMeters < 0) snap.StartMeters = total;
-        snap.ModelName = ModelName;
-        snap.FirmwareText = VersionText;
-        snap.PitchDeg = pitch;
-        snap.SleepSeconds = sleepSec;
-        snap.Charging = charging != 0;
+        if (state.StartMeters < 0) state.StartMeters = total;
+        state.ModelName = ModelName;
+        state.FirmwareText = VersionText;
+        state.PitchDeg = pitch;
+        state.SleepSeconds = sleepSec;
+        state.Charging = charging != 0;
         // Old frames carry no trusted alarm or tiltback values, so they are set to zero.
-        snap.AlarmKmh = withCrc ? alarmF : 0;
-        snap.TiltbackKmh = withCrc ? tiltF : 0;
+        state.AlarmKmh = withCrc ? alarmF : 0;
+        state.TiltbackKmh = withCrc ? tiltF : 0;
         Word30 = word30;
 
         // The BMS slice exists only when the payload is longer than 46 bytes.

@@ -1290,12 +1290,12 @@ public sealed class WheelSession
         // adds about 0.22 Wh.
         _signRawWh += s.VoltageV * s.BatteryARaw / 3600.0;
         // Rest means voltage known, below 2 km/h and no more than 1.5 A.
-        bool restOmit = s.VoltageV > 0 && Math.Abs(s.SpeedKmh) < 2 && Math.Abs(s.BatteryARaw) <= 1.5;
-        _signQuietSec = restOmit ? _signQuietSec + 1 : 0;
+        bool atRest = s.VoltageV > 0 && Math.Abs(s.SpeedKmh) < 2 && Math.Abs(s.BatteryARaw) <= 1.5;
+        _signQuietSec = atRest ? _signQuietSec + 1 : 0;
         bool firstMoment = _signMovingSec == 0;
         // Rest voltage is sampled at the first rest before any movement, and later after 10 quiet
         // seconds in a row. Before moving, the highest start reading wins.
-        if (restOmit && (firstMoment || _signQuietSec >= 10))
+        if (atRest && (firstMoment || _signQuietSec >= 10))
         {
             double pct = s.BatteryKnown && s.BatteryPercent > 0 ? s.BatteryPercent : 0;
             if (_signRestV0 <= 0) { _signRestV0 = s.VoltageV; _signStartPct = pct; }
