@@ -3,9 +3,9 @@ namespace EucAppProject.Mobile.Services;
 public partial class TrackRecorder
 {
     private readonly ApiClient _api;
-    private bool _isRecordingFallback;
-    private Guid? _rideIdFallback;
-    private bool _isBroadcastingFallback;
+    private bool _isRecording;
+    private Guid? _rideId;
+    private bool _isBroadcasting;
     private bool _localOnly;
     private readonly LiveBroadcastService _live;
     private readonly object _lock = new();
@@ -27,23 +27,23 @@ public partial class TrackRecorder
         _live = new LiveBroadcastService(api, StopBroadcastAsync);
     }
 
-    public bool IsRecording => _isRecordingFallback;
-    public Guid? RideId => _rideIdFallback;
+    public bool IsRecording => _isRecording;
+    public Guid? RideId => _rideId;
     public bool IsLocalOnly => _localOnly;
-    public bool IsBroadcasting => _isBroadcastingFallback;
+    public bool IsBroadcasting => _isBroadcasting;
 
     public async Task StartBroadcastAsync()
     {
-        if (_isBroadcastingFallback) return;
-        _isBroadcastingFallback = true;
+        if (_isBroadcasting) return;
+        _isBroadcasting = true;
         await _live.StartAsync();
         await StartListeningAsync();
     }
 
     public async Task StopBroadcastAsync()
     {
-        if (!_isBroadcastingFallback) return;
-        _isBroadcastingFallback = false;
+        if (!_isBroadcasting) return;
+        _isBroadcasting = false;
         StopListeningIfIdle();
         await _live.StopAsync();
     }
@@ -201,11 +201,11 @@ public partial class TrackRecorder
         else await _store.EnsureRideAsync(rideId, title ?? "", DateTime.UtcNow);
         lock (_lock) { _pending.Clear(); _lastPoint = _filter.LastConfirmed; _lastSent = 0; }
         _localOnly = localOnly;
-        _rideIdFallback = rideId;
-        _isRecordingFallback = true;
+        _rideId = rideId;
+        _isRecording = true;
         if (!await StartListeningAsync())
         {
-            _isRecordingFallback = false;
+            _isRecording = false;
             Error?.Invoke(this, L.T("trackrec.err.android"));
             DiagFileLog.Stop(ctx, "старт не удался: геолокация не слушается");
             return false;
@@ -230,7 +230,7 @@ public partial class TrackRecorder
         // settings unpaused.
         if (!IsRecording)
             return;
-        _isRecordingFallback = false;
+        _isRecording = false;
         _flushCts?.Cancel();
         _gpsWatch?.Stop();
         StopFallWatch();
@@ -239,9 +239,9 @@ public partial class TrackRecorder
         await FlushAsync();
         // Pass finishOnServer false to stop without closing the ride on the server, for instance
         // to keep it open for a later resume.
-        if (finishOnServer && !_localOnly && _rideIdFallback is { } id)
+        if (finishOnServer && !_localOnly && _rideId is { } id)
             await _api.FinishRideAsync(id);
-        DiagLog.Write("REC", $"запись остановлена: rideId={_rideIdFallback}");
+        DiagLog.Write("REC", $"запись остановлена: rideId={_rideId}");
         DiagFileLog.Stop("rec", "запись остановлена");
         Stopped?.Invoke(this, EventArgs.Empty);
     }
@@ -328,8 +328,8 @@ public partial class TrackRecorder
         {
             var rows = points.Select(p => new LocalPoint { Seq = p.Seq, Lat = p.Lat, Lon = p.Lon, TsUtc = p.Ts,
                 SpeedKmh = p.Speed, AccuracyM = p.Accuracy, Confidence = p.Confidence }).ToList();
-            if (_localOnly) await _store!.AddPointsByLocalIdAsync(_rideIdFallback!.Value, rows);
-            else await _store!.AddPointsAsync(_rideIdFallback!.Value, rows);
+            if (_localOnly) await _store!.AddPointsByLocalIdAsync(_rideId!.Value, rows);
+            else await _store!.AddPointsAsync(_rideId!.Value, rows);
             lock (_lock)
             {
                 if (!_localOnly) _pending.AddRange(points);
@@ -364,7 +364,7 @@ public partial class TrackRecorder
     /// <summary>Sends the batch to rides/{id}/points; sent points are marked so in the store.</summary>
     private async Task FlushAsync()
     {
-        if (_localOnly || _rideIdFallback is not Guid id) return;
+        if (_localOnly || _rideId is not Guid id) return;
         await _io.WaitAsync();
         try
         {
@@ -404,7 +404,7 @@ public partial class TrackRecorder
         await _io.WaitAsync();
         try
         {
-            var id = _rideIdFallback!.Value;
+            var id = _rideId!.Value;
             int i;
             lock (_lock) if ((i = _pending.FindIndex(x => x.Seq == p.Seq)) >= 0) _pending[i] = p;
             var localId = _localOnly ? id : await _store!.FindLocalIdByServerAsync(id);
