@@ -23,5 +23,5 @@ public record ArtifactClaimRequest(
 /// <summary>Noķeršanas atbilde.</summary>
 public record ArtifactClaimResponse(string Status, int Level, int Points);
 
-/// <summary>Vienas rindas līderbords: punkti + visu 7 līmeņu skaiti.</summary>
+/// <summary>Vienas rindas līderbords: punkti + visu līmeņu skaiti.</summary>
 public record ArtifactLeaderDto(Guid UserId, string Nick, int Points, int[] Counts);

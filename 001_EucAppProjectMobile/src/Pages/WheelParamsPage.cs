@@ -625,32 +625,28 @@ public sealed partial class WheelParamsPage : ContentPage
             L.T("wheel.params.restore"),
             L.F("wheel.presets.will_change", diff.Count) + "\n\n" + lines,
             L.T("wheel.alerts.reset_yes"), L.T("common.cancel"));
-        if (!ok) return;
-        if (_busy) return;
+        if (!ok || _busy) return;
         _busy = true;
         int okCount = 0, bad = 0;
         // Writes go one at a time in diff order, and a failure does not stop the rest. Each result
         // overwrites the result line, so only the last one stays visible there. The summary alert
         // counts r.Ok, not the status list used in WriteAsync.
-        try
+        foreach (var d in diff)
         {
-            foreach (var d in diff)
+            try
             {
-                try
-                {
-                    var r = await _s.WriteParamAsync(d.P, d.Was);
-                    Flash(d.P.Id, WheelFlashRule.For(r.Status));
-                    if (r.Ok) okCount++; else bad++;
-                    ShowResult($"{d.P.Title} — {r.Message}", !r.Ok);
-                }
-                catch (Exception ex)
-                {
-                    bad++;
-                    ShowResult($"{d.P.Title} — " + L.F("wheel.params.failed", ex.Message), true);
-                }
+                var r = await _s.WriteParamAsync(d.P, d.Was);
+                Flash(d.P.Id, WheelFlashRule.For(r.Status));
+                if (r.Ok) okCount++; else bad++;
+                ShowResult($"{d.P.Title} — {r.Message}", !r.Ok);
+            }
+            catch (Exception ex)
+            {
+                bad++;
+                ShowResult($"{d.P.Title} — " + L.F("wheel.params.failed", ex.Message), true);
             }
         }
-        finally { _busy = false; }
+        _busy = false;
         // All pending targets are cleared after a restore, including ones for parameters that were
         // not in the diff.
         _pending.Clear();
