@@ -133,4 +133,20 @@ public class HostPageTests
         Assert.Empty(store.Pending(api.DragOwner));
         Assert.Single(Wait(api.GetMyDragRunsAsync()).Value!);
     }
+
+    [Fact] // job 38: a failed reload over shown riders says so instead of the plain count
+    public void A_failed_people_reload_keeps_the_rows_and_says_they_are_stale()
+    {
+        var backend = new Backend();
+        var view = Start(backend.Url);
+        Assert.True(Wait(Get<ApiClient>().RegisterAsync("fay", "secret1")));
+        Wait(Nav.OpenUserSearch(view.Current.Navigation, Get<ApiClient>()));
+        Settle(view, 3000, () => Texts(view).Contains(L.F("usearch.total", 1)));
+        backend.Dispose();
+        var byDate = view.Current.GetVisualTreeDescendants().OfType<Button>().Single(b => b.ClassId == "date");
+        ((IButtonController)byDate).SendClicked();
+        Settle(view, 3000, () => Texts(view).Any(t => t?.EndsWith(L.T("usearch.stale")) == true));
+        Assert.Contains(Texts(view), t => t?.EndsWith(L.T("usearch.stale")) == true);
+        Assert.Contains("fay", Texts(view));
+    }
 }

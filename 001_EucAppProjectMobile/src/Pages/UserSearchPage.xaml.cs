@@ -130,10 +130,10 @@ public partial class UserSearchPage : ContentPage
         { // failed: keeping the cache if there is one
             _fails++;
             var delaySec = PeopleLoadRule.DelaySec(_fails);
+            RenderAll();
             StatusLabel.Text = _all.Count == 0 ? PeopleLoadRule.Human(state, 0, _fails, delaySec)
                 : PeopleLoadRule.Human(state, 0, _fails, delaySec) + L.T("usearch.stale");
             StatusLabel.IsVisible = true;
-            RenderAll();
             ScheduleRetry(delaySec);
             return;
         }
